@@ -1,0 +1,7 @@
+namespace RalvoNix.Powering.Foil;
+
+public enum StationSpacing
+{
+    Uniform = 0,
+    Curvature = 1,
+}

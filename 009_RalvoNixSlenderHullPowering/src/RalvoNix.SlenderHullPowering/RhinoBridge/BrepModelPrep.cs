@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using Rhino;
+using Rhino.Geometry;
+
+namespace RalvoNix.SlenderHullPowering.RhinoBridge
+{
+    internal static class BrepModelPrep
+    {
+        public static Brep Prepare(
+            Brep source,
+            Plane folPlaneModel,
+            bool hasFolPlane,
+            double waterlineZModel,
+            out Plane waterPlaneM,
+            out List<string> notes)
+        {
+            notes = new List<string>();
+            waterPlaneM = Plane.WorldXY;
+            if (source == null)
+                return null;
+
+            BoundingBox bb = source.GetBoundingBox(true);
+            double modelScale = bb.Diagonal.Length > 50.0 ? 0.001 : 1.0;
+
+            var brep = source.DuplicateBrep();
+            if (Math.Abs(modelScale - 1.0) > 1e-12)
+            {
+                brep.Transform(Transform.Scale(Point3d.Origin, modelScale));
+                notes.Add("Assumed model units are mm; scaled geometry to metres for powering.");
+            }
+
+            if (hasFolPlane && folPlaneModel.IsValid)
+            {
+                Plane folScaled = ScalePlane(folPlaneModel, modelScale);
+                Transform xf = Transform.PlaneToPlane(folScaled, Plane.WorldXY);
+                brep.Transform(xf);
+                waterPlaneM = Plane.WorldXY;
+                notes.Add("Leveled FloatPlane to horizontal DWL at Z=0.");
+                // #region agent log
+                AgentDebugLog.Write(
+                    "H1",
+                    "BrepModelPrep.Prepare",
+                    "fol_plane leveled",
+                    $"{{\"modelScale\":{modelScale},\"folOriginZ\":{folScaled.OriginZ},\"folNormalZ\":{folScaled.Normal.Z}}}",
+                    "post-fix");
+                // #endregion
+            }
+            else
+            {
+                waterPlaneM = Plane.WorldXY;
+                waterPlaneM.OriginZ = waterlineZModel * modelScale;
+                BoundingBox afterB = brep.GetBoundingBox(true);
+                // #region agent log
+                AgentDebugLog.Write(
+                    "H1",
+                    "BrepModelPrep.Prepare",
+                    "waterlineZ fallback",
+                    $"{{\"modelScale\":{modelScale},\"waterlineZModel\":{waterlineZModel},\"waterlineZm\":{waterPlaneM.OriginZ},\"minZ\":{afterB.Min.Z},\"maxZ\":{afterB.Max.Z}}}",
+                    "post-fix");
+                // #endregion
+            }
+
+            return brep;
+        }
+
+        private static Plane ScalePlane(Plane plane, double scale)
+        {
+            if (Math.Abs(scale - 1.0) < 1e-12)
+                return plane;
+            return new Plane(
+                new Point3d(plane.Origin.X * scale, plane.Origin.Y * scale, plane.Origin.Z * scale),
+                plane.XAxis,
+                plane.YAxis);
+        }
+    }
+}
