@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using RalvoNix.Hydro;
+using P3 = Script_Instance.Vec3;
 
 namespace RalvoNix.Hydrostatics
 {

@@ -1,0 +1,102 @@
+// Stand-in for Grasshopper's special input objects (value list, slider, panel, toggle): each outputs its own state.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+
+namespace Grasshopper.Kernel.Special
+{
+    public enum GH_ValueListMode { CheckList, DropDown, Sequence, Cycle }
+
+    public class GH_ValueListItem
+    {
+        public GH_ValueListItem(string name, string expression) { Name = name; Expression = expression; }
+
+        public string Name { get; set; }
+        public string Expression { get; set; }
+        public bool Selected { get; set; }
+
+        /// <summary>The expression's value: quoted text stays text, a number is a number.</summary>
+        public IGH_Goo Value
+        {
+            get
+            {
+                string e = (Expression ?? "").Trim();
+                if (e.Length >= 2 && e.StartsWith("\"") && e.EndsWith("\"")) return new GH_String(e.Substring(1, e.Length - 2));
+                if (double.TryParse(e, NumberStyles.Float, CultureInfo.InvariantCulture, out double d)) return new GH_Number(d);
+                if (bool.TryParse(e, out bool b)) return new GH_Boolean(b);
+                return new GH_String(e);
+            }
+        }
+    }
+
+    public abstract class GH_SpecialObject : GH_Param<IGH_Goo>
+    {
+        protected GH_SpecialObject(string name, string nickname) : base(name, nickname, name, "Params", "Input", GH_ParamAccess.list) { }
+
+        protected abstract IEnumerable<IGH_Goo> Values();
+
+        public override void CollectData()
+        {
+            VolatileData.Clear();
+            VolatileData.AppendRange(Values(), new GH_Path(0));
+        }
+    }
+
+    public class GH_ValueList : GH_SpecialObject
+    {
+        public GH_ValueList() : base("Value List", "List") { }
+
+        public override Guid ComponentGuid => new Guid("00027467-0D24-4FA7-B178-8DC0AC5F42EC");
+        public List<GH_ValueListItem> ListItems { get; } = new List<GH_ValueListItem>();
+        public GH_ValueListMode ListMode { get; set; } = GH_ValueListMode.DropDown;
+        public GH_ValueListItem FirstSelectedItem => ListItems.FirstOrDefault(i => i.Selected);
+
+        public void SelectItem(int index)
+        {
+            for (int i = 0; i < ListItems.Count; i++) ListItems[i].Selected = i == index;
+        }
+
+        protected override IEnumerable<IGH_Goo> Values() => ListItems.Where(i => i.Selected).Select(i => i.Value);
+    }
+
+    public class GH_NumberSlider : GH_SpecialObject
+    {
+        public GH_NumberSlider() : base("Number Slider", "Slider") { }
+
+        public override Guid ComponentGuid => new Guid("57DA07BD-ECAB-415D-9D86-AF36D7073ABC");
+        public decimal CurrentValue { get; private set; }
+
+        public bool SetSliderValue(decimal value)
+        {
+            CurrentValue = value;
+            return true;
+        }
+
+        protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Number((double)CurrentValue); }
+    }
+
+    public class GH_Panel : GH_SpecialObject
+    {
+        public GH_Panel() : base("Panel", "Panel") { }
+
+        public override Guid ComponentGuid => new Guid("59E0B89A-E487-49F8-BAB8-B5BAB16BE14C");
+        public string UserText { get; private set; } = "";
+
+        public void SetUserText(string text) => UserText = text ?? "";
+
+        protected override IEnumerable<IGH_Goo> Values() { yield return new GH_String(UserText); }
+    }
+
+    public class GH_BooleanToggle : GH_SpecialObject
+    {
+        public GH_BooleanToggle() : base("Boolean Toggle", "Toggle") { }
+
+        public override Guid ComponentGuid => new Guid("2E78987B-9DFB-42A2-8B76-3923AC8BD91A");
+        public bool Value { get; set; }
+
+        protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Boolean(Value); }
+    }
+}

@@ -1,0 +1,301 @@
+// Stand-in for Grasshopper's component machinery: document objects, parameters, data access and the solution loop.
+// What Grasshopper does in its canvas and solver is done here plainly, without UI: inputs are collected from wires
+// or persistent data, components solve once per iteration (item access: longest-list matching), outputs are stored.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using GH_IO.Serialization;
+using Grasshopper.Kernel.Attributes;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+
+namespace Grasshopper.Kernel
+{
+    public enum GH_ParamAccess { item, list, tree }
+    public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
+    public enum GH_LoadingInstruction { Proceed, Abort }
+
+    [Flags]
+    public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8 }
+
+    public interface IGH_DocumentObject
+    {
+        string Name { get; }
+        string NickName { get; set; }
+        Guid InstanceGuid { get; }
+        IGH_Attributes Attributes { get; }
+        GH_Document OnPingDocument();
+    }
+
+    public interface IGH_Attributes
+    {
+        IGH_DocumentObject DocObject { get; }
+        IGH_Attributes GetTopLevel { get; }
+        RectangleF Bounds { get; set; }
+        void ExpireLayout();
+        void PerformLayout();
+        void RenderToCanvas(GUI.Canvas.GH_Canvas canvas, GUI.Canvas.GH_CanvasChannel channel);
+    }
+
+    public interface IGH_Param : IGH_DocumentObject
+    {
+        string Description { get; }
+        string TypeName { get; }
+        GH_ParamAccess Access { get; set; }
+        bool Optional { get; set; }
+        IList<IGH_Param> Sources { get; }
+        IGH_Structure VolatileData { get; }
+        void AddSource(IGH_Param source);
+        void CollectData();
+        void AddVolatileData(GH_Path path, object data);
+    }
+
+    public interface IGH_Component : IGH_DocumentObject { }
+
+    /// <summary>A tree of plain values (DataTree&lt;T&gt;) handed to an output.</summary>
+    public interface IGH_DataTree
+    {
+        IList<GH_Path> Paths { get; }
+        IEnumerable Branch(GH_Path path);
+    }
+
+    public abstract class GH_DocumentObject : IGH_DocumentObject
+    {
+        protected IGH_Attributes m_attributes;
+        internal GH_Document Document;
+
+        protected GH_DocumentObject(string name, string nickname, string description, string category, string subCategory)
+        {
+            Name = name; NickName = nickname; Description = description; Category = category; SubCategory = subCategory;
+            CreateAttributes();
+        }
+
+        public string Name { get; set; }
+        public string NickName { get; set; }
+        public string Description { get; set; }
+        public string Category { get; set; }
+        public string SubCategory { get; set; }
+        public Guid InstanceGuid { get; } = Guid.NewGuid();
+        public abstract Guid ComponentGuid { get; }
+        public virtual GH_Exposure Exposure => GH_Exposure.primary;
+        protected virtual Bitmap Icon => null;
+        public Bitmap Icon_24x24 => Icon;
+
+        public IGH_Attributes Attributes
+        {
+            get
+            {
+                if (m_attributes == null) CreateAttributes();
+                return m_attributes;
+            }
+            set => m_attributes = value;
+        }
+
+        public abstract void CreateAttributes();
+
+        public virtual GH_Document OnPingDocument() => Document;
+
+        /// <summary>Marks the object expired; with recompute, the document solves again (when not already solving).</summary>
+        public virtual void ExpireSolution(bool recompute)
+        {
+            if (recompute) Document?.NewSolution(false);
+        }
+
+        public virtual bool Write(GH_IWriter writer) => true;
+        public virtual bool Read(GH_IReader reader) => true;
+
+        /// <summary>Fills the object's context menu.</summary>
+        public virtual bool AppendMenuItems(ToolStripDropDown menu) => true;
+
+        public static ToolStripSeparator Menu_AppendSeparator(ToolStrip menu)
+        {
+            var separator = new ToolStripSeparator();
+            menu.Items.Add(separator);
+            return separator;
+        }
+
+        public static ToolStripMenuItem Menu_AppendItem(ToolStrip menu, string text, EventHandler click, bool enabled, bool @checked)
+        {
+            var item = new ToolStripMenuItem(text) { Enabled = enabled, Checked = @checked };
+            if (click != null) item.Click += click;
+            menu.Items.Add(item);
+            return item;
+        }
+    }
+
+    public abstract class GH_ActiveObject : GH_DocumentObject
+    {
+        private readonly List<(GH_RuntimeMessageLevel Level, string Text)> _messages = new List<(GH_RuntimeMessageLevel, string)>();
+
+        protected GH_ActiveObject(string name, string nickname, string description, string category, string subCategory)
+            : base(name, nickname, description, category, subCategory) { }
+
+        public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => _messages.Add((level, text));
+        public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
+        public GH_RuntimeMessageLevel RuntimeMessageLevel => _messages.Count == 0 ? GH_RuntimeMessageLevel.Blank : _messages.Max(m => m.Level);
+        public virtual void ClearRuntimeMessages() => _messages.Clear();
+    }
+
+    /// <summary>A parameter: its persistent data, the wires into it and the data it holds after a solution.</summary>
+    public abstract class GH_Param<T> : GH_ActiveObject, IGH_Param where T : class, IGH_Goo
+    {
+        private readonly List<IGH_Param> _sources = new List<IGH_Param>();
+        internal IGH_DocumentObject OwnerComponent;
+
+        protected GH_Param(string name, string nickname, string description, string category, string subCategory, GH_ParamAccess access)
+            : base(name, nickname, description, category, subCategory) { Access = access; }
+
+        public GH_ParamAccess Access { get; set; }
+        public bool Optional { get; set; }
+        public IList<IGH_Param> Sources => _sources;
+        public GH_Structure<T> PersistentData { get; } = new GH_Structure<T>();
+        public GH_Structure<T> VolatileData { get; } = new GH_Structure<T>();
+        IGH_Structure IGH_Param.VolatileData => VolatileData;
+        public virtual string TypeName => typeof(T).Name;
+
+        public override void CreateAttributes() => m_attributes = new GH_LinkedParamAttributes(this, OwnerComponent);
+
+        public void AddSource(IGH_Param source) { if (!_sources.Contains(source)) _sources.Add(source); }
+
+        public void SetPersistentData(params object[] values)
+        {
+            PersistentData.Clear();
+            foreach (var v in values) PersistentData.Append(Convert(v), new GH_Path(0));
+        }
+
+        public void SetPersistentData(IGH_Structure data)
+        {
+            PersistentData.Clear();
+            foreach (var path in data.Paths)
+                foreach (var v in data.get_Branch(path)) PersistentData.Append(Convert(v), path);
+        }
+
+        /// <summary>Converts any value or goo into this parameter's goo; null when it cannot.</summary>
+        protected virtual T Convert(object value)
+        {
+            if (value == null) return null;
+            if (value is T t) return t;
+            if (typeof(T).IsAbstract || typeof(T).IsInterface) return GH_Convert.ToGoo(value) as T;
+            return GH_Convert.TryConvert(value, typeof(T), out var r) ? (T)r : null;
+        }
+
+        public void AddVolatileData(GH_Path path, object data) => VolatileData.Append(Convert(data), path);
+
+        /// <summary>Fills VolatileData from the wires, else from the persistent data.</summary>
+        public virtual void CollectData()
+        {
+            VolatileData.Clear();
+            if (_sources.Count == 0)
+            {
+                foreach (var path in PersistentData.Paths) VolatileData.AppendRange(PersistentData.get_DataList(path), path);
+                return;
+            }
+            foreach (var source in _sources)
+                foreach (var path in source.VolatileData.Paths)
+                    foreach (var v in source.VolatileData.get_Branch(path))
+                    {
+                        var item = Convert(v);
+                        if (v != null && item == null)
+                            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Data conversion failed from {((IGH_Goo)v).TypeName} to {TypeName}");
+                        VolatileData.Append(item, path);
+                    }
+        }
+    }
+
+    public delegate void GH_ScheduleDelegate(GH_Document doc);
+
+    /// <summary>Holds the objects and solves them in wire order.</summary>
+    public class GH_Document
+    {
+        private readonly List<IGH_DocumentObject> _objects = new List<IGH_DocumentObject>();
+        private readonly List<GH_ScheduleDelegate> _scheduled = new List<GH_ScheduleDelegate>();
+        private bool _solving;
+
+        public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
+        public bool HasScheduledSolution => _scheduled.Count > 0;
+
+        public bool AddObject(IGH_DocumentObject obj, bool update)
+        {
+            if (obj is GH_DocumentObject d) d.Document = this;
+            _objects.Add(obj);
+            if (update) NewSolution(false);
+            return true;
+        }
+
+        /// <summary>Runs the callback and a new solution after the current one (no timers).</summary>
+        public void ScheduleSolution(int delay, GH_ScheduleDelegate callback)
+        {
+            if (callback != null) _scheduled.Add(callback);
+        }
+
+        public void NewSolution(bool expireAllObjects)
+        {
+            if (_solving) return;
+            _solving = true;
+            try
+            {
+                for (int round = 0; round < 10; round++)
+                {
+                    foreach (var obj in WireOrder())
+                    {
+                        if (obj is GH_Component c) c.Solve();
+                        else if (obj is IGH_Param p) p.CollectData();
+                    }
+                    if (_scheduled.Count == 0) break;
+                    var callbacks = _scheduled.ToList();
+                    _scheduled.Clear();
+                    foreach (var cb in callbacks) cb(this);
+                }
+            }
+            finally { _solving = false; }
+        }
+
+        private static IGH_DocumentObject TopLevel(IGH_Param p) => p.Attributes?.GetTopLevel?.DocObject ?? p;
+
+        private List<IGH_DocumentObject> WireOrder()
+        {
+            var order = new List<IGH_DocumentObject>();
+            var seen = new HashSet<IGH_DocumentObject>();
+            void Visit(IGH_DocumentObject obj)
+            {
+                if (!seen.Add(obj)) return;
+                var inputs = obj is GH_Component c ? c.Params.Input : obj is IGH_Param p ? new List<IGH_Param> { p } : new List<IGH_Param>();
+                foreach (var input in inputs)
+                    foreach (var source in input.Sources) Visit(TopLevel(source));
+                order.Add(obj);
+            }
+            foreach (var obj in _objects) Visit(obj);
+            return order;
+        }
+    }
+
+    public interface IGH_DataAccess
+    {
+        int Iteration { get; }
+        bool GetData<T>(int index, ref T destination);
+        bool GetDataList<T>(int index, List<T> list);
+        bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
+        bool SetData(int paramIndex, object data);
+        bool SetDataList(int paramIndex, IEnumerable data);
+        bool SetDataTree(int paramIndex, IGH_DataTree tree);
+    }
+
+    public abstract class GH_AssemblyInfo
+    {
+        public virtual string Name => null;
+        public virtual Bitmap Icon => null;
+        public virtual string Description => null;
+        public virtual Guid Id => Guid.Empty;
+        public virtual string AuthorName => null;
+        public virtual string AuthorContact => null;
+        public virtual string Version => null;
+    }
+
+    public abstract class GH_AssemblyPriority
+    {
+        public abstract GH_LoadingInstruction PriorityLoad();
+    }
+}

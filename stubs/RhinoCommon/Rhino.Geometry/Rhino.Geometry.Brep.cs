@@ -1,0 +1,302 @@
+// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Brep, a list of faces each carrying a fixed triangle
+// mesh made when the face is made (a box face: a grid of its rectangle; a loft: the ruled surface between the sections
+// sampled on a grid, straight between sections whatever the LoftType, start/end points ignored; a planar face: its
+// boundary triangulated). IsSolid, Trim(Plane), CapPlanarHoles, areas and volumes (divergence theorem) work on those
+// meshes. JoinBreps answers the plain result: all inputs' faces together in one Brep. Edges counts one edge per pair
+// of faces meeting along mesh edges (plus one per face with a naked boundary).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry
+{
+    public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
+
+    public class BrepFace
+    {
+        internal BrepFace(Mesh mesh) { Mesh = mesh; }
+        internal Mesh Mesh;
+    }
+
+    public class BrepFaceList : IEnumerable<BrepFace>
+    {
+        readonly Brep _b;
+        internal BrepFaceList(Brep b) { _b = b; }
+        public int Count => _b.FaceMeshes.Count;
+        public BrepFace this[int index] => new BrepFace(_b.FaceMeshes[index]);
+        public IEnumerator<BrepFace> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class BrepEdgeList
+    {
+        readonly Brep _b;
+        internal BrepEdgeList(Brep b) { _b = b; }
+        public int Count => _b.CountEdges();
+    }
+
+    public class Brep : GeometryBase
+    {
+        internal readonly List<Mesh> FaceMeshes = new List<Mesh>();
+        public Brep() { }
+        public BrepFaceList Faces => new BrepFaceList(this);
+        public BrepEdgeList Edges => new BrepEdgeList(this);
+        public override bool IsValid => FaceMeshes.Count > 0;
+
+        /// <summary>Closed: after welding, every mesh edge is shared by exactly two triangles.</summary>
+        public bool IsSolid
+        {
+            get
+            {
+                var m = Welded();
+                return m.Faces.Count > 0 && MeshOps.EdgeUses(m).Values.All(l => l.Count == 2);
+            }
+        }
+
+        /// <summary>All face meshes in one mesh, coincident vertices merged.</summary>
+        internal Mesh Welded()
+        {
+            var m = new Mesh();
+            foreach (var f in FaceMeshes) m.Append(f);
+            m.Faces.ConvertQuadsToTriangles();
+            m.Weld(Math.PI);
+            m.Compact();
+            return m;
+        }
+
+        internal int CountEdges()
+        {
+            var m = new Mesh(); var owner = new List<int>();
+            for (int i = 0; i < FaceMeshes.Count; i++)
+            {
+                m.Append(FaceMeshes[i]);
+                var f = FaceMeshes[i].Faces;
+                for (int k = 0; k < f.Count; k++) owner.Add(i);
+            }
+            m.Weld(Math.PI);
+            var pairs = new HashSet<(int, int)>();
+            foreach (var l in MeshOps.EdgeUses(m).Values)
+            {
+                var fs = l.Select(t => owner[t]).Distinct().OrderBy(x => x).ToList();
+                if (fs.Count >= 2) pairs.Add((fs[0], fs[1]));
+                else if (l.Count == 1) pairs.Add((fs[0], -1));
+            }
+            return pairs.Count;
+        }
+
+        public override GeometryBase Duplicate() => DuplicateBrep();
+        public Brep DuplicateBrep()
+        {
+            var b = new Brep();
+            foreach (var m in FaceMeshes) b.FaceMeshes.Add((Mesh)m.Duplicate());
+            return b;
+        }
+
+        public override BoundingBox GetBoundingBox(bool accurate)
+        {
+            var bb = BoundingBox.Empty;
+            foreach (var m in FaceMeshes) bb.Union(m.GetBoundingBox(accurate));
+            return bb;
+        }
+
+        public override bool Transform(Transform xform)
+        {
+            foreach (var m in FaceMeshes) m.Transform(xform);
+            return true;
+        }
+
+        /// <summary>Adds a copy of the other Brep's faces (two solids appended stay two shells of one Brep).</summary>
+        public void Append(Brep other)
+        {
+            if (other == null) return;
+            foreach (var m in other.FaceMeshes) FaceMeshes.Add((Mesh)m.Duplicate());
+        }
+
+        /// <summary>Keeps the part on the side opposite the plane's normal (as Rhino does): each face's triangles are
+        /// clipped by the plane. The result is open where the plane cut; empty when nothing is left.</summary>
+        public Brep[] Trim(Plane cutter, double intersectionTolerance)
+        {
+            double eps = 1e-9 * Math.Max(1.0, GetBoundingBox(true).Diagonal.Length);
+            var res = new Brep();
+            foreach (var face in FaceMeshes)
+            {
+                var src = (Mesh)face.Duplicate(); src.Faces.ConvertQuadsToTriangles();
+                var P = src.Vertices.P;
+                var d = P.Select(p => { double s = cutter.DistanceTo(p); return Math.Abs(s) <= eps ? 0.0 : s; }).ToArray();
+                var m = new Mesh();
+                var vmap = new Dictionary<int, int>(); var cmap = new Dictionary<long, int>();
+                int Keep(int v) { if (!vmap.TryGetValue(v, out int id)) vmap[v] = id = m.Vertices.Add(P[v]); return id; }
+                int CutAt(int a, int b)
+                {
+                    long k = MeshOps.Key(a, b);
+                    if (!cmap.TryGetValue(k, out int id)) cmap[k] = id = m.Vertices.Add(MeshOps.Cut(P[a], d[a], P[b], d[b]));
+                    return id;
+                }
+                foreach (var f in src.Faces.F)
+                {
+                    int[] t = { f.A, f.B, f.C };
+                    if (t.All(v => d[v] <= 0)) { m.Faces.AddFace(Keep(f.A), Keep(f.B), Keep(f.C)); continue; }
+                    var poly = new List<int>();
+                    for (int i = 0; i < 3; i++)
+                    {
+                        int a = t[i], b = t[(i + 1) % 3];
+                        if (d[a] <= 0) poly.Add(Keep(a));
+                        if ((d[a] < 0 && d[b] > 0) || (d[a] > 0 && d[b] < 0)) poly.Add(CutAt(a, b));
+                    }
+                    for (int i = 1; i + 1 < poly.Count; i++) m.Faces.AddFace(poly[0], poly[i], poly[i + 1]);
+                }
+                if (m.Faces.Count > 0) res.FaceMeshes.Add(m);
+            }
+            return res.FaceMeshes.Count > 0 ? new[] { res } : new Brep[0];
+        }
+
+        /// <summary>Closes every planar loop of naked edges with a triangulated planar face (ear clipping on the loop's
+        /// own vertices, so the result welds watertight). Null when no hole could be capped.</summary>
+        public Brep CapPlanarHoles(double tolerance)
+        {
+            var m = Welded();
+            double tol = Math.Max(tolerance, 1e-9 * m.GetBoundingBox(true).Diagonal.Length);
+            var res = DuplicateBrep();
+            int capped = 0;
+            foreach (var loop in MeshOps.NakedLoops(m))
+            {
+                var cap = MeshOps.PlanarPatch(loop.Select(i => m.Vertices.P[i]).ToList(), tol);
+                if (cap == null) continue;
+                cap.Flip(true, true, true); // the cap walks the loop against the neighbouring faces
+                res.FaceMeshes.Add(cap); capped++;
+            }
+            return capped > 0 ? res : null;
+        }
+
+        /// <summary>One planar face per closed planar curve (its polyline triangulated); null when none works.</summary>
+        public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
+        {
+            var res = new List<Brep>();
+            foreach (var c in inputLoops ?? Enumerable.Empty<Curve>())
+            {
+                if (c == null || !c.IsClosed) continue;
+                var pts = c.ToPoints(); pts.RemoveAt(pts.Count - 1);
+                var bb = new BoundingBox(pts);
+                var m = MeshOps.PlanarPatch(pts, Math.Max(tolerance, 1e-9 * bb.Diagonal.Length));
+                if (m == null) continue;
+                var b = new Brep(); b.FaceMeshes.Add(m); res.Add(b);
+            }
+            return res.Count > 0 ? res.ToArray() : null;
+        }
+
+        /// <summary>Plain result: all the inputs' faces together in one Brep.</summary>
+        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
+        {
+            var b = new Brep();
+            foreach (var x in brepsToJoin ?? Enumerable.Empty<Brep>()) b.Append(x);
+            return b.FaceMeshes.Count > 0 ? new[] { b } : null;
+        }
+
+        /// <summary>Six planar faces (corners taken in any order), normals outward, each a grid whose cells are at most a tenth of the diagonal.</summary>
+        public static Brep CreateFromBox(BoundingBox box)
+        {
+            Point3d lo = box.Min, hi = box.Max;
+            if (!lo.IsValid || !hi.IsValid) return null;
+            (lo, hi) = (new Point3d(Math.Min(lo.X, hi.X), Math.Min(lo.Y, hi.Y), Math.Min(lo.Z, hi.Z)),
+                        new Point3d(Math.Max(lo.X, hi.X), Math.Max(lo.Y, hi.Y), Math.Max(lo.Z, hi.Z)));
+            double step = Math.Max((hi - lo).Length / 10.0, 1e-300);
+            double[] Steps(double a, double b)
+            {
+                int n = Math.Max(1, Math.Min(50, (int)Math.Ceiling((b - a) / step - 1e-9)));
+                var s = new double[n + 1];
+                for (int i = 0; i <= n; i++) s[i] = i == n ? b : a + (b - a) * i / n;
+                return s;
+            }
+            double[] xs = Steps(lo.X, hi.X), ys = Steps(lo.Y, hi.Y), zs = Steps(lo.Z, hi.Z);
+            int nx = xs.Length - 1, ny = ys.Length - 1, nz = zs.Length - 1;
+            var b = new Brep();
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => new Point3d(xs[i], ys[j], lo.Z), nx, ny, false, true));  // bottom, -Z
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => new Point3d(xs[i], ys[j], hi.Z), nx, ny, false, false)); // top, +Z
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => new Point3d(xs[i], lo.Y, zs[j]), nx, nz, false, false)); // front, -Y
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => new Point3d(xs[i], hi.Y, zs[j]), nx, nz, false, true));  // back, +Y
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => new Point3d(lo.X, ys[i], zs[j]), ny, nz, false, true));  // left, -X
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => new Point3d(hi.X, ys[i], zs[j]), ny, nz, false, false)); // right, +X
+            return b;
+        }
+
+        /// <summary>One face through the sections, ruled (straight) between consecutive sections. Its mesh takes the
+        /// sections' own vertices along u (at least 32 steps) and 4 steps between sections; closed sections give a
+        /// seamless tube whose open ends CapPlanarHoles can close.</summary>
+        public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
+        {
+            var secs = (curves ?? Enumerable.Empty<Curve>()).Where(c => c != null).ToList();
+            if (secs.Count < 2) return new Brep[0];
+            if (closed) secs.Add(secs[0]);
+            bool tube = secs.All(c => c.IsClosed);
+            var us = new SortedSet<double>();
+            foreach (var c in secs)
+            {
+                var d = c.Domain;
+                if (!(d.Length > 0)) continue; // a section shrunk to a point (a pointed end)
+                foreach (double t in c.Breaks()) us.Add(Math.Round((t - d.T0) / d.Length, 12));
+            }
+            var u = us.ToList();
+            while (u.Count < 33) // refine the longest parameter gaps
+            {
+                int k = 0;
+                for (int i = 1; i < u.Count - 1; i++) if (u[i + 1] - u[i] > u[k + 1] - u[k]) k = i;
+                u.Insert(k + 1, 0.5 * (u[k] + u[k + 1]));
+            }
+            const int steps = 4;
+            int nu = u.Count - 1, nv = (secs.Count - 1) * steps;
+            Point3d At(Curve c, double s) => c.PointAt(c.Domain.T0 + s * c.Domain.Length);
+            Point3d Pt(int i, int j)
+            {
+                int s = Math.Min(j / steps, secs.Count - 2);
+                double f = (j - s * steps) / (double)steps;
+                Point3d a = At(secs[s], u[i]), b = At(secs[s + 1], u[i]);
+                return f == 0 ? a : f == 1 ? b : a + (b - a) * f;
+            }
+            var brep = new Brep();
+            brep.FaceMeshes.Add(MeshOps.Grid(Pt, nu, nv, tube, false));
+            return new[] { brep };
+        }
+    }
+
+    /// <summary>Area and area centroid of a Brep's face meshes.</summary>
+    public class AreaMassProperties
+    {
+        public double Area { get; private set; }
+        public Point3d Centroid { get; private set; }
+
+        public static AreaMassProperties Compute(Brep brep)
+        {
+            if (brep == null) return null;
+            double area = 0; var c = Vector3d.Zero;
+            foreach (var m in brep.FaceMeshes)
+            {
+                var t = (Mesh)m.Duplicate(); t.Faces.ConvertQuadsToTriangles();
+                foreach (var f in t.Faces.F)
+                {
+                    Point3d a = t.Vertices.P[f.A], b = t.Vertices.P[f.B], d = t.Vertices.P[f.C];
+                    double ar = 0.5 * Vector3d.CrossProduct(b - a, d - a).Length;
+                    area += ar; c += new Vector3d(a + b + d) * (ar / 3.0);
+                }
+            }
+            return area > 0 ? new AreaMassProperties { Area = area, Centroid = new Point3d(c.X / area, c.Y / area, c.Z / area) } : null;
+        }
+    }
+
+    /// <summary>Enclosed volume and volume centroid of a closed Brep (divergence theorem on its welded, outward mesh);
+    /// null for an open Brep.</summary>
+    public class VolumeMassProperties
+    {
+        public double Volume { get; private set; }
+        public Point3d Centroid { get; private set; }
+
+        public static VolumeMassProperties Compute(Brep brep)
+        {
+            if (brep == null || !brep.IsSolid) return null;
+            var m = brep.Welded();
+            m.UnifyNormals();
+            double v = MeshOps.VolumeOf(m.Vertices.P, m.Faces.F, out var c);
+            return new VolumeMassProperties { Volume = v, Centroid = c };
+        }
+    }
+}

@@ -1,0 +1,130 @@
+// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Curve and PolylineCurve. A PolylineCurve is exact
+// (vertex i at parameter i). Length, trim and join work on the curve's polyline: the vertices of a polyline, or a
+// fine sample of PointAt for any other curve. Join chains curves whose ends meet within the tolerance.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry
+{
+    public abstract class Curve : GeometryBase
+    {
+        public abstract Interval Domain { get; }
+        public abstract Point3d PointAt(double t);
+        public Point3d PointAtStart => PointAt(Domain.T0);
+        public Point3d PointAtEnd => PointAt(Domain.T1);
+        public virtual Curve DuplicateCurve() => (Curve)Duplicate();
+
+        /// <summary>True when start and end coincide (to 1e-9 of the curve's size).</summary>
+        public bool IsClosed
+        {
+            get
+            {
+                var bb = GetBoundingBox(true);
+                return PointAtStart.DistanceTo(PointAtEnd) <= 1e-9 * Math.Max(1.0, bb.Diagonal.Length);
+            }
+        }
+
+        public override bool IsValid => Domain.Length > 0 && GetLength() > 0;
+
+        /// <summary>Parameters where the polyline of this curve has its vertices (ascending, including both ends).</summary>
+        internal virtual List<double> Breaks()
+        {
+            var d = Domain; var ts = new List<double>();
+            for (int i = 0; i <= 64; i++) ts.Add(d.T0 + d.Length * i / 64.0);
+            return ts;
+        }
+
+        internal List<Point3d> ToPoints() => Breaks().Select(PointAt).ToList();
+
+        public double GetLength()
+        {
+            var p = ToPoints(); double l = 0;
+            for (int i = 1; i < p.Count; i++) l += p[i].DistanceTo(p[i - 1]);
+            return l;
+        }
+
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(ToPoints());
+
+        /// <summary>The part between t0 and t1 as a polyline (a closed curve wraps around when t0 &gt; t1); null if empty.</summary>
+        public Curve Trim(double t0, double t1)
+        {
+            var d = Domain;
+            var pts = new List<Point3d>();
+            void Span(double a, double b)
+            {
+                if (pts.Count == 0) pts.Add(PointAt(a));
+                foreach (double t in Breaks()) if (t > a && t < b) pts.Add(PointAt(t));
+                pts.Add(PointAt(b));
+            }
+            if (t0 < t1) Span(Math.Max(t0, d.T0), Math.Min(t1, d.T1));
+            else if (t0 > t1 && IsClosed) { Span(t0, d.T1); Span(d.T0, t1); }
+            else return null;
+            var c = new PolylineCurve(pts);
+            return c.IsValid ? c : null;
+        }
+
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance) =>
+            JoinCurves(inputCurves, joinTolerance, false);
+
+        /// <summary>Chains curves end to start (reversing pieces unless preserveDirection) while the ends meet within
+        /// joinTolerance; each chain becomes one PolylineCurve, closed exactly when its ends meet.</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
+        {
+            var pool = inputCurves.Where(c => c != null).Select(c => c.ToPoints()).Where(p => p.Count > 1).ToList();
+            var result = new List<Curve>();
+            double tol = Math.Max(joinTolerance, 1e-12);
+            while (pool.Count > 0)
+            {
+                var chain = pool[0]; pool.RemoveAt(0);
+                bool grown = true;
+                while (grown && chain[0].DistanceTo(chain[chain.Count - 1]) > tol)
+                {
+                    grown = false;
+                    for (int k = 0; k < pool.Count && !grown; k++)
+                    {
+                        var p = pool[k];
+                        Point3d s = chain[0], e = chain[chain.Count - 1];
+                        if (p[0].DistanceTo(e) <= tol) { chain.AddRange(p.Skip(1)); grown = true; }
+                        else if (p[p.Count - 1].DistanceTo(s) <= tol) { chain.InsertRange(0, p.Take(p.Count - 1)); grown = true; }
+                        else if (!preserveDirection && p[p.Count - 1].DistanceTo(e) <= tol) { p.Reverse(); chain.AddRange(p.Skip(1)); grown = true; }
+                        else if (!preserveDirection && p[0].DistanceTo(s) <= tol) { p.Reverse(); chain.InsertRange(0, p.Take(p.Count - 1)); grown = true; }
+                        if (grown) pool.RemoveAt(k);
+                    }
+                }
+                if (chain.Count > 2 && chain[0].DistanceTo(chain[chain.Count - 1]) <= tol) chain[chain.Count - 1] = chain[0];
+                result.Add(new PolylineCurve(chain));
+            }
+            return result.ToArray();
+        }
+    }
+
+    /// <summary>A polyline; vertex i sits at parameter i.</summary>
+    public class PolylineCurve : Curve
+    {
+        readonly List<Point3d> _pts;
+        public PolylineCurve(IEnumerable<Point3d> points) { _pts = points.ToList(); }
+        public int PointCount => _pts.Count;
+        public Point3d Point(int index) => _pts[index];
+        public override Interval Domain => new Interval(0, Math.Max(0, _pts.Count - 1));
+
+        public override Point3d PointAt(double t)
+        {
+            if (_pts.Count == 0) return Point3d.Unset;
+            if (t <= 0) return _pts[0];
+            int i = (int)Math.Floor(t);
+            if (i >= _pts.Count - 1) return _pts[_pts.Count - 1];
+            double f = t - i;
+            return f == 0 ? _pts[i] : _pts[i] + (_pts[i + 1] - _pts[i]) * f;
+        }
+
+        internal override List<double> Breaks() => Enumerable.Range(0, _pts.Count).Select(i => (double)i).ToList();
+        public override GeometryBase Duplicate() => new PolylineCurve(_pts);
+
+        public override bool Transform(Transform xform)
+        {
+            for (int i = 0; i < _pts.Count; i++) { var p = _pts[i]; p.Transform(xform); _pts[i] = p; }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,290 @@
+// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
+// 4x4 transforms, intervals, bounding boxes, lines). Plain, real math; ToString formats like Rhino ("x,y,z").
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Rhino.Geometry
+{
+    public struct Point3d : IEquatable<Point3d>
+    {
+        public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Z { get; set; }
+
+        public static Point3d Origin => new Point3d(0, 0, 0);
+        public static Point3d Unset => new Point3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
+        public bool IsValid => Ok(X) && Ok(Y) && Ok(Z);
+        internal static bool Ok(double v) => !double.IsNaN(v) && !double.IsInfinity(v) && v > -1.0e308 && v < 1.0e308;
+
+        public double DistanceTo(Point3d other) => (this - other).Length;
+
+        /// <summary>Applies the transform (with the homogeneous divide) to this point.</summary>
+        public void Transform(Transform xform)
+        {
+            double x = X, y = Y, z = Z;
+            double w = xform.M30 * x + xform.M31 * y + xform.M32 * z + xform.M33;
+            if (w == 0) w = 1;
+            X = (xform.M00 * x + xform.M01 * y + xform.M02 * z + xform.M03) / w;
+            Y = (xform.M10 * x + xform.M11 * y + xform.M12 * z + xform.M13) / w;
+            Z = (xform.M20 * x + xform.M21 * y + xform.M22 * z + xform.M23) / w;
+        }
+
+        public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
+        public static Point3d operator +(Point3d p, Point3d q) => new Point3d(p.X + q.X, p.Y + q.Y, p.Z + q.Z);
+        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
+        public static Vector3d operator -(Point3d p, Point3d q) => new Vector3d(p.X - q.X, p.Y - q.Y, p.Z - q.Z);
+        public static Point3d operator -(Point3d p) => new Point3d(-p.X, -p.Y, -p.Z);
+        public static Point3d operator *(Point3d p, double t) => new Point3d(p.X * t, p.Y * t, p.Z * t);
+        public static Point3d operator *(double t, Point3d p) => new Point3d(p.X * t, p.Y * t, p.Z * t);
+        public static Point3d operator /(Point3d p, double t) => new Point3d(p.X / t, p.Y / t, p.Z / t);
+        public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Point3d a, Point3d b) => !(a == b);
+        public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
+        public bool Equals(Point3d other) => this == other;
+        public override bool Equals(object obj) => obj is Point3d p && this == p;
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
+        public override string ToString() => Fmt.Xyz(X, Y, Z);
+    }
+
+    public struct Point3f
+    {
+        public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+        public float X { get; set; }
+        public float Y { get; set; }
+        public float Z { get; set; }
+        public override string ToString() =>
+            X.ToString(CultureInfo.InvariantCulture) + "," + Y.ToString(CultureInfo.InvariantCulture) + "," + Z.ToString(CultureInfo.InvariantCulture);
+    }
+
+    public struct Vector3d
+    {
+        public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Vector3d(Point3d p) { X = p.X; Y = p.Y; Z = p.Z; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Z { get; set; }
+
+        public static Vector3d XAxis => new Vector3d(1, 0, 0);
+        public static Vector3d YAxis => new Vector3d(0, 1, 0);
+        public static Vector3d ZAxis => new Vector3d(0, 0, 1);
+        public static Vector3d Zero => new Vector3d(0, 0, 0);
+        public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+
+        /// <summary>Scales to length 1; false (unchanged) for a zero vector.</summary>
+        public bool Unitize()
+        {
+            double l = Length;
+            if (!(l > 0) || double.IsInfinity(l)) return false;
+            X /= l; Y /= l; Z /= l;
+            return true;
+        }
+
+        public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
+            new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
+
+        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
+        public static Vector3d operator *(Vector3d a, double t) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
+        public static Vector3d operator *(double t, Vector3d a) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
+        public static Vector3d operator /(Vector3d a, double t) => new Vector3d(a.X / t, a.Y / t, a.Z / t);
+        /// <summary>Dot product (as in RhinoCommon).</summary>
+        public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+        public override string ToString() => Fmt.Xyz(X, Y, Z);
+    }
+
+    public struct Plane
+    {
+        /// <summary>Plane through origin with the given normal; X axis chosen like openNURBS' PerpendicularTo.</summary>
+        public Plane(Point3d origin, Vector3d normal)
+        {
+            Vector3d z = normal; z.Unitize();
+            double ax = Math.Abs(z.X), ay = Math.Abs(z.Y), az = Math.Abs(z.Z);
+            Vector3d x;
+            if (ay > ax)
+            {
+                if (az > ay) x = new Vector3d(0, z.Z, -z.Y);
+                else if (az >= ax) x = new Vector3d(0, -z.Z, z.Y);
+                else x = new Vector3d(z.Y, -z.X, 0);
+            }
+            else if (az > ax) x = new Vector3d(z.Z, 0, -z.X);
+            else if (az > ay) x = new Vector3d(-z.Z, 0, z.X);
+            else x = new Vector3d(-z.Y, z.X, 0);
+            x.Unitize();
+            Origin = origin; ZAxis = z; XAxis = x; YAxis = Vector3d.CrossProduct(z, x);
+        }
+
+        /// <summary>Plane through origin spanned by xDirection and (the part of yDirection perpendicular to it).</summary>
+        public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
+        {
+            Vector3d x = xDirection; x.Unitize();
+            Vector3d y = yDirection - x * (yDirection * x); y.Unitize();
+            Origin = origin; XAxis = x; YAxis = y; ZAxis = Vector3d.CrossProduct(x, y);
+        }
+
+        public Point3d Origin { get; set; }
+        public Vector3d XAxis { get; set; }
+        public Vector3d YAxis { get; set; }
+        public Vector3d ZAxis { get; set; }
+        public Vector3d Normal => ZAxis;
+        public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
+
+        /// <summary>Signed distance from the plane (positive on the normal's side).</summary>
+        public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
+        public override string ToString() =>
+            "Origin=" + Origin + " XAxis=" + XAxis + ", YAxis=" + YAxis + ", ZAxis=" + ZAxis;
+    }
+
+    public struct Transform
+    {
+        public double M00 { get; set; }
+        public double M01 { get; set; }
+        public double M02 { get; set; }
+        public double M03 { get; set; }
+        public double M10 { get; set; }
+        public double M11 { get; set; }
+        public double M12 { get; set; }
+        public double M13 { get; set; }
+        public double M20 { get; set; }
+        public double M21 { get; set; }
+        public double M22 { get; set; }
+        public double M23 { get; set; }
+        public double M30 { get; set; }
+        public double M31 { get; set; }
+        public double M32 { get; set; }
+        public double M33 { get; set; }
+
+        public static Transform Identity => new Transform { M00 = 1, M11 = 1, M22 = 1, M33 = 1 };
+
+        public static Transform Translation(double dx, double dy, double dz)
+        {
+            var t = Identity; t.M03 = dx; t.M13 = dy; t.M23 = dz; return t;
+        }
+        public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
+
+        /// <summary>Right-hand rotation by angleRadians about the axis through rotationCenter (Rodrigues).</summary>
+        public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
+        {
+            Vector3d a = rotationAxis; a.Unitize();
+            double c = Math.Cos(angleRadians), s = Math.Sin(angleRadians), t = 1 - c;
+            var r = Identity;
+            r.M00 = t * a.X * a.X + c; r.M01 = t * a.X * a.Y - s * a.Z; r.M02 = t * a.X * a.Z + s * a.Y;
+            r.M10 = t * a.X * a.Y + s * a.Z; r.M11 = t * a.Y * a.Y + c; r.M12 = t * a.Y * a.Z - s * a.X;
+            r.M20 = t * a.X * a.Z - s * a.Y; r.M21 = t * a.Y * a.Z + s * a.X; r.M22 = t * a.Z * a.Z + c;
+            Point3d p = rotationCenter; p.Transform(r);
+            r.M03 = rotationCenter.X - p.X; r.M13 = rotationCenter.Y - p.Y; r.M23 = rotationCenter.Z - p.Z;
+            return r;
+        }
+
+        /// <summary>Uniform scale about anchor.</summary>
+        public static Transform Scale(Point3d anchor, double scaleFactor)
+        {
+            var t = Identity;
+            t.M00 = t.M11 = t.M22 = scaleFactor;
+            t.M03 = anchor.X * (1 - scaleFactor); t.M13 = anchor.Y * (1 - scaleFactor); t.M23 = anchor.Z * (1 - scaleFactor);
+            return t;
+        }
+
+        double this[int r, int c]
+        {
+            get
+            {
+                switch (r * 4 + c)
+                {
+                    case 0: return M00; case 1: return M01; case 2: return M02; case 3: return M03;
+                    case 4: return M10; case 5: return M11; case 6: return M12; case 7: return M13;
+                    case 8: return M20; case 9: return M21; case 10: return M22; case 11: return M23;
+                    case 12: return M30; case 13: return M31; case 14: return M32; default: return M33;
+                }
+            }
+            set
+            {
+                switch (r * 4 + c)
+                {
+                    case 0: M00 = value; break; case 1: M01 = value; break; case 2: M02 = value; break; case 3: M03 = value; break;
+                    case 4: M10 = value; break; case 5: M11 = value; break; case 6: M12 = value; break; case 7: M13 = value; break;
+                    case 8: M20 = value; break; case 9: M21 = value; break; case 10: M22 = value; break; case 11: M23 = value; break;
+                    case 12: M30 = value; break; case 13: M31 = value; break; case 14: M32 = value; break; default: M33 = value; break;
+                }
+            }
+        }
+
+        /// <summary>Matrix product: (a * b) applies b first, then a.</summary>
+        public static Transform operator *(Transform a, Transform b)
+        {
+            var m = new Transform();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return m;
+        }
+        public static Point3d operator *(Transform t, Point3d p) { p.Transform(t); return p; }
+
+        public override string ToString()
+        {
+            var parts = new string[4];
+            for (int r = 0; r < 4; r++)
+                parts[r] = "R" + r + "=(" + Fmt.N(this[r, 0]) + "," + Fmt.N(this[r, 1]) + "," + Fmt.N(this[r, 2]) + "," + Fmt.N(this[r, 3]) + ")";
+            return string.Join(", ", parts);
+        }
+    }
+
+    public struct Interval
+    {
+        public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
+        public double T0 { get; set; }
+        public double T1 { get; set; }
+        public double Mid => 0.5 * (T0 + T1);
+        public double Length => T1 - T0;
+        public override string ToString() => Fmt.N(T0) + "," + Fmt.N(T1);
+    }
+
+    public struct BoundingBox
+    {
+        public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
+        public BoundingBox(IEnumerable<Point3d> points) : this(new Point3d(1, 0, 0), new Point3d(-1, 0, 0))
+        {
+            foreach (var p in points) Union(p);
+        }
+        public Point3d Min { get; set; }
+        public Point3d Max { get; set; }
+        public static BoundingBox Empty => new BoundingBox(new Point3d(1, 0, 0), new Point3d(-1, 0, 0));
+        public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
+        public Vector3d Diagonal => Max - Min;
+        public Point3d Center => 0.5 * (Min + Max);
+
+        public void Union(Point3d p)
+        {
+            if (!IsValid) { Min = p; Max = p; return; }
+            Min = new Point3d(Math.Min(Min.X, p.X), Math.Min(Min.Y, p.Y), Math.Min(Min.Z, p.Z));
+            Max = new Point3d(Math.Max(Max.X, p.X), Math.Max(Max.Y, p.Y), Math.Max(Max.Z, p.Z));
+        }
+        public void Union(BoundingBox other)
+        {
+            if (!other.IsValid) return;
+            if (!IsValid) { this = other; return; }
+            Union(other.Min); Union(other.Max);
+        }
+        public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
+        public override string ToString() => Min + " - " + Max;
+    }
+
+    public struct Line
+    {
+        public Line(Point3d from, Point3d to) { From = from; To = to; }
+        public Point3d From { get; set; }
+        public Point3d To { get; set; }
+        public double Length => From.DistanceTo(To);
+        public Vector3d Direction => To - From;
+        public Point3d PointAt(double t) => From + (To - From) * t;
+        public override string ToString() => From + "," + To;
+    }
+
+    static class Fmt
+    {
+        internal static string N(double v) => v.ToString(CultureInfo.InvariantCulture);
+        internal static string Xyz(double x, double y, double z) => N(x) + "," + N(y) + "," + N(z);
+    }
+}

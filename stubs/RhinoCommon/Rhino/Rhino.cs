@@ -1,0 +1,127 @@
+// Stand-in for RhinoCommon's application and document: an in-memory object table, the console for
+// RhinoApp.WriteLine and an Idle event that the host raises.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+using Rhino.Geometry;
+
+namespace Rhino
+{
+    public static class RhinoApp
+    {
+        public static event EventHandler Idle;
+
+        /// <summary>Raised by the host when it has nothing else to do.</summary>
+        public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
+
+        public static void WriteLine(string message) => Console.WriteLine(message);
+        public static void WriteLine(string format, params object[] args) => Console.WriteLine(format, args);
+
+        /// <summary>Runs a registered command by its English name.</summary>
+        public static bool RunScript(string script, bool echo)
+        {
+            var name = (script ?? "").Trim().TrimStart('_', '-', '!', ' ');
+            var command = Commands.Command.Registry.FirstOrDefault(c => string.Equals(c.EnglishName, name, StringComparison.OrdinalIgnoreCase));
+            if (command == null) { if (echo) WriteLine("Unknown command: " + name); return false; }
+            var result = command.Run(RhinoDoc.ActiveDoc, Commands.RunMode.Scripted);
+            if (echo) WriteLine(name + ": " + result);
+            return result == Commands.Result.Success;
+        }
+    }
+
+    public class RhinoDoc
+    {
+        private static RhinoDoc _active;
+
+        public static RhinoDoc ActiveDoc { get => _active; set => _active = value; }
+
+        public static RhinoDoc CreateHeadless(string file)
+        {
+            var doc = new RhinoDoc();
+            if (_active == null) _active = doc;
+            return doc;
+        }
+
+        public ObjectTable Objects { get; }
+
+        private RhinoDoc() { Objects = new ObjectTable(this); }
+    }
+}
+
+namespace Rhino.DocObjects
+{
+    public class ObjectAttributes
+    {
+        public string Name { get; set; }
+    }
+
+    public class RhinoObject
+    {
+        internal RhinoObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes)
+        {
+            Document = doc; Geometry = geometry; Attributes = attributes ?? new ObjectAttributes();
+        }
+
+        public Guid Id { get; } = Guid.NewGuid();
+        public RhinoDoc Document { get; }
+        public GeometryBase Geometry { get; }
+        public ObjectAttributes Attributes { get; }
+    }
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    public class ObjectTable : IEnumerable<RhinoObject>
+    {
+        private readonly RhinoDoc _doc;
+        private readonly List<RhinoObject> _objects = new List<RhinoObject>();
+
+        internal ObjectTable(RhinoDoc doc) { _doc = doc; }
+
+        public int Count => _objects.Count;
+
+        public Guid Add(GeometryBase geometry, ObjectAttributes attributes)
+        {
+            var obj = new RhinoObject(_doc, geometry, attributes);
+            _objects.Add(obj);
+            return obj.Id;
+        }
+
+        public RhinoObject FindId(Guid id) => _objects.FirstOrDefault(o => o.Id == id);
+
+        public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Rhino.Commands
+{
+    public enum Result { Success, Cancel, Nothing, Failure, UnknownCommand }
+    public enum RunMode { Interactive, Scripted }
+
+    /// <summary>A command; constructing it registers it, as Rhino does when it loads a plug-in.</summary>
+    public abstract class Command
+    {
+        internal static readonly List<Command> Registry = new List<Command>();
+
+        protected Command() { Registry.Add(this); }
+
+        public abstract string EnglishName { get; }
+
+        protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
+
+        internal Result Run(RhinoDoc doc, RunMode mode) => RunCommand(doc, mode);
+    }
+}
+
+namespace Rhino.UI
+{
+    public static class DrawingUtilities
+    {
+        /// <summary>A blank bitmap of the asked size (the stand-in does not rasterise SVG).</summary>
+        public static System.Drawing.Bitmap BitmapFromSvg(string svg, int width, int height) => new System.Drawing.Bitmap(width, height);
+    }
+}

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Linq;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Types;
+
+namespace RalvoNix.Tests
+{
+    /// <summary>Puts components in a Grasshopper document the way the host does and reads their outputs.</summary>
+    internal static class Host
+    {
+        public static GH_Document Solve(params GH_DocumentObject[] objects)
+        {
+            var doc = new GH_Document();
+            foreach (var o in objects) doc.AddObject(o, false);
+            doc.NewSolution(false);
+            return doc;
+        }
+
+        public static IGH_Param In(GH_Component c, string nick) => c.Params.Input.First(p => p.NickName == nick);
+
+        public static void Set(GH_Component c, string nick, params object[] values)
+            => Persist(In(c, nick), typeof(object[]), values);
+
+        public static void SetTree(GH_Component c, string nick, params double[][] branches)
+        {
+            var tree = new GH_Structure<IGH_Goo>();
+            for (int i = 0; i < branches.Length; i++)
+                tree.AppendRange(branches[i].Select(v => (IGH_Goo)new GH_Number(v)), new GH_Path(i));
+            Persist(In(c, nick), typeof(IGH_Structure), tree);
+        }
+
+        private static void Persist(IGH_Param p, System.Type argType, object arg)
+            => p.GetType().GetMethod("SetPersistentData", new[] { argType }).Invoke(p, new[] { arg });
+
+        public static List<object> Out(GH_Component c, string nick)
+        {
+            var data = c.Params.Output.First(p => p.NickName == nick).VolatileData;
+            return data.Paths.SelectMany(p => data.get_Branch(p).Cast<IGH_Goo>()).Select(g => g?.ScriptVariable()).ToList();
+        }
+    }
+}
