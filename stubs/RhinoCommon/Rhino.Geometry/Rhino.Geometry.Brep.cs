@@ -125,7 +125,7 @@ namespace Rhino.Geometry
                 var P = src.Vertices.P;
                 var d = P.Select(p => { double s = cutter.DistanceTo(p); return Math.Abs(s) <= eps ? 0.0 : s; }).ToArray();
                 var m = new Mesh();
-                var vmap = new Dictionary<int, int>(); var cmap = new Dictionary<long, int>();
+                var vmap = new Dictionary<int, int>(); var cmap = new Dictionary<long, int>(MeshOps.KeyComparer.Instance);
                 int Keep(int v) { if (!vmap.TryGetValue(v, out int id)) vmap[v] = id = m.Vertices.Add(P[v]); return id; }
                 int CutAt(int a, int b)
                 {

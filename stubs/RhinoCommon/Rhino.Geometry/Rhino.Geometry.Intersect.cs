@@ -36,7 +36,7 @@ namespace Rhino.Geometry.Intersect
             double diag = Math.Max(1.0, brep.GetBoundingBox(true).Diagonal.Length);
             double eps = 1e-9 * diag;
             var w = new Welder(eps);
-            var segs = new HashSet<long>();
+            var segs = new HashSet<long>(MeshOps.KeyComparer.Instance);
             void Seg(Point3d p, Point3d q) { int a = w.Id(p), b = w.Id(q); if (a != b) segs.Add(MeshOps.Key(a, b)); }
             foreach (var face in brep.FaceMeshes)
             {
@@ -68,7 +68,7 @@ namespace Rhino.Geometry.Intersect
                 if (!adj.TryGetValue(b, out var lb)) adj[b] = lb = new List<int>();
                 la.Add(b); lb.Add(a);
             }
-            var used = new HashSet<long>();
+            var used = new HashSet<long>(MeshOps.KeyComparer.Instance);
             var curves = new List<Curve>();
             var starts = adj.Keys.Where(v => adj[v].Count != 2).Concat(adj.Keys).ToList();
             foreach (int s in starts)

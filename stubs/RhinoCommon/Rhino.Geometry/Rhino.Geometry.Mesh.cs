@@ -207,10 +207,18 @@ namespace Rhino.Geometry
     {
         internal static long Key(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
 
+        /// <summary>Hashes edge keys well (long's own hash, hi ^ lo, collides for neighbouring indices).</summary>
+        internal sealed class KeyComparer : IEqualityComparer<long>
+        {
+            public static readonly KeyComparer Instance = new KeyComparer();
+            public bool Equals(long x, long y) => x == y;
+            public int GetHashCode(long k) => (int)((ulong)(k * -7046029254386353131L) >> 32);
+        }
+
         /// <summary>Undirected edge -> faces using it (triangle faces).</summary>
         internal static Dictionary<long, List<int>> EdgeUses(Mesh m)
         {
-            var d = new Dictionary<long, List<int>>();
+            var d = new Dictionary<long, List<int>>(KeyComparer.Instance);
             for (int i = 0; i < m.Faces.F.Count; i++)
             {
                 var f = m.Faces.F[i];
