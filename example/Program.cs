@@ -191,11 +191,9 @@ namespace RalvoNix.Example
             if (value is JArray array && !(isPoint && IsXyz(array)))
             {
                 bool tree = param.Access == GH_ParamAccess.tree && array.All(a => a is JArray && !(isPoint && IsXyz((JArray)a)));
-                for (int i = 0; i < array.Count; i++)
-                {
-                    var branch = tree ? (JArray)array[i] : new JArray(array[i]);
-                    data.EnsurePath(new GH_Path(tree ? i : 0)).AddRange(branch.Select(v => ToGoo(param, v, named)));
-                }
+                var branches = tree ? array.Cast<JArray>().ToList() : new List<JArray> { array };
+                for (int i = 0; i < branches.Count; i++)
+                    data.EnsurePath(new GH_Path(i)).AddRange(branches[i].Select(v => ToGoo(param, v, named)));
             }
             else data.Append(ToGoo(param, value, named), new GH_Path(0));
             param.GetType().GetMethod("SetPersistentData", new[] { typeof(IGH_Structure) }).Invoke(param, new object[] { data });

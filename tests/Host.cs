@@ -3,6 +3,7 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
+using P3 = Script_Instance.Vec3;
 
 namespace RalvoNix.Tests
 {
@@ -15,6 +16,21 @@ namespace RalvoNix.Tests
             foreach (var o in objects) doc.AddObject(o, false);
             doc.NewSolution(false);
             return doc;
+        }
+
+        /// <summary>A closed prism: the convex plan polygon (counter-clockwise) from z0 to z1, outward triangles.</summary>
+        public static (P3[], int[]) Prism(double z0, double z1, params (double X, double Y)[] plan)
+        {
+            int n = plan.Length;
+            var verts = plan.Select(p => new P3(p.X, p.Y, z0)).Concat(plan.Select(p => new P3(p.X, p.Y, z1))).ToArray();
+            var tris = new List<int>();
+            for (int i = 0; i < n; i++)
+            {
+                int j = (i + 1) % n;
+                tris.AddRange(new[] { i, j, n + j, i, n + j, n + i });
+            }
+            for (int i = 1; i < n - 1; i++) tris.AddRange(new[] { 0, i + 1, i, n, n + i, n + i + 1 });
+            return (verts, tris.ToArray());
         }
 
         public static IGH_Param In(GH_Component c, string nick) => c.Params.Input.First(p => p.NickName == nick);
