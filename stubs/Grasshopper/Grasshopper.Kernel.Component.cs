@@ -83,7 +83,6 @@ namespace Grasshopper.Kernel
             internal GH_InputParamManager(GH_Component owner) { _owner = owner; }
 
             public IGH_Param this[int index] => _owner.Params.Input[index];
-            public int ParamCount => _owner.Params.Input.Count;
 
             private int Add<T>(GH_Param<T> p, GH_ParamAccess access, object @default) where T : class, IGH_Goo
             {

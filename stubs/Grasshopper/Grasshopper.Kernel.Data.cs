@@ -37,7 +37,6 @@ namespace Grasshopper.Kernel.Data
         private readonly Dictionary<GH_Path, List<T>> _branches = new Dictionary<GH_Path, List<T>>();
 
         public IList<GH_Path> Paths => _paths.AsReadOnly();
-        public int PathCount => _paths.Count;
         public int DataCount => _branches.Values.Sum(b => b.Count);
         public bool IsEmpty => DataCount == 0;
 

@@ -104,7 +104,6 @@ namespace Rhino.Geometry
     {
         readonly List<Point3d> _pts;
         public PolylineCurve(IEnumerable<Point3d> points) { _pts = points.ToList(); }
-        public int PointCount => _pts.Count;
         public Point3d Point(int index) => _pts[index];
         public override Interval Domain => new Interval(0, Math.Max(0, _pts.Count - 1));
 

@@ -13,7 +13,6 @@ namespace Rhino.Geometry.Intersect
         public double ParameterA { get; internal set; }
         public Point3d PointA { get; internal set; }
         public Point3d PointB { get; internal set; }
-        public bool IsPoint => true;
     }
 
     public class CurveIntersections : IEnumerable<IntersectionEvent>

@@ -23,7 +23,6 @@ namespace Rhino.Geometry
         public int B { get; set; }
         public int C { get; set; }
         public int D { get; set; }
-        public bool IsTriangle => C == D;
         public bool IsQuad => C != D;
         public override string ToString() => IsQuad ? $"Q({A},{B},{C},{D})" : $"T({A},{B},{C})";
     }
@@ -37,7 +36,6 @@ namespace Rhino.Geometry
             get { var p = P[index]; return new Point3f((float)p.X, (float)p.Y, (float)p.Z); }
             set { P[index] = value; }
         }
-        public Point3d Point3dAt(int index) => P[index];
         public int Add(double x, double y, double z) { P.Add(new Point3d(x, y, z)); return P.Count - 1; }
         public int Add(Point3d vertex) { P.Add(vertex); return P.Count - 1; }
         public IEnumerator<Point3f> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }

@@ -271,17 +271,6 @@ namespace Rhino.Geometry
         public override string ToString() => Min + " - " + Max;
     }
 
-    public struct Line
-    {
-        public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Point3d From { get; set; }
-        public Point3d To { get; set; }
-        public double Length => From.DistanceTo(To);
-        public Vector3d Direction => To - From;
-        public Point3d PointAt(double t) => From + (To - From) * t;
-        public override string ToString() => From + "," + To;
-    }
-
     static class Fmt
     {
         internal static string N(double v) => v.ToString(CultureInfo.InvariantCulture);
