@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
-// 4x4 transforms, intervals, bounding boxes, lines). Plain, real math; ToString formats like Rhino ("x,y,z").
+// 4x4 transforms, intervals, bounding boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
