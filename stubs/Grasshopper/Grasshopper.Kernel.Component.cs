@@ -105,6 +105,7 @@ namespace Grasshopper.Kernel
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Colour(name, nickname, description), access, null);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(name, nickname, description), access, null);
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(name, nickname, description), access, null);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(name, nickname, description), access, null);
         }
 
         public class GH_OutputParamManager

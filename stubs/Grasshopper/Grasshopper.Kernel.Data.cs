@@ -31,7 +31,7 @@ namespace Grasshopper.Kernel.Data
         void Clear();
     }
 
-    public class GH_Structure<T> : IGH_Structure where T : IGH_Goo
+    public class GH_Structure<T> : IGH_Structure, Kernel.IGH_DataTree where T : IGH_Goo
     {
         private readonly List<GH_Path> _paths = new List<GH_Path>();
         private readonly Dictionary<GH_Path, List<T>> _branches = new Dictionary<GH_Path, List<T>>();
@@ -53,6 +53,7 @@ namespace Grasshopper.Kernel.Data
 
         public List<T> get_DataList(GH_Path path) => _branches.TryGetValue(path, out var list) ? list : null;
         public IList get_Branch(GH_Path path) => get_DataList(path);
+        IEnumerable Kernel.IGH_DataTree.Branch(GH_Path path) => get_DataList(path);
 
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
         public void AppendRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);

@@ -7,8 +7,10 @@ using RalvoNix.SlenderHullPowering;
 using RalvoNix.SlenderHullPowering.RhinoBridge;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
+using RalvoNix.HullFairing;
+using RalvoNix.Powering.RhinoBridge;
 
-namespace RalvoNix.Grasshopper.Hydrodynamics
+namespace RalvoNix.Gh.Hydrodynamics
 {
     public class SlenderHullPoweringComponent : GH_Component
     {
@@ -41,6 +43,7 @@ namespace RalvoNix.Grasshopper.Hydrodynamics
             p.AddNumberParameter("WaterlineZ", "WLZ", "Fallback horizontal DWL Z (mm) when FloatPlane is not wired.", GH_ParamAccess.item, 0.0);
             p.AddBooleanParameter("Run", "Run", "Run powering (BREP hydro + speed curve). Leave false until triggered — cluster may stay wired.", GH_ParamAccess.item, false);
             p.AddBooleanParameter("RunValidation", "Chk", "Run self-test suite (math gates). Independent of Run.", GH_ParamAccess.item, false);
+            p[0].Optional = p[1].Optional = p[2].Optional = true; // Ves reported below, FPl falls back to WLZ, Vkn to default speeds
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager p)

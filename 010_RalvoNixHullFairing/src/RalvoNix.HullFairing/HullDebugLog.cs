@@ -38,6 +38,10 @@ namespace RalvoNix.HullFairing
                 }
         }
 
+        /// <summary>Same line as <see cref="Log"/>, for the powering callers' argument order (runId is not logged).</summary>
+        public static void Write(string hypothesisId, string location, string message, string dataJson, string runId) =>
+            Log(location, message, dataJson, hypothesisId);
+
         public static string Pt(Point3d p) =>
             string.Format(CultureInfo.InvariantCulture, "[{0:R},{1:R},{2:R}]", p.X, p.Y, p.Z);
 

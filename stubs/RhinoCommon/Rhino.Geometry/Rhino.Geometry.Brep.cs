@@ -3,7 +3,11 @@
 // sampled on a grid, straight between sections whatever the LoftType, start/end points ignored; a planar face: its
 // boundary triangulated). IsSolid, Trim(Plane), CapPlanarHoles, areas and volumes (divergence theorem) work on those
 // meshes. JoinBreps answers the plain result: all inputs' faces together in one Brep. Edges counts one edge per pair
-// of faces meeting along mesh edges (plus one per face with a naked boundary).
+// of faces meeting along mesh edges (plus one per face with a naked boundary). Split by a planar cutter gives the parts
+// on either side of its plane, each capped on the cut (an open part's volume taken about a point of the cut is the same);
+// any other split gives no parts. CreateBooleanIntersection trims the first set by every face plane of a second set of
+// planar faces (a box) and caps; with curved cutters it answers the plain result, the first set unchanged.
+// A Surface is a face's mesh (BrepFace) or a planar rectangle (PlaneSurface).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,10 +17,57 @@ namespace Rhino.Geometry
 {
     public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
 
-    public class BrepFace
+    public abstract class Surface : GeometryBase
+    {
+        /// <summary>The surface as a one-face Brep.</summary>
+        public abstract Brep ToBrep();
+    }
+
+    public class BrepFace : Surface
     {
         internal BrepFace(Mesh mesh) { Mesh = mesh; }
         internal Mesh Mesh;
+        public override Brep ToBrep() { var b = new Brep(); b.FaceMeshes.Add((Mesh)Mesh.Duplicate()); return b; }
+        public override BoundingBox GetBoundingBox(bool accurate) => Mesh.GetBoundingBox(accurate);
+        public override bool Transform(Transform xform) => Mesh.Transform(xform);
+        public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
+
+        /// <summary>The plane through the mesh's vertex mean, normal the area-weighted triangle normal; false when a
+        /// vertex lies farther than tolerance from it.</summary>
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var m = (Mesh)Mesh.Duplicate(); m.Faces.ConvertQuadsToTriangles();
+            var P = m.Vertices.P; var n = Vector3d.Zero;
+            foreach (var f in m.Faces.F) n += Vector3d.CrossProduct(P[f.B] - P[f.A], P[f.C] - P[f.A]);
+            plane = Plane.Unset;
+            if (P.Count == 0 || !n.Unitize()) return false;
+            var c = new Point3d(P.Average(p => p.X), P.Average(p => p.Y), P.Average(p => p.Z));
+            plane = new Plane(c, n);
+            var pl = plane;
+            return P.All(p => Math.Abs(pl.DistanceTo(p)) <= tolerance);
+        }
+    }
+
+    /// <summary>A planar rectangle: the plane and the extents along its X and Y axes.</summary>
+    public class PlaneSurface : Surface
+    {
+        Plane _plane; readonly Interval _x, _y;
+        public PlaneSurface(Plane plane, Interval xExtents, Interval yExtents) { _plane = plane; _x = xExtents; _y = yExtents; }
+        public override Brep ToBrep()
+        {
+            var pl = _plane; double[] xs = { _x.T0, _x.T1 }, ys = { _y.T0, _y.T1 };
+            var b = new Brep();
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => pl.Origin + pl.XAxis * xs[i] + pl.YAxis * ys[j], 1, 1, false, false));
+            return b;
+        }
+        public override BoundingBox GetBoundingBox(bool accurate) => ToBrep().GetBoundingBox(accurate);
+        public override bool Transform(Transform xform)
+        {
+            var o = _plane.Origin; o.Transform(xform);
+            Vector3d Map(Vector3d v) { var q = _plane.Origin + v; q.Transform(xform); return q - o; }
+            _plane = new Plane(o, Map(_plane.XAxis), Map(_plane.YAxis));
+            return true;
+        }
     }
 
     public class BrepFaceList : IEnumerable<BrepFace>
@@ -151,6 +202,38 @@ namespace Rhino.Geometry
             return res.FaceMeshes.Count > 0 ? new[] { res } : new Brep[0];
         }
 
+        /// <summary>Split by a one-face planar cutter: the parts behind and in front of its plane, each capped on the
+        /// cut; no parts when the cutter is not planar or the plane misses the Brep.</summary>
+        public Brep[] Split(Brep cutter, double intersectionTolerance)
+        {
+            if (cutter == null || cutter.FaceMeshes.Count != 1 || !cutter.Faces[0].TryGetPlane(out Plane pl, intersectionTolerance))
+                return new Brep[0];
+            var flipped = new Plane(pl.Origin, -pl.ZAxis);
+            var parts = Trim(pl, intersectionTolerance).Concat(Trim(flipped, intersectionTolerance))
+                .Select(b => b.CapPlanarHoles(intersectionTolerance) ?? b).ToArray();
+            return parts.Length == 2 ? parts : new Brep[0];
+        }
+
+        /// <summary>The first set trimmed by every face plane of the second set when all its faces are planar (a
+        /// convex cutter such as a box), then capped; otherwise the plain result, the first set unchanged.</summary>
+        public static Brep[] CreateBooleanIntersection(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance)
+        {
+            var planes = new List<Plane>();
+            foreach (var face in secondSet.SelectMany(b => b.Faces))
+            {
+                if (!face.TryGetPlane(out Plane pl, tolerance)) return firstSet.Select(b => b.DuplicateBrep()).ToArray();
+                planes.Add(pl);
+            }
+            var res = new List<Brep>();
+            foreach (var b in firstSet)
+            {
+                var cur = b;
+                foreach (var pl in planes) { var t = cur.Trim(pl, tolerance); cur = t.Length > 0 ? t[0] : null; if (cur == null) break; }
+                if (cur != null) res.Add(cur.CapPlanarHoles(tolerance) ?? cur);
+            }
+            return res.ToArray();
+        }
+
         /// <summary>Closes every planar loop of naked edges with a triangulated planar face (ear clipping on the loop's
         /// own vertices, so the result welds watertight). Null when no hole could be capped.</summary>
         public Brep CapPlanarHoles(double tolerance)
@@ -264,6 +347,24 @@ namespace Rhino.Geometry
     {
         public double Area { get; private set; }
         public Point3d Centroid { get; private set; }
+
+        public static AreaMassProperties Compute(Surface surface) => surface == null ? null : Compute(surface.ToBrep());
+
+        /// <summary>Area and centroid of a closed planar curve (its polyline, fanned from the first vertex).</summary>
+        public static AreaMassProperties Compute(Curve closedPlanarCurve)
+        {
+            if (closedPlanarCurve == null || !closedPlanarCurve.IsClosed) return null;
+            var p = closedPlanarCurve.ToPoints();
+            var n = MeshOps.Newell(p);
+            if (!n.Unitize()) return null;
+            double area = 0; var c = Vector3d.Zero;
+            for (int i = 1; i + 1 < p.Count; i++)
+            {
+                double ar = 0.5 * (Vector3d.CrossProduct(p[i] - p[0], p[i + 1] - p[0]) * n);
+                area += ar; c += new Vector3d(p[0] + p[i] + p[i + 1]) * (ar / 3.0);
+            }
+            return area > 0 ? new AreaMassProperties { Area = area, Centroid = new Point3d(c.X / area, c.Y / area, c.Z / area) } : null;
+        }
 
         public static AreaMassProperties Compute(Brep brep)
         {

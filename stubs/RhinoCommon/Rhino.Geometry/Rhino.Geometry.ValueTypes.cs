@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
-// 4x4 transforms, intervals, bounding boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
+// 4x4 transforms, intervals, bounding boxes, boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -92,6 +92,11 @@ namespace Rhino.Geometry
         public static Vector3d operator /(Vector3d a, double t) => new Vector3d(a.X / t, a.Y / t, a.Z / t);
         /// <summary>Dot product (as in RhinoCommon).</summary>
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+        public static double Multiply(Vector3d a, Vector3d b) => a * b;
+
+        /// <summary>Angle between the vectors, radians (0..pi).</summary>
+        public static double VectorAngle(Vector3d a, Vector3d b) =>
+            Math.Acos(Math.Max(-1.0, Math.Min(1.0, a * b / (a.Length * b.Length))));
         public override string ToString() => Fmt.Xyz(X, Y, Z);
     }
 
@@ -129,6 +134,9 @@ namespace Rhino.Geometry
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }
         public Vector3d Normal => ZAxis;
+        public double OriginZ { get => Origin.Z; set => Origin = new Point3d(Origin.X, Origin.Y, value); }
+        public bool IsValid => Origin.IsValid && Math.Abs(ZAxis.Length - 1.0) < 1e-9;
+        public static Plane Unset => new Plane { Origin = Point3d.Unset };
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
 
         /// <summary>Signed distance from the plane (positive on the normal's side).</summary>
@@ -163,6 +171,20 @@ namespace Rhino.Geometry
             var t = Identity; t.M03 = dx; t.M13 = dy; t.M23 = dz; return t;
         }
         public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
+
+        /// <summary>Maps the frame of plane0 onto plane1: p' = O1 + sum(((p - O0) . axis0_i) axis1_i).</summary>
+        public static Transform PlaneToPlane(Plane plane0, Plane plane1)
+        {
+            Vector3d[] a = { plane0.XAxis, plane0.YAxis, plane0.ZAxis }, b = { plane1.XAxis, plane1.YAxis, plane1.ZAxis };
+            double C(Vector3d v, int i) => i == 0 ? v.X : i == 1 ? v.Y : v.Z;
+            var t = Identity;
+            for (int r = 0; r < 3; r++)
+            {
+                for (int c = 0; c < 3; c++) t[r, c] = C(b[0], r) * C(a[0], c) + C(b[1], r) * C(a[1], c) + C(b[2], r) * C(a[2], c);
+                t[r, 3] = C(new Vector3d(plane1.Origin), r) - (t[r, 0] * plane0.Origin.X + t[r, 1] * plane0.Origin.Y + t[r, 2] * plane0.Origin.Z);
+            }
+            return t;
+        }
 
         /// <summary>Right-hand rotation by angleRadians about the axis through rotationCenter (Rodrigues).</summary>
         public static Transform Rotation(double angleRadians, Vector3d rotationAxis, Point3d rotationCenter)
@@ -238,6 +260,7 @@ namespace Rhino.Geometry
         public double T1 { get; set; }
         public double Mid => 0.5 * (T0 + T1);
         public double Length => T1 - T0;
+        public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
         public override string ToString() => Fmt.N(T0) + "," + Fmt.N(T1);
     }
 
@@ -275,5 +298,23 @@ namespace Rhino.Geometry
     {
         internal static string N(double v) => v.ToString(CultureInfo.InvariantCulture);
         internal static string Xyz(double x, double y, double z) => N(x) + "," + N(y) + "," + N(z);
+    }
+
+    /// <summary>A box: a plane and the extents along its axes.</summary>
+    public struct Box
+    {
+        public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize) { Plane = basePlane; X = xSize; Y = ySize; Z = zSize; }
+        public Plane Plane { get; set; }
+        public Interval X { get; set; }
+        public Interval Y { get; set; }
+        public Interval Z { get; set; }
+
+        /// <summary>The box as six planar faces: built on the extents in its plane's frame, then mapped to the plane.</summary>
+        public Brep ToBrep()
+        {
+            var b = Brep.CreateFromBox(new BoundingBox(new Point3d(X.T0, Y.T0, Z.T0), new Point3d(X.T1, Y.T1, Z.T1)));
+            b?.Transform(Transform.PlaneToPlane(Plane.WorldXY, Plane));
+            return b;
+        }
     }
 }

@@ -8,7 +8,7 @@ using Rhino.Geometry;
 using RalvoNix.Common.Gh;
 using RalvoNix.Powering.Rails;
 
-namespace RalvoNix.Grasshopper.Performance
+namespace RalvoNix.Gh.Performance
 {
     public class PerfRailsComponent : GH_Component
     {

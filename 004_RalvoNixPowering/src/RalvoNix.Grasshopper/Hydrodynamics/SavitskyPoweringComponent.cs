@@ -7,8 +7,10 @@ using Grasshopper.Kernel;
 using Rhino.Geometry;
 using RalvoNix.Powering; // SavitskyInputs, SavitskySolver, SavitskyPoint, FluidProperties
 using RalvoNix.Powering.RhinoBridge;
+using RalvoNix.SlenderHullPowering; // FluidProperties
+using RalvoNix.SlenderHullPowering.RhinoBridge; // BrepModelPrep
 
-namespace RalvoNix.Grasshopper.Hydrodynamics
+namespace RalvoNix.Gh.Hydrodynamics
 {
     /// <summary>
     /// RalvoNix -> Hydrodynamics -> Savitsky 1964 Powering.
@@ -61,6 +63,7 @@ namespace RalvoNix.Grasshopper.Hydrodynamics
             p.AddNumberParameter("EtaHi", "EtaHi", "High propulsive efficiency envelope", GH_ParamAccess.item, 0.65);
             p.AddBooleanParameter("Run", "Run", "Run the analysis.", GH_ParamAccess.item, false);
             p.AddBooleanParameter("RunValidation", "Chk", "Run the Savitsky self-test suite. Independent of Run.", GH_ParamAccess.item, false);
+            p[0].Optional = p[1].Optional = true; // Ves optional when Beam/Deadrise are given; FPl falls back to WLZ
         }
 
         protected override void RegisterOutputParams(GH_Component.GH_OutputParamManager p)

@@ -1,4 +1,5 @@
 using System;
+using RalvoNix.Powering;
 
 namespace RalvoNix.SlenderHullPowering;
 

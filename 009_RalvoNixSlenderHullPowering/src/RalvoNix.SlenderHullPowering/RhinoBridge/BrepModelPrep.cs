@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Rhino;
 using Rhino.Geometry;
+using RalvoNix.HullFairing;
 
 namespace RalvoNix.SlenderHullPowering.RhinoBridge
 {

@@ -14,7 +14,7 @@ using RalvoNix.Common.Gh;
 using RalvoNix.Gh;
 using RalvoNix.Powering.Steps;
 
-namespace RalvoNix.Grasshopper.Performance
+namespace RalvoNix.Gh.Performance
 {
     /// <summary>
     /// Cuts up to three planing steps into a hull, from the two JSON packs.

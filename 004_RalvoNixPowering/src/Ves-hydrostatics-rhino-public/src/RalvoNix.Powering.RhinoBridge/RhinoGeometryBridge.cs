@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
+using RalvoNix.HullFairing;
+using RalvoNix.SlenderHullPowering;
 
 namespace RalvoNix.Powering.RhinoBridge;
 
