@@ -83,6 +83,8 @@ namespace Grasshopper.Kernel
             internal GH_InputParamManager(GH_Component owner) { _owner = owner; }
 
             public IGH_Param this[int index] => _owner.Params.Input[index];
+            public int ParamCount => _owner.Params.Input.Count;
+            public IGH_Param Param(int index) => _owner.Params.Input[index];
 
             private int Add<T>(GH_Param<T> p, GH_ParamAccess access, object @default) where T : class, IGH_Goo
             {
@@ -105,6 +107,7 @@ namespace Grasshopper.Kernel
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Colour(name, nickname, description), access, null);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(name, nickname, description), access, null);
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(name, nickname, description), access, null);
+            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(name, nickname, description), access, null);
         }
 
         public class GH_OutputParamManager
@@ -129,6 +132,7 @@ namespace Grasshopper.Kernel
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Point(name, nickname, description), access);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Plane(name, nickname, description), access);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Curve(name, nickname, description), access);
+            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Brep(name, nickname, description), access);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_GenericObject(name, nickname, description), access);
         }
     }

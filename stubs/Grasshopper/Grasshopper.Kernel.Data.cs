@@ -37,6 +37,7 @@ namespace Grasshopper.Kernel.Data
         private readonly Dictionary<GH_Path, List<T>> _branches = new Dictionary<GH_Path, List<T>>();
 
         public IList<GH_Path> Paths => _paths.AsReadOnly();
+        public IList<List<T>> Branches => _paths.Select(p => _branches[p]).ToList();
         public int DataCount => _branches.Values.Sum(b => b.Count);
         public bool IsEmpty => DataCount == 0;
 

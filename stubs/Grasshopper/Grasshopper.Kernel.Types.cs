@@ -131,9 +131,19 @@ namespace Grasshopper.Kernel
 {
     using Grasshopper.Kernel.Types;
 
+    public enum GH_Conversion { Primary, Secondary, Both }
+
     /// <summary>The conversions between plain values and goo that the solution applies when data crosses a wire.</summary>
     public static class GH_Convert
     {
+        /// <summary>A curve, or goo or a model object holding one.</summary>
+        public static bool ToCurve(object data, ref Curve curve, GH_Conversion conversion_level)
+        {
+            if (!TryConvert(data, typeof(Curve), out var c)) return false;
+            curve = (Curve)c;
+            return true;
+        }
+
         public static bool TryConvert(object source, Type target, out object result)
         {
             result = null;

@@ -1,6 +1,7 @@
 // Stand-in for Grasshopper's component machinery: document objects, parameters, data access and the solution loop.
 // What Grasshopper does in its canvas and solver is done here plainly, without UI: inputs are collected from wires
-// or persistent data, components solve once per iteration (item access: longest-list matching), outputs are stored.
+// or persistent data (flattened into one branch when the input's DataMapping says Flatten), components solve once per
+// iteration (item access: longest-list matching), outputs are stored. Instances.DocumentServer lists the documents made.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,6 +18,7 @@ namespace Grasshopper.Kernel
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
     public enum GH_LoadingInstruction { Proceed, Abort }
+    public enum GH_DataMapping { None, Flatten, Graft }
 
     [Flags]
     public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8 }
@@ -28,6 +30,7 @@ namespace Grasshopper.Kernel
         Guid InstanceGuid { get; }
         IGH_Attributes Attributes { get; }
         GH_Document OnPingDocument();
+        void ExpireSolution(bool recompute);
     }
 
     public interface IGH_Attributes
@@ -35,6 +38,7 @@ namespace Grasshopper.Kernel
         IGH_DocumentObject DocObject { get; }
         IGH_Attributes GetTopLevel { get; }
         RectangleF Bounds { get; set; }
+        PointF Pivot { get; set; }
         void ExpireLayout();
         void PerformLayout();
         void RenderToCanvas(GUI.Canvas.GH_Canvas canvas, GUI.Canvas.GH_CanvasChannel channel);
@@ -46,14 +50,19 @@ namespace Grasshopper.Kernel
         string TypeName { get; }
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
+        GH_DataMapping DataMapping { get; set; }
         IList<IGH_Param> Sources { get; }
+        int SourceCount { get; }
         IGH_Structure VolatileData { get; }
         void AddSource(IGH_Param source);
         void CollectData();
         void AddVolatileData(GH_Path path, object data);
     }
 
-    public interface IGH_Component : IGH_DocumentObject { }
+    public interface IGH_Component : IGH_DocumentObject
+    {
+        GH_ComponentParamServer Params { get; }
+    }
 
     /// <summary>A tree of plain values (DataTree&lt;T&gt;) handed to an output.</summary>
     public interface IGH_DataTree
@@ -96,6 +105,9 @@ namespace Grasshopper.Kernel
         public abstract void CreateAttributes();
 
         public virtual GH_Document OnPingDocument() => Document;
+
+        /// <summary>Called by GH_Document.AddObject once the object is in the document.</summary>
+        public virtual void AddedToDocument(GH_Document document) { }
 
         /// <summary>Marks the object expired; with recompute, the document solves again (when not already solving).</summary>
         public virtual void ExpireSolution(bool recompute)
@@ -148,7 +160,9 @@ namespace Grasshopper.Kernel
 
         public GH_ParamAccess Access { get; set; }
         public bool Optional { get; set; }
+        public GH_DataMapping DataMapping { get; set; }
         public IList<IGH_Param> Sources => _sources;
+        public int SourceCount => _sources.Count;
         public GH_Structure<T> PersistentData { get; } = new GH_Structure<T>();
         public GH_Structure<T> VolatileData { get; } = new GH_Structure<T>();
         IGH_Structure IGH_Param.VolatileData => VolatileData;
@@ -186,9 +200,10 @@ namespace Grasshopper.Kernel
         public virtual void CollectData()
         {
             VolatileData.Clear();
+            bool flat = DataMapping == GH_DataMapping.Flatten;
             if (_sources.Count == 0)
             {
-                foreach (var path in PersistentData.Paths) VolatileData.AppendRange(PersistentData.get_DataList(path), path);
+                foreach (var path in PersistentData.Paths) VolatileData.AppendRange(PersistentData.get_DataList(path), flat ? new GH_Path(0) : path);
                 return;
             }
             foreach (var source in _sources)
@@ -198,7 +213,7 @@ namespace Grasshopper.Kernel
                         var item = Convert(v);
                         if (v != null && item == null)
                             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Data conversion failed from {((IGH_Goo)v).TypeName} to {TypeName}");
-                        VolatileData.Append(item, path);
+                        VolatileData.Append(item, flat ? new GH_Path(0) : path);
                     }
         }
     }
@@ -212,6 +227,9 @@ namespace Grasshopper.Kernel
         private readonly List<GH_ScheduleDelegate> _scheduled = new List<GH_ScheduleDelegate>();
         private bool _solving;
 
+        public GH_Document() { Instances.Documents.Add(this); }
+
+        public string FilePath { get; set; }
         public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
         public bool HasScheduledSolution => _scheduled.Count > 0;
 
@@ -219,9 +237,16 @@ namespace Grasshopper.Kernel
         {
             if (obj is GH_DocumentObject d) d.Document = this;
             _objects.Add(obj);
+            (obj as GH_DocumentObject)?.AddedToDocument(this);
             if (update) NewSolution(false);
             return true;
         }
+
+        /// <summary>Adds the object (the index, a place in Grasshopper's draw order, is not kept here).</summary>
+        public bool AddObject(IGH_DocumentObject obj, bool update, int index) => AddObject(obj, update);
+
+        /// <summary>The top-level object with this instance id; null when it is not in the document.</summary>
+        public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) => _objects.FirstOrDefault(o => o.InstanceGuid == id);
 
         /// <summary>Runs the callback and a new solution after the current one (no timers).</summary>
         public void ScheduleSolution(int delay, GH_ScheduleDelegate callback)
@@ -295,5 +320,15 @@ namespace Grasshopper.Kernel
     public abstract class GH_AssemblyPriority
     {
         public abstract GH_LoadingInstruction PriorityLoad();
+    }
+}
+
+namespace Grasshopper
+{
+    /// <summary>Grasshopper's globals: the document server lists every document made in this session.</summary>
+    public static class Instances
+    {
+        internal static readonly List<Kernel.GH_Document> Documents = new List<Kernel.GH_Document>();
+        public static IEnumerable<Kernel.GH_Document> DocumentServer => Documents;
     }
 }

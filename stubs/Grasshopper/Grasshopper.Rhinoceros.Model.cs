@@ -1,4 +1,5 @@
-// Stand-in for Grasshopper's ModelObject: a document object (its document, attributes and geometry) as goo.
+// Stand-in for Grasshopper's ModelObject: a document object (its document, attributes, id and name, geometry) as goo.
+using System;
 using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.DocObjects;
@@ -16,6 +17,8 @@ namespace Grasshopper.Rhinoceros.Model
 
         public RhinoDoc Document { get; }
         public ObjectAttributes Attributes { get; }
+        public Guid Id => Attributes.ObjectId;
+        public string Name => Attributes.Name;
         public GeometryBase Geometry => m_value;
         public override string TypeName => "Model Object";
         public override string ToString() => $"{Attributes.Name} ({m_value?.GetType().Name})";

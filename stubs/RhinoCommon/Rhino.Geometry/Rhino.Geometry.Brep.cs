@@ -1,9 +1,14 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Brep, a list of faces each carrying a fixed triangle
 // mesh made when the face is made (a box face: a grid of its rectangle; a loft: the ruled surface between the sections
 // sampled on a grid, straight between sections whatever the LoftType, start/end points ignored; a planar face: its
-// boundary triangulated). IsSolid, Trim(Plane), CapPlanarHoles, areas and volumes (divergence theorem) work on those
-// meshes. JoinBreps answers the plain result: all inputs' faces together in one Brep. Edges counts one edge per pair
-// of faces meeting along mesh edges (plus one per face with a naked boundary).
+// boundary triangulated; a loop inside another is its hole). IsSolid, orientation, Trim(Plane), CapPlanarHoles,
+// closest point, IsPointInside (ray parity), SplitKinkyFaces (a face split where its triangles meet at more than the
+// angle), areas and volumes (divergence theorem) work on those meshes. A face's (u, v) is a place on its mesh:
+// u = triangle index + half the weight of the triangle's second corner, v = the weight of its third. Edges counts one
+// edge per pair of faces meeting along mesh edges (plus one per face with a naked boundary).
+// Kernel operations answer plainly: JoinBreps and CreateBooleanUnion put all inputs' faces together in one Brep;
+// MergeCoplanarFaces merges nothing (false); CreateBooleanIntersection cuts the first Brep by the plane of each
+// triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,11 +17,55 @@ using System.Linq;
 namespace Rhino.Geometry
 {
     public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
+    public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
 
     public class BrepFace
     {
         internal BrepFace(Mesh mesh) { Mesh = mesh; }
         internal Mesh Mesh;
+
+        public Brep DuplicateFace(bool duplicateMeshes) { var b = new Brep(); b.FaceMeshes.Add((Mesh)Mesh.Duplicate()); return b; }
+        public BrepLoop OuterLoop => new BrepLoop(Mesh);
+
+        public bool ClosestPoint(Point3d testPoint, out double u, out double v)
+        {
+            u = v = 0; double best = double.MaxValue;
+            for (int i = 0; i < Mesh.Faces.Count; i++)
+            {
+                var q = MeshOps.ClosestOnTriangle(testPoint, Corner(i, 0), Corner(i, 1), Corner(i, 2), out double wb, out double wc);
+                if (q.DistanceTo(testPoint) < best) { best = q.DistanceTo(testPoint); u = i + wb / 2; v = wc; }
+            }
+            return Mesh.Faces.Count > 0;
+        }
+
+        public Point3d PointAt(double u, double v)
+        {
+            int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
+            return a + (Corner(i, 1) - a) * ((u - i) * 2) + (Corner(i, 2) - a) * v;
+        }
+
+        public Vector3d NormalAt(double u, double v)
+        {
+            int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
+            var n = Vector3d.CrossProduct(Corner(i, 1) - a, Corner(i, 2) - a); n.Unitize();
+            return n;
+        }
+
+        Point3d Corner(int tri, int k) { var f = Mesh.Faces[tri]; return Mesh.Vertices.P[k == 0 ? f.A : k == 1 ? f.B : f.C]; }
+    }
+
+    public class BrepLoop
+    {
+        readonly Mesh _m;
+        internal BrepLoop(Mesh m) { _m = m; }
+
+        /// <summary>The longest naked-edge loop of the face's mesh as a closed polyline.</summary>
+        public Curve To3dCurve()
+        {
+            var m = (Mesh)_m.Duplicate(); m.Faces.ConvertQuadsToTriangles(); m.Weld(Math.PI);
+            var loop = MeshOps.NakedLoops(m).OrderByDescending(l => l.Count).FirstOrDefault();
+            return loop == null ? null : new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => m.Vertices.P[i]));
+        }
     }
 
     public class BrepFaceList : IEnumerable<BrepFace>
@@ -27,6 +76,39 @@ namespace Rhino.Geometry
         public BrepFace this[int index] => new BrepFace(_b.FaceMeshes[index]);
         public IEnumerator<BrepFace> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>Splits each face where neighbouring triangles meet at more than kinkTolerance (radians).</summary>
+        public bool SplitKinkyFaces(double kinkTolerance, bool compact)
+        {
+            var split = new List<Mesh>();
+            foreach (var face in _b.FaceMeshes)
+            {
+                var m = (Mesh)face.Duplicate(); m.Faces.ConvertQuadsToTriangles(); m.Weld(Math.PI);
+                var F = m.Faces.F; var P = m.Vertices.P;
+                var normal = F.Select(f => { var n = Vector3d.CrossProduct(P[f.B] - P[f.A], P[f.C] - P[f.A]); return n.Unitize() ? n : Vector3d.Zero; }).ToList();
+                var uses = MeshOps.EdgeUses(m);
+                var region = Enumerable.Repeat(-1, F.Count).ToArray();
+                for (int seed = 0; seed < F.Count; seed++)
+                {
+                    if (region[seed] >= 0) continue;
+                    var part = new Mesh(); var vmap = new Dictionary<int, int>();
+                    int V(int v) { if (!vmap.TryGetValue(v, out int id)) vmap[v] = id = part.Vertices.Add(P[v]); return id; }
+                    var queue = new List<int> { seed }; region[seed] = seed;
+                    for (int q = 0; q < queue.Count; q++)
+                    {
+                        var f = F[queue[q]];
+                        part.Faces.AddFace(V(f.A), V(f.B), V(f.C));
+                        foreach (var (a, b) in new[] { (f.A, f.B), (f.B, f.C), (f.C, f.A) })
+                            foreach (int g in uses[MeshOps.Key(a, b)])
+                                if (region[g] < 0 && (normal[g] * normal[queue[q]] >= Math.Cos(kinkTolerance) || normal[g].Length == 0 || normal[queue[q]].Length == 0))
+                                { region[g] = seed; queue.Add(g); }
+                    }
+                    split.Add(part);
+                }
+            }
+            _b.FaceMeshes.Clear(); _b.FaceMeshes.AddRange(split);
+            return true;
+        }
     }
 
     public class BrepEdgeList
@@ -84,6 +166,59 @@ namespace Rhino.Geometry
             }
             return pairs.Count;
         }
+
+        public BrepSolidOrientation SolidOrientation =>
+            !IsSolid ? BrepSolidOrientation.None : Welded().Volume() >= 0 ? BrepSolidOrientation.Outward : BrepSolidOrientation.Inward;
+
+        public void Flip() { foreach (var m in FaceMeshes) m.Flip(true, true, true); }
+
+        /// <summary>Plain: nothing is merged.</summary>
+        public bool MergeCoplanarFaces(double tolerance) => false;
+
+        public Point3d ClosestPoint(Point3d testPoint)
+        {
+            Point3d best = Point3d.Unset;
+            foreach (var face in Faces)
+                if (face.ClosestPoint(testPoint, out double u, out double v) && (!best.IsValid || face.PointAt(u, v).DistanceTo(testPoint) < best.DistanceTo(testPoint)))
+                    best = face.PointAt(u, v);
+            return best;
+        }
+
+        /// <summary>Inside a closed Brep: a ray from the point crosses its mesh an odd number of times.</summary>
+        public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn)
+        {
+            if (!IsSolid) return false;
+            var m = Welded();
+            double eps = 1e-9 * Math.Max(1.0, m.GetBoundingBox(true).Diagonal.Length);
+            var hits = MeshOps.RayHits(m, point, new Vector3d(0.5773, 0.5776, 0.5771)).Where(t => t > eps).OrderBy(t => t).ToList();
+            return hits.Where((t, i) => i == 0 || t - hits[i - 1] > eps).Count() % 2 == 1;
+        }
+
+        /// <summary>The first Brep cut by the plane of every triangle of the second (the part behind it kept) and capped.</summary>
+        public static Brep[] CreateBooleanIntersection(Brep firstBrep, Brep secondBrep, double tolerance)
+        {
+            if (firstBrep == null || secondBrep == null || !firstBrep.IsSolid || !secondBrep.IsSolid) return null;
+            var m = secondBrep.Welded(); m.UnifyNormals();
+            var planes = new List<Plane>();
+            foreach (var f in m.Faces.F)
+            {
+                Point3d a = m.Vertices.P[f.A];
+                var n = Vector3d.CrossProduct(m.Vertices.P[f.B] - a, m.Vertices.P[f.C] - a);
+                if (n.Unitize() && !planes.Any(q => q.ZAxis * n > 1 - 1e-9 && Math.Abs(q.DistanceTo(a)) <= tolerance)) planes.Add(new Plane(a, n));
+            }
+            var res = firstBrep.DuplicateBrep();
+            foreach (var plane in planes)
+            {
+                if (res.FaceMeshes.All(fm => fm.Vertices.P.All(p => plane.DistanceTo(p) <= tolerance))) continue;
+                var kept = res.Trim(plane, tolerance);
+                if (kept.Length == 0) return new Brep[0];
+                res = kept[0].CapPlanarHoles(tolerance) ?? kept[0];
+            }
+            return new[] { res };
+        }
+
+        /// <summary>Plain: all the inputs' faces together in one Brep.</summary>
+        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => JoinBreps(breps, tolerance);
 
         public override GeometryBase Duplicate() => DuplicateBrep();
         public Brep DuplicateBrep()
@@ -169,14 +304,23 @@ namespace Rhino.Geometry
             return capped > 0 ? res : null;
         }
 
-        /// <summary>One planar face per closed planar curve (its polyline triangulated); null when none works.</summary>
+        public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
+
+        /// <summary>One planar face per closed planar curve (its polyline triangulated), a curve inside an earlier,
+        /// larger one being a hole in it; null when none works.</summary>
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
             var res = new List<Brep>();
-            foreach (var c in inputLoops ?? Enumerable.Empty<Curve>())
+            var outlines = new List<List<Point3d>>(); var planes = new List<Plane>();
+            foreach (var loop in (inputLoops ?? Enumerable.Empty<Curve>()).Where(c => c != null && c.IsClosed)
+                         .Select(c => { var p = c.ToPoints(); p.RemoveAt(p.Count - 1); return p; }).OrderByDescending(p => MeshOps.Newell(p).Length))
             {
-                if (c == null || !c.IsClosed) continue;
-                var pts = c.ToPoints(); pts.RemoveAt(pts.Count - 1);
+                int k = Enumerable.Range(0, outlines.Count).Where(i => loop.All(q => MeshOps.InPolygon(outlines[i], planes[i], q))).DefaultIfEmpty(-1).First();
+                if (k >= 0) { outlines[k] = MeshOps.Bridge(outlines[k], loop); continue; }
+                outlines.Add(loop); planes.Add(new Plane(loop[0], MeshOps.Newell(loop)));
+            }
+            foreach (var pts in outlines)
+            {
                 var bb = new BoundingBox(pts);
                 var m = MeshOps.PlanarPatch(pts, Math.Max(tolerance, 1e-9 * bb.Diagonal.Length));
                 if (m == null) continue;
@@ -259,7 +403,7 @@ namespace Rhino.Geometry
         }
     }
 
-    /// <summary>Area and area centroid of a Brep's face meshes.</summary>
+    /// <summary>Area and area centroid of a Brep's face meshes, or of a closed planar curve's polygon.</summary>
     public class AreaMassProperties
     {
         public double Area { get; private set; }
@@ -281,10 +425,20 @@ namespace Rhino.Geometry
             }
             return area > 0 ? new AreaMassProperties { Area = area, Centroid = new Point3d(c.X / area, c.Y / area, c.Z / area) } : null;
         }
+
+        public static AreaMassProperties Compute(Curve closedPlanarCurve, double planarTolerance)
+        {
+            if (closedPlanarCurve == null || !closedPlanarCurve.IsClosed) return null;
+            var p = closedPlanarCurve.ToPoints(); var n = MeshOps.Newell(p);
+            double area = n.Length / 2; var c = Vector3d.Zero;
+            if (!n.Unitize()) return null;
+            for (int i = 1; i + 1 < p.Count; i++) c += new Vector3d(p[0] + p[i] + p[i + 1]) * (Vector3d.CrossProduct(p[i] - p[0], p[i + 1] - p[0]) * n / 6);
+            return new AreaMassProperties { Area = area, Centroid = new Point3d(c.X / area, c.Y / area, c.Z / area) };
+        }
     }
 
-    /// <summary>Enclosed volume and volume centroid of a closed Brep (divergence theorem on its welded, outward mesh);
-    /// null for an open Brep.</summary>
+    /// <summary>Enclosed volume and volume centroid of a closed Brep (divergence theorem on its welded, outward mesh),
+    /// or of several together; null for an open Brep (or when none of several is closed).</summary>
     public class VolumeMassProperties
     {
         public double Volume { get; private set; }
@@ -297,6 +451,17 @@ namespace Rhino.Geometry
             m.UnifyNormals();
             double v = MeshOps.VolumeOf(m.Vertices.P, m.Faces.F, out var c);
             return new VolumeMassProperties { Volume = v, Centroid = c };
+        }
+
+        public static VolumeMassProperties Compute(Brep brep, bool volume, bool firstMoments, bool secondMoments, bool productMoments) => Compute(brep);
+
+        public static VolumeMassProperties Compute(IEnumerable<Brep> breps, bool volume, bool firstMoments, bool secondMoments, bool productMoments)
+        {
+            var parts = breps.Select(Compute).Where(p => p != null).ToList();
+            double v = parts.Sum(p => p.Volume);
+            if (parts.Count == 0 || v == 0) return null;
+            return new VolumeMassProperties { Volume = v, Centroid = new Point3d(parts.Sum(p => p.Volume * p.Centroid.X) / v,
+                parts.Sum(p => p.Volume * p.Centroid.Y) / v, parts.Sum(p => p.Volume * p.Centroid.Z) / v) };
         }
     }
 }

@@ -1,12 +1,19 @@
-// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Curve and PolylineCurve. A PolylineCurve is exact
-// (vertex i at parameter i). Length, trim and join work on the curve's polyline: the vertices of a polyline, or a
-// fine sample of PointAt for any other curve. Join chains curves whose ends meet within the tolerance.
+// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Curve, PolylineCurve and LineCurve. A PolylineCurve is
+// exact (vertex i at parameter i). Length, arc-length points and division, closest point, trim, offset (sharp corners:
+// each segment moved sideways in the plane, neighbours meeting at their mitre), planar containment and join work on
+// the curve's polyline: the vertices of a polyline, or a fine sample of PointAt for any other curve. Join chains curves
+// whose ends meet within the tolerance. An interpolated curve is the polyline through its points (no spline is
+// fitted) and Rebuild answers the curve unchanged.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Rhino.Geometry
 {
+    public enum CurveOffsetCornerStyle { None, Sharp, Round, Smooth, Chamfer }
+    public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
+    public enum RegionContainment { Disjoint, MutualIntersecting, AInsideB, BInsideA }
+
     public abstract class Curve : GeometryBase
     {
         public abstract Interval Domain { get; }
@@ -45,6 +52,98 @@ namespace Rhino.Geometry
         }
 
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(ToPoints());
+
+        /// <summary>Reverses the direction in place; false where the curve type cannot.</summary>
+        public virtual bool Reverse() => false;
+
+        internal double ParameterAtLength(double s)
+        {
+            var ts = Breaks(); var p = ts.Select(PointAt).ToList();
+            for (int i = 1; i < p.Count; i++)
+            {
+                double l = p[i].DistanceTo(p[i - 1]);
+                if (s <= l || i == p.Count - 1) return ts[i - 1] + (ts[i] - ts[i - 1]) * (l > 0 ? Math.Max(0, Math.Min(1, s / l)) : 0);
+                s -= l;
+            }
+            return ts[0];
+        }
+
+        public Point3d PointAtNormalizedLength(double length) => PointAt(ParameterAtLength(length * GetLength()));
+
+        /// <summary>Parameters splitting the curve into segmentCount pieces of equal length.</summary>
+        public double[] DivideByCount(int segmentCount, bool includeEnds)
+        {
+            if (segmentCount < 1) return null;
+            double len = GetLength();
+            return Enumerable.Range(includeEnds ? 0 : 1, includeEnds ? segmentCount + 1 : segmentCount - 1)
+                .Select(i => ParameterAtLength(len * i / segmentCount)).ToArray();
+        }
+
+        public bool ClosestPoint(Point3d testPoint, out double t)
+        {
+            var ts = Breaks(); var p = ts.Select(PointAt).ToList();
+            t = ts[0]; double best = double.MaxValue;
+            for (int i = 1; i < p.Count; i++)
+            {
+                var d = p[i] - p[i - 1]; double l2 = d * d;
+                double f = l2 > 0 ? Math.Max(0, Math.Min(1, ((testPoint - p[i - 1]) * d) / l2)) : 0;
+                double dist = (p[i - 1] + d * f).DistanceTo(testPoint);
+                if (dist < best) { best = dist; t = ts[i - 1] + (ts[i] - ts[i - 1]) * f; }
+            }
+            return true;
+        }
+
+        public Curve Trim(Interval domain) => Trim(domain.T0, domain.T1);
+
+        public Curve Rebuild(int pointCount, int degree, bool preserveTangents) => DuplicateCurve();
+
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) => new PolylineCurve(points);
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) => new PolylineCurve(points);
+
+        public static Curve ProjectToPlane(Curve curve, Plane plane)
+        {
+            var c = curve.DuplicateCurve();
+            c.Transform(Rhino.Geometry.Transform.PlanarProjection(plane));
+            return c;
+        }
+
+        /// <summary>The curve moved sideways by distance in the plane (to the left of its direction about the plane's
+        /// normal), sharp corners whatever the style.</summary>
+        public Curve[] Offset(Plane plane, double distance, double tolerance, CurveOffsetCornerStyle cornerStyle)
+        {
+            bool closed = IsClosed;
+            var raw = ToPoints();
+            if (closed) raw.RemoveAt(raw.Count - 1);
+            var p = raw.Where((q, i) => q.DistanceTo(raw[(i + raw.Count - 1) % raw.Count]) > 1e-12).ToList();
+            int n = p.Count, segs = closed ? n : n - 1;
+            if (n < 2) return null;
+            var side = new List<Vector3d>();
+            for (int i = 0; i < segs; i++)
+            {
+                var s = Vector3d.CrossProduct(plane.ZAxis, p[(i + 1) % n] - p[i]);
+                s.Unitize(); side.Add(s * distance);
+            }
+            var res = new List<Point3d>();
+            for (int i = 0; i < n; i++)
+            {
+                int a = closed ? (i + segs - 1) % segs : i - 1, b = i < segs ? i : -1;
+                if (a < 0 || b < 0) { res.Add(p[i] + side[a < 0 ? b : a]); continue; }
+                double c = side[a] * side[b] / (distance * distance);
+                res.Add(c > -0.99 ? p[i] + (side[a] + side[b]) / (1 + c) : p[i] + side[a]);
+            }
+            if (closed) res.Add(res[0]);
+            return new Curve[] { new PolylineCurve(res) };
+        }
+
+        /// <summary>How two closed planar curves sit in the plane: by which one's points lie inside the other.</summary>
+        public static RegionContainment PlanarClosedCurveRelationship(Curve curveA, Curve curveB, Plane testPlane, double tolerance)
+        {
+            List<Point3d> a = curveA.ToPoints(), b = curveB.ToPoints();
+            int aInB = a.Count(q => MeshOps.InPolygon(b, testPlane, q)), bInA = b.Count(q => MeshOps.InPolygon(a, testPlane, q));
+            if (aInB == a.Count) return RegionContainment.AInsideB;
+            if (bInA == b.Count) return RegionContainment.BInsideA;
+            return aInB == 0 && bInA == 0 ? RegionContainment.Disjoint : RegionContainment.MutualIntersecting;
+        }
 
         /// <summary>The part between t0 and t1 as a polyline (a closed curve wraps around when t0 &gt; t1); null if empty.</summary>
         public Curve Trim(double t0, double t1)
@@ -118,6 +217,7 @@ namespace Rhino.Geometry
         }
 
         internal override List<double> Breaks() => Enumerable.Range(0, _pts.Count).Select(i => (double)i).ToList();
+        public override bool Reverse() { _pts.Reverse(); return true; }
         public override GeometryBase Duplicate() => new PolylineCurve(_pts);
 
         public override bool Transform(Transform xform)
@@ -125,5 +225,11 @@ namespace Rhino.Geometry
             for (int i = 0; i < _pts.Count; i++) { var p = _pts[i]; p.Transform(xform); _pts[i] = p; }
             return true;
         }
+    }
+
+    /// <summary>A straight line: a two-point polyline.</summary>
+    public class LineCurve : PolylineCurve
+    {
+        public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
     }
 }

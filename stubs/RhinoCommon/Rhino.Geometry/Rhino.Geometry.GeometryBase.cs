@@ -10,6 +10,7 @@ namespace Rhino.Geometry
         public abstract BoundingBox GetBoundingBox(bool accurate);
         /// <summary>Moves the geometry in place; true on success.</summary>
         public abstract bool Transform(Transform xform);
+        public bool Translate(Vector3d translationVector) => Transform(Rhino.Geometry.Transform.Translation(translationVector));
         public virtual bool IsValid => true;
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry.Intersect: Brep/plane sections (every face-mesh
-// triangle cut by the plane, the segments chained into PolylineCurves) and curve/plane crossings (on the curve's
-// polyline; exact for a PolylineCurve).
+// triangle cut by the plane, the segments chained into PolylineCurves), curve/plane crossings, curve/curve crossings
+// (segments coming within the tolerance) and curve/Brep points (segments through the face meshes' triangles), all on
+// the curves' polylines (exact for a PolylineCurve); overlaps are not reported.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -89,6 +90,41 @@ namespace Rhino.Geometry.Intersect
                 }
             intersectionCurves = curves.ToArray();
             return true;
+        }
+
+        /// <summary>Points where the curve's segments pass through the Brep's triangles.</summary>
+        public static bool CurveBrep(Curve curve, Brep brep, double tolerance, out Curve[] overlapCurves, out Point3d[] intersectionPoints)
+        {
+            overlapCurves = new Curve[0];
+            var p = curve.ToPoints(); var hits = new List<Point3d>();
+            foreach (var face in brep.FaceMeshes)
+                for (int i = 1; i < p.Count; i++)
+                    foreach (double t in MeshOps.RayHits(face, p[i - 1], p[i] - p[i - 1]))
+                        if (t >= 0 && t <= 1 && !hits.Any(h => h.DistanceTo(p[i - 1] + (p[i] - p[i - 1]) * t) <= tolerance)) hits.Add(p[i - 1] + (p[i] - p[i - 1]) * t);
+            intersectionPoints = hits.ToArray();
+            return true;
+        }
+
+        /// <summary>Where a segment of one curve comes within the tolerance of a segment of the other (closest points).</summary>
+        public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
+        {
+            List<double> ta = curveA.Breaks(), tb = curveB.Breaks();
+            List<Point3d> a = ta.Select(curveA.PointAt).ToList(), b = tb.Select(curveB.PointAt).ToList();
+            var ev = new List<IntersectionEvent>();
+            double Clamp(double x) => Math.Max(0, Math.Min(1, x));
+            for (int i = 1; i < a.Count; i++)
+                for (int j = 1; j < b.Count; j++)
+                {
+                    Vector3d d1 = a[i] - a[i - 1], d2 = b[j] - b[j - 1], w = a[i - 1] - b[j - 1];
+                    double aa = d1 * d1, bb = d1 * d2, cc = d2 * d2, dd = d1 * w, ee = d2 * w, den = aa * cc - bb * bb;
+                    double s = den > 1e-12 * aa * cc ? Clamp((bb * ee - cc * dd) / den) : 0;
+                    double t = cc > 0 ? Clamp((bb * s + ee) / cc) : 0;
+                    s = aa > 0 ? Clamp((bb * t - dd) / aa) : 0;
+                    Point3d pa = a[i - 1] + d1 * s, pb = b[j - 1] + d2 * t;
+                    if (pa.DistanceTo(pb) <= tolerance && !ev.Any(e => e.PointA.DistanceTo(pa) <= tolerance))
+                        ev.Add(new IntersectionEvent { ParameterA = ta[i - 1] + (ta[i] - ta[i - 1]) * s, PointA = pa, PointB = pb });
+                }
+            return new CurveIntersections(ev);
         }
 
         /// <summary>Points where the curve crosses or touches the plane; null when there are none.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Mesh (vertex and face lists), MeshingParameters,
 // and the mesh helpers the Brep stand-in builds on: welding coincident vertices, consistent face orientation,
-// naked-edge loops, ear-clipping triangulation and the divergence-theorem volume. Mesh.CreateFromBrep hands back a
+// naked-edge loops, ear-clipping triangulation (a hole joined to its outline by a bridge), the divergence-theorem
+// volume, point-in-polygon, closest point on a triangle and ray/triangle hits. Mesh.CreateFromBrep hands back a
 // copy of each Brep face's own triangle mesh (the meshing parameters do not refine it).
 using System;
 using System.Collections;
@@ -11,6 +12,7 @@ namespace Rhino.Geometry
 {
     public class MeshingParameters
     {
+        public static MeshingParameters FastRenderMesh => new MeshingParameters();
         public double Tolerance { get; set; }
         public double MaximumEdgeLength { get; set; }
     }
@@ -350,6 +352,73 @@ namespace Rhino.Geometry
                     else { m.Faces.AddFace(V(i, j), V(i + 1, j), V(i + 1, j + 1)); m.Faces.AddFace(V(i, j), V(i + 1, j + 1), V(i, j + 1)); }
                 }
             return m;
+        }
+
+        /// <summary>Whether q, seen along the plane's normal, lies inside the closed polygon (crossing count).</summary>
+        internal static bool InPolygon(IList<Point3d> poly, Plane plane, Point3d q)
+        {
+            bool inside = false;
+            double X(Point3d p) => (p - plane.Origin) * plane.XAxis;
+            double Y(Point3d p) => (p - plane.Origin) * plane.YAxis;
+            for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
+                if ((Y(poly[i]) > Y(q)) != (Y(poly[j]) > Y(q)) &&
+                    X(q) < X(poly[j]) + (X(poly[i]) - X(poly[j])) * (Y(q) - Y(poly[j])) / (Y(poly[i]) - Y(poly[j]))) inside = !inside;
+            return inside;
+        }
+
+        /// <summary>The outline and a hole inside it as one polygon: the hole, walked the other way, joined to the
+        /// outline by a bridge between their nearest vertices.</summary>
+        internal static List<Point3d> Bridge(List<Point3d> outer, List<Point3d> hole)
+        {
+            var h = new List<Point3d>(hole);
+            if (Newell(outer) * Newell(h) > 0) h.Reverse();
+            int bi = 0, bj = 0;
+            for (int i = 0; i < outer.Count; i++)
+                for (int j = 0; j < h.Count; j++)
+                    if (outer[i].DistanceTo(h[j]) < outer[bi].DistanceTo(h[bj])) { bi = i; bj = j; }
+            var res = outer.Take(bi + 1).ToList();
+            for (int k = 0; k <= h.Count; k++) res.Add(h[(bj + k) % h.Count]);
+            res.AddRange(outer.Skip(bi));
+            return res;
+        }
+
+        /// <summary>The point of triangle abc nearest p, with the weights of b and c.</summary>
+        internal static Point3d ClosestOnTriangle(Point3d p, Point3d a, Point3d b, Point3d c, out double wb, out double wc)
+        {
+            Vector3d ab = b - a, ac = c - a, ap = p - a;
+            double d00 = ab * ab, d01 = ab * ac, d11 = ac * ac, d20 = ap * ab, d21 = ap * ac, den = d00 * d11 - d01 * d01;
+            wb = den != 0 ? (d11 * d20 - d01 * d21) / den : 0; wc = den != 0 ? (d00 * d21 - d01 * d20) / den : 0;
+            if (wb < 0 || wc < 0 || wb + wc > 1) // outside: the nearest point on the three edges
+            {
+                double best = double.MaxValue, rb = 0, rc = 0;
+                foreach (var (s, e, sb, sc, eb, ec) in new[] { (a, b, 0.0, 0.0, 1.0, 0.0), (b, c, 1.0, 0.0, 0.0, 1.0), (c, a, 0.0, 1.0, 0.0, 0.0) })
+                {
+                    var d = e - s; double t = d * d > 0 ? Math.Max(0, Math.Min(1, ((p - s) * d) / (d * d))) : 0;
+                    double dist = (s + d * t).DistanceTo(p);
+                    if (dist < best) { best = dist; rb = sb + (eb - sb) * t; rc = sc + (ec - sc) * t; }
+                }
+                wb = rb; wc = rc;
+            }
+            return a + ab * wb + ac * wc;
+        }
+
+        /// <summary>Parameters t where o + t d crosses the mesh's triangles (Moller-Trumbore), in any order.</summary>
+        internal static List<double> RayHits(Mesh m, Point3d o, Vector3d d)
+        {
+            var ts = new List<double>();
+            var t3 = (Mesh)m.Duplicate(); t3.Faces.ConvertQuadsToTriangles();
+            foreach (var f in t3.Faces.F)
+            {
+                Point3d a = t3.Vertices.P[f.A]; Vector3d e1 = t3.Vertices.P[f.B] - a, e2 = t3.Vertices.P[f.C] - a;
+                var pv = Vector3d.CrossProduct(d, e2); double det = e1 * pv;
+                if (Math.Abs(det) <= 1e-12 * e1.Length * e2.Length * d.Length) continue;
+                var tv = o - a; double u = tv * pv / det;
+                if (u < 0 || u > 1) continue;
+                var qv = Vector3d.CrossProduct(tv, e1); double v = d * qv / det;
+                if (v < 0 || u + v > 1) continue;
+                ts.Add(e2 * qv / det);
+            }
+            return ts;
         }
 
         /// <summary>Where the edge a-b crosses a plane (da, db: signed distances), computed the same way whichever

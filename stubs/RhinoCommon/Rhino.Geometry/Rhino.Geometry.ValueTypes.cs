@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
-// 4x4 transforms, intervals, bounding boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
+// 4x4 transforms incl. planar projection, intervals, bounding boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -70,6 +70,7 @@ namespace Rhino.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public static Vector3d Zero => new Vector3d(0, 0, 0);
+        public static Vector3d Unset => new Vector3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
         /// <summary>Scales to length 1; false (unchanged) for a zero vector.</summary>
@@ -176,6 +177,18 @@ namespace Rhino.Geometry
             Point3d p = rotationCenter; p.Transform(r);
             r.M03 = rotationCenter.X - p.X; r.M13 = rotationCenter.Y - p.Y; r.M23 = rotationCenter.Z - p.Z;
             return r;
+        }
+
+        /// <summary>Projects points straight onto the plane (p - ((p - origin) . n) n).</summary>
+        public static Transform PlanarProjection(Plane plane)
+        {
+            Vector3d n = plane.ZAxis; double d = new Vector3d(plane.Origin) * n;
+            return new Transform
+            {
+                M00 = 1 - n.X * n.X, M01 = -n.X * n.Y, M02 = -n.X * n.Z, M03 = d * n.X,
+                M10 = -n.Y * n.X, M11 = 1 - n.Y * n.Y, M12 = -n.Y * n.Z, M13 = d * n.Y,
+                M20 = -n.Z * n.X, M21 = -n.Z * n.Y, M22 = 1 - n.Z * n.Z, M23 = d * n.Z, M33 = 1,
+            };
         }
 
         /// <summary>Uniform scale about anchor.</summary>

@@ -1,5 +1,6 @@
-// Stand-in for RhinoCommon's application and document: an in-memory object table, the console for
-// RhinoApp.WriteLine and an Idle event that the host raises.
+// Stand-in for RhinoCommon's application and document: in-memory object and layer tables (one "Default" layer),
+// model units (millimetres) and tolerance, unit scales, the console for RhinoApp.WriteLine and an Idle event that the
+// host raises.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,6 +33,19 @@ namespace Rhino
         }
     }
 
+    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8, Feet = 9 }
+
+    public static class RhinoMath
+    {
+        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
+
+        /// <summary>The factor that turns a length in one unit into the other.</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to) => Metres(from) / Metres(to);
+
+        static double Metres(UnitSystem u) =>
+            u == UnitSystem.Millimeters ? 0.001 : u == UnitSystem.Centimeters ? 0.01 : u == UnitSystem.Inches ? 0.0254 : u == UnitSystem.Feet ? 0.3048 : 1.0;
+    }
+
     public class RhinoDoc
     {
         private static RhinoDoc _active;
@@ -46,6 +60,9 @@ namespace Rhino
         }
 
         public ObjectTable Objects { get; }
+        public LayerTable Layers { get; } = new LayerTable();
+        public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
+        public double ModelAbsoluteTolerance { get; set; } = 0.01;
 
         private RhinoDoc() { Objects = new ObjectTable(this); }
     }
@@ -55,7 +72,18 @@ namespace Rhino.DocObjects
 {
     public class ObjectAttributes
     {
+        internal readonly Dictionary<string, string> UserStrings = new Dictionary<string, string>();
         public string Name { get; set; }
+        public Guid ObjectId { get; internal set; }
+        public int LayerIndex { get; set; }
+        public int WireDensity { get; set; } = 1;
+        public bool SetUserString(string key, string value) { UserStrings[key] = value; return true; }
+    }
+
+    public class Layer
+    {
+        public string Name { get; set; }
+        public int Index { get; internal set; }
     }
 
     public class RhinoObject
@@ -63,6 +91,7 @@ namespace Rhino.DocObjects
         internal RhinoObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes)
         {
             Document = doc; Geometry = geometry; Attributes = attributes ?? new ObjectAttributes();
+            Attributes.ObjectId = Id;
         }
 
         public Guid Id { get; } = Guid.NewGuid();
@@ -94,6 +123,16 @@ namespace Rhino.DocObjects.Tables
 
         public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class LayerTable
+    {
+        private readonly List<Layer> _layers = new List<Layer> { new Layer { Name = "Default" } };
+
+        public int CurrentLayerIndex { get; set; }
+
+        /// <summary>The layer with this name (any case); null when there is none.</summary>
+        public Layer FindName(string layerName) => _layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
     }
 }
 
