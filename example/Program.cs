@@ -161,6 +161,8 @@ namespace RalvoNix.Example
             if (o["point"] != null) return new Rhino.Geometry.Point(ToPoint(o["point"]));
             if (o["curve"] != null) return new PolylineCurve(o["curve"].Select(ToPoint));
             if (o["box"] != null) return Brep.CreateFromBox(new BoundingBox(ToPoint(o["box"][0]), ToPoint(o["box"][1])));
+            if (o["surface"] != null) // open sections lofted into one face, uncapped
+                return Brep.CreateFromLoft(o["surface"].Select(s => (Curve)new PolylineCurve(s.Select(ToPoint))).ToList(), Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0];
             if (o["loft"] != null)
             {
                 var sections = o["loft"].Select(s =>
@@ -171,7 +173,7 @@ namespace RalvoNix.Example
                 }).ToList();
                 return Brep.CreateFromLoft(sections, Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0].CapPlanarHoles(0.001);
             }
-            throw new ArgumentException($"object {o["name"]}: needs point, curve, box or loft");
+            throw new ArgumentException($"object {o["name"]}: needs point, curve, box, surface or loft");
         }
 
         private static void SetInput(IGH_Param param, JToken value, Dictionary<string, GH_DocumentObject> byId, Dictionary<string, RhinoObject> named)

@@ -108,6 +108,8 @@ namespace Grasshopper.Kernel
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Brep(name, nickname, description), access, null);
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(name, nickname, description), access, null);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(name, nickname, description), access, null);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Plane @default) => Add(new Param_Plane(name, nickname, description), access, @default);
+            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(name, nickname, description), access, null);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(name, nickname, description), access, null);
         }
 
@@ -132,6 +134,7 @@ namespace Grasshopper.Kernel
             public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Integer(name, nickname, description), access);
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Point(name, nickname, description), access);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Plane(name, nickname, description), access);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Boolean(name, nickname, description), access);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Curve(name, nickname, description), access);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Brep(name, nickname, description), access);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_GenericObject(name, nickname, description), access);
@@ -224,9 +227,21 @@ namespace Grasshopper.Kernel
             return true;
         }
 
+        private readonly Dictionary<(int, int), int> _setAt = new Dictionary<(int, int), int>();
+
+        /// <summary>Sets this iteration's item of the output; a second call in the same iteration replaces the first.</summary>
         public bool SetData(int paramIndex, object data)
         {
-            _owner.Params.Output[paramIndex].AddVolatileData(OutputPath(false), data);
+            var p = _owner.Params.Output[paramIndex];
+            var path = OutputPath(false);
+            p.AddVolatileData(path, data);
+            var branch = p.VolatileData.get_Branch(path);
+            if (_setAt.TryGetValue((paramIndex, Iteration), out int at) && at < branch.Count - 1)
+            {
+                branch[at] = branch[branch.Count - 1];
+                branch.RemoveAt(branch.Count - 1);
+            }
+            else _setAt[(paramIndex, Iteration)] = branch.Count - 1;
             return true;
         }
 

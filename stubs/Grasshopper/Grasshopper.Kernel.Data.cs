@@ -54,6 +54,8 @@ namespace Grasshopper.Kernel.Data
 
         public List<T> get_DataList(GH_Path path) => _branches.TryGetValue(path, out var list) ? list : null;
         public IList get_Branch(GH_Path path) => get_DataList(path);
+        public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
+        public IEnumerable<T> AllData(bool skipNulls) => _paths.SelectMany(p => _branches[p]).Where(x => !skipNulls || x != null);
         IEnumerable Kernel.IGH_DataTree.Branch(GH_Path path) => get_DataList(path);
 
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);

@@ -155,7 +155,7 @@ namespace Grasshopper.Kernel
             if (source == null) return false;
             if (target.IsInstanceOfType(source)) { result = source; return true; }
             if (source is GeometryBase geometry && target == typeof(Brep) && geometry is Brep) { result = geometry; return true; }
-            if (typeof(IGH_Goo).IsAssignableFrom(target) && !target.IsAbstract && !target.IsInterface)
+            if (typeof(IGH_Goo).IsAssignableFrom(target) && !target.IsAbstract && !target.IsInterface && target.GetConstructor(Type.EmptyTypes) != null)
             {
                 var wrapped = (IGH_Goo)Activator.CreateInstance(target);
                 if (!wrapped.CastFrom(source)) return false;

@@ -11,7 +11,10 @@
 // triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); any other split gives no parts. A BrepFace is a Surface
-// whose shape is its own mesh; a PlaneSurface is a planar rectangle.
+// whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference answers plainly (the first
+// Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges are the chains of mesh
+// edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30 degrees; naked-edge
+// curves are the welded mesh's naked edges chained (whatever the faces' winding).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,12 +24,16 @@ namespace Rhino.Geometry
 {
     public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
     public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
+    public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
+    public enum BlendType { Fillet = 0, Chamfer = 1, Blend = 2 }
+    public enum RailType { DistanceFromEdge = 0, RollingBall = 1, DistanceBetweenRails = 2 }
 
     public class BrepFace : Surface
     {
         internal BrepFace(Mesh mesh) { Mesh = mesh; Shape = new Brep(); Shape.FaceMeshes.Add(mesh); }
         internal Mesh Mesh;
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
+        public Surface UnderlyingSurface() => new Surface { Shape = DuplicateFace(false) };
 
         /// <summary>The plane through the mesh's vertex mean, normal the area-weighted triangle normal; false when a
         /// vertex lies farther than tolerance from it.</summary>
@@ -141,11 +148,22 @@ namespace Rhino.Geometry
         }
     }
 
-    public class BrepEdgeList
+    /// <summary>An edge: a chain of the face meshes' boundary segments, as a polyline.</summary>
+    public class BrepEdge : PolylineCurve
+    {
+        internal BrepEdge(IEnumerable<Point3d> points, int index, EdgeAdjacency valence) : base(points) { EdgeIndex = index; Valence = valence; }
+        public int EdgeIndex { get; }
+        public EdgeAdjacency Valence { get; }
+    }
+
+    public class BrepEdgeList : IEnumerable<BrepEdge>
     {
         readonly Brep _b;
         internal BrepEdgeList(Brep b) { _b = b; }
         public int Count => _b.CountEdges();
+        public BrepEdge this[int index] => _b.EdgeCurves()[index];
+        public IEnumerator<BrepEdge> GetEnumerator() => _b.EdgeCurves().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Brep : GeometryBase
@@ -177,9 +195,12 @@ namespace Rhino.Geometry
             return m;
         }
 
-        internal int CountEdges()
+        internal int CountEdges() => EdgeGroups(out _).Count;
+
+        /// <summary>Welded mesh edges grouped by the pair of faces that share them (face, -1 for a naked boundary).</summary>
+        Dictionary<(int, int), List<long>> EdgeGroups(out Mesh m)
         {
-            var m = new Mesh(); var owner = new List<int>();
+            m = new Mesh(); var owner = new List<int>();
             for (int i = 0; i < FaceMeshes.Count; i++)
             {
                 m.Append(FaceMeshes[i]);
@@ -187,14 +208,49 @@ namespace Rhino.Geometry
                 for (int k = 0; k < f.Count; k++) owner.Add(i);
             }
             m.Weld(Math.PI);
-            var pairs = new HashSet<(int, int)>();
-            foreach (var l in MeshOps.EdgeUses(m).Values)
+            var groups = new Dictionary<(int, int), List<long>>();
+            foreach (var kv in MeshOps.EdgeUses(m))
             {
-                var fs = l.Select(t => owner[t]).Distinct().OrderBy(x => x).ToList();
-                if (fs.Count >= 2) pairs.Add((fs[0], fs[1]));
-                else if (l.Count == 1) pairs.Add((fs[0], -1));
+                var fs = kv.Value.Select(t => owner[t]).Distinct().OrderBy(x => x).ToList();
+                var key = fs.Count >= 2 ? (fs[0], fs[1]) : kv.Value.Count == 1 ? (fs[0], -1) : (-1, -1);
+                if (key.Item1 < 0) continue;
+                if (!groups.TryGetValue(key, out var l)) groups[key] = l = new List<long>();
+                l.Add(kv.Key);
             }
-            return pairs.Count;
+            return groups;
+        }
+
+        /// <summary>Each group's segments chained into polylines, one edge per chain.</summary>
+        internal List<BrepEdge> EdgeCurves()
+        {
+            var res = new List<BrepEdge>();
+            foreach (var kv in EdgeGroups(out var m))
+            {
+                var g = kv.Value; var valence = kv.Key.Item2 < 0 ? EdgeAdjacency.Naked : EdgeAdjacency.Interior;
+                foreach (var c in Intersect.Intersection.Chain(m.Vertices.P, g))
+                    foreach (var piece in SplitAtCorners(c.ToPoints(), Math.PI / 6))
+                        res.Add(new BrepEdge(piece, res.Count, valence));
+            }
+            return res;
+        }
+
+        /// <summary>A chain cut where it turns by more than the angle (a closed one first turned to start at its sharpest corner).</summary>
+        static List<List<Point3d>> SplitAtCorners(List<Point3d> p, double angle)
+        {
+            double Turn(int i, int a, int b) => Vector3d.VectorAngle(p[i] - p[a], p[b] - p[i]);
+            bool closed = p.Count > 3 && p[0] == p[p.Count - 1];
+            if (closed)
+            {
+                int n = p.Count - 1, k = Enumerable.Range(0, n).OrderByDescending(i => Turn(i, (i + n - 1) % n, (i + 1) % n)).First();
+                p = Enumerable.Range(0, n + 1).Select(i => p[(k + i) % n]).ToList();
+            }
+            var res = new List<List<Point3d>> { new List<Point3d> { p[0] } };
+            for (int i = 1; i < p.Count; i++)
+            {
+                res[res.Count - 1].Add(p[i]);
+                if (i < p.Count - 1 && Turn(i, i - 1, i + 1) > angle) res.Add(new List<Point3d> { p[i] });
+            }
+            return res;
         }
 
         public BrepSolidOrientation SolidOrientation =>
@@ -249,6 +305,62 @@ namespace Rhino.Geometry
 
         /// <summary>Plain: all the inputs' faces together in one Brep.</summary>
         public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => JoinBreps(breps, tolerance);
+
+        /// <summary>Signed enclosed volume (positive for outward faces); 0 for an open Brep.</summary>
+        public double GetVolume()
+        {
+            if (!IsSolid) return 0;
+            var m = Welded();
+            return MeshOps.VolumeOf(m.Vertices.P, m.Faces.F, out _);
+        }
+
+        public Curve[] DuplicateNakedEdgeCurves(bool outerOnly, bool interiorOnly)
+        {
+            var m = Welded();
+            return Intersect.Intersection.Chain(m.Vertices.P, MeshOps.EdgeUses(m).Where(kv => kv.Value.Count == 1).Select(kv => kv.Key)).ToArray();
+        }
+
+        /// <summary>Plain: no result (the real fillet can fail).</summary>
+        public static Brep[] CreateFilletEdges(Brep brep, IEnumerable<int> edgeIndices, IEnumerable<double> startRadii, IEnumerable<double> endRadii,
+            BlendType blendType, RailType railType, double tolerance) => null;
+
+        /// <summary>Plain: the first Brep unchanged.</summary>
+        public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => new[] { firstBrep.DuplicateBrep() };
+
+        /// <summary>Plain: the first set unchanged.</summary>
+        public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) =>
+            firstSet.Select(b => b.DuplicateBrep()).ToArray();
+
+        /// <summary>The Coons patch of four curves that meet end to end (in any order and direction), on a 24 x 24 grid.</summary>
+        public static Brep CreateEdgeSurface(IEnumerable<Curve> curves)
+        {
+            var pool = curves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            if (pool.Count != 4) return null;
+            var loop = new List<Curve> { pool[0] }; pool.RemoveAt(0);
+            while (pool.Count > 0)
+            {
+                var end = loop[loop.Count - 1].PointAtEnd;
+                var next = pool.OrderBy(c => Math.Min(c.PointAtStart.DistanceTo(end), c.PointAtEnd.DistanceTo(end))).First();
+                pool.Remove(next);
+                loop.Add(next.PointAtEnd.DistanceTo(end) < next.PointAtStart.DistanceTo(end) ? new PolylineCurve(next.ToPoints().AsEnumerable().Reverse()) : next);
+            }
+            Point3d At(Curve c, double f) => c.PointAtNormalizedLength(f);
+            Point3d c0(double u) => At(loop[0], u);
+            Point3d c1(double v) => At(loop[1], v);
+            Point3d c2(double u) => At(loop[2], 1 - u);
+            Point3d c3(double v) => At(loop[3], 1 - v);
+            Point3d p00 = c0(0), p10 = c0(1), p01 = c2(0), p11 = c2(1);
+            const int n = 24;
+            var net = new Point3d[n + 1, n + 1];
+            for (int i = 0; i <= n; i++)
+                for (int j = 0; j <= n; j++)
+                {
+                    double u = i / (double)n, v = j / (double)n;
+                    net[i, j] = c0(u) * (1 - v) + c2(u) * v + c3(v) * (1 - u) + c1(v) * u
+                              + (Point3d.Origin - (p00 * ((1 - u) * (1 - v)) + p10 * (u * (1 - v)) + p01 * ((1 - u) * v) + p11 * (u * v)));
+                }
+            return Surface.FromNet(net).ToBrep();
+        }
 
         public override GeometryBase Duplicate() => DuplicateBrep();
         public Brep DuplicateBrep()

@@ -12,6 +12,8 @@ namespace Rhino.Geometry
 {
     public enum CurveOffsetCornerStyle { None, Sharp, Round, Smooth, Chamfer }
     public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
+    public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
+    public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
     public enum RegionContainment { Disjoint, MutualIntersecting, AInsideB, BInsideA }
 
     public abstract class Curve : GeometryBase
@@ -69,6 +71,61 @@ namespace Rhino.Geometry
         }
 
         public Point3d PointAtNormalizedLength(double length) => PointAt(ParameterAtLength(length * GetLength()));
+
+        public bool NormalizedLengthParameter(double s, out double t) { t = ParameterAtLength(s * GetLength()); return s >= 0 && s <= 1; }
+        public bool LengthParameter(double segmentLength, out double t) { t = ParameterAtLength(segmentLength); return segmentLength >= 0 && segmentLength <= GetLength() + 1e-9; }
+
+        /// <summary>Unit tangent by a central difference of PointAt over a small step of the domain.</summary>
+        public Vector3d TangentAt(double t)
+        {
+            double h = 1e-6 * Domain.Length, a = Math.Max(Domain.T0, t - h), b = Math.Min(Domain.T1, t + h);
+            var v = PointAt(b) - PointAt(a); v.Unitize();
+            return v;
+        }
+
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
+
+        /// <summary>Curvature vector by second differences of PointAt, per unit length squared.</summary>
+        public Vector3d CurvatureAt(double t)
+        {
+            double h = 1e-3 * Domain.Length, a = Math.Max(Domain.T0, t - h), b = Math.Min(Domain.T1, t + h), m = 0.5 * (a + b);
+            Point3d pa = PointAt(a), pm = PointAt(m), pb = PointAt(b);
+            double ds = 0.5 * (pa.DistanceTo(pm) + pm.DistanceTo(pb));
+            return ds > 0 ? (pa + pb - 2.0 * pm) / (ds * ds) : Vector3d.Zero;
+        }
+
+        /// <summary>True when every polyline vertex lies within tolerance of the chord.</summary>
+        public bool IsLinear(double tolerance)
+        {
+            Point3d a = PointAtStart, b = PointAtEnd; var d = b - a; double l = d.Length;
+            return l > 0 && ToPoints().All(p => Vector3d.CrossProduct(p - a, d).Length / l <= tolerance);
+        }
+
+        /// <summary>The curve extended straight along its end tangent(s) by length (every style extends straight).</summary>
+        public Curve Extend(CurveEnd side, double length, CurveExtensionStyle style)
+        {
+            var p = ToPoints();
+            if (side == CurveEnd.Start || side == CurveEnd.Both) p.Insert(0, p[0] - TangentAt(Domain.T0) * length);
+            if (side == CurveEnd.End || side == CurveEnd.Both) p.Add(p[p.Count - 1] + TangentAt(Domain.T1) * length);
+            return new PolylineCurve(p);
+        }
+
+        /// <summary>The pieces between the given parameters (sorted, inside the domain).</summary>
+        public Curve[] Split(IEnumerable<double> t)
+        {
+            var cuts = new[] { Domain.T0 }.Concat(t.Where(x => x > Domain.T0 && x < Domain.T1).OrderBy(x => x)).Concat(new[] { Domain.T1 }).ToList();
+            return Enumerable.Range(0, cuts.Count - 1).Select(i => Trim(cuts[i], cuts[i + 1])).Where(c => c != null).ToArray();
+        }
+
+        public virtual bool MakeClosed(double tolerance) => IsClosed;
+
+        public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points)
+        {
+            var t = DivideByCount(segmentCount, includeEnds);
+            points = t?.Select(PointAt).ToArray();
+            return t;
+        }
 
         /// <summary>Parameters splitting the curve into segmentCount pieces of equal length.</summary>
         public double[] DivideByCount(int segmentCount, bool includeEnds)
@@ -218,6 +275,15 @@ namespace Rhino.Geometry
 
         internal override List<double> Breaks() => Enumerable.Range(0, _pts.Count).Select(i => (double)i).ToList();
         public override bool Reverse() { _pts.Reverse(); return true; }
+
+        /// <summary>Moves the end onto the start when the gap is within tolerance (any gap when tolerance is 0).</summary>
+        public override bool MakeClosed(double tolerance)
+        {
+            if (IsClosed) return true;
+            if (_pts.Count < 3 || (tolerance > 0 && _pts[0].DistanceTo(_pts[_pts.Count - 1]) > tolerance)) return false;
+            _pts[_pts.Count - 1] = _pts[0];
+            return true;
+        }
         public override GeometryBase Duplicate() => new PolylineCurve(_pts);
 
         public override bool Transform(Transform xform)
@@ -231,5 +297,107 @@ namespace Rhino.Geometry
     public class LineCurve : PolylineCurve
     {
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
+    }
+
+    /// <summary>A circular arc, exact: parameter = angle from the arc plane's X axis.</summary>
+    public class ArcCurve : Curve
+    {
+        Arc _arc;
+        public ArcCurve(Arc arc) { _arc = arc; }
+        public override Interval Domain => new Interval(0, _arc.Angle);
+        public override Point3d PointAt(double t) => _arc.PointAt(t);
+        internal override List<double> Breaks() => Enumerable.Range(0, 129).Select(i => _arc.Angle * i / 128.0).ToList();
+        public override GeometryBase Duplicate() => new ArcCurve(_arc);
+        public override bool Transform(Transform xform)
+        {
+            var o = _arc.Plane.Origin; o.Transform(xform);
+            Vector3d x = _arc.Plane.XAxis * _arc.Radius, y = _arc.Plane.YAxis * _arc.Radius;
+            x.Transform(xform); y.Transform(xform);
+            _arc.Center = o; _arc.Radius = x.Length; _arc.Plane = new Plane(o, x, y);
+            return true;
+        }
+    }
+
+    /// <summary>A clamped, uniform NURBS curve (unit weights) evaluated by de Boor's algorithm on [0, 1].</summary>
+    public class NurbsCurve : Curve
+    {
+        readonly List<Point3d> _cv; readonly int _degree; readonly double[] _knots;
+
+        NurbsCurve(List<Point3d> points, int degree)
+        {
+            _cv = points; _degree = Math.Max(1, Math.Min(degree, points.Count - 1));
+            int n = _cv.Count, spans = n - _degree;
+            _knots = Enumerable.Range(0, n + _degree + 1).Select(i => Math.Max(0, Math.Min(spans, i - _degree)) / (double)spans).ToArray();
+        }
+
+        public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
+        {
+            var p = points.ToList();
+            return p.Count < 2 ? null : new NurbsCurve(p, degree);
+        }
+
+        public override Interval Domain => new Interval(0, 1);
+
+        public override Point3d PointAt(double t)
+        {
+            int p = _degree, k = p;
+            t = Math.Max(0, Math.Min(1, t));
+            while (k < _cv.Count - 1 && t >= _knots[k + 1]) k++;
+            var d = Enumerable.Range(0, p + 1).Select(j => _cv[j + k - p]).ToArray();
+            for (int r = 1; r <= p; r++)
+                for (int j = p; j >= r; j--)
+                {
+                    double den = _knots[j + 1 + k - r] - _knots[j + k - p], a = den > 0 ? (t - _knots[j + k - p]) / den : 0;
+                    d[j] = d[j - 1] * (1 - a) + d[j] * a;
+                }
+            return d[p];
+        }
+
+        public override GeometryBase Duplicate() => new NurbsCurve(new List<Point3d>(_cv), _degree);
+        public override bool Reverse() { _cv.Reverse(); return true; }
+        public override bool Transform(Transform xform)
+        {
+            for (int i = 0; i < _cv.Count; i++) { var q = _cv[i]; q.Transform(xform); _cv[i] = q; }
+            return true;
+        }
+    }
+
+    /// <summary>Curves joined end to end; segment i takes the parameters [i, i + 1].</summary>
+    public class PolyCurve : Curve
+    {
+        readonly List<Curve> _segments = new List<Curve>();
+        public PolyCurve() { }
+        public bool Append(Line line) { _segments.Add(new LineCurve(line.From, line.To)); return true; }
+        public bool Append(Curve curve) { if (curve == null) return false; _segments.Add(curve.DuplicateCurve()); return true; }
+        public int SegmentCount => _segments.Count;
+        public override Interval Domain => new Interval(0, _segments.Count);
+
+        public override Point3d PointAt(double t)
+        {
+            if (_segments.Count == 0) return Point3d.Unset;
+            int i = Math.Max(0, Math.Min(_segments.Count - 1, (int)Math.Floor(t)));
+            var d = _segments[i].Domain;
+            return _segments[i].PointAt(d.T0 + (t - i) * d.Length);
+        }
+
+        internal override List<double> Breaks()
+        {
+            var ts = new List<double>();
+            for (int i = 0; i < _segments.Count; i++)
+            {
+                var d = _segments[i].Domain;
+                ts.AddRange(_segments[i].Breaks().Select(x => i + (x - d.T0) / d.Length).Where(x => ts.Count == 0 || x > ts[ts.Count - 1]));
+            }
+            return ts;
+        }
+
+        public override GeometryBase Duplicate() { var c = new PolyCurve(); foreach (var s in _segments) c.Append(s); return c; }
+        public override bool Reverse()
+        {
+            _segments.Reverse();
+            foreach (var s in _segments) if (!s.Reverse()) return false;
+            return true;
+        }
+        public override bool Transform(Transform xform) { foreach (var s in _segments) s.Transform(xform); return true; }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: GeometryBase, the root of every document geometry
-// (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box and in-place transform; plus the Point and TextDot objects.
+// (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box and in-place transform; plus the Point, TextDot and
+// TextEntity (text on a plane, sized by its dimension style) objects.
 namespace Rhino.Geometry
 {
     public abstract class GeometryBase
@@ -11,6 +12,7 @@ namespace Rhino.Geometry
         /// <summary>Moves the geometry in place; true on success.</summary>
         public abstract bool Transform(Transform xform);
         public bool Translate(Vector3d translationVector) => Transform(Rhino.Geometry.Transform.Translation(translationVector));
+        public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
         public virtual bool IsValid => true;
     }
 
@@ -34,5 +36,27 @@ namespace Rhino.Geometry
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Point, Point);
         public override bool Transform(Transform xform) { var p = Point; p.Transform(xform); Point = p; return true; }
         public override string ToString() => Text;
+    }
+
+    /// <summary>Annotation text lying on a plane.</summary>
+    public class TextEntity : GeometryBase
+    {
+        public string PlainText { get; set; }
+        public Plane Plane { get; set; }
+        public double TextHeight { get; set; }
+        public Rhino.DocObjects.Font Font { get; set; }
+
+        public static TextEntity Create(string text, Plane plane, Rhino.DocObjects.DimensionStyle style, bool wrapped, double rectWidth, double rotationRadians) =>
+            new TextEntity { PlainText = text, Plane = plane, TextHeight = style?.TextHeight ?? 1.0, Font = style?.Font };
+
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Plane.Origin, Plane.Origin);
+        public override bool Transform(Transform xform)
+        {
+            var o = Plane.Origin; Vector3d x = Plane.XAxis, y = Plane.YAxis;
+            o.Transform(xform); x.Transform(xform); y.Transform(xform);
+            Plane = new Plane(o, x, y);
+            return true;
+        }
+        public override string ToString() => PlainText;
     }
 }

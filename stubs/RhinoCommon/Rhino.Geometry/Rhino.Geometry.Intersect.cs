@@ -1,7 +1,8 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry.Intersect: Brep/plane sections (every face-mesh
 // triangle cut by the plane, the segments chained into PolylineCurves), curve/plane crossings, curve/curve crossings
 // (segments coming within the tolerance) and curve/Brep points (segments through the face meshes' triangles), all on
-// the curves' polylines (exact for a PolylineCurve); overlaps are not reported.
+// the curves' polylines (exact for a PolylineCurve); overlaps are not reported. Brep/Brep curves: the segments where
+// the face meshes' triangles cross, chained; curve/surface points: the curve's segments through the surface's mesh.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -59,7 +60,14 @@ namespace Rhino.Geometry.Intersect
                     if (pts.Count == 2) Seg(pts[0], pts[1]);
                 }
             }
-            // chain the segments: open chains from their ends first, then the loops
+            var curves = Chain(w.Points, segs);
+            intersectionCurves = curves.ToArray();
+            return true;
+        }
+
+        /// <summary>Welded segments chained into polylines: open chains from their ends first, then the loops.</summary>
+        internal static List<Curve> Chain(IList<Point3d> points, IEnumerable<long> segs)
+        {
             var adj = new Dictionary<int, List<int>>();
             foreach (long k in segs)
             {
@@ -86,10 +94,96 @@ namespace Rhino.Geometry.Intersect
                         if (open.Count == 0) break;
                         used.Add(MeshOps.Key(cur, open[0])); cur = open[0];
                     }
-                    curves.Add(new PolylineCurve(chain.Select(i => w.Points[i])));
+                    curves.Add(new PolylineCurve(chain.Select(i => points[i])));
                 }
-            intersectionCurves = curves.ToArray();
+            return curves;
+        }
+
+        /// <summary>Where the face meshes of the two Breps cross: each pair of crossing triangles gives the segment
+        /// shared by both, found through a grid of cells over the second Brep's triangles; chained into polylines.</summary>
+        public static bool BrepBrep(Brep brepA, Brep brepB, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
+        {
+            intersectionCurves = new Curve[0]; intersectionPoints = new Point3d[0];
+            if (brepA == null || brepB == null) return false;
+            List<Point3d[]> Tris(Brep b) => b.FaceMeshes.SelectMany(f =>
+            {
+                var m = (Mesh)f.Duplicate(); m.Faces.ConvertQuadsToTriangles();
+                return m.Faces.F.Select(t => new[] { m.Vertices.P[t.A], m.Vertices.P[t.B], m.Vertices.P[t.C] });
+            }).ToList();
+            var ta = Tris(brepA); var tb = Tris(brepB);
+            var box = BoundingBox.Union(brepA.GetBoundingBox(true), brepB.GetBoundingBox(true));
+            double cell = Math.Max(box.Diagonal.Length / 32, 1e-9);
+            (int, int, int) Cell(Point3d p) => ((int)Math.Floor((p.X - box.Min.X) / cell), (int)Math.Floor((p.Y - box.Min.Y) / cell), (int)Math.Floor((p.Z - box.Min.Z) / cell));
+            IEnumerable<(int, int, int)> Cells(Point3d[] t)
+            {
+                var lo = Cell(new Point3d(t.Min(q => q.X), t.Min(q => q.Y), t.Min(q => q.Z)));
+                var hi = Cell(new Point3d(t.Max(q => q.X), t.Max(q => q.Y), t.Max(q => q.Z)));
+                for (int x = lo.Item1; x <= hi.Item1; x++) for (int y = lo.Item2; y <= hi.Item2; y++) for (int z = lo.Item3; z <= hi.Item3; z++) yield return (x, y, z);
+            }
+            var grid = new Dictionary<(int, int, int), List<int>>();
+            for (int k = 0; k < tb.Count; k++)
+                foreach (var c in Cells(tb[k])) { if (!grid.TryGetValue(c, out var l)) grid[c] = l = new List<int>(); l.Add(k); }
+            var w = new Welder(Math.Max(tolerance, 1e-9 * box.Diagonal.Length));
+            var segs = new HashSet<long>(MeshOps.KeyComparer.Instance);
+            foreach (var t in ta)
+            {
+                var near = new HashSet<int>();
+                foreach (var c in Cells(t)) if (grid.TryGetValue(c, out var l)) near.UnionWith(l);
+                foreach (int k in near)
+                    if (TriTri(t, tb[k], out Point3d p, out Point3d q)) { int a = w.Id(p), b = w.Id(q); if (a != b) segs.Add(MeshOps.Key(a, b)); }
+            }
+            intersectionCurves = Chain(w.Points, segs).ToArray();
             return true;
+        }
+
+        /// <summary>The segment where two triangles cross: each one's crossing of the other's plane, overlapped along
+        /// the planes' common line. False when they miss or are coplanar.</summary>
+        static bool TriTri(Point3d[] a, Point3d[] b, out Point3d p, out Point3d q)
+        {
+            p = q = Point3d.Unset;
+            bool Cross(Point3d[] t, Point3d[] other, out Point3d s0, out Point3d s1)
+            {
+                s0 = s1 = Point3d.Unset;
+                var n = Vector3d.CrossProduct(other[1] - other[0], other[2] - other[0]);
+                if (!n.Unitize()) return false;
+                var d = t.Select(x => (x - other[0]) * n).ToArray();
+                var pts = new List<Point3d>();
+                for (int i = 0; i < 3; i++)
+                {
+                    int j = (i + 1) % 3;
+                    if (d[i] == 0) pts.Add(t[i]);
+                    else if (d[i] * d[j] < 0) pts.Add(MeshOps.Cut(t[i], d[i], t[j], d[j]));
+                }
+                if (pts.Count < 2) return false;
+                s0 = pts[0]; s1 = pts[1];
+                return true;
+            }
+            if (!Cross(a, b, out var a0, out var a1) || !Cross(b, a, out var b0, out var b1)) return false;
+            var dir = a1 - a0;
+            if (dir.Length == 0) dir = b1 - b0;
+            if (!dir.Unitize()) return false;
+            double ta0 = (a0 - a0) * dir, ta1 = (a1 - a0) * dir, tb0 = (b0 - a0) * dir, tb1 = (b1 - a0) * dir;
+            double lo = Math.Max(Math.Min(ta0, ta1), Math.Min(tb0, tb1)), hi = Math.Min(Math.Max(ta0, ta1), Math.Max(tb0, tb1));
+            if (hi <= lo) return false;
+            p = a0 + dir * lo; q = a0 + dir * hi;
+            return true;
+        }
+
+        /// <summary>Where the curve's segments pass through the surface's mesh triangles, ordered along the curve.</summary>
+        public static CurveIntersections CurveSurface(Curve curve, Surface surface, double tolerance, double overlapTolerance)
+        {
+            var ts = curve.Breaks(); var p = ts.Select(curve.PointAt).ToList();
+            var ev = new List<IntersectionEvent>();
+            foreach (var face in surface.Shape.FaceMeshes)
+                for (int i = 1; i < p.Count; i++)
+                    foreach (double t in MeshOps.RayHits(face, p[i - 1], p[i] - p[i - 1]))
+                    {
+                        if (t < 0 || t > 1) continue;
+                        var pt = p[i - 1] + (p[i] - p[i - 1]) * t;
+                        if (!ev.Any(e => e.PointA.DistanceTo(pt) <= tolerance))
+                            ev.Add(new IntersectionEvent { ParameterA = ts[i - 1] + (ts[i] - ts[i - 1]) * t, PointA = pt, PointB = pt });
+                    }
+            return new CurveIntersections(ev.OrderBy(e => e.ParameterA).ToList());
         }
 
         /// <summary>Points where the curve's segments pass through the Brep's triangles.</summary>

@@ -61,6 +61,7 @@ namespace Rhino
 
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; } = new LayerTable();
+        public DimStyleTable DimStyles { get; } = new DimStyleTable();
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
 
@@ -84,6 +85,20 @@ namespace Rhino.DocObjects
     {
         public string Name { get; set; }
         public int Index { get; internal set; }
+        public string FullPath => Name;
+    }
+
+    public class Font
+    {
+        public Font(string familyName) { FamilyName = familyName; }
+        public string FamilyName { get; }
+    }
+
+    public class DimensionStyle
+    {
+        public string Name { get; set; } = "Default";
+        public double TextHeight { get; set; } = 1.0;
+        public Font Font { get; set; } = new Font("Arial");
     }
 
     public class RhinoObject
@@ -133,6 +148,16 @@ namespace Rhino.DocObjects.Tables
 
         /// <summary>The layer with this name (any case); null when there is none.</summary>
         public Layer FindName(string layerName) => _layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
+        public Layer FindIndex(int index) => index >= 0 && index < _layers.Count ? _layers[index] : null;
+
+        /// <summary>Index of the layer with this full path (layers here have no parents: the path is the name).</summary>
+        public int FindByFullPath(string layerPath, int notFoundReturnValue) => FindName(layerPath)?.Index ?? notFoundReturnValue;
+    }
+
+    /// <summary>The document's dimension styles: one default style, current.</summary>
+    public class DimStyleTable
+    {
+        public DimensionStyle Current { get; } = new DimensionStyle();
     }
 }
 

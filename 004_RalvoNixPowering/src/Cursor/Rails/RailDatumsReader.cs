@@ -20,7 +20,7 @@ public static class RailDatumsReader
         error = null;
         if (hhData == null) { error = "HHData tree is missing."; return null; }
 
-        int hullType = PathInt(hhData, 0, 0, 0);
+        int hullType = PathInt(hhData, 0, 0);
 
         Brep bottom = null, transom = null;
         foreach (var g in PathItems(hhData, 0, 1))
@@ -102,9 +102,9 @@ public static class RailDatumsReader
     }
 
     // ---------- tree paths ----------
-    static int PathInt(GH_Structure<IGH_Goo> tree, int a, int b, int c)
+    static int PathInt(GH_Structure<IGH_Goo> tree, int a, int b)
     {
-        var p = new GH_Path(a, b, c);
+        var p = new GH_Path(a, b);
         if (!tree.PathExists(p)) return 0;
         var branch = tree.get_Branch(p);
         if (branch == null || branch.Count == 0) return 0;
