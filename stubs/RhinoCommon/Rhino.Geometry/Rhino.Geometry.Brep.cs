@@ -7,8 +7,9 @@
 // u = triangle index + half the weight of the triangle's second corner, v = the weight of its third. Edges counts one
 // edge per pair of faces meeting along mesh edges (plus one per face with a naked boundary).
 // Kernel operations answer plainly: JoinBreps and CreateBooleanUnion put all inputs' faces together in one Brep;
-// MergeCoplanarFaces merges nothing (false); CreateBooleanIntersection cuts the first Brep by the plane of each
-// triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
+// MergeCoplanarFaces merges nothing (false); CreateBooleanIntersection answers only for a first Brep lofted through
+// closed planar sections: the loft of those sections each clipped by the second Brep's section in its plane
+// (Sutherland-Hodgman, exact where that section is convex), resampled evenly by length, capped and split at kinks.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -121,6 +122,7 @@ namespace Rhino.Geometry
     public class Brep : GeometryBase
     {
         internal readonly List<Mesh> FaceMeshes = new List<Mesh>();
+        internal List<Curve> LoftSections; // a loft's closed sections (kept by copies), for CreateBooleanIntersection
         public Brep() { }
         public BrepFaceList Faces => new BrepFaceList(this);
         public BrepEdgeList Edges => new BrepEdgeList(this);
@@ -194,26 +196,30 @@ namespace Rhino.Geometry
             return hits.Where((t, i) => i == 0 || t - hits[i - 1] > eps).Count() % 2 == 1;
         }
 
-        /// <summary>The first Brep cut by the plane of every triangle of the second (the part behind it kept) and capped.</summary>
+        /// <summary>Only for a first Brep lofted through closed planar sections: each section clipped by the second Brep's
+        /// section in its plane, resampled evenly by length from its outermost vertex, lofted straight, capped and split
+        /// at kinks. Null for any other first Brep; empty when a section misses the second Brep.</summary>
         public static Brep[] CreateBooleanIntersection(Brep firstBrep, Brep secondBrep, double tolerance)
         {
-            if (firstBrep == null || secondBrep == null || !firstBrep.IsSolid || !secondBrep.IsSolid) return null;
-            var m = secondBrep.Welded(); m.UnifyNormals();
-            var planes = new List<Plane>();
-            foreach (var f in m.Faces.F)
+            if (firstBrep?.LoftSections == null || secondBrep == null) return null;
+            var secs = new List<Curve>();
+            foreach (var sec in firstBrep.LoftSections)
             {
-                Point3d a = m.Vertices.P[f.A];
-                var n = Vector3d.CrossProduct(m.Vertices.P[f.B] - a, m.Vertices.P[f.C] - a);
-                if (n.Unitize() && !planes.Any(q => q.ZAxis * n > 1 - 1e-9 && Math.Abs(q.DistanceTo(a)) <= tolerance)) planes.Add(new Plane(a, n));
+                var pts = sec.ToPoints(); pts.RemoveAt(pts.Count - 1);
+                var plane = new Plane(pts[0], MeshOps.Newell(pts));
+                Intersect.Intersection.BrepPlane(secondBrep, plane, tolerance, out var cuts, out _);
+                var other = cuts.Where(c => c.IsClosed).Select(c => c.ToPoints()).OrderByDescending(c => MeshOps.Newell(c).Length).FirstOrDefault();
+                if (other == null) return new Brep[0];
+                var clip = MeshOps.Clip(pts, other);
+                if (clip.Count < 3) return new Brep[0];
+                if (MeshOps.Newell(clip) * plane.ZAxis < 0) clip.Reverse();
+                int k = Enumerable.Range(0, clip.Count).OrderByDescending(i => (clip[i] - plane.Origin) * (plane.XAxis + plane.YAxis * 1e-3)).First();
+                var ring = new PolylineCurve(clip.Skip(k).Concat(clip.Take(k + 1)));
+                secs.Add(new PolylineCurve(ring.DivideByCount(256, true).Select(ring.PointAt)));
             }
-            var res = firstBrep.DuplicateBrep();
-            foreach (var plane in planes)
-            {
-                if (res.FaceMeshes.All(fm => fm.Vertices.P.All(p => plane.DistanceTo(p) <= tolerance))) continue;
-                var kept = res.Trim(plane, tolerance);
-                if (kept.Length == 0) return new Brep[0];
-                res = kept[0].CapPlanarHoles(tolerance) ?? kept[0];
-            }
+            var res = CreateFromLoft(secs, Point3d.Unset, Point3d.Unset, LoftType.Straight, false)[0].CapPlanarHoles(tolerance);
+            if (res == null) return new Brep[0];
+            res.Faces.SplitKinkyFaces(Math.PI / 180, true);
             return new[] { res };
         }
 
@@ -223,7 +229,7 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => DuplicateBrep();
         public Brep DuplicateBrep()
         {
-            var b = new Brep();
+            var b = new Brep { LoftSections = LoftSections };
             foreach (var m in FaceMeshes) b.FaceMeshes.Add((Mesh)m.Duplicate());
             return b;
         }
@@ -397,7 +403,7 @@ namespace Rhino.Geometry
                 Point3d a = At(secs[s], u[i]), b = At(secs[s + 1], u[i]);
                 return f == 0 ? a : f == 1 ? b : a + (b - a) * f;
             }
-            var brep = new Brep();
+            var brep = new Brep { LoftSections = tube ? secs : null };
             brep.FaceMeshes.Add(MeshOps.Grid(Pt, nu, nv, tube, false));
             return new[] { brep };
         }

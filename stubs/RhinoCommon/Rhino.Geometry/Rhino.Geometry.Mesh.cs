@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Mesh (vertex and face lists), MeshingParameters,
 // and the mesh helpers the Brep stand-in builds on: welding coincident vertices, consistent face orientation,
 // naked-edge loops, ear-clipping triangulation (a hole joined to its outline by a bridge), the divergence-theorem
-// volume, point-in-polygon, closest point on a triangle and ray/triangle hits. Mesh.CreateFromBrep hands back a
+// volume, point-in-polygon, polygon clipping, closest point on a triangle and ray/triangle hits. Mesh.CreateFromBrep hands back a
 // copy of each Brep face's own triangle mesh (the meshing parameters do not refine it).
 using System;
 using System.Collections;
@@ -379,6 +379,27 @@ namespace Rhino.Geometry
             var res = outer.Take(bi + 1).ToList();
             for (int k = 0; k <= h.Count; k++) res.Add(h[(bj + k) % h.Count]);
             res.AddRange(outer.Skip(bi));
+            return res;
+        }
+
+        /// <summary>The polygon clipped to the inside of a convex polygon in the same plane (Sutherland-Hodgman).</summary>
+        internal static List<Point3d> Clip(List<Point3d> subject, List<Point3d> convex)
+        {
+            var n = Newell(convex); var res = subject;
+            for (int i = 0; i + 1 < convex.Count && res.Count > 0; i++)
+            {
+                Point3d c1 = convex[i], c2 = convex[i + 1];
+                if (c1.DistanceTo(c2) == 0) continue;
+                double D(Point3d p) => Vector3d.CrossProduct(c2 - c1, p - c1) * n;
+                var input = res; res = new List<Point3d>();
+                for (int k = 0; k < input.Count; k++)
+                {
+                    Point3d s = input[k], e = input[(k + 1) % input.Count];
+                    double ds = D(s), de = D(e);
+                    if (ds >= 0) res.Add(s);
+                    if ((ds >= 0) != (de >= 0)) res.Add(Cut(s, ds, e, de));
+                }
+            }
             return res;
         }
 
