@@ -4,11 +4,12 @@
 // boundary triangulated; a loop inside another is its hole). IsSolid, orientation, Trim(Plane), CapPlanarHoles,
 // closest point, IsPointInside (ray parity), SplitKinkyFaces (a face split where its triangles meet at more than the
 // angle), areas and volumes (divergence theorem) work on those meshes. A face's (u, v) is a place on its mesh:
-// u = triangle index + half the weight of the triangle's second corner, v = the weight of its third. Edges counts one
-// edge per pair of faces meeting along mesh edges (plus one per face with a naked boundary).
+// u = triangle index + half the weight of the triangle's second corner, v = the weight of its third.
 // Kernel operations answer plainly: JoinBreps and CreateBooleanUnion put all inputs' faces together in one Brep;
-// MergeCoplanarFaces merges nothing (false); CreateBooleanIntersection cuts the first Brep by the plane of each
-// triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
+// MergeCoplanarFaces merges nothing (false); CreateBooleanIntersection answers only for a first Brep lofted through
+// closed planar sections: the loft of those sections each clipped by the second Brep's section in its plane
+// (Sutherland-Hodgman, exact where that section is convex), resampled evenly by length, capped and split at kinks.
+// With sets of Breps, a second set of planar faces (a box, convex) trims the first by every face plane and caps.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); any other split gives no parts. A BrepFace is a Surface
 // whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference answers plainly (the first
@@ -160,7 +161,7 @@ namespace Rhino.Geometry
     {
         readonly Brep _b;
         internal BrepEdgeList(Brep b) { _b = b; }
-        public int Count => _b.CountEdges();
+        public int Count => _b.EdgeCurves().Count;
         public BrepEdge this[int index] => _b.EdgeCurves()[index];
         public IEnumerator<BrepEdge> GetEnumerator() => _b.EdgeCurves().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -169,6 +170,7 @@ namespace Rhino.Geometry
     public class Brep : GeometryBase
     {
         internal readonly List<Mesh> FaceMeshes = new List<Mesh>();
+        internal List<Curve> LoftSections; // a loft's closed sections (kept by copies), for CreateBooleanIntersection
         public Brep() { }
         public BrepFaceList Faces => new BrepFaceList(this);
         public BrepEdgeList Edges => new BrepEdgeList(this);
@@ -194,8 +196,6 @@ namespace Rhino.Geometry
             m.Compact();
             return m;
         }
-
-        internal int CountEdges() => EdgeGroups(out _).Count;
 
         /// <summary>Welded mesh edges grouped by the pair of faces that share them (face, -1 for a naked boundary).</summary>
         Dictionary<(int, int), List<long>> EdgeGroups(out Mesh m)
@@ -280,26 +280,30 @@ namespace Rhino.Geometry
             return hits.Where((t, i) => i == 0 || t - hits[i - 1] > eps).Count() % 2 == 1;
         }
 
-        /// <summary>The first Brep cut by the plane of every triangle of the second (the part behind it kept) and capped.</summary>
+        /// <summary>Only for a first Brep lofted through closed planar sections: each section clipped by the second Brep's
+        /// section in its plane, resampled evenly by length from its outermost vertex, lofted straight, capped and split
+        /// at kinks. Null for any other first Brep; empty when a section misses the second Brep.</summary>
         public static Brep[] CreateBooleanIntersection(Brep firstBrep, Brep secondBrep, double tolerance)
         {
-            if (firstBrep == null || secondBrep == null || !firstBrep.IsSolid || !secondBrep.IsSolid) return null;
-            var m = secondBrep.Welded(); m.UnifyNormals();
-            var planes = new List<Plane>();
-            foreach (var f in m.Faces.F)
+            if (firstBrep?.LoftSections == null || secondBrep == null) return null;
+            var secs = new List<Curve>();
+            foreach (var sec in firstBrep.LoftSections)
             {
-                Point3d a = m.Vertices.P[f.A];
-                var n = Vector3d.CrossProduct(m.Vertices.P[f.B] - a, m.Vertices.P[f.C] - a);
-                if (n.Unitize() && !planes.Any(q => q.ZAxis * n > 1 - 1e-9 && Math.Abs(q.DistanceTo(a)) <= tolerance)) planes.Add(new Plane(a, n));
+                var pts = sec.ToPoints(); pts.RemoveAt(pts.Count - 1);
+                var plane = new Plane(pts[0], MeshOps.Newell(pts));
+                Intersect.Intersection.BrepPlane(secondBrep, plane, tolerance, out var cuts, out _);
+                var other = cuts.Where(c => c.IsClosed).Select(c => c.ToPoints()).OrderByDescending(c => MeshOps.Newell(c).Length).FirstOrDefault();
+                if (other == null) return new Brep[0];
+                var clip = MeshOps.Clip(pts, other);
+                if (clip.Count < 3) return new Brep[0];
+                if (MeshOps.Newell(clip) * plane.ZAxis < 0) clip.Reverse();
+                int k = Enumerable.Range(0, clip.Count).OrderByDescending(i => (clip[i] - plane.Origin) * (plane.XAxis + plane.YAxis * 1e-3)).First();
+                var ring = new PolylineCurve(clip.Skip(k).Concat(clip.Take(k + 1)));
+                secs.Add(new PolylineCurve(ring.DivideByCount(256, true).Select(ring.PointAt)));
             }
-            var res = firstBrep.DuplicateBrep();
-            foreach (var plane in planes)
-            {
-                if (res.FaceMeshes.All(fm => fm.Vertices.P.All(p => plane.DistanceTo(p) <= tolerance))) continue;
-                var kept = res.Trim(plane, tolerance);
-                if (kept.Length == 0) return new Brep[0];
-                res = kept[0].CapPlanarHoles(tolerance) ?? kept[0];
-            }
+            var res = CreateFromLoft(secs, Point3d.Unset, Point3d.Unset, LoftType.Straight, false)[0].CapPlanarHoles(tolerance);
+            if (res == null) return new Brep[0];
+            res.Faces.SplitKinkyFaces(Math.PI / 180, true);
             return new[] { res };
         }
 
@@ -365,7 +369,7 @@ namespace Rhino.Geometry
         public override GeometryBase Duplicate() => DuplicateBrep();
         public Brep DuplicateBrep()
         {
-            var b = new Brep();
+            var b = new Brep { LoftSections = LoftSections };
             foreach (var m in FaceMeshes) b.FaceMeshes.Add((Mesh)m.Duplicate());
             return b;
         }
@@ -441,8 +445,24 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Each of the first set intersected with each of the second, as above.</summary>
-        public static Brep[] CreateBooleanIntersection(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) =>
-            firstSet.SelectMany(a => secondSet.SelectMany(b => CreateBooleanIntersection(a, b, tolerance) ?? new Brep[0])).ToArray();
+        public static Brep[] CreateBooleanIntersection(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance)
+        {
+            var planes = new List<Plane>();
+            foreach (var face in secondSet.SelectMany(b => b.Faces))
+            {
+                if (!face.TryGetPlane(out Plane pl, tolerance))
+                    return firstSet.SelectMany(a => secondSet.SelectMany(b => CreateBooleanIntersection(a, b, tolerance) ?? new Brep[0])).ToArray();
+                planes.Add(pl);
+            }
+            var res = new List<Brep>();
+            foreach (var b in firstSet)
+            {
+                var cur = b;
+                foreach (var pl in planes) { var t = cur.Trim(pl, tolerance); cur = t.Length > 0 ? t[0] : null; if (cur == null) break; }
+                if (cur != null) res.Add(cur.CapPlanarHoles(tolerance) ?? cur);
+            }
+            return res.ToArray();
+        }
 
         /// <summary>Closes every planar loop of naked edges with a triangulated planar face (ear clipping on the loop's
         /// own vertices, so the result welds watertight). Null when no hole could be capped.</summary>
@@ -555,7 +575,7 @@ namespace Rhino.Geometry
                 Point3d a = At(secs[s], u[i]), b = At(secs[s + 1], u[i]);
                 return f == 0 ? a : f == 1 ? b : a + (b - a) * f;
             }
-            var brep = new Brep();
+            var brep = new Brep { LoftSections = tube ? secs : null };
             brep.FaceMeshes.Add(MeshOps.Grid(Pt, nu, nv, tube, false));
             return new[] { brep };
         }
