@@ -109,6 +109,7 @@ namespace Grasshopper.Kernel
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(name, nickname, description), access, null);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(name, nickname, description), access, null);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(name, nickname, description), access, null);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Plane @default) => Add(new Param_Plane(name, nickname, description), access, @default);
         }
 
         public class GH_OutputParamManager
@@ -135,6 +136,11 @@ namespace Grasshopper.Kernel
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Curve(name, nickname, description), access);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Brep(name, nickname, description), access);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_GenericObject(name, nickname, description), access);
+            public int AddParameter<T>(GH_Param<T> parameter, string name, string nickname, string description, GH_ParamAccess access) where T : class, IGH_Goo
+            {
+                parameter.Name = name; parameter.NickName = nickname; parameter.Description = description;
+                return Add(parameter, access);
+            }
         }
     }
 

@@ -29,6 +29,8 @@ namespace Grasshopper.Kernel.Data
         int DataCount { get; }
         bool IsEmpty { get; }
         void Clear();
+        /// <summary>Every item of every branch, in path order (nulls left out when skipNulls).</summary>
+        IEnumerable<IGH_Goo> AllData(bool skipNulls);
     }
 
     public class GH_Structure<T> : IGH_Structure, Kernel.IGH_DataTree where T : IGH_Goo
@@ -64,6 +66,9 @@ namespace Grasshopper.Kernel.Data
             _paths.Clear();
             _branches.Clear();
         }
+
+        public IEnumerable<IGH_Goo> AllData(bool skipNulls) =>
+            _paths.SelectMany(p => _branches[p]).Where(x => !skipNulls || x != null).Cast<IGH_Goo>();
     }
 }
 

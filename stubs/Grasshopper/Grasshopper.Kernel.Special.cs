@@ -76,6 +76,9 @@ namespace Grasshopper.Kernel.Special
         }
 
         protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Number((double)CurrentValue); }
+
+        /// <summary>The slider bar; its value is the slider's current value.</summary>
+        public Grasshopper.GUI.Base.GH_SliderBase Slider => new Grasshopper.GUI.Base.GH_SliderBase { Value = CurrentValue };
     }
 
     public class GH_Panel : GH_SpecialObject
@@ -98,5 +101,24 @@ namespace Grasshopper.Kernel.Special
         public bool Value { get; set; }
 
         protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Boolean(Value); }
+    }
+}
+
+namespace Grasshopper.Kernel.Special
+{
+    public class GH_DialKnob : GH_SpecialObject
+    {
+        public GH_DialKnob() : base("Dial Knob", "Knob") { }
+        public override Guid ComponentGuid => new Guid("BC984576-7AA6-491F-A91D-E444C33675A7");
+        public decimal Value { get; set; }
+        protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Number((double)Value); }
+    }
+}
+
+namespace Grasshopper.GUI.Base
+{
+    public class GH_SliderBase
+    {
+        public decimal Value { get; set; }
     }
 }

@@ -45,6 +45,19 @@ namespace Grasshopper.Kernel.Types
         public override string ToString() => m_value == null ? "<null>" : Convert.ToString(m_value, CultureInfo.InvariantCulture);
     }
 
+    /// <summary>Goo holding geometry; ReferenceID names the document object it came from (empty when none).</summary>
+    public interface IGH_GeometricGoo : IGH_Goo
+    {
+        Guid ReferenceID { get; set; }
+    }
+
+    public class GH_Guid : GH_Goo<Guid>
+    {
+        public GH_Guid() { }
+        public GH_Guid(Guid value) : base(value) { }
+        public override string TypeName => "Guid";
+    }
+
     public class GH_Number : GH_Goo<double>
     {
         public GH_Number() { }
@@ -82,12 +95,13 @@ namespace Grasshopper.Kernel.Types
         public override string ToString() => $"{m_value.R},{m_value.G},{m_value.B}";
     }
 
-    public class GH_Point : GH_Goo<Point3d>
+    public class GH_Point : GH_Goo<Point3d>, IGH_GeometricGoo
     {
         public GH_Point() { }
         public GH_Point(Point3d value) : base(value) { }
         public override string TypeName => "Point";
         public override string ToString() => "{" + m_value.ToString() + "}";
+        public Guid ReferenceID { get; set; }
     }
 
     public class GH_Plane : GH_Goo<Plane>
@@ -97,20 +111,22 @@ namespace Grasshopper.Kernel.Types
         public override string TypeName => "Plane";
     }
 
-    public class GH_Brep : GH_Goo<Brep>
+    public class GH_Brep : GH_Goo<Brep>, IGH_GeometricGoo
     {
         public GH_Brep() { }
         public GH_Brep(Brep value) : base(value) { }
         public override string TypeName => "Brep";
         public override string ToString() => m_value == null ? "Null Brep" : (m_value.IsSolid ? "Closed Brep" : "Open Brep");
+        public Guid ReferenceID { get; set; }
     }
 
-    public class GH_Curve : GH_Goo<Curve>
+    public class GH_Curve : GH_Goo<Curve>, IGH_GeometricGoo
     {
         public GH_Curve() { }
         public GH_Curve(Curve value) : base(value) { }
         public override string TypeName => "Curve";
         public override string ToString() => m_value == null ? "Null Curve" : m_value.GetType().Name;
+        public Guid ReferenceID { get; set; }
     }
 
     /// <summary>Any other value, as the generic parameter carries it.</summary>

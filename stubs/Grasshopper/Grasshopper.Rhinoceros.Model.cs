@@ -1,5 +1,7 @@
-// Stand-in for Grasshopper's ModelObject: a document object (its document, attributes, id and name, geometry) as goo.
+// Stand-in for Grasshopper's ModelObject: a document object (its document, attributes, id and name, layer, geometry) as
+// goo, the layer it refers to, and the parameter that carries model objects.
 using System;
+using System.Linq;
 using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.DocObjects;
@@ -22,5 +24,37 @@ namespace Grasshopper.Rhinoceros.Model
         public GeometryBase Geometry => m_value;
         public override string TypeName => "Model Object";
         public override string ToString() => $"{Attributes.Name} ({m_value?.GetType().Name})";
+        /// <summary>The layer the object sits on; null without a document.</summary>
+        public ModelLayer Layer => Document == null || Attributes.LayerIndex < 0 || Attributes.LayerIndex >= Document.Layers.Count ? null : new ModelLayer(Document, Attributes.LayerIndex);
+    }
+}
+
+namespace Grasshopper.Rhinoceros.Model
+{
+    /// <summary>A document layer as a model object refers to it.</summary>
+    public class ModelLayer
+    {
+        readonly RhinoDoc _doc; readonly int _index;
+        internal ModelLayer(RhinoDoc doc, int index) { _doc = doc; _index = index; }
+        public string Name => _doc.Layers[_index].Name;
+        public string Path => FullPath(_doc.Layers[_index]);
+        string FullPath(Layer l) { var p = _doc.Layers.FirstOrDefault(x => x.Id == l.ParentLayerId); return p == null ? l.Name : FullPath(p) + "::" + l.Name; }
+
+        public bool CastTo<T>(out T target)
+        {
+            target = default(T);
+            if (!(_doc.Layers[_index] is T layer)) return false;
+            target = layer; return true;
+        }
+    }
+}
+
+namespace Grasshopper.Rhinoceros.Model.Params
+{
+    /// <summary>A parameter carrying model objects.</summary>
+    public class Param_ModelObject : Grasshopper.Kernel.GH_Param<ModelObject>
+    {
+        public Param_ModelObject() : base("Model Object", "Obj", "Model objects", "Rhino", "Model", Grasshopper.Kernel.GH_ParamAccess.item) { }
+        public override Guid ComponentGuid => new Guid("1C8F6A35-9B5C-4C53-9A22-7B3A2E5D0F41");
     }
 }

@@ -1,3 +1,5 @@
+using Rhino.Geometry;
+
 namespace RalvoNix.HullFairing;
 
 /// <summary>Hull parameter keys.</summary>

@@ -11,7 +11,9 @@
 // triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); any other split gives no parts. A BrepFace is a Surface
-// whose shape is its own mesh; a PlaneSurface is a planar rectangle.
+// whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference answers plainly (the first
+// Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges are the chains of mesh
+// edges shared by one pair of faces (or naked on one face); naked-edge curves are the welded mesh's naked loops.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,12 +23,18 @@ namespace Rhino.Geometry
 {
     public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
     public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
+    public enum PointFaceRelation { Exterior = 0, Interior = 1, Boundary = 2 }
+    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2, Slit = 3, CurveOnSurface = 4, PointOnSurface = 5 }
+    public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
+    public enum BlendType { Fillet = 0, Chamfer = 1, Blend = 2 }
+    public enum RailType { DistanceFromEdge = 0, RollingBall = 1, DistanceBetweenRails = 2 }
 
     public class BrepFace : Surface
     {
         internal BrepFace(Mesh mesh) { Mesh = mesh; Shape = new Brep(); Shape.FaceMeshes.Add(mesh); }
         internal Mesh Mesh;
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
+        public Surface UnderlyingSurface() => new Surface { Shape = DuplicateFace(false) };
 
         /// <summary>The plane through the mesh's vertex mean, normal the area-weighted triangle normal; false when a
         /// vertex lies farther than tolerance from it.</summary>
@@ -71,6 +79,18 @@ namespace Rhino.Geometry
         }
 
         Point3d Corner(int tri, int k) { var f = Mesh.Faces[tri]; return Mesh.Vertices.P[k == 0 ? f.A : k == 1 ? f.B : f.C]; }
+
+        public int FaceIndex { get; internal set; } = -1;
+
+        /// <summary>Plain: no split (null, as when the curves miss the face).</summary>
+        public Brep Split(IEnumerable<Curve> curves, double tolerance) => null;
+
+        /// <summary>Interior when (u, v) names a place on one of the face's triangles.</summary>
+        public PointFaceRelation IsPointOnFace(double u, double v) =>
+            u >= 0 && v >= 0 && v <= 1 && (int)Math.Floor(u) < Mesh.Faces.Count && (u - Math.Floor(u)) * 2 + v <= 1 ? PointFaceRelation.Interior : PointFaceRelation.Exterior;
+
+        /// <summary>The face's one (outer) loop.</summary>
+        public IList<BrepLoop> Loops => new[] { OuterLoop };
     }
 
     public class BrepLoop
@@ -85,6 +105,21 @@ namespace Rhino.Geometry
             var loop = MeshOps.NakedLoops(m).OrderByDescending(l => l.Count).FirstOrDefault();
             return loop == null ? null : new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => m.Vertices.P[i]));
         }
+        public BrepLoopType LoopType => BrepLoopType.Outer;
+        /// <summary>Plain: the stand-in's loops carry no parameter-space trims.</summary>
+        public IList<BrepTrim> Trims => new BrepTrim[0];
+    }
+
+    public class BrepTrim
+    {
+        public IsoStatus IsoStatus { get; internal set; }
+        public BrepEdge Edge { get; internal set; }
+    }
+
+    /// <summary>A corner of a Brep: an end of one of its edges.</summary>
+    public class BrepVertex : Point
+    {
+        internal BrepVertex(Point3d location) : base(location) { }
     }
 
     /// <summary>A planar rectangle: the plane and the extents along its X and Y axes.</summary>
@@ -103,7 +138,7 @@ namespace Rhino.Geometry
         readonly Brep _b;
         internal BrepFaceList(Brep b) { _b = b; }
         public int Count => _b.FaceMeshes.Count;
-        public BrepFace this[int index] => new BrepFace(_b.FaceMeshes[index]);
+        public BrepFace this[int index] => new BrepFace(_b.FaceMeshes[index]) { FaceIndex = index };
         public IEnumerator<BrepFace> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -139,13 +174,32 @@ namespace Rhino.Geometry
             _b.FaceMeshes.Clear(); _b.FaceMeshes.AddRange(split);
             return true;
         }
+
+        /// <summary>Nothing to shrink: a face is its own mesh.</summary>
+        public bool ShrinkFaces() => true;
     }
 
-    public class BrepEdgeList
+    /// <summary>An edge: a chain of the face meshes' boundary segments, as a polyline.</summary>
+    public class BrepEdge : PolylineCurve
+    {
+        internal BrepEdge(IEnumerable<Point3d> points, int index, EdgeAdjacency valence) : base(points) { EdgeIndex = index; Valence = valence; }
+        public int EdgeIndex { get; }
+        public EdgeAdjacency Valence { get; }
+        internal int[] Faces = new int[0];
+        /// <summary>Indices of the faces meeting at the edge (one for a naked edge).</summary>
+        public int[] AdjacentFaces() => (int[])Faces.Clone();
+        /// <summary>An edge lies on its faces' meshes exactly.</summary>
+        public double Tolerance => 0;
+    }
+
+    public class BrepEdgeList : IEnumerable<BrepEdge>
     {
         readonly Brep _b;
         internal BrepEdgeList(Brep b) { _b = b; }
         public int Count => _b.CountEdges();
+        public BrepEdge this[int index] => _b.EdgeCurves()[index];
+        public IEnumerator<BrepEdge> GetEnumerator() => _b.EdgeCurves().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Brep : GeometryBase
@@ -177,9 +231,12 @@ namespace Rhino.Geometry
             return m;
         }
 
-        internal int CountEdges()
+        internal int CountEdges() => EdgeGroups(out _).Count;
+
+        /// <summary>Welded mesh edges grouped by the pair of faces that share them (face, -1 for a naked boundary).</summary>
+        Dictionary<(int, int), List<long>> EdgeGroups(out Mesh m)
         {
-            var m = new Mesh(); var owner = new List<int>();
+            m = new Mesh(); var owner = new List<int>();
             for (int i = 0; i < FaceMeshes.Count; i++)
             {
                 m.Append(FaceMeshes[i]);
@@ -187,14 +244,49 @@ namespace Rhino.Geometry
                 for (int k = 0; k < f.Count; k++) owner.Add(i);
             }
             m.Weld(Math.PI);
-            var pairs = new HashSet<(int, int)>();
-            foreach (var l in MeshOps.EdgeUses(m).Values)
+            var groups = new Dictionary<(int, int), List<long>>();
+            foreach (var kv in MeshOps.EdgeUses(m))
             {
-                var fs = l.Select(t => owner[t]).Distinct().OrderBy(x => x).ToList();
-                if (fs.Count >= 2) pairs.Add((fs[0], fs[1]));
-                else if (l.Count == 1) pairs.Add((fs[0], -1));
+                var fs = kv.Value.Select(t => owner[t]).Distinct().OrderBy(x => x).ToList();
+                var key = fs.Count >= 2 ? (fs[0], fs[1]) : kv.Value.Count == 1 ? (fs[0], -1) : (-1, -1);
+                if (key.Item1 < 0) continue;
+                if (!groups.TryGetValue(key, out var l)) groups[key] = l = new List<long>();
+                l.Add(kv.Key);
             }
-            return pairs.Count;
+            return groups;
+        }
+
+        /// <summary>Each group's segments chained into polylines, one edge per chain.</summary>
+        internal List<BrepEdge> EdgeCurves()
+        {
+            var res = new List<BrepEdge>();
+            foreach (var kv in EdgeGroups(out var m))
+            {
+                var g = kv.Value; var valence = kv.Key.Item2 < 0 ? EdgeAdjacency.Naked : EdgeAdjacency.Interior;
+                var adj = new Dictionary<int, List<int>>();
+                foreach (long k in g)
+                {
+                    int a = (int)(k >> 32), b = (int)(k & 0xffffffff);
+                    if (!adj.TryGetValue(a, out var la)) adj[a] = la = new List<int>();
+                    if (!adj.TryGetValue(b, out var lb)) adj[b] = lb = new List<int>();
+                    la.Add(b); lb.Add(a);
+                }
+                var used = new HashSet<long>(MeshOps.KeyComparer.Instance);
+                foreach (int s in adj.Keys.Where(v => adj[v].Count != 2).Concat(adj.Keys).ToList())
+                    foreach (int first in adj[s])
+                    {
+                        if (!used.Add(MeshOps.Key(s, first))) continue;
+                        var chain = new List<int> { s, first };
+                        for (int cur = first; cur != s;)
+                        {
+                            int next = adj[cur].Where(v => !used.Contains(MeshOps.Key(cur, v))).DefaultIfEmpty(-1).First();
+                            if (next < 0) break;
+                            used.Add(MeshOps.Key(cur, next)); chain.Add(cur = next);
+                        }
+                        res.Add(new BrepEdge(chain.Select(i => m.Vertices.P[i]), res.Count, valence) { Faces = kv.Key.Item2 < 0 ? new[] { kv.Key.Item1 } : new[] { kv.Key.Item1, kv.Key.Item2 } });
+                    }
+            }
+            return res;
         }
 
         public BrepSolidOrientation SolidOrientation =>
@@ -249,6 +341,62 @@ namespace Rhino.Geometry
 
         /// <summary>Plain: all the inputs' faces together in one Brep.</summary>
         public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => JoinBreps(breps, tolerance);
+
+        /// <summary>Signed enclosed volume (positive for outward faces); 0 for an open Brep.</summary>
+        public double GetVolume()
+        {
+            if (!IsSolid) return 0;
+            var m = Welded();
+            return MeshOps.VolumeOf(m.Vertices.P, m.Faces.F, out _);
+        }
+
+        public Curve[] DuplicateNakedEdgeCurves(bool outerOnly, bool interiorOnly)
+        {
+            var m = Welded();
+            return MeshOps.NakedLoops(m).Select(l => (Curve)new PolylineCurve(l.Concat(new[] { l[0] }).Select(i => m.Vertices.P[i]))).ToArray();
+        }
+
+        /// <summary>Plain: no result (the real fillet can fail).</summary>
+        public static Brep[] CreateFilletEdges(Brep brep, IEnumerable<int> edgeIndices, IEnumerable<double> startRadii, IEnumerable<double> endRadii,
+            BlendType blendType, RailType railType, double tolerance) => null;
+
+        /// <summary>Plain: the first Brep unchanged.</summary>
+        public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => new[] { firstBrep.DuplicateBrep() };
+
+        /// <summary>Plain: the first set unchanged.</summary>
+        public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) =>
+            firstSet.Select(b => b.DuplicateBrep()).ToArray();
+
+        /// <summary>The Coons patch of four curves that meet end to end (in any order and direction), on a 24 x 24 grid.</summary>
+        public static Brep CreateEdgeSurface(IEnumerable<Curve> curves)
+        {
+            var pool = curves.Where(c => c != null).Select(c => c.DuplicateCurve()).ToList();
+            if (pool.Count != 4) return null;
+            var loop = new List<Curve> { pool[0] }; pool.RemoveAt(0);
+            while (pool.Count > 0)
+            {
+                var end = loop[loop.Count - 1].PointAtEnd;
+                var next = pool.OrderBy(c => Math.Min(c.PointAtStart.DistanceTo(end), c.PointAtEnd.DistanceTo(end))).First();
+                if (next.PointAtEnd.DistanceTo(end) < next.PointAtStart.DistanceTo(end)) next = new PolylineCurve(next.ToPoints().AsEnumerable().Reverse());
+                loop.Add(next); pool.Remove(pool.First(c => c.PointAtStart == next.PointAtStart || c.PointAtStart == next.PointAtEnd));
+            }
+            Point3d At(Curve c, double f) => c.PointAtNormalizedLength(f);
+            Point3d c0(double u) => At(loop[0], u);
+            Point3d c1(double v) => At(loop[1], v);
+            Point3d c2(double u) => At(loop[2], 1 - u);
+            Point3d c3(double v) => At(loop[3], 1 - v);
+            Point3d p00 = c0(0), p10 = c0(1), p01 = c2(0), p11 = c2(1);
+            const int n = 24;
+            var net = new Point3d[n + 1, n + 1];
+            for (int i = 0; i <= n; i++)
+                for (int j = 0; j <= n; j++)
+                {
+                    double u = i / (double)n, v = j / (double)n;
+                    net[i, j] = Point3d.Origin + (c0(u) * (1 - v) + c2(u) * v + c3(v) * (1 - u) + c1(v) * u
+                              - (p00 * ((1 - u) * (1 - v)) + p10 * (u * (1 - v)) + p01 * ((1 - u) * v) + p11 * (u * v)));
+                }
+            return Surface.FromNet(net).ToBrep();
+        }
 
         public override GeometryBase Duplicate() => DuplicateBrep();
         public Brep DuplicateBrep()
@@ -447,6 +595,45 @@ namespace Rhino.Geometry
             brep.FaceMeshes.Add(MeshOps.Grid(Pt, nu, nv, tube, false));
             return new[] { brep };
         }
+
+        /// <summary>Nothing to compact: the stand-in keeps no unused parts.</summary>
+        public bool Compact() => true;
+        public double GetArea() => AreaMassProperties.Compute(this)?.Area ?? 0;
+
+        /// <summary>The distinct ends of the edges.</summary>
+        public IList<BrepVertex> Vertices
+        {
+            get
+            {
+                var res = new List<BrepVertex>();
+                double tol = 1e-9 * Math.Max(1.0, GetBoundingBox(true).Diagonal.Length);
+                foreach (var e in EdgeCurves())
+                    foreach (var p in new[] { e.PointAtStart, e.PointAtEnd })
+                        if (!res.Any(v => v.Location.DistanceTo(p) <= tol)) res.Add(new BrepVertex(p));
+                return res;
+            }
+        }
+
+        public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
+
+        /// <summary>The planar face bounded by the curves (projected to the plane); a curve inside another is a hole.</summary>
+        public static Brep CreateTrimmedPlane(Plane plane, IEnumerable<Curve> curves) =>
+            CreatePlanarBreps(curves.Where(c => c != null).Select(c => Curve.ProjectToPlane(c, plane)), 1e-6)?.FirstOrDefault();
+        public static Brep CreateTrimmedPlane(Plane plane, Curve curve) => CreateTrimmedPlane(plane, new[] { curve });
+
+        /// <summary>Plain: the loft through the shapes (the rails are not followed).</summary>
+        public static Brep[] CreateFromSweep(Curve rail1, Curve rail2, IEnumerable<Curve> shapes, bool closed, double tolerance) =>
+            CreateFromLoft(shapes, Point3d.Unset, Point3d.Unset, LoftType.Normal, closed);
+
+        /// <summary>Plain: no result (null, as when the real split fails).</summary>
+        public static Brep[] CreateBooleanSplit(Brep firstBrep, Brep secondBrep, double tolerance) => null;
+
+        /// <summary>Plain: no blend (null, as when the real blend fails).</summary>
+        public static Brep[] CreateBlendSurface(BrepFace face0, BrepEdge edge0, Interval domain0, bool rev0, BlendContinuity continuity0,
+            BrepFace face1, BrepEdge edge1, Interval domain1, bool rev1, BlendContinuity continuity1) => null;
+
+        /// <summary>Plain: a split by curves gives no parts.</summary>
+        public Brep[] Split(IEnumerable<Curve> splitters, double intersectionTolerance) => new Brep[0];
     }
 
     /// <summary>Area and area centroid of a Brep's face meshes, or of a closed planar curve's polygon.</summary>

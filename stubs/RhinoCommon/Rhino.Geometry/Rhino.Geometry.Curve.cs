@@ -12,6 +12,10 @@ namespace Rhino.Geometry
 {
     public enum CurveOffsetCornerStyle { None, Sharp, Round, Smooth, Chamfer }
     public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
+    public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
+    public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
+    public enum PointContainment { Unset = 0, Inside = 1, Outside = 2, Coincident = 3 }
+    public enum Continuity { None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5 }
     public enum RegionContainment { Disjoint, MutualIntersecting, AInsideB, BInsideA }
 
     public abstract class Curve : GeometryBase
@@ -69,6 +73,60 @@ namespace Rhino.Geometry
         }
 
         public Point3d PointAtNormalizedLength(double length) => PointAt(ParameterAtLength(length * GetLength()));
+
+        public bool NormalizedLengthParameter(double s, out double t) { t = ParameterAtLength(s * GetLength()); return s >= 0 && s <= 1; }
+        public bool LengthParameter(double segmentLength, out double t) { t = ParameterAtLength(segmentLength); return segmentLength >= 0 && segmentLength <= GetLength() + 1e-9; }
+
+        /// <summary>Unit tangent by a central difference of PointAt over a small step of the domain.</summary>
+        public Vector3d TangentAt(double t)
+        {
+            double h = 1e-6 * Domain.Length, a = Math.Max(Domain.T0, t - h), b = Math.Min(Domain.T1, t + h);
+            var v = PointAt(b) - PointAt(a); v.Unitize();
+            return v;
+        }
+
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+
+        /// <summary>Curvature vector by second differences of PointAt, per unit length squared.</summary>
+        public Vector3d CurvatureAt(double t)
+        {
+            double h = 1e-3 * Domain.Length, a = Math.Max(Domain.T0, t - h), b = Math.Min(Domain.T1, t + h), m = 0.5 * (a + b);
+            Point3d pa = PointAt(a), pm = PointAt(m), pb = PointAt(b);
+            double ds = 0.5 * (pa.DistanceTo(pm) + pm.DistanceTo(pb));
+            return ds > 0 ? ((pa + pb) - 2.0 * pm) / (ds * ds) : Vector3d.Zero;
+        }
+
+        /// <summary>True when every polyline vertex lies within tolerance of the chord.</summary>
+        public bool IsLinear(double tolerance)
+        {
+            Point3d a = PointAtStart, b = PointAtEnd; var d = b - a; double l = d.Length;
+            return l > 0 && ToPoints().All(p => Vector3d.CrossProduct(p - a, d).Length / l <= tolerance);
+        }
+
+        /// <summary>The curve extended straight along its end tangent(s) by length (every style extends straight).</summary>
+        public Curve Extend(CurveEnd side, double length, CurveExtensionStyle style)
+        {
+            var p = ToPoints();
+            if (side == CurveEnd.Start || side == CurveEnd.Both) p.Insert(0, p[0] - TangentAt(Domain.T0) * length);
+            if (side == CurveEnd.End || side == CurveEnd.Both) p.Add(p[p.Count - 1] + TangentAt(Domain.T1) * length);
+            return new PolylineCurve(p);
+        }
+
+        /// <summary>The pieces between the given parameters (sorted, inside the domain).</summary>
+        public Curve[] Split(IEnumerable<double> t)
+        {
+            var cuts = new[] { Domain.T0 }.Concat(t.Where(x => x > Domain.T0 && x < Domain.T1).OrderBy(x => x)).Concat(new[] { Domain.T1 }).ToList();
+            return Enumerable.Range(0, cuts.Count - 1).Select(i => Trim(cuts[i], cuts[i + 1])).Where(c => c != null).ToArray();
+        }
+
+        public virtual bool MakeClosed(double tolerance) => IsClosed;
+
+        public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points)
+        {
+            var t = DivideByCount(segmentCount, includeEnds);
+            points = t?.Select(PointAt).ToArray();
+            return t;
+        }
 
         /// <summary>Parameters splitting the curve into segmentCount pieces of equal length.</summary>
         public double[] DivideByCount(int segmentCount, bool includeEnds)
@@ -196,6 +254,91 @@ namespace Rhino.Geometry
             }
             return result.ToArray();
         }
+
+        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
+        public double GetLength(Interval subdomain) => Trim(subdomain)?.GetLength() ?? 0;
+
+        /// <summary>The parameter at fraction s of the length of the part over subdomain.</summary>
+        public bool NormalizedLengthParameter(double s, out double t, Interval subdomain)
+        {
+            var part = Trim(subdomain); t = subdomain.T0;
+            if (part == null) return false;
+            var q = part.PointAtNormalizedLength(s);
+            return ClosestPoint(q, out t) && s >= 0 && s <= 1;
+        }
+
+        /// <summary>Degree-1 NURBS through the curve's polyline (a NurbsCurve gives a copy of itself).</summary>
+        public NurbsCurve ToNurbsCurve() => this is NurbsCurve n ? (NurbsCurve)n.Duplicate() : NurbsCurve.Create(false, 1, ToPoints());
+
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var p = ToPoints();
+            if (Plane.FitPlaneToPoints(p, out plane, out double dev) == PlaneFitResult.Failure) return false;
+            return dev <= tolerance;
+        }
+
+        public bool IsPlanar(double tolerance) => IsLinear(tolerance) || TryGetPlane(out _, tolerance);
+
+        /// <summary>The first polyline vertex in (t0, t1] where the direction turns by more than a degree (G1) or at
+        /// all (C1); false when the curve is smooth there.</summary>
+        public bool GetNextDiscontinuity(Continuity continuityType, double t0, double t1, out double t)
+        {
+            var ts = Breaks(); t = t1;
+            double limit = continuityType == Continuity.G1_continuous || continuityType == Continuity.G2_continuous ? Math.PI / 180 : 1e-9;
+            for (int i = 1; i + 1 < ts.Count; i++)
+            {
+                if (ts[i] <= t0 || ts[i] > t1) continue;
+                Vector3d a = PointAt(ts[i]) - PointAt(ts[i - 1]), b = PointAt(ts[i + 1]) - PointAt(ts[i]);
+                if (a.Length > 0 && b.Length > 0 && Vector3d.VectorAngle(a, b) > limit) { t = ts[i]; return true; }
+            }
+            return false;
+        }
+
+        /// <summary>Plain: no offset (the stand-in does not offset on surfaces).</summary>
+        public Curve[] OffsetOnSurface(Surface surface, double distance, double fittingTolerance) => null;
+
+        /// <summary>The curve's polyline pulled point by point to the face's closest points.</summary>
+        public Curve[] PullToBrepFace(BrepFace face, double tolerance) => PullToBrepFace(this, face, tolerance);
+
+        public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance)
+        {
+            if (curve == null || face == null) return new Curve[0];
+            var pts = curve.ToPoints().Select(p => face.ClosestPoint(p, out double u, out double v) ? face.PointAt(u, v) : p).ToList();
+            return new Curve[] { new PolylineCurve(pts) };
+        }
+
+        /// <summary>Plain: no projection (an empty answer, as when the curve misses the Brep).</summary>
+        public static Curve[] ProjectToBrep(Curve curve, Brep brep, Vector3d direction, double tolerance) => new Curve[0];
+
+        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.Create(false, degree, points);
+
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots, Vector3d startTangent, Vector3d endTangent) => new PolylineCurve(points);
+
+        /// <summary>A cubic Bezier from the end of one curve to the start of the other, leaving and arriving along
+        /// their tangents with handles of bulge times a third of the gap (any continuity).</summary>
+        public static Curve CreateBlendCurve(Curve curveA, Curve curveB, BlendContinuity continuity, double bulgeA, double bulgeB) =>
+            Blend(curveA.PointAtEnd, curveA.TangentAtEnd, curveB.PointAtStart, curveB.TangentAtStart, bulgeA, bulgeB);
+
+        /// <summary>As above, from curve0 at t0 to curve1 at t1 (reverse flips the direction the blend leaves or arrives).</summary>
+        public static Curve CreateBlendCurve(Curve curve0, double t0, bool reverse0, BlendContinuity continuity0, Curve curve1, double t1, bool reverse1, BlendContinuity continuity1) =>
+            Blend(curve0.PointAt(t0), curve0.TangentAt(t0) * (reverse0 ? -1 : 1), curve1.PointAt(t1), curve1.TangentAt(t1) * (reverse1 ? -1 : 1), 1, 1);
+
+        static Curve Blend(Point3d p0, Vector3d t0, Point3d p1, Vector3d t1, double bulge0, double bulge1)
+        {
+            double h = p0.DistanceTo(p1) / 3;
+            return h > 0 ? NurbsCurve.Create(false, 3, new[] { p0, p0 + t0 * (h * bulge0), p1 - t1 * (h * bulge1), p1 }) : null;
+        }
+
+        public Curve[] Split(double t) => Split(new[] { t });
+
+        /// <summary>A closed planar curve's containment of the point, by its polyline in the plane.</summary>
+        public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
+        {
+            if (!IsClosed) return PointContainment.Unset;
+            ClosestPoint(testPoint, out double t);
+            if (PointAt(t).DistanceTo(testPoint) <= tolerance) return PointContainment.Coincident;
+            return MeshOps.InPolygon(ToPoints(), plane, testPoint) ? PointContainment.Inside : PointContainment.Outside;
+        }
     }
 
     /// <summary>A polyline; vertex i sits at parameter i.</summary>
@@ -218,6 +361,15 @@ namespace Rhino.Geometry
 
         internal override List<double> Breaks() => Enumerable.Range(0, _pts.Count).Select(i => (double)i).ToList();
         public override bool Reverse() { _pts.Reverse(); return true; }
+
+        /// <summary>Moves the end onto the start when the gap is within tolerance (any gap when tolerance is 0).</summary>
+        public override bool MakeClosed(double tolerance)
+        {
+            if (IsClosed) return true;
+            if (_pts.Count < 3 || (tolerance > 0 && _pts[0].DistanceTo(_pts[_pts.Count - 1]) > tolerance)) return false;
+            _pts[_pts.Count - 1] = _pts[0];
+            return true;
+        }
         public override GeometryBase Duplicate() => new PolylineCurve(_pts);
 
         public override bool Transform(Transform xform)
@@ -231,5 +383,169 @@ namespace Rhino.Geometry
     public class LineCurve : PolylineCurve
     {
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
+        public LineCurve(Line line) : this(line.From, line.To) { }
+    }
+
+    /// <summary>A circular arc, exact: parameter = angle from the arc plane's X axis.</summary>
+    public class ArcCurve : Curve
+    {
+        Arc _arc;
+        public ArcCurve(Arc arc) { _arc = arc; }
+        public override Interval Domain => new Interval(0, _arc.Angle);
+        public override Point3d PointAt(double t) => _arc.PointAt(t);
+        internal override List<double> Breaks() => Enumerable.Range(0, 129).Select(i => _arc.Angle * i / 128.0).ToList();
+        public override GeometryBase Duplicate() => new ArcCurve(_arc);
+        public override bool Transform(Transform xform)
+        {
+            var o = _arc.Plane.Origin; o.Transform(xform);
+            Vector3d x = _arc.Plane.XAxis * _arc.Radius, y = _arc.Plane.YAxis * _arc.Radius;
+            x.Transform(xform); y.Transform(xform);
+            _arc.Center = o; _arc.Radius = x.Length; _arc.Plane = new Plane(o, x, y);
+            return true;
+        }
+    }
+
+    /// <summary>A clamped, uniform NURBS curve (unit weights) evaluated by de Boor's algorithm on [0, 1].</summary>
+    public class NurbsCurve : Curve
+    {
+        readonly List<Point3d> _cv; readonly int _degree; readonly double[] _knots;
+
+        NurbsCurve(List<Point3d> points, int degree)
+        {
+            _cv = points; _degree = Math.Max(1, Math.Min(degree, points.Count - 1));
+            int n = _cv.Count, spans = n - _degree;
+            _knots = Enumerable.Range(0, n + _degree + 1).Select(i => Math.Max(0, Math.Min(spans, i - _degree)) / (double)spans).ToArray();
+        }
+
+        public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
+        {
+            var p = points.ToList();
+            return p.Count < 2 ? null : new NurbsCurve(p, degree);
+        }
+
+        public override Interval Domain => new Interval(0, 1);
+
+        public override Point3d PointAt(double t)
+        {
+            int p = _degree, k = p;
+            t = Math.Max(0, Math.Min(1, t));
+            while (k < _cv.Count - 1 && t >= _knots[k + 1]) k++;
+            var d = Enumerable.Range(0, p + 1).Select(j => _cv[j + k - p]).ToArray();
+            for (int r = 1; r <= p; r++)
+                for (int j = p; j >= r; j--)
+                {
+                    double den = _knots[j + 1 + k - r] - _knots[j + k - p], a = den > 0 ? (t - _knots[j + k - p]) / den : 0;
+                    d[j] = d[j - 1] * (1 - a) + d[j] * a;
+                }
+            return d[p];
+        }
+
+        public override GeometryBase Duplicate() => new NurbsCurve(new List<Point3d>(_cv), _degree);
+        public override bool Reverse() { _cv.Reverse(); return true; }
+        public override bool Transform(Transform xform)
+        {
+            for (int i = 0; i < _cv.Count; i++) { var q = _cv[i]; q.Transform(xform); _cv[i] = q; }
+            return true;
+        }
+
+        public int Degree => _degree;
+        public NurbsCurvePointList Points => new NurbsCurvePointList(_cv);
+        public NurbsCurveKnotList Knots => new NurbsCurveKnotList(_knots);
+        public bool IsRational => false;
+    }
+
+    /// <summary>Curves joined end to end; segment i takes the parameters [i, i + 1].</summary>
+    public class PolyCurve : Curve
+    {
+        readonly List<Curve> _segments = new List<Curve>();
+        public PolyCurve() { }
+        public bool Append(Line line) { _segments.Add(new LineCurve(line.From, line.To)); return true; }
+        public bool Append(Curve curve) { if (curve == null) return false; _segments.Add(curve.DuplicateCurve()); return true; }
+        public int SegmentCount => _segments.Count;
+        public override Interval Domain => new Interval(0, _segments.Count);
+
+        public override Point3d PointAt(double t)
+        {
+            if (_segments.Count == 0) return Point3d.Unset;
+            int i = Math.Max(0, Math.Min(_segments.Count - 1, (int)Math.Floor(t)));
+            var d = _segments[i].Domain;
+            return _segments[i].PointAt(d.T0 + (t - i) * d.Length);
+        }
+
+        internal override List<double> Breaks()
+        {
+            var ts = new List<double>();
+            for (int i = 0; i < _segments.Count; i++)
+            {
+                var d = _segments[i].Domain;
+                ts.AddRange(_segments[i].Breaks().Select(x => i + (x - d.T0) / d.Length).Where(x => ts.Count == 0 || x > ts[ts.Count - 1]));
+            }
+            return ts;
+        }
+
+        public override GeometryBase Duplicate() { var c = new PolyCurve(); foreach (var s in _segments) c.Append(s); return c; }
+        public override bool Reverse()
+        {
+            _segments.Reverse();
+            foreach (var s in _segments) if (!s.Reverse()) return false;
+            return true;
+        }
+        public override bool Transform(Transform xform) { foreach (var s in _segments) s.Transform(xform); return true; }
+        public Curve SegmentCurve(int index) => index >= 0 && index < _segments.Count ? _segments[index] : null;
+    }
+}
+
+namespace Rhino.Geometry
+{
+    public enum BlendContinuity { Position = 0, Tangency = 1, Curvature = 2 }
+
+    public struct ControlPoint
+    {
+        public ControlPoint(Point3d pt, double weight) { Location = pt; Weight = weight; }
+        public Point3d Location { get; set; }
+        public double Weight { get; set; }
+    }
+
+    /// <summary>The control points of a NurbsCurve (unit weights).</summary>
+    public class NurbsCurvePointList
+    {
+        readonly List<Point3d> _cv;
+        internal NurbsCurvePointList(List<Point3d> cv) { _cv = cv; }
+        public int Count => _cv.Count;
+        public ControlPoint this[int index] => new ControlPoint(_cv[index], 1.0);
+        public bool SetPoint(int index, Point3d point) { _cv[index] = point; return true; }
+        /// <summary>The stand-in's curves have unit weights: the weight is not kept.</summary>
+        public bool SetPoint(int index, Point3d point, double weight) => SetPoint(index, point);
+    }
+
+    /// <summary>Rhino's knot list: the full knot vector without its first and last knot.</summary>
+    public class NurbsCurveKnotList
+    {
+        readonly double[] _k;
+        internal NurbsCurveKnotList(double[] knots) { _k = knots; }
+        public int Count => _k.Length - 2;
+        public double this[int index] => _k[index + 1];
+    }
+}
+
+namespace Rhino.Geometry
+{
+    /// <summary>A polyline: its vertices in order.</summary>
+    public class Polyline : List<Point3d>
+    {
+        public Polyline() { }
+        public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
+        public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= 1e-12;
+        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, this);
+        public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i].DistanceTo(this[i - 1]); return l; } }
+    }
+
+    /// <summary>A Bezier curve: the NURBS of degree (points - 1) on its control points.</summary>
+    public class BezierCurve
+    {
+        readonly List<Point3d> _cv;
+        public BezierCurve(IEnumerable<Point3d> controlPoints) { _cv = controlPoints.ToList(); }
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, _cv.Count - 1, _cv);
     }
 }

@@ -11,7 +11,11 @@ namespace Rhino.Geometry
         /// <summary>Moves the geometry in place; true on success.</summary>
         public abstract bool Transform(Transform xform);
         public bool Translate(Vector3d translationVector) => Transform(Rhino.Geometry.Transform.Translation(translationVector));
+        public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
         public virtual bool IsValid => true;
+        Rhino.Collections.ArchivableDictionary _user;
+        /// <summary>User data kept with the geometry (copied by Duplicate as the same dictionary).</summary>
+        public Rhino.Collections.ArchivableDictionary UserDictionary => _user ?? (_user = new Rhino.Collections.ArchivableDictionary());
     }
 
     /// <summary>A point object.</summary>
@@ -34,5 +38,51 @@ namespace Rhino.Geometry
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Point, Point);
         public override bool Transform(Transform xform) { var p = Point; p.Transform(xform); Point = p; return true; }
         public override string ToString() => Text;
+    }
+}
+
+namespace Rhino.Geometry
+{
+    /// <summary>A set of points.</summary>
+    public class PointCloud : GeometryBase
+    {
+        readonly System.Collections.Generic.List<Point> _pts;
+        public PointCloud(System.Collections.Generic.IEnumerable<Point3d> points) { _pts = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(points, p => new Point(p))); }
+        public int Count => _pts.Count;
+        public Point this[int index] => _pts[index];
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(System.Linq.Enumerable.Select(_pts, p => p.Location));
+        public override bool Transform(Transform xform) { foreach (var p in _pts) p.Transform(xform); return true; }
+    }
+
+    /// <summary>A line of text on a plane; its box is its plane's origin (the stand-in does not lay out glyphs).</summary>
+    public class TextEntity : GeometryBase
+    {
+        public string PlainText { get; set; }
+        public Plane Plane { get; set; }
+        public double TextHeight { get; set; } = 1.0;
+        public double DimensionScale { get; set; } = 1.0;
+        public Rhino.DocObjects.TextHorizontalAlignment TextHorizontalAlignment { get; set; }
+        public Rhino.DocObjects.TextVerticalAlignment TextVerticalAlignment { get; set; }
+
+        public static TextEntity Create(string text, Plane plane, Rhino.DocObjects.DimensionStyle style, bool wrapped, double rectWidth, double rotationRadians)
+        {
+            if (text == null || !plane.IsValid) return null;
+            if (rotationRadians != 0) { var p = plane; p.Transform(Rhino.Geometry.Transform.Rotation(rotationRadians, plane.ZAxis, plane.Origin)); plane = p; }
+            return new TextEntity { PlainText = text, Plane = plane, TextHeight = style?.TextHeight ?? 1.0 };
+        }
+
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Plane.Origin, Plane.Origin);
+        public override bool Transform(Transform xform) { var p = Plane; bool ok = p.Transform(xform); Plane = p; return ok; }
+        public override string ToString() => PlainText;
+    }
+
+    /// <summary>RhinoCommon calls that the plug-in writes with other parameter names than RhinoCommon's own
+    /// (GetBoundingBox(useCache:), DuplicateFace(duplicateMesh:), DuplicateNakedEdgeCurves(nakedOuter:, nakedInner:)):
+    /// the same calls under those names.</summary>
+    public static class ParameterNameForms
+    {
+        public static BoundingBox GetBoundingBox(this Curve curve, bool useCache) => curve.GetBoundingBox(true);
+        public static Brep DuplicateFace(this BrepFace face, bool duplicateMesh) => face.DuplicateFace(duplicateMesh);
+        public static Curve[] DuplicateNakedEdgeCurves(this Brep brep, bool nakedOuter, bool nakedInner) => brep.DuplicateNakedEdgeCurves(nakedOuter, nakedInner);
     }
 }

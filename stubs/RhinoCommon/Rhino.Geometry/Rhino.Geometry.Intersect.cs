@@ -14,6 +14,9 @@ namespace Rhino.Geometry.Intersect
         public double ParameterA { get; internal set; }
         public Point3d PointA { get; internal set; }
         public Point3d PointB { get; internal set; }
+        public double ParameterB { get; internal set; }
+        /// <summary>The stand-in reports crossings only.</summary>
+        public bool IsOverlap => false;
     }
 
     public class CurveIntersections : IEnumerable<IntersectionEvent>
@@ -122,7 +125,7 @@ namespace Rhino.Geometry.Intersect
                     s = aa > 0 ? Clamp((bb * t - dd) / aa) : 0;
                     Point3d pa = a[i - 1] + d1 * s, pb = b[j - 1] + d2 * t;
                     if (pa.DistanceTo(pb) <= tolerance && !ev.Any(e => e.PointA.DistanceTo(pa) <= tolerance))
-                        ev.Add(new IntersectionEvent { ParameterA = ta[i - 1] + (ta[i] - ta[i - 1]) * s, PointA = pa, PointB = pb });
+                        ev.Add(new IntersectionEvent { ParameterA = ta[i - 1] + (ta[i] - ta[i - 1]) * s, ParameterB = tb[j - 1] + (tb[j] - tb[j - 1]) * t, PointA = pa, PointB = pb });
                 }
             return new CurveIntersections(ev);
         }
@@ -149,6 +152,49 @@ namespace Rhino.Geometry.Intersect
             }
             if (curve.IsClosed && ev.Count > 1 && s[0] == 0 && ev[ev.Count - 1].ParameterA == ts[ts.Count - 1]) ev.RemoveAt(ev.Count - 1);
             return ev.Count > 0 ? new CurveIntersections(ev) : null;
+        }
+
+        /// <summary>Where the infinite line through the segment meets the plane, as the segment's parameter.</summary>
+        public static bool LinePlane(Line line, Plane plane, out double lineParameter)
+        {
+            double d = line.Direction * plane.ZAxis;
+            lineParameter = d != 0 ? -plane.DistanceTo(line.From) / d : 0;
+            return d != 0;
+        }
+
+        /// <summary>The parameters of the closest points of the two infinite lines; false when they are parallel.</summary>
+        public static bool LineLine(Line lineA, Line lineB, out double a, out double b)
+        {
+            Vector3d d1 = lineA.Direction, d2 = lineB.Direction, w = lineA.From - lineB.From;
+            double aa = d1 * d1, bb = d1 * d2, cc = d2 * d2, dd = d1 * w, ee = d2 * w, den = aa * cc - bb * bb;
+            a = b = 0;
+            if (!(Math.Abs(den) > 1e-12 * aa * cc)) return false;
+            a = (bb * ee - cc * dd) / den; b = (aa * ee - bb * dd) / den;
+            return true;
+        }
+
+        /// <summary>Plain: no intersection curves (false, as when the real call fails).</summary>
+        public static bool BrepBrep(Brep brepA, Brep brepB, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
+        {
+            intersectionCurves = new Curve[0]; intersectionPoints = new Point3d[0];
+            return false;
+        }
+
+        /// <summary>Every point of the line through each point along the direction where it crosses a Brep's faces;
+        /// indices name the point each hit came from.</summary>
+        public static Point3d[] ProjectPointsToBrepsEx(IEnumerable<Brep> breps, IEnumerable<Point3d> points, Vector3d direction, double tolerance, out int[] indices)
+        {
+            var hits = new List<Point3d>(); var idx = new List<int>(); var pts = points.ToList();
+            foreach (var b in breps.Where(x => x != null))
+                foreach (var face in b.FaceMeshes)
+                    for (int i = 0; i < pts.Count; i++)
+                        foreach (double t in MeshOps.RayHits(face, pts[i], direction))
+                        {
+                            var h = pts[i] + direction * t;
+                            if (!Enumerable.Range(0, hits.Count).Any(k => idx[k] == i && hits[k].DistanceTo(h) <= tolerance)) { hits.Add(h); idx.Add(i); }
+                        }
+            indices = idx.ToArray();
+            return hits.ToArray();
         }
     }
 }

@@ -172,11 +172,15 @@ namespace Rhino.Geometry
             }
         }
 
-        public override GeometryBase Duplicate() { var m = new Mesh(); m.Append(this); return m; }
+        /// <summary>For a mesh made as a grid: its vertices by (i, j), which a face's surface evaluates bilinearly.</summary>
+        internal Point3d[,] Net;
+
+        public override GeometryBase Duplicate() { var m = new Mesh(); m.Append(this); m.Net = (Point3d[,])Net?.Clone(); return m; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.P);
         public override bool Transform(Transform xform)
         {
             for (int i = 0; i < Vertices.P.Count; i++) { var p = Vertices.P[i]; p.Transform(xform); Vertices.P[i] = p; }
+            if (Net != null) for (int i = 0; i < Net.GetLength(0); i++) for (int j = 0; j < Net.GetLength(1); j++) Net[i, j] = xform * Net[i, j];
             return true;
         }
     }
@@ -345,6 +349,8 @@ namespace Rhino.Geometry
             for (int j = 0; j <= nv; j++)
                 for (int i = 0; i < cols; i++) m.Vertices.Add(pt(i, j));
             int V(int i, int j) => j * cols + (i % cols);
+            m.Net = new Point3d[nu + 1, nv + 1];
+            for (int j = 0; j <= nv; j++) for (int i = 0; i <= nu; i++) m.Net[i, j] = m.Vertices.P[V(i, j)];
             for (int j = 0; j < nv; j++)
                 for (int i = 0; i < nu; i++)
                 {

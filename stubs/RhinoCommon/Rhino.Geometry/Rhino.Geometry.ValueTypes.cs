@@ -1,8 +1,10 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
-// 4x4 transforms incl. planar projection, intervals, bounding boxes, boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
+// 4x4 transforms incl. planar projection and mirror, intervals, bounding boxes, boxes, lines, arcs; plane fitting by
+// least squares). Plain, real math; ToString formats like Rhino ("x,y,z").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace Rhino.Geometry
 {
@@ -46,6 +48,7 @@ namespace Rhino.Geometry
         public override bool Equals(object obj) => obj is Point3d p && this == p;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         public override string ToString() => Fmt.Xyz(X, Y, Z);
+        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
     }
 
     public struct Point3f
@@ -73,6 +76,21 @@ namespace Rhino.Geometry
         public static Vector3d Unset => new Vector3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
+        public bool IsValid => !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z) && Math.Abs(X) < 1e300 && Math.Abs(Y) < 1e300 && Math.Abs(Z) < 1e300;
+
+        /// <summary>Applies the linear part of the transform (no translation).</summary>
+        public void Transform(Transform transformation)
+        {
+            var t = transformation; double x = X, y = Y, z = Z;
+            X = t.M00 * x + t.M01 * y + t.M02 * z; Y = t.M10 * x + t.M11 * y + t.M12 * z; Z = t.M20 * x + t.M21 * y + t.M22 * z;
+        }
+
+        public bool Rotate(double angleRadians, Vector3d rotationAxis)
+        {
+            Transform(Rhino.Geometry.Transform.Rotation(angleRadians, rotationAxis, Point3d.Origin));
+            return true;
+        }
+
         /// <summary>Scales to length 1; false (unchanged) for a zero vector.</summary>
         public bool Unitize()
         {
@@ -99,6 +117,13 @@ namespace Rhino.Geometry
         public static double VectorAngle(Vector3d a, Vector3d b) =>
             Math.Acos(Math.Max(-1.0, Math.Min(1.0, a * b / (a.Length * b.Length))));
         public override string ToString() => Fmt.Xyz(X, Y, Z);
+
+        public bool IsTiny() => Math.Abs(X) <= 1e-12 && Math.Abs(Y) <= 1e-12 && Math.Abs(Z) <= 1e-12;
+        public bool IsZero => X == 0 && Y == 0 && Z == 0;
+        public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector3d v && this == v;
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
     }
 
     public struct Plane
@@ -139,11 +164,54 @@ namespace Rhino.Geometry
         public bool IsValid => Origin.IsValid && Math.Abs(ZAxis.Length - 1.0) < 1e-9;
         public static Plane Unset => new Plane { Origin = Point3d.Unset };
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
+        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
+
+        /// <summary>Least-squares plane through the points (normal: the covariance's least eigenvector, by power
+        /// iteration on the shifted matrix); maximumDeviation is the farthest point's distance.</summary>
+        public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane, out double maximumDeviation)
+        {
+            var p = points.ToList(); plane = Unset; maximumDeviation = 0;
+            if (p.Count < 3) return PlaneFitResult.Failure;
+            var c = new Point3d(p.Average(q => q.X), p.Average(q => q.Y), p.Average(q => q.Z));
+            var m = new double[3, 3];
+            foreach (var q in p) { var d = new[] { q.X - c.X, q.Y - c.Y, q.Z - c.Z }; for (int i = 0; i < 3; i++) for (int j = 0; j < 3; j++) m[i, j] += d[i] * d[j]; }
+            double shift = m[0, 0] + m[1, 1] + m[2, 2];
+            var n = new Vector3d(0.577, 0.578, 0.579);
+            for (int k = 0; k < 200; k++)
+            {
+                var v = new Vector3d(shift * n.X - (m[0, 0] * n.X + m[0, 1] * n.Y + m[0, 2] * n.Z), shift * n.Y - (m[1, 0] * n.X + m[1, 1] * n.Y + m[1, 2] * n.Z),
+                                     shift * n.Z - (m[2, 0] * n.X + m[2, 1] * n.Y + m[2, 2] * n.Z));
+                if (!v.Unitize()) return PlaneFitResult.Failure;
+                n = v;
+            }
+            plane = new Plane(c, n);
+            var pl = plane;
+            maximumDeviation = p.Max(q => Math.Abs(pl.DistanceTo(q)));
+            return PlaneFitResult.Success;
+        }
 
         /// <summary>Signed distance from the plane (positive on the normal's side).</summary>
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
         public override string ToString() =>
             "Origin=" + Origin + " XAxis=" + XAxis + ", YAxis=" + YAxis + ", ZAxis=" + ZAxis;
+
+        public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
+        public bool ClosestParameter(Point3d testPoint, out double s, out double t)
+        {
+            s = (testPoint - Origin) * XAxis; t = (testPoint - Origin) * YAxis;
+            return true;
+        }
+
+        /// <summary>Moves the plane in place: its origin as a point, its axes as the images of origin + axis.</summary>
+        public bool Transform(Transform xform)
+        {
+            Point3d o = Origin, x = Origin + XAxis, y = Origin + YAxis;
+            o.Transform(xform); x.Transform(xform); y.Transform(xform);
+            this = new Plane(o, x - o, y - o);
+            return IsValid;
+        }
+
+        public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane) => FitPlaneToPoints(points, out plane, out _);
     }
 
     public struct Transform
@@ -213,6 +281,30 @@ namespace Rhino.Geometry
             };
         }
 
+        /// <summary>Reflection in the plane.</summary>
+        public static Transform Mirror(Plane mirrorPlane)
+        {
+            Vector3d n = mirrorPlane.ZAxis; double d = new Vector3d(mirrorPlane.Origin) * n;
+            return new Transform
+            {
+                M00 = 1 - 2 * n.X * n.X, M01 = -2 * n.X * n.Y, M02 = -2 * n.X * n.Z, M03 = 2 * d * n.X,
+                M10 = -2 * n.Y * n.X, M11 = 1 - 2 * n.Y * n.Y, M12 = -2 * n.Y * n.Z, M13 = 2 * d * n.Y,
+                M20 = -2 * n.Z * n.X, M21 = -2 * n.Z * n.Y, M22 = 1 - 2 * n.Z * n.Z, M23 = 2 * d * n.Z, M33 = 1,
+            };
+        }
+
+        /// <summary>Scales by x, y, z along the plane's axes about its origin.</summary>
+        public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor)
+        {
+            var s = Identity; s.M00 = xScaleFactor; s.M11 = yScaleFactor; s.M22 = zScaleFactor;
+            return PlaneToPlane(Plane.WorldXY, plane) * s * PlaneToPlane(plane, Plane.WorldXY);
+        }
+
+        public static bool operator ==(Transform a, Transform b) { for (int i = 0; i < 16; i++) if (a[i / 4, i % 4] != b[i / 4, i % 4]) return false; return true; }
+        public static bool operator !=(Transform a, Transform b) => !(a == b);
+        public override bool Equals(object obj) => obj is Transform t && this == t;
+        public override int GetHashCode() => M03.GetHashCode() ^ M13.GetHashCode() ^ M23.GetHashCode() ^ M00.GetHashCode();
+
         /// <summary>Uniform scale about anchor.</summary>
         public static Transform Scale(Point3d anchor, double scaleFactor)
         {
@@ -264,6 +356,12 @@ namespace Rhino.Geometry
                 parts[r] = "R" + r + "=(" + Fmt.N(this[r, 0]) + "," + Fmt.N(this[r, 1]) + "," + Fmt.N(this[r, 2]) + "," + Fmt.N(this[r, 3]) + ")";
             return string.Join(", ", parts);
         }
+
+        /// <summary>Every entry RhinoMath's unset value.</summary>
+        public static Transform Unset
+        {
+            get { var t = new Transform(); for (int i = 0; i < 16; i++) t[i / 4, i % 4] = -1.23432101234321e+308; return t; }
+        }
     }
 
     public struct Interval
@@ -272,9 +370,14 @@ namespace Rhino.Geometry
         public double T0 { get; set; }
         public double T1 { get; set; }
         public double Mid => 0.5 * (T0 + T1);
+        public double Min => Math.Min(T0, T1);
+        public double Max => Math.Max(T0, T1);
         public double Length => T1 - T0;
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
         public override string ToString() => Fmt.N(T0) + "," + Fmt.N(T1);
+
+        public static Interval Unset => new Interval(-1.23432101234321e+308, -1.23432101234321e+308);
+        public bool IsIncreasing => T0 < T1;
     }
 
     public struct BoundingBox
@@ -304,7 +407,17 @@ namespace Rhino.Geometry
             Union(other.Min); Union(other.Max);
         }
         public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
+        public void Inflate(double amount) { var d = new Vector3d(amount, amount, amount); Min -= d; Max += d; }
+        public bool Contains(Point3d point) =>
+            point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
         public override string ToString() => Min + " - " + Max;
+
+        public double Volume => IsValid ? Diagonal.X * Diagonal.Y * Diagonal.Z : 0;
+        public Point3d[] GetCorners() => IsValid ? new[]
+        {
+            new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
+            new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
+        } : null;
     }
 
     static class Fmt
@@ -329,5 +442,60 @@ namespace Rhino.Geometry
             b?.Transform(Transform.PlaneToPlane(Plane.WorldXY, Plane));
             return b;
         }
+    }
+
+    public enum PlaneFitResult { Success = 0, Inconclusive = 1, Failure = -1 }
+
+    /// <summary>A straight segment.</summary>
+    public struct Line
+    {
+        public Line(Point3d from, Point3d to) { From = from; To = to; }
+        public Point3d From { get; set; }
+        public Point3d To { get; set; }
+        public double Length => From.DistanceTo(To);
+
+        public Line(Point3d start, Vector3d span) : this(start, start + span) { }
+        public Vector3d Direction => To - From;
+        public Point3d PointAt(double t) => From + (To - From) * t;
+    }
+
+    /// <summary>A circular arc: centre, radius, the plane it turns in (from its X axis towards its Y axis) and the
+    /// swept angle.</summary>
+    public struct Arc
+    {
+        /// <summary>The arc from startPoint, leaving along tangentAtStart, to endPoint.</summary>
+        public Arc(Point3d startPoint, Vector3d tangentAtStart, Point3d endPoint)
+        {
+            Vector3d chord = endPoint - startPoint, t = tangentAtStart; t.Unitize();
+            Vector3d n = Vector3d.CrossProduct(t, chord);
+            Vector3d toCentre = Vector3d.CrossProduct(n, t); toCentre.Unitize();
+            double r = chord * chord / (2 * (chord * toCentre));
+            Center = startPoint + toCentre * r; Radius = Math.Abs(r);
+            Vector3d x = startPoint - Center, y = t; x.Unitize();
+            Plane = new Plane(Center, x, y);
+            Vector3d e = endPoint - Center;
+            double a = Math.Atan2(e * Plane.YAxis, e * Plane.XAxis);
+            Angle = a < 0 ? a + 2 * Math.PI : a;
+        }
+        public Point3d Center { get; set; }
+        public double Radius { get; set; }
+        public Plane Plane { get; set; }
+        public double Angle { get; set; }
+        public Point3d PointAt(double angle) => Center + Plane.XAxis * (Radius * Math.Cos(angle)) + Plane.YAxis * (Radius * Math.Sin(angle));
+
+        /// <summary>The arc from pointA through pointB to pointC.</summary>
+        public Arc(Point3d pointA, Point3d pointB, Point3d pointC)
+        {
+            Vector3d ab = pointB - pointA, ac = pointC - pointA, n = Vector3d.CrossProduct(ab, ac);
+            double n2 = n * n;
+            Center = n2 > 0 ? pointA + (Vector3d.CrossProduct(n, ab) * (ac * ac) + Vector3d.CrossProduct(ac, n) * (ab * ab)) / (2 * n2) : Point3d.Unset;
+            Radius = n2 > 0 ? Center.DistanceTo(pointA) : 0;
+            Vector3d x = pointA - Center; x.Unitize();
+            Plane = n2 > 0 ? new Plane(Center, x, Vector3d.CrossProduct(n, x)) : Plane.Unset;
+            Vector3d e = pointC - Center;
+            double a = n2 > 0 ? Math.Atan2(e * Plane.YAxis, e * Plane.XAxis) : 0;
+            Angle = a < 0 ? a + 2 * Math.PI : a;
+        }
+        public bool IsValid => Radius > 0 && Angle > 0 && Center.IsValid;
     }
 }

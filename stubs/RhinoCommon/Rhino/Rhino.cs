@@ -44,6 +44,7 @@ namespace Rhino
 
         static double Metres(UnitSystem u) =>
             u == UnitSystem.Millimeters ? 0.001 : u == UnitSystem.Centimeters ? 0.01 : u == UnitSystem.Inches ? 0.0254 : u == UnitSystem.Feet ? 0.3048 : 1.0;
+        public const double ZeroTolerance = 2.3283064365386963e-10;
     }
 
     public class RhinoDoc
@@ -65,11 +66,17 @@ namespace Rhino
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
 
         private RhinoDoc() { Objects = new ObjectTable(this); }
+        public Rhino.DocObjects.Tables.StringTable Strings { get; } = new Rhino.DocObjects.Tables.StringTable();
+        public Rhino.DocObjects.Tables.DimStyleTable DimStyles { get; } = new Rhino.DocObjects.Tables.DimStyleTable();
     }
 }
 
 namespace Rhino.DocObjects
 {
+    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
+    public enum TextHorizontalAlignment { Left = 0, Center = 1, Right = 2, Auto = 3 }
+    public enum TextVerticalAlignment { Top = 0, MiddleOfTop = 1, BottomOfTop = 2, Middle = 3, MiddleOfBottom = 4, Bottom = 5, BottomOfBoundingBox = 6 }
+
     public class ObjectAttributes
     {
         internal readonly Dictionary<string, string> UserStrings = new Dictionary<string, string>();
@@ -78,12 +85,27 @@ namespace Rhino.DocObjects
         public int LayerIndex { get; set; }
         public int WireDensity { get; set; } = 1;
         public bool SetUserString(string key, string value) { UserStrings[key] = value; return true; }
+        public ObjectColorSource ColorSource { get; set; }
+        public System.Drawing.Color ObjectColor { get; set; }
     }
 
     public class Layer
     {
         public string Name { get; set; }
         public int Index { get; internal set; }
+        public Guid Id { get; internal set; } = Guid.NewGuid();
+        public Guid ParentLayerId { get; set; }
+        public bool IsDeleted { get; internal set; }
+        public System.Drawing.Color Color { get; set; } = System.Drawing.Color.Black;
+        public System.Drawing.Color PlotColor { get; set; } = System.Drawing.Color.Black;
+        public Rhino.Collections.ArchivableDictionary UserDictionary { get; } = new Rhino.Collections.ArchivableDictionary();
+    }
+
+    /// <summary>Text and dimension settings; the stand-in keeps the text height.</summary>
+    public class DimensionStyle
+    {
+        public string Name { get; set; } = "Default";
+        public double TextHeight { get; set; } = 1.0;
     }
 
     public class RhinoObject
@@ -98,6 +120,7 @@ namespace Rhino.DocObjects
         public RhinoDoc Document { get; }
         public GeometryBase Geometry { get; }
         public ObjectAttributes Attributes { get; }
+        public string Name => Attributes.Name;
     }
 }
 
@@ -123,9 +146,12 @@ namespace Rhino.DocObjects.Tables
 
         public IEnumerator<RhinoObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public Guid AddBrep(Brep brep, ObjectAttributes attributes) => brep == null ? Guid.Empty : Add(brep, attributes);
+        public Guid AddCurve(Curve curve, ObjectAttributes attributes) => curve == null ? Guid.Empty : Add(curve, attributes);
+        public bool Delete(Guid objectId, bool quiet) => _objects.RemoveAll(o => o.Id == objectId) > 0;
     }
 
-    public class LayerTable
+    public class LayerTable : IEnumerable<Layer>
     {
         private readonly List<Layer> _layers = new List<Layer> { new Layer { Name = "Default" } };
 
@@ -133,6 +159,80 @@ namespace Rhino.DocObjects.Tables
 
         /// <summary>The layer with this name (any case); null when there is none.</summary>
         public Layer FindName(string layerName) => _layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
+
+        public int Count => _layers.Count;
+        public Layer this[int index] => _layers[index];
+
+        /// <summary>Adds a copy of the layer; its index, or -1 when the name is taken under the same parent.</summary>
+        public int Add(Layer layer)
+        {
+            if (layer == null || string.IsNullOrWhiteSpace(layer.Name)) return -1;
+            if (_layers.Any(l => !l.IsDeleted && l.ParentLayerId == layer.ParentLayerId && string.Equals(l.Name, layer.Name, StringComparison.OrdinalIgnoreCase))) return -1;
+            layer.Index = _layers.Count;
+            _layers.Add(layer);
+            return layer.Index;
+        }
+
+        public bool Modify(Layer newSettings, int layerIndex, bool quiet)
+        {
+            if (newSettings == null || layerIndex < 0 || layerIndex >= _layers.Count) return false;
+            newSettings.Index = layerIndex; _layers[layerIndex] = newSettings;
+            return true;
+        }
+
+        /// <summary>The layer whose "Parent::Child" path matches (any case); notFoundReturnValue when none does.</summary>
+        public int FindByFullPath(string layerPath, int notFoundReturnValue)
+        {
+            var hit = _layers.FirstOrDefault(l => !l.IsDeleted && string.Equals(FullPath(l), layerPath, StringComparison.OrdinalIgnoreCase));
+            return hit?.Index ?? notFoundReturnValue;
+        }
+
+        internal string FullPath(Layer l)
+        {
+            var parent = l.ParentLayerId == Guid.Empty ? null : _layers.FirstOrDefault(p => p.Id == l.ParentLayerId);
+            return parent == null ? l.Name : FullPath(parent) + "::" + l.Name;
+        }
+
+        public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    /// <summary>The document's text entries by section and key.</summary>
+    public class StringTable
+    {
+        readonly Dictionary<string, string> _values = new Dictionary<string, string>();
+        public string SetString(string section, string entry, string value)
+        {
+            _values.TryGetValue(section + "\\" + entry, out string old);
+            _values[section + "\\" + entry] = value;
+            return old;
+        }
+        public string GetValue(string section, string entry) => _values.TryGetValue(section + "\\" + entry, out string v) ? v : null;
+    }
+
+    public class DimStyleTable
+    {
+        public DimensionStyle Current { get; } = new DimensionStyle();
+    }
+}
+
+namespace Rhino.Collections
+{
+    /// <summary>Named values kept with geometry or a layer.</summary>
+    public class ArchivableDictionary
+    {
+        readonly Dictionary<string, object> _d = new Dictionary<string, object>();
+        public int Count => _d.Count;
+        public bool ContainsKey(string key) => _d.ContainsKey(key);
+        public bool Set(string key, string val) { _d[key] = val; return true; }
+        public bool Set(string key, double val) { _d[key] = val; return true; }
+        public bool Set(string key, int val) { _d[key] = val; return true; }
+        public bool Set(string key, bool val) { _d[key] = val; return true; }
+        public string GetString(string key) => _d.TryGetValue(key, out object v) ? v as string : null;
+        public bool TryGetString(string key, out string value) { value = GetString(key); return value != null; }
     }
 }
 
@@ -163,4 +263,30 @@ namespace Rhino.UI
         /// <summary>A blank bitmap of the asked size (the stand-in does not rasterise SVG).</summary>
         public static System.Drawing.Bitmap BitmapFromSvg(string svg, int width, int height) => new System.Drawing.Bitmap(width, height);
     }
+}
+
+namespace Rhino.Runtime
+{
+    public static class HostUtils
+    {
+        public static bool RunningOnWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+    }
+}
+
+namespace Rhino.Input
+{
+    /// <summary>What an interactive get answered.</summary>
+    public enum GetResult { NoResult, Cancel, Nothing, Option, Number, Point, Object, String }
+}
+
+namespace Rhino.Input.Custom
+{
+    /// <summary>Asks for document objects (its members come with their callers).</summary>
+    public class GetObject { }
+}
+
+namespace Rhino.Display
+{
+    /// <summary>A viewport window (its members come with their callers).</summary>
+    public class RhinoView { }
 }

@@ -4,13 +4,6 @@ using RalvoNix.Common.Json;
 
 namespace RalvoNix.HullFairing;
 
-public enum HullParamTarget
-{
-    Planing,
-    Displacement,
-    Both
-}
-
 /// <summary>
 /// Canonical keys shared between the JSON contract and GH component inputs.
 /// Aliases map human-readable GH labels to the same canonical key before classification.
