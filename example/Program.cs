@@ -171,11 +171,18 @@ namespace RalvoNix.Example
                 }).ToList();
                 return Brep.CreateFromLoft(sections, Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0].CapPlanarHoles(0.001);
             }
-            throw new ArgumentException($"object {o["name"]}: needs point, curve, box or loft");
+            if (o["surface"] != null) // open sections lofted, not capped
+                return Brep.CreateFromLoft(o["surface"].Select(s => (Curve)new PolylineCurve(s.Select(ToPoint))), Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0];
+            throw new ArgumentException($"object {o["name"]}: needs point, curve, box, loft or surface");
         }
 
         private static void SetInput(IGH_Param param, JToken value, Dictionary<string, GH_DocumentObject> byId, Dictionary<string, RhinoObject> named)
         {
+            if (value is JArray wires && wires.Count > 0 && wires.All(w => w.Type == JTokenType.String && ((string)w).StartsWith("=")))
+            {
+                foreach (var w in wires) SetInput(param, w, byId, named); // several wires into one input
+                return;
+            }
             if (value.Type == JTokenType.String && ((string)value).StartsWith("="))
             {
                 string wire = ((string)value).Substring(1);

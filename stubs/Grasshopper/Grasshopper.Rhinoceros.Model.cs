@@ -17,6 +17,8 @@ namespace Grasshopper.Rhinoceros.Model
             Attributes = attributes ?? new ObjectAttributes();
         }
 
+        public ModelObject() : this(null, null, null) { }
+
         public RhinoDoc Document { get; }
         public ObjectAttributes Attributes { get; }
         public Guid Id => Attributes.ObjectId;
