@@ -1,4 +1,5 @@
-// Stand-in for Grasshopper's data trees: paths and structures of goo, branch by branch in insertion order.
+// Stand-in for Grasshopper's data trees: paths and structures of goo, branch by branch in insertion order (AllData
+// walks every branch).
 using System;
 using System.Collections;
 using System.Collections.Generic;

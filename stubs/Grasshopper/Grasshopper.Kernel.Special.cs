@@ -1,4 +1,5 @@
-// Stand-in for Grasshopper's special input objects (value list, slider, panel, toggle): each outputs its own state.
+// Stand-in for Grasshopper's special input objects (value list, slider, panel, toggle, dial knob): each outputs its own
+// state; a slider's bar shows its value.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

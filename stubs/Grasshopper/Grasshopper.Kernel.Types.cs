@@ -1,4 +1,5 @@
-// Stand-in for Grasshopper's goo types: wrappers around values with Grasshopper's casts as far as RalvoNix relies on them.
+// Stand-in for Grasshopper's goo types: wrappers around values with Grasshopper's casts as far as RalvoNix relies on them;
+// point, curve and Brep goo are geometric goo (a reference id, empty unless set).
 using System;
 using System.Drawing;
 using System.Globalization;

@@ -14,6 +14,9 @@
 // whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference answers plainly (the first
 // Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges are the chains of mesh
 // edges shared by one pair of faces (or naked on one face); naked-edge curves are the welded mesh's naked loops.
+// Vertices are the edges' distinct ends; a face has one (outer) loop without parameter-space trims. A sweep is the
+// loft through its shapes; a trimmed plane is the planar face of the curves projected to the plane. BrepFace.Split,
+// CreateBooleanSplit and CreateBlendSurface give no result and a split by curves gives no parts, as the real calls can fail.
 using System;
 using System.Collections;
 using System.Collections.Generic;

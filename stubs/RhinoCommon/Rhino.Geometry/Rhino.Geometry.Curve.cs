@@ -3,7 +3,10 @@
 // each segment moved sideways in the plane, neighbours meeting at their mitre), planar containment and join work on
 // the curve's polyline: the vertices of a polyline, or a fine sample of PointAt for any other curve. Join chains curves
 // whose ends meet within the tolerance. An interpolated curve is the polyline through its points (no spline is
-// fitted) and Rebuild answers the curve unchanged.
+// fitted) and Rebuild answers the curve unchanged. A control-point curve, a Bezier and a blend curve (a cubic Bezier
+// along the end tangents) are NurbsCurves; ToNurbsCurve of any other curve is the degree-1 NURBS on its polyline; a
+// curve pulled to a face is its polyline moved to the face's closest points. OffsetOnSurface and ProjectToBrep give no
+// result, as the real calls can fail. A Polyline is its list of vertices.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,7 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: GeometryBase, the root of every document geometry
-// (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box and in-place transform; plus the Point and TextDot objects.
+// (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box, in-place transform and a user dictionary; plus the
+// Point, TextDot, PointCloud and TextEntity objects (a text's box is its plane's origin: no glyphs are laid out), and
+// the same calls under the parameter names some callers use besides RhinoCommon's own.
 namespace Rhino.Geometry
 {
     public abstract class GeometryBase

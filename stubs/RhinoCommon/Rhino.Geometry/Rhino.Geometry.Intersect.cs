@@ -1,7 +1,8 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry.Intersect: Brep/plane sections (every face-mesh
 // triangle cut by the plane, the segments chained into PolylineCurves), curve/plane crossings, curve/curve crossings
 // (segments coming within the tolerance) and curve/Brep points (segments through the face meshes' triangles), all on
-// the curves' polylines (exact for a PolylineCurve); overlaps are not reported.
+// the curves' polylines (exact for a PolylineCurve); overlaps are not reported. Line/plane and line/line are exact;
+// points are projected onto Breps by ray hits on their face meshes; Brep/Brep intersection gives no curves (false).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -3,7 +3,8 @@
 // the curve(s); Extrusion.Create runs along the planar curve's normal and caps with CapPlanarHoles. A surface's (u, v)
 // runs over the grid its face mesh was made on (i, j; bilinear between), or over the bounding rectangle of a planar
 // face in its plane; iso-curves, trims, transposes, reversals and straight extensions work on that grid. An edge
-// surface is the Coons patch of its four edges.
+// surface is the Coons patch of its four edges. Closest point is the nearest of the surface sampled at an eighth of a
+// grid step, the normal is by differences of PointAt, and SetDomain leaves the grid's domain (false).
 using System;
 using System.Linq;
 

@@ -1,6 +1,8 @@
 // Stand-in for RhinoCommon's application and document: in-memory object and layer tables (one "Default" layer),
 // model units (millimetres) and tolerance, unit scales, the console for RhinoApp.WriteLine and an Idle event that the
-// host raises.
+// host raises. Layers can be added (unique name under their parent), modified, found by "Parent::Child" path and
+// carry a user dictionary; the document keeps its text entries and one dimension style; HostUtils tells the OS.
+// GetObject and RhinoView are named only (their members come with their callers).
 using System;
 using System.Collections;
 using System.Collections.Generic;
