@@ -1,4 +1,5 @@
-// Stand-in for Grasshopper's data trees: paths and structures of goo, branch by branch in insertion order.
+// Stand-in for Grasshopper's data trees: paths and structures of goo, branch by branch in insertion order (AllData
+// walks every branch).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -29,6 +30,8 @@ namespace Grasshopper.Kernel.Data
         int DataCount { get; }
         bool IsEmpty { get; }
         void Clear();
+        /// <summary>Every item of every branch, in path order (nulls left out when skipNulls).</summary>
+        IEnumerable<IGH_Goo> AllData(bool skipNulls);
     }
 
     public class GH_Structure<T> : IGH_Structure, Kernel.IGH_DataTree where T : IGH_Goo
@@ -55,7 +58,6 @@ namespace Grasshopper.Kernel.Data
         public List<T> get_DataList(GH_Path path) => _branches.TryGetValue(path, out var list) ? list : null;
         public IList get_Branch(GH_Path path) => get_DataList(path);
         public bool PathExists(GH_Path path) => _branches.ContainsKey(path);
-        public IEnumerable<T> AllData(bool skipNulls) => _paths.SelectMany(p => _branches[p]).Where(x => !skipNulls || x != null);
         IEnumerable Kernel.IGH_DataTree.Branch(GH_Path path) => get_DataList(path);
 
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
@@ -66,6 +68,9 @@ namespace Grasshopper.Kernel.Data
             _paths.Clear();
             _branches.Clear();
         }
+
+        public IEnumerable<IGH_Goo> AllData(bool skipNulls) =>
+            _paths.SelectMany(p => _branches[p]).Where(x => !skipNulls || x != null).Cast<IGH_Goo>();
     }
 }
 

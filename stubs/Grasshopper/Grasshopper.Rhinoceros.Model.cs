@@ -1,5 +1,7 @@
-// Stand-in for Grasshopper's ModelObject: a document object (its document, attributes, id and name, layer, geometry) as goo.
+// Stand-in for Grasshopper's ModelObject: a document object (its document, attributes, id and name, layer, geometry) as
+// goo, the layer it refers to, and the parameter that carries model objects.
 using System;
+using System.Linq;
 using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.DocObjects;
@@ -15,29 +17,47 @@ namespace Grasshopper.Rhinoceros.Model
             Attributes = attributes ?? new ObjectAttributes();
         }
 
+        public ModelObject() : this(null, null, null) { }
+
         public RhinoDoc Document { get; }
         public ObjectAttributes Attributes { get; }
         public Guid Id => Attributes.ObjectId;
         public string Name => Attributes.Name;
         public GeometryBase Geometry => m_value;
 
-        /// <summary>The object's layer in its document (null when the document has no layer at that index).</summary>
-        public ModelLayer Layer => Document?.Layers.FindIndex(Attributes.LayerIndex) is Layer l ? new ModelLayer(l) : null;
         public override string TypeName => "Model Object";
         public override string ToString() => $"{Attributes.Name} ({m_value?.GetType().Name})";
+        /// <summary>The layer the object sits on; null without a document.</summary>
+        public ModelLayer Layer => Document == null || Attributes.LayerIndex < 0 || Attributes.LayerIndex >= Document.Layers.Count ? null : new ModelLayer(Document, Attributes.LayerIndex);
     }
+}
 
-    /// <summary>A reference to a document layer: its name and full path, and a cast to the layer itself.</summary>
+namespace Grasshopper.Rhinoceros.Model
+{
+    /// <summary>A document layer as a model object refers to it.</summary>
     public class ModelLayer
     {
-        readonly Layer _layer;
-        internal ModelLayer(Layer layer) { _layer = layer; }
-        public string Name => _layer.Name;
-        public string Path => _layer.FullPath;
+        readonly RhinoDoc _doc; readonly int _index;
+        internal ModelLayer(RhinoDoc doc, int index) { _doc = doc; _index = index; }
+        public string Name => _doc.Layers[_index].Name;
+        public string Path => FullPath(_doc.Layers[_index]);
+        string FullPath(Layer l) { var p = _doc.Layers.FirstOrDefault(x => x.Id == l.ParentLayerId); return p == null ? l.Name : FullPath(p) + "::" + l.Name; }
+
         public bool CastTo<T>(out T target)
         {
-            if (_layer is T t) { target = t; return true; }
-            target = default(T); return false;
+            target = default(T);
+            if (!(_doc.Layers[_index] is T layer)) return false;
+            target = layer; return true;
         }
+    }
+}
+
+namespace Grasshopper.Rhinoceros.Model.Params
+{
+    /// <summary>A parameter carrying model objects.</summary>
+    public class Param_ModelObject : Grasshopper.Kernel.GH_Param<ModelObject>
+    {
+        public Param_ModelObject() : base("Model Object", "Obj", "Model objects", "Rhino", "Model", Grasshopper.Kernel.GH_ParamAccess.item) { }
+        public override Guid ComponentGuid => new Guid("1C8F6A35-9B5C-4C53-9A22-7B3A2E5D0F41");
     }
 }

@@ -16,6 +16,9 @@
 // Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges are the chains of mesh
 // edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30 degrees; naked-edge
 // curves are the welded mesh's naked edges chained (whatever the faces' winding).
+// Vertices are the edges' distinct ends; a face has one (outer) loop without parameter-space trims. A sweep is the
+// loft through its shapes; a trimmed plane is the planar face of the curves projected to the plane. BrepFace.Split,
+// CreateBooleanSplit and CreateBlendSurface give no result and a split by curves gives no parts, as the real calls can fail.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,6 +28,8 @@ namespace Rhino.Geometry
 {
     public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
     public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
+    public enum PointFaceRelation { Exterior = 0, Interior = 1, Boundary = 2 }
+    public enum BrepLoopType { Unknown = 0, Outer = 1, Inner = 2, Slit = 3, CurveOnSurface = 4, PointOnSurface = 5 }
     public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
     public enum BlendType { Fillet = 0, Chamfer = 1, Blend = 2 }
     public enum RailType { DistanceFromEdge = 0, RollingBall = 1, DistanceBetweenRails = 2 }
@@ -79,6 +84,18 @@ namespace Rhino.Geometry
         }
 
         Point3d Corner(int tri, int k) { var f = Mesh.Faces[tri]; return Mesh.Vertices.P[k == 0 ? f.A : k == 1 ? f.B : f.C]; }
+
+        public int FaceIndex { get; internal set; } = -1;
+
+        /// <summary>Plain: no split (null, as when the curves miss the face).</summary>
+        public Brep Split(IEnumerable<Curve> curves, double tolerance) => null;
+
+        /// <summary>Interior when (u, v) names a place on one of the face's triangles.</summary>
+        public PointFaceRelation IsPointOnFace(double u, double v) =>
+            u >= 0 && v >= 0 && v <= 1 && (int)Math.Floor(u) < Mesh.Faces.Count && (u - Math.Floor(u)) * 2 + v <= 1 ? PointFaceRelation.Interior : PointFaceRelation.Exterior;
+
+        /// <summary>The face's one (outer) loop.</summary>
+        public IList<BrepLoop> Loops => new[] { OuterLoop };
     }
 
     public class BrepLoop
@@ -93,6 +110,21 @@ namespace Rhino.Geometry
             var loop = MeshOps.NakedLoops(m).OrderByDescending(l => l.Count).FirstOrDefault();
             return loop == null ? null : new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => m.Vertices.P[i]));
         }
+        public BrepLoopType LoopType => BrepLoopType.Outer;
+        /// <summary>Plain: the stand-in's loops carry no parameter-space trims.</summary>
+        public IList<BrepTrim> Trims => new BrepTrim[0];
+    }
+
+    public class BrepTrim
+    {
+        public IsoStatus IsoStatus { get; internal set; }
+        public BrepEdge Edge { get; internal set; }
+    }
+
+    /// <summary>A corner of a Brep: an end of one of its edges.</summary>
+    public class BrepVertex : Point
+    {
+        internal BrepVertex(Point3d location) : base(location) { }
     }
 
     /// <summary>A planar rectangle: the plane and the extents along its X and Y axes.</summary>
@@ -111,7 +143,7 @@ namespace Rhino.Geometry
         readonly Brep _b;
         internal BrepFaceList(Brep b) { _b = b; }
         public int Count => _b.FaceMeshes.Count;
-        public BrepFace this[int index] => new BrepFace(_b.FaceMeshes[index]);
+        public BrepFace this[int index] => new BrepFace(_b.FaceMeshes[index]) { FaceIndex = index };
         public IEnumerator<BrepFace> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -147,6 +179,9 @@ namespace Rhino.Geometry
             _b.FaceMeshes.Clear(); _b.FaceMeshes.AddRange(split);
             return true;
         }
+
+        /// <summary>Nothing to shrink: a face is its own mesh.</summary>
+        public bool ShrinkFaces() => true;
     }
 
     /// <summary>An edge: a chain of the face meshes' boundary segments, as a polyline.</summary>
@@ -155,6 +190,11 @@ namespace Rhino.Geometry
         internal BrepEdge(IEnumerable<Point3d> points, int index, EdgeAdjacency valence) : base(points) { EdgeIndex = index; Valence = valence; }
         public int EdgeIndex { get; }
         public EdgeAdjacency Valence { get; }
+        internal int[] Faces = new int[0];
+        /// <summary>Indices of the faces meeting at the edge (one for a naked edge).</summary>
+        public int[] AdjacentFaces() => (int[])Faces.Clone();
+        /// <summary>An edge lies on its faces' meshes exactly.</summary>
+        public double Tolerance => 0;
     }
 
     public class BrepEdgeList : IEnumerable<BrepEdge>
@@ -229,7 +269,7 @@ namespace Rhino.Geometry
                 var g = kv.Value; var valence = kv.Key.Item2 < 0 ? EdgeAdjacency.Naked : EdgeAdjacency.Interior;
                 foreach (var c in Intersect.Intersection.Chain(m.Vertices.P, g))
                     foreach (var piece in SplitAtCorners(c.ToPoints(), Math.PI / 6))
-                        res.Add(new BrepEdge(piece, res.Count, valence));
+                        res.Add(new BrepEdge(piece, res.Count, valence) { Faces = kv.Key.Item2 < 0 ? new[] { kv.Key.Item1 } : new[] { kv.Key.Item1, kv.Key.Item2 } });
             }
             return res;
         }
@@ -579,6 +619,45 @@ namespace Rhino.Geometry
             brep.FaceMeshes.Add(MeshOps.Grid(Pt, nu, nv, tube, false));
             return new[] { brep };
         }
+
+        /// <summary>Nothing to compact: the stand-in keeps no unused parts.</summary>
+        public bool Compact() => true;
+        public double GetArea() => AreaMassProperties.Compute(this)?.Area ?? 0;
+
+        /// <summary>The distinct ends of the edges.</summary>
+        public IList<BrepVertex> Vertices
+        {
+            get
+            {
+                var res = new List<BrepVertex>();
+                double tol = 1e-9 * Math.Max(1.0, GetBoundingBox(true).Diagonal.Length);
+                foreach (var e in EdgeCurves())
+                    foreach (var p in new[] { e.PointAtStart, e.PointAtEnd })
+                        if (!res.Any(v => v.Location.DistanceTo(p) <= tol)) res.Add(new BrepVertex(p));
+                return res;
+            }
+        }
+
+        public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
+
+        /// <summary>The planar face bounded by the curves (projected to the plane); a curve inside another is a hole.</summary>
+        public static Brep CreateTrimmedPlane(Plane plane, IEnumerable<Curve> curves) =>
+            CreatePlanarBreps(curves.Where(c => c != null).Select(c => Curve.ProjectToPlane(c, plane)), 1e-6)?.FirstOrDefault();
+        public static Brep CreateTrimmedPlane(Plane plane, Curve curve) => CreateTrimmedPlane(plane, new[] { curve });
+
+        /// <summary>Plain: the loft through the shapes (the rails are not followed).</summary>
+        public static Brep[] CreateFromSweep(Curve rail1, Curve rail2, IEnumerable<Curve> shapes, bool closed, double tolerance) =>
+            CreateFromLoft(shapes, Point3d.Unset, Point3d.Unset, LoftType.Normal, closed);
+
+        /// <summary>Plain: no result (null, as when the real split fails).</summary>
+        public static Brep[] CreateBooleanSplit(Brep firstBrep, Brep secondBrep, double tolerance) => null;
+
+        /// <summary>Plain: no blend (null, as when the real blend fails).</summary>
+        public static Brep[] CreateBlendSurface(BrepFace face0, BrepEdge edge0, Interval domain0, bool rev0, BlendContinuity continuity0,
+            BrepFace face1, BrepEdge edge1, Interval domain1, bool rev1, BlendContinuity continuity1) => null;
+
+        /// <summary>Plain: a split by curves gives no parts.</summary>
+        public Brep[] Split(IEnumerable<Curve> splitters, double intersectionTolerance) => new Brep[0];
     }
 
     /// <summary>Area and area centroid of a Brep's face meshes, or of a closed planar curve's polygon.</summary>

@@ -3,7 +3,10 @@
 // each segment moved sideways in the plane, neighbours meeting at their mitre), planar containment and join work on
 // the curve's polyline: the vertices of a polyline, or a fine sample of PointAt for any other curve. Join chains curves
 // whose ends meet within the tolerance. An interpolated curve is the polyline through its points (no spline is
-// fitted) and Rebuild answers the curve unchanged.
+// fitted) and Rebuild answers the curve unchanged. A control-point curve, a Bezier and a blend curve (a cubic Bezier
+// along the end tangents) are NurbsCurves; ToNurbsCurve of any other curve is the degree-1 NURBS on its polyline; a
+// curve pulled to a face is its polyline moved to the face's closest points. OffsetOnSurface and ProjectToBrep give no
+// result, as the real calls can fail. A Polyline is its list of vertices.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +17,8 @@ namespace Rhino.Geometry
     public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
     public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
     public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
+    public enum PointContainment { Unset = 0, Inside = 1, Outside = 2, Coincident = 3 }
+    public enum Continuity { None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5 }
     public enum RegionContainment { Disjoint, MutualIntersecting, AInsideB, BInsideA }
 
     public abstract class Curve : GeometryBase
@@ -253,6 +258,90 @@ namespace Rhino.Geometry
             }
             return result.ToArray();
         }
+
+        public double GetLength(Interval subdomain) => Trim(subdomain)?.GetLength() ?? 0;
+
+        /// <summary>The parameter at fraction s of the length of the part over subdomain.</summary>
+        public bool NormalizedLengthParameter(double s, out double t, Interval subdomain)
+        {
+            var part = Trim(subdomain); t = subdomain.T0;
+            if (part == null) return false;
+            var q = part.PointAtNormalizedLength(s);
+            return ClosestPoint(q, out t) && s >= 0 && s <= 1;
+        }
+
+        /// <summary>Degree-1 NURBS through the curve's polyline (a NurbsCurve gives a copy of itself).</summary>
+        public NurbsCurve ToNurbsCurve() => this is NurbsCurve n ? (NurbsCurve)n.Duplicate() : NurbsCurve.Create(false, 1, ToPoints());
+
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var p = ToPoints();
+            if (Plane.FitPlaneToPoints(p, out plane, out double dev) == PlaneFitResult.Failure) return false;
+            return dev <= tolerance;
+        }
+
+        public bool IsPlanar(double tolerance) => IsLinear(tolerance) || TryGetPlane(out _, tolerance);
+
+        /// <summary>The first polyline vertex in (t0, t1] where the direction turns by more than a degree (G1) or at
+        /// all (C1); false when the curve is smooth there.</summary>
+        public bool GetNextDiscontinuity(Continuity continuityType, double t0, double t1, out double t)
+        {
+            var ts = Breaks(); t = t1;
+            double limit = continuityType == Continuity.G1_continuous || continuityType == Continuity.G2_continuous ? Math.PI / 180 : 1e-9;
+            for (int i = 1; i + 1 < ts.Count; i++)
+            {
+                if (ts[i] <= t0 || ts[i] > t1) continue;
+                Vector3d a = PointAt(ts[i]) - PointAt(ts[i - 1]), b = PointAt(ts[i + 1]) - PointAt(ts[i]);
+                if (a.Length > 0 && b.Length > 0 && Vector3d.VectorAngle(a, b) > limit) { t = ts[i]; return true; }
+            }
+            return false;
+        }
+
+        /// <summary>Plain: no offset (the stand-in does not offset on surfaces).</summary>
+        public Curve[] OffsetOnSurface(Surface surface, double distance, double fittingTolerance) => null;
+
+        /// <summary>The curve's polyline pulled point by point to the face's closest points.</summary>
+        public Curve[] PullToBrepFace(BrepFace face, double tolerance) => PullToBrepFace(this, face, tolerance);
+
+        public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance)
+        {
+            if (curve == null || face == null) return new Curve[0];
+            var pts = curve.ToPoints().Select(p => face.ClosestPoint(p, out double u, out double v) ? face.PointAt(u, v) : p).ToList();
+            return new Curve[] { new PolylineCurve(pts) };
+        }
+
+        /// <summary>Plain: no projection (an empty answer, as when the curve misses the Brep).</summary>
+        public static Curve[] ProjectToBrep(Curve curve, Brep brep, Vector3d direction, double tolerance) => new Curve[0];
+
+        public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.Create(false, degree, points);
+
+        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots, Vector3d startTangent, Vector3d endTangent) => new PolylineCurve(points);
+
+        /// <summary>A cubic Bezier from the end of one curve to the start of the other, leaving and arriving along
+        /// their tangents with handles of bulge times a third of the gap (any continuity).</summary>
+        public static Curve CreateBlendCurve(Curve curveA, Curve curveB, BlendContinuity continuity, double bulgeA, double bulgeB) =>
+            Blend(curveA.PointAtEnd, curveA.TangentAtEnd, curveB.PointAtStart, curveB.TangentAtStart, bulgeA, bulgeB);
+
+        /// <summary>As above, from curve0 at t0 to curve1 at t1 (reverse flips the direction the blend leaves or arrives).</summary>
+        public static Curve CreateBlendCurve(Curve curve0, double t0, bool reverse0, BlendContinuity continuity0, Curve curve1, double t1, bool reverse1, BlendContinuity continuity1) =>
+            Blend(curve0.PointAt(t0), curve0.TangentAt(t0) * (reverse0 ? -1 : 1), curve1.PointAt(t1), curve1.TangentAt(t1) * (reverse1 ? -1 : 1), 1, 1);
+
+        static Curve Blend(Point3d p0, Vector3d t0, Point3d p1, Vector3d t1, double bulge0, double bulge1)
+        {
+            double h = p0.DistanceTo(p1) / 3;
+            return h > 0 ? NurbsCurve.Create(false, 3, new[] { p0, p0 + t0 * (h * bulge0), p1 - t1 * (h * bulge1), p1 }) : null;
+        }
+
+        public Curve[] Split(double t) => Split(new[] { t });
+
+        /// <summary>A closed planar curve's containment of the point, by its polyline in the plane.</summary>
+        public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
+        {
+            if (!IsClosed) return PointContainment.Unset;
+            ClosestPoint(testPoint, out double t);
+            if (PointAt(t).DistanceTo(testPoint) <= tolerance) return PointContainment.Coincident;
+            return MeshOps.InPolygon(ToPoints(), plane, testPoint) ? PointContainment.Inside : PointContainment.Outside;
+        }
     }
 
     /// <summary>A polyline; vertex i sits at parameter i.</summary>
@@ -297,6 +386,7 @@ namespace Rhino.Geometry
     public class LineCurve : PolylineCurve
     {
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
+        public LineCurve(Line line) : this(line.From, line.To) { }
     }
 
     /// <summary>A circular arc, exact: parameter = angle from the arc plane's X axis.</summary>
@@ -360,6 +450,11 @@ namespace Rhino.Geometry
             for (int i = 0; i < _cv.Count; i++) { var q = _cv[i]; q.Transform(xform); _cv[i] = q; }
             return true;
         }
+
+        public int Degree => _degree;
+        public NurbsCurvePointList Points => new NurbsCurvePointList(_cv);
+        public NurbsCurveKnotList Knots => new NurbsCurveKnotList(_knots);
+        public bool IsRational => false;
     }
 
     /// <summary>Curves joined end to end; segment i takes the parameters [i, i + 1].</summary>
@@ -399,5 +494,62 @@ namespace Rhino.Geometry
             return true;
         }
         public override bool Transform(Transform xform) { foreach (var s in _segments) s.Transform(xform); return true; }
+        public Curve SegmentCurve(int index) => index >= 0 && index < _segments.Count ? _segments[index] : null;
     }
+}
+
+namespace Rhino.Geometry
+{
+    public enum BlendContinuity { Position = 0, Tangency = 1, Curvature = 2 }
+
+    public struct ControlPoint
+    {
+        public ControlPoint(Point3d pt, double weight) { Location = pt; Weight = weight; }
+        public Point3d Location { get; set; }
+        public double Weight { get; set; }
+    }
+
+    /// <summary>The control points of a NurbsCurve (unit weights).</summary>
+    public class NurbsCurvePointList
+    {
+        readonly List<Point3d> _cv;
+        internal NurbsCurvePointList(List<Point3d> cv) { _cv = cv; }
+        public int Count => _cv.Count;
+        public ControlPoint this[int index] => new ControlPoint(_cv[index], 1.0);
+        public bool SetPoint(int index, Point3d point) { _cv[index] = point; return true; }
+        /// <summary>The stand-in's curves have unit weights: the weight is not kept.</summary>
+        public bool SetPoint(int index, Point3d point, double weight) => SetPoint(index, point);
+    }
+
+    /// <summary>Rhino's knot list: the full knot vector without its first and last knot.</summary>
+    public class NurbsCurveKnotList
+    {
+        readonly double[] _k;
+        internal NurbsCurveKnotList(double[] knots) { _k = knots; }
+        public int Count => _k.Length - 2;
+        public double this[int index] => _k[index + 1];
+    }
+}
+
+namespace Rhino.Geometry
+{
+    /// <summary>A polyline: its vertices in order.</summary>
+    public class Polyline : List<Point3d>
+    {
+        public Polyline() { }
+        public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
+        public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= 1e-12;
+        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, this);
+        public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i].DistanceTo(this[i - 1]); return l; } }
+    }
+
+    /// <summary>A Bezier curve: the NURBS of degree (points - 1) on its control points.</summary>
+    public class BezierCurve
+    {
+        readonly List<Point3d> _cv;
+        public BezierCurve(IEnumerable<Point3d> controlPoints) { _cv = controlPoints.ToList(); }
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, _cv.Count - 1, _cv);
+    }
+
 }

@@ -1,9 +1,11 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Surface, NurbsSurface and Extrusion, each carried as
 // the Brep stand-in's face mesh. A ruled surface is the loft (Brep.CreateFromLoft) between the curves; a curve's
-// extrusion is its polyline and the moved copy; Extrusion.Create runs along the planar curve's normal and caps with CapPlanarHoles. A surface's (u, v)
-// runs over the grid its face mesh was made on (i, j; bilinear between), or over the bounding rectangle of a planar
-// face in its plane; iso-curves, trims, transposes, reversals and straight extensions work on that grid. An edge
-// surface is the Coons patch of its four edges.
+// extrusion is its polyline and the moved copy; Extrusion.Create runs along the planar curve's normal and caps with
+// CapPlanarHoles. A surface's (u, v) runs over the grid its face mesh was made on (i, j; bilinear between), or over
+// the bounding rectangle of a planar face in its plane; iso-curves, trims, transposes, reversals and straight
+// extensions work on that grid. An edge surface is the Coons patch of its four edges. Closest point is the nearest of
+// the surface sampled at an eighth of a grid step, the normal is by differences of PointAt, and SetDomain leaves the
+// grid's domain (false).
 using System;
 using System.Linq;
 
@@ -116,6 +118,31 @@ namespace Rhino.Geometry
             for (int i = 0; i < p.Count; i++) { net[i, 0] = p[i]; net[i, 1] = p[i] + direction; }
             return FromNet(net);
         }
+
+        /// <summary>The nearest of the surface's points sampled at an eighth of each grid step.</summary>
+        public bool ClosestPoint(Point3d testPoint, out double u, out double v)
+        {
+            Interval du = Domain(0), dv = Domain(1); u = du.T0; v = dv.T0; double best = double.MaxValue;
+            int nu = Math.Max(1, (int)Math.Round(du.Length * 8)), nv = Math.Max(1, (int)Math.Round(dv.Length * 8));
+            for (int i = 0; i <= nu; i++)
+                for (int j = 0; j <= nv; j++)
+                {
+                    double a = du.ParameterAt(i / (double)nu), b = dv.ParameterAt(j / (double)nv), d = PointAt(a, b).DistanceTo(testPoint);
+                    if (d < best) { best = d; u = a; v = b; }
+                }
+            return IsValid;
+        }
+
+        /// <summary>Unit normal: the cross product of the u and v differences of PointAt.</summary>
+        public Vector3d NormalAt(double u, double v)
+        {
+            Interval du = Domain(0), dv = Domain(1); double hu = 1e-3 * Math.Max(du.Length, 1e-9), hv = 1e-3 * Math.Max(dv.Length, 1e-9);
+            double u0 = Math.Max(du.T0, u - hu), u1 = Math.Min(du.T1, u + hu), v0 = Math.Max(dv.T0, v - hv), v1 = Math.Min(dv.T1, v + hv);
+            var n = Vector3d.CrossProduct(PointAt(u1, v) - PointAt(u0, v), PointAt(u, v1) - PointAt(u, v0)); n.Unitize();
+            return n;
+        }
+
+        public NurbsSurface ToNurbsSurface() => Shape == null ? null : new NurbsSurface { Shape = Shape.DuplicateBrep() };
     }
 
     public enum IsoStatus { None = 0, X = 1, Y = 2, West = 3, South = 4, East = 5, North = 6 }
@@ -127,6 +154,8 @@ namespace Rhino.Geometry
             var shape = Ruled(curveA, curveB);
             return shape == null ? null : new NurbsSurface { Shape = shape };
         }
+        /// <summary>Plain: the domain stays the grid's (false, as when the real call refuses).</summary>
+        public bool SetDomain(int direction, Interval domain) => false;
     }
 
     public class Extrusion : Surface

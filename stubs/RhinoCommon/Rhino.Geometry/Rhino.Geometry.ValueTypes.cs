@@ -48,6 +48,7 @@ namespace Rhino.Geometry
         public override bool Equals(object obj) => obj is Point3d p && this == p;
         public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
         public override string ToString() => Fmt.Xyz(X, Y, Z);
+        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
     }
 
     public struct Point3f
@@ -116,6 +117,13 @@ namespace Rhino.Geometry
         public static double VectorAngle(Vector3d a, Vector3d b) =>
             Math.Acos(Math.Max(-1.0, Math.Min(1.0, a * b / (a.Length * b.Length))));
         public override string ToString() => Fmt.Xyz(X, Y, Z);
+
+        public bool IsTiny() => Math.Abs(X) <= 1e-12 && Math.Abs(Y) <= 1e-12 && Math.Abs(Z) <= 1e-12;
+        public bool IsZero => X == 0 && Y == 0 && Z == 0;
+        public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
+        public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector3d v && this == v;
+        public override int GetHashCode() => X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919);
     }
 
     public struct Plane
@@ -186,6 +194,24 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
         public override string ToString() =>
             "Origin=" + Origin + " XAxis=" + XAxis + ", YAxis=" + YAxis + ", ZAxis=" + ZAxis;
+
+        public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
+        public bool ClosestParameter(Point3d testPoint, out double s, out double t)
+        {
+            s = (testPoint - Origin) * XAxis; t = (testPoint - Origin) * YAxis;
+            return true;
+        }
+
+        /// <summary>Moves the plane in place: its origin as a point, its axes as the images of origin + axis.</summary>
+        public bool Transform(Transform xform)
+        {
+            Point3d o = Origin, x = Origin + XAxis, y = Origin + YAxis;
+            o.Transform(xform); x.Transform(xform); y.Transform(xform);
+            this = new Plane(o, x - o, y - o);
+            return IsValid;
+        }
+
+        public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane) => FitPlaneToPoints(points, out plane, out _);
     }
 
     public struct Transform
@@ -330,6 +356,12 @@ namespace Rhino.Geometry
                 parts[r] = "R" + r + "=(" + Fmt.N(this[r, 0]) + "," + Fmt.N(this[r, 1]) + "," + Fmt.N(this[r, 2]) + "," + Fmt.N(this[r, 3]) + ")";
             return string.Join(", ", parts);
         }
+
+        /// <summary>Every entry RhinoMath's unset value.</summary>
+        public static Transform Unset
+        {
+            get { var t = new Transform(); for (int i = 0; i < 16; i++) t[i / 4, i % 4] = -1.23432101234321e+308; return t; }
+        }
     }
 
     public struct Interval
@@ -343,6 +375,9 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
         public override string ToString() => Fmt.N(T0) + "," + Fmt.N(T1);
+
+        public static Interval Unset => new Interval(-1.23432101234321e+308, -1.23432101234321e+308);
+        public bool IsIncreasing => T0 < T1;
     }
 
     public struct BoundingBox
@@ -376,6 +411,13 @@ namespace Rhino.Geometry
         public bool Contains(Point3d point) =>
             point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
         public override string ToString() => Min + " - " + Max;
+
+        public double Volume => IsValid ? Diagonal.X * Diagonal.Y * Diagonal.Z : 0;
+        public Point3d[] GetCorners() => IsValid ? new[]
+        {
+            new Point3d(Min.X, Min.Y, Min.Z), new Point3d(Max.X, Min.Y, Min.Z), new Point3d(Max.X, Max.Y, Min.Z), new Point3d(Min.X, Max.Y, Min.Z),
+            new Point3d(Min.X, Min.Y, Max.Z), new Point3d(Max.X, Min.Y, Max.Z), new Point3d(Max.X, Max.Y, Max.Z), new Point3d(Min.X, Max.Y, Max.Z),
+        } : null;
     }
 
     static class Fmt
@@ -411,6 +453,10 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public double Length => From.DistanceTo(To);
+
+        public Line(Point3d start, Vector3d span) : this(start, start + span) { }
+        public Vector3d Direction => To - From;
+        public Point3d PointAt(double t) => From + (To - From) * t;
     }
 
     /// <summary>A circular arc: centre, radius, the plane it turns in (from its X axis towards its Y axis) and the
@@ -436,5 +482,20 @@ namespace Rhino.Geometry
         public Plane Plane { get; set; }
         public double Angle { get; set; }
         public Point3d PointAt(double angle) => Center + Plane.XAxis * (Radius * Math.Cos(angle)) + Plane.YAxis * (Radius * Math.Sin(angle));
+
+        /// <summary>The arc from pointA through pointB to pointC.</summary>
+        public Arc(Point3d pointA, Point3d pointB, Point3d pointC)
+        {
+            Vector3d ab = pointB - pointA, ac = pointC - pointA, n = Vector3d.CrossProduct(ab, ac);
+            double n2 = n * n;
+            Center = n2 > 0 ? pointA + (Vector3d.CrossProduct(n, ab) * (ac * ac) + Vector3d.CrossProduct(ac, n) * (ab * ab)) / (2 * n2) : Point3d.Unset;
+            Radius = n2 > 0 ? Center.DistanceTo(pointA) : 0;
+            Vector3d x = pointA - Center; x.Unitize();
+            Plane = n2 > 0 ? new Plane(Center, x, Vector3d.CrossProduct(n, x)) : Plane.Unset;
+            Vector3d e = pointC - Center;
+            double a = n2 > 0 ? Math.Atan2(e * Plane.YAxis, e * Plane.XAxis) : 0;
+            Angle = a < 0 ? a + 2 * Math.PI : a;
+        }
+        public bool IsValid => Radius > 0 && Angle > 0 && Center.IsValid;
     }
 }
