@@ -11,7 +11,9 @@
 // triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); any other split gives no parts. A BrepFace is a Surface
-// whose shape is its own mesh; a PlaneSurface is a planar rectangle.
+// whose shape is its own mesh; a PlaneSurface is a planar rectangle. A face made on a grid (loft, box side, plane
+// surface) takes the grid's column and row as its (u, v) instead, with grid lines as iso-curves. A sweep is the loft
+// through copies of the shape carried along the rail by parallel transport; a pipe sweeps a 16-sided circle.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,6 +23,7 @@ namespace Rhino.Geometry
 {
     public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
     public enum BrepSolidOrientation { None = 0, Outward = 1, Inward = -1, Unknown = 2 }
+    public enum PipeCapMode { None = 0, Flat = 1, Round = 2 }
 
     public class BrepFace : Surface
     {
@@ -52,25 +55,69 @@ namespace Rhino.Geometry
             for (int i = 0; i < Mesh.Faces.Count; i++)
             {
                 var q = MeshOps.ClosestOnTriangle(testPoint, Corner(i, 0), Corner(i, 1), Corner(i, 2), out double wb, out double wc);
-                if (q.DistanceTo(testPoint) < best) { best = q.DistanceTo(testPoint); u = i + wb / 2; v = wc; }
+                if (q.DistanceTo(testPoint) < best) { best = q.DistanceTo(testPoint); u = i + wb / 2; v = wc; if (IsGrid) ToGrid(i, wb, wc, out u, out v); }
             }
             return Mesh.Faces.Count > 0;
         }
 
         public Point3d PointAt(double u, double v)
         {
+            if (IsGrid) { GridPlace(u, v, out int tri, out double gb, out double gc); u = tri + gb / 2; v = gc; }
             int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
             return a + (Corner(i, 1) - a) * ((u - i) * 2) + (Corner(i, 2) - a) * v;
         }
 
         public Vector3d NormalAt(double u, double v)
         {
+            if (IsGrid) { GridPlace(u, v, out int tri, out _, out _); u = tri; }
             int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
             var n = Vector3d.CrossProduct(Corner(i, 1) - a, Corner(i, 2) - a); n.Unitize();
             return n;
         }
 
         Point3d Corner(int tri, int k) { var f = Mesh.Faces[tri]; return Mesh.Vertices.P[k == 0 ? f.A : k == 1 ? f.B : f.C]; }
+
+        // A face made on a grid (a loft, a box side, a plane surface) is parametrised by the grid instead: u the column
+        // 0..GridU, v the row 0..GridV, linear on each of the two triangles of a cell.
+        bool IsGrid => Mesh.GridU > 0 && Mesh.GridV > 0 && Mesh.Faces.Count == 2 * Mesh.GridU * Mesh.GridV
+            && Mesh.Vertices.Count == (Mesh.GridV + 1) * (Mesh.GridWrap ? Mesh.GridU : Mesh.GridU + 1);
+
+        /// <summary>The grid's column and row ranges; on another face the triangle places (index + weight, weight).</summary>
+        public Interval Domain(int direction) => IsGrid ? new Interval(0, direction == 0 ? Mesh.GridU : Mesh.GridV)
+            : direction == 0 ? new Interval(0, Mesh.Faces.Count) : new Interval(0, 1);
+
+        /// <summary>The grid line at constantParameter (direction 0: u runs, v fixed), as a polyline; null off a grid.</summary>
+        public Curve IsoCurve(int direction, double constantParameter)
+        {
+            if (!IsGrid) return null;
+            int n = direction == 0 ? Mesh.GridU : Mesh.GridV;
+            return new PolylineCurve(Enumerable.Range(0, n + 1).Select(k => direction == 0 ? PointAt(k, constantParameter) : PointAt(constantParameter, k)));
+        }
+
+        // The grid place (u, v) as triangle index and the weights of its second and third corners.
+        void GridPlace(double u, double v, out int tri, out double wb, out double wc)
+        {
+            int i = Math.Max(0, Math.Min(Mesh.GridU - 1, (int)Math.Floor(u))), j = Math.Max(0, Math.Min(Mesh.GridV - 1, (int)Math.Floor(v)));
+            double fu = Math.Max(0, Math.Min(1, u - i)), fv = Math.Max(0, Math.Min(1, v - j));
+            bool lower = fu >= fv; // (i,j), (i+1,j), (i+1,j+1) else (i,j), (i+1,j+1), (i,j+1)
+            tri = 2 * (j * Mesh.GridU + i) + (lower ? 0 : 1);
+            var f = Mesh.Faces[tri];
+            double w11 = lower ? fv : fu, wOther = lower ? fu - fv : fv - fu;
+            bool flipped = f.B == GridVertex(i + 1, j + 1);
+            wb = flipped ? w11 : wOther; wc = flipped ? wOther : w11;
+        }
+
+        int GridVertex(int i, int j) { int cols = Mesh.GridWrap ? Mesh.GridU : Mesh.GridU + 1; return j * cols + i % cols; }
+
+        // A triangle place back to the grid: the corners' grid places weighted.
+        void ToGrid(int tri, double wb, double wc, out double u, out double v)
+        {
+            int i = (tri / 2) % Mesh.GridU, j = (tri / 2) / Mesh.GridU;
+            var f = Mesh.Faces[tri];
+            (int, int) At(int id) => id == GridVertex(i, j) ? (i, j) : id == GridVertex(i + 1, j) ? (i + 1, j) : id == GridVertex(i + 1, j + 1) ? (i + 1, j + 1) : (i, j + 1);
+            var (ai, aj) = At(f.A); var (bi, bj) = At(f.B); var (ci, cj) = At(f.C);
+            u = ai + (bi - ai) * wb + (ci - ai) * wc; v = aj + (bj - aj) * wb + (cj - aj) * wc;
+        }
     }
 
     public class BrepLoop
@@ -381,6 +428,36 @@ namespace Rhino.Geometry
             var b = new Brep();
             foreach (var x in brepsToJoin ?? Enumerable.Empty<Brep>()) b.Append(x);
             return b.FaceMeshes.Count > 0 ? new[] { b } : null;
+        }
+
+        /// <summary>One-rail sweep, plainly: the shape carried along the rail's polyline by parallel transport (turned
+        /// from each tangent to the next), the copies lofted straight; the ends are left open.</summary>
+        public static Brep[] CreateFromSweep(Curve rail, Curve shape, bool closed, double tolerance)
+        {
+            if (rail == null || shape == null) return new Brep[0];
+            var ts = rail.Breaks(); var origin = rail.PointAt(ts[0]);
+            var turn = Rhino.Geometry.Transform.Identity; var prev = rail.TangentAt(ts[0]);
+            var secs = new List<Curve>();
+            foreach (double t in ts)
+            {
+                var tan = rail.TangentAt(t); var axis = Vector3d.CrossProduct(prev, tan);
+                if (axis.Length > 1e-12) turn = Rhino.Geometry.Transform.Rotation(Vector3d.VectorAngle(prev, tan), axis, Point3d.Origin) * turn;
+                prev = tan;
+                var sec = shape.DuplicateCurve();
+                sec.Transform(Rhino.Geometry.Transform.Translation(rail.PointAt(t) - Point3d.Origin) * turn * Rhino.Geometry.Transform.Translation(Point3d.Origin - origin));
+                secs.Add(sec);
+            }
+            return CreateFromLoft(secs, Point3d.Unset, Point3d.Unset, LoftType.Straight, closed);
+        }
+
+        /// <summary>A 16-sided tube of the radius swept along the rail (see CreateFromSweep), capped flat unless cap is None.</summary>
+        public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians)
+        {
+            if (rail == null || !(radius > 0)) return new Brep[0];
+            var plane = new Plane(rail.PointAtStart, rail.TangentAtStart);
+            var circle = new PolylineCurve(Enumerable.Range(0, 17).Select(k => plane.Origin + plane.XAxis * (radius * Math.Cos(k * Math.PI / 8)) + plane.YAxis * (radius * Math.Sin(k * Math.PI / 8))));
+            var tube = CreateFromSweep(rail, circle, false, absoluteTolerance);
+            return cap == PipeCapMode.None ? tube : tube.Select(b => b.CapPlanarHoles(absoluteTolerance) ?? b).ToArray();
         }
 
         /// <summary>Six planar faces (corners taken in any order), normals outward, each a grid whose cells are at most a tenth of the diagonal.</summary>

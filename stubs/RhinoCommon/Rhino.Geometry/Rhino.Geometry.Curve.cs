@@ -1,5 +1,6 @@
-// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Curve, PolylineCurve and LineCurve. A PolylineCurve is
-// exact (vertex i at parameter i). Length, arc-length points and division, closest point, trim, offset (sharp corners:
+// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Curve, PolylineCurve, LineCurve and NurbsCurve. A
+// PolylineCurve is exact (vertex i at parameter i); a NurbsCurve (clamped uniform knots, weights 1) is evaluated by
+// de Boor and is the one curve whose domain can be set; tangents are central differences of PointAt. Length, arc-length points and division, closest point, trim, offset (sharp corners:
 // each segment moved sideways in the plane, neighbours meeting at their mitre), planar containment and join work on
 // the curve's polyline: the vertices of a polyline, or a fine sample of PointAt for any other curve. Join chains curves
 // whose ends meet within the tolerance. An interpolated curve is the polyline through its points (no spline is
@@ -16,7 +17,8 @@ namespace Rhino.Geometry
 
     public abstract class Curve : GeometryBase
     {
-        public abstract Interval Domain { get; }
+        /// <summary>The parameter interval. Only a NurbsCurve takes a new one; setting another curve's leaves it as it is.</summary>
+        public virtual Interval Domain { get => default; set { } }
         public abstract Point3d PointAt(double t);
         public Point3d PointAtStart => PointAt(Domain.T0);
         public Point3d PointAtEnd => PointAt(Domain.T1);
@@ -69,6 +71,38 @@ namespace Rhino.Geometry
         }
 
         public Point3d PointAtNormalizedLength(double length) => PointAt(ParameterAtLength(length * GetLength()));
+
+        /// <summary>Length of the part of the curve within subdomain.</summary>
+        public double GetLength(Interval subdomain) => Trim(subdomain)?.GetLength() ?? 0.0;
+
+        /// <summary>The parameter at arc length segmentLength from the start; false beyond the curve's length.</summary>
+        public bool LengthParameter(double segmentLength, out double t)
+        {
+            t = ParameterAtLength(segmentLength);
+            return segmentLength >= 0 && segmentLength <= GetLength() * (1 + 1e-9);
+        }
+
+        /// <summary>Unit tangent by a central difference of PointAt (one-sided at the ends).</summary>
+        public Vector3d TangentAt(double t)
+        {
+            var d = Domain; double h = d.Length * 1e-6;
+            double a = Math.Max(d.T0, t - h), b = Math.Min(d.T1, t + h);
+            var v = PointAt(b) - PointAt(a);
+            v.Unitize();
+            return v;
+        }
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+
+        /// <summary>True when every polyline point lies within tolerance of the chord.</summary>
+        public bool IsLinear(double tolerance)
+        {
+            Point3d a = PointAtStart; var dir = PointAtEnd - a;
+            if (!dir.Unitize()) return false;
+            return ToPoints().All(p => { var w = p - a; return (w - dir * (w * dir)).Length <= tolerance; });
+        }
+
+        /// <summary>A NurbsCurve copy; a curve that is not one becomes the degree-1 NURBS through its polyline.</summary>
+        public virtual NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, ToPoints());
 
         /// <summary>Parameters splitting the curve into segmentCount pieces of equal length.</summary>
         public double[] DivideByCount(int segmentCount, bool includeEnds)
@@ -231,5 +265,69 @@ namespace Rhino.Geometry
     public class LineCurve : PolylineCurve
     {
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
+        public LineCurve(Line line) : this(line.From, line.To) { }
+    }
+    /// <summary>A control point (weight 1 here).</summary>
+    public struct ControlPoint
+    {
+        public ControlPoint(Point3d pt) { Location = pt; }
+        public Point3d Location { get; set; }
+    }
+
+    public class NurbsCurvePointList
+    {
+        readonly List<Point3d> _p;
+        internal NurbsCurvePointList(List<Point3d> p) { _p = p; }
+        public int Count => _p.Count;
+        public ControlPoint this[int index] => new ControlPoint(_p[index]);
+    }
+
+    /// <summary>A non-rational NURBS curve with clamped uniform knots, evaluated by de Boor; its domain maps linearly
+    /// onto the knots.</summary>
+    public class NurbsCurve : Curve
+    {
+        readonly List<Point3d> _cv;
+        Interval _domain = new Interval(0, 1);
+        NurbsCurve(int degree, IEnumerable<Point3d> points) { Degree = degree; _cv = points.ToList(); }
+        public int Degree { get; }
+        public NurbsCurvePointList Points => new NurbsCurvePointList(_cv);
+
+        /// <summary>Degree clamped to the point count less one; null for fewer than two points or a periodic curve.</summary>
+        public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
+        {
+            var p = points?.ToList();
+            if (periodic || p == null || p.Count < 2 || degree < 1) return null;
+            return new NurbsCurve(Math.Min(degree, p.Count - 1), p);
+        }
+
+        public override Interval Domain { get => _domain; set => _domain = value; }
+
+        public override Point3d PointAt(double t)
+        {
+            int n = _cv.Count, p = Degree, spans = n - p;
+            double u = Math.Max(0, Math.Min(1, (t - _domain.T0) / _domain.Length)) * spans;
+            int k = Math.Min((int)Math.Floor(u), spans - 1) + p;          // knot span, knots 0 (p+1 times) .. spans (p+1 times)
+            double Knot(int i) => Math.Max(0, Math.Min(spans, i - p));
+            var d = Enumerable.Range(0, p + 1).Select(j => _cv[j + k - p]).ToArray();
+            for (int r = 1; r <= p; r++)
+                for (int j = p; j >= r; j--)
+                {
+                    double a0 = Knot(j + k - p), a1 = Knot(j + 1 + k - r), a = a1 > a0 ? (u - a0) / (a1 - a0) : 0;
+                    d[j] = d[j - 1] + (d[j] - d[j - 1]) * a;
+                }
+            return d[p];
+        }
+
+        internal override List<double> Breaks() =>
+            Degree == 1 ? Enumerable.Range(0, _cv.Count).Select(i => _domain.ParameterAt(i / (_cv.Count - 1.0))).ToList() : base.Breaks();
+        public override bool Reverse() { _cv.Reverse(); return true; }
+        public override GeometryBase Duplicate() => new NurbsCurve(Degree, _cv) { _domain = _domain };
+        public override NurbsCurve ToNurbsCurve() => (NurbsCurve)Duplicate();
+
+        public override bool Transform(Transform xform)
+        {
+            for (int i = 0; i < _cv.Count; i++) { var p = _cv[i]; p.Transform(xform); _cv[i] = p; }
+            return true;
+        }
     }
 }

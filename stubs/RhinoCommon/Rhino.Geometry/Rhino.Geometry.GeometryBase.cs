@@ -31,6 +31,7 @@ namespace Rhino.Geometry
         public TextDot(string text, Point3d location) { Text = text; Point = location; }
         public string Text { get; set; }
         public Point3d Point { get; set; }
+        public int FontHeight { get; set; } = 14;
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Point, Point);
         public override bool Transform(Transform xform) { var p = Point; p.Transform(xform); Point = p; return true; }
         public override string ToString() => Text;

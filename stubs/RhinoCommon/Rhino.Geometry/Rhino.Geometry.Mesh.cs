@@ -74,6 +74,9 @@ namespace Rhino.Geometry
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
         public override bool IsValid => Faces.Count > 0;
+        // Columns and rows of a MeshOps.Grid mesh (0 for any other mesh), which parametrise a Brep face made on it.
+        internal int GridU, GridV;
+        internal bool GridWrap;
 
         /// <summary>True when every edge is shared by exactly two faces (after welding coincident vertices).</summary>
         public bool IsClosed
@@ -172,7 +175,7 @@ namespace Rhino.Geometry
             }
         }
 
-        public override GeometryBase Duplicate() { var m = new Mesh(); m.Append(this); return m; }
+        public override GeometryBase Duplicate() { var m = new Mesh { GridU = GridU, GridV = GridV, GridWrap = GridWrap }; m.Append(this); return m; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.P);
         public override bool Transform(Transform xform)
         {
@@ -340,7 +343,7 @@ namespace Rhino.Geometry
         /// <summary>A triangle grid through pt(i, j), i = 0..nu, j = 0..nv; wrapU reuses column 0 for column nu.</summary>
         internal static Mesh Grid(Func<int, int, Point3d> pt, int nu, int nv, bool wrapU, bool flip)
         {
-            var m = new Mesh();
+            var m = new Mesh { GridU = nu, GridV = nv, GridWrap = wrapU };
             int cols = wrapU ? nu : nu + 1;
             for (int j = 0; j <= nv; j++)
                 for (int i = 0; i < cols; i++) m.Vertices.Add(pt(i, j));

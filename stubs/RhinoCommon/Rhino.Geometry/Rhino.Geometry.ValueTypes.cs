@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
-// 4x4 transforms incl. planar projection, intervals, bounding boxes, boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
+// 4x4 transforms incl. planar projection and mirror, intervals, bounding boxes, boxes, lines, rectangles). Plain, real math; ToString formats like Rhino ("x,y,z").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,6 +9,7 @@ namespace Rhino.Geometry
     public struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
@@ -82,6 +83,17 @@ namespace Rhino.Geometry
             return true;
         }
 
+        public bool IsValid => Point3d.Ok(X) && Point3d.Ok(Y) && Point3d.Ok(Z);
+
+        /// <summary>Right-hand rotation about the axis through the origin; false for a zero axis.</summary>
+        public bool Rotate(double angleRadians, Vector3d rotationAxis)
+        {
+            if (rotationAxis.Length == 0) return false;
+            var p = new Point3d(X, Y, Z); p.Transform(Rhino.Geometry.Transform.Rotation(angleRadians, rotationAxis, Point3d.Origin));
+            X = p.X; Y = p.Y; Z = p.Z;
+            return true;
+        }
+
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
@@ -130,6 +142,9 @@ namespace Rhino.Geometry
             Origin = origin; XAxis = x; YAxis = y; ZAxis = Vector3d.CrossProduct(x, y);
         }
 
+        /// <summary>Plane through origin, X axis towards xPoint, Y axis towards (the part perpendicular of) yPoint.</summary>
+        public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
+
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get; set; }
         public Vector3d YAxis { get; set; }
@@ -139,6 +154,8 @@ namespace Rhino.Geometry
         public bool IsValid => Origin.IsValid && Math.Abs(ZAxis.Length - 1.0) < 1e-9;
         public static Plane Unset => new Plane { Origin = Point3d.Unset };
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
+        /// <summary>X axis world Z, Y axis world X, normal world Y (the centreline plane of a boat).</summary>
+        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
 
         /// <summary>Signed distance from the plane (positive on the normal's side).</summary>
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
@@ -213,6 +230,16 @@ namespace Rhino.Geometry
             };
         }
 
+        /// <summary>Reflection in the plane: p - 2((p - origin) . n) n.</summary>
+        public static Transform Mirror(Plane mirrorPlane)
+        {
+            var t = PlanarProjection(mirrorPlane);
+            t.M00 = 2 * t.M00 - 1; t.M01 *= 2; t.M02 *= 2; t.M03 *= 2;
+            t.M10 *= 2; t.M11 = 2 * t.M11 - 1; t.M12 *= 2; t.M13 *= 2;
+            t.M20 *= 2; t.M21 *= 2; t.M22 = 2 * t.M22 - 1; t.M23 *= 2;
+            return t;
+        }
+
         /// <summary>Uniform scale about anchor.</summary>
         public static Transform Scale(Point3d anchor, double scaleFactor)
         {
@@ -272,6 +299,8 @@ namespace Rhino.Geometry
         public double T0 { get; set; }
         public double T1 { get; set; }
         public double Mid => 0.5 * (T0 + T1);
+        public double Min => Math.Min(T0, T1);
+        public double Max => Math.Max(T0, T1);
         public double Length => T1 - T0;
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
         public override string ToString() => Fmt.N(T0) + "," + Fmt.N(T1);
@@ -329,5 +358,30 @@ namespace Rhino.Geometry
             b?.Transform(Transform.PlaneToPlane(Plane.WorldXY, Plane));
             return b;
         }
+    }
+    /// <summary>A straight segment from From to To; PointAt(0) is From, PointAt(1) is To.</summary>
+    public struct Line
+    {
+        public Line(Point3d from, Point3d to) { From = from; To = to; }
+        public Point3d From { get; set; }
+        public Point3d To { get; set; }
+        public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
+        public Vector3d Direction => To - From;
+        public double Length => From.DistanceTo(To);
+        public Point3d PointAt(double t) => From + (To - From) * t;
+        public bool Transform(Transform xform) { Point3d a = From, b = To; a.Transform(xform); b.Transform(xform); From = a; To = b; return true; }
+        public override string ToString() => From + "," + To;
+    }
+    /// <summary>A rectangle in a plane, by its extents along the plane's X and Y axes.</summary>
+    public struct Rectangle3d
+    {
+        public Rectangle3d(Plane plane, Interval x, Interval y) { Plane = plane; X = x; Y = y; }
+        public Plane Plane { get; set; }
+        public Interval X { get; set; }
+        public Interval Y { get; set; }
+        public Point3d Corner(int index) =>
+            Plane.Origin + Plane.XAxis * (index == 1 || index == 2 ? X.T1 : X.T0) + Plane.YAxis * (index >= 2 ? Y.T1 : Y.T0);
+        /// <summary>The closed degree-1 curve through the four corners.</summary>
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
     }
 }

@@ -133,6 +133,12 @@ namespace Rhino.DocObjects.Tables
 
         /// <summary>The layer with this name (any case); null when there is none.</summary>
         public Layer FindName(string layerName) => _layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>The index of the layer with this name (layers are not nested here); notFoundReturnValue when none.</summary>
+        public int FindByFullPath(string layerPath, int notFoundReturnValue) => FindName(layerPath)?.Index ?? notFoundReturnValue;
+
+        /// <summary>The layer at index; null when there is none.</summary>
+        public Layer FindIndex(int index) => index >= 0 && index < _layers.Count ? _layers[index] : null;
     }
 }
 

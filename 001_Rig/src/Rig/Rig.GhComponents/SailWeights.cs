@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using Rhino.Geometry;
 using RalvoNix.Common.Weights;
+using RalvoNix.Engineering;
 
 namespace RalvoNix.Rig
 {

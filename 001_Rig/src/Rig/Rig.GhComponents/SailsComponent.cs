@@ -6,7 +6,7 @@ using Grasshopper.Kernel.Types;
 using Rhino;
 using Rhino.Geometry;
 using RalvoNix.Common.Gh;
-using RalvoNix.Common.Units;
+using RalvoNix.Engineering;
 using RalvoNix.Gh;
 
 namespace RalvoNix.Rig

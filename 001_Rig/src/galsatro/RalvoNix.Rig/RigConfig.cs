@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using RalvoNix.Common.Json;
+using RalvoNix.Engineering;
 
 namespace RalvoNix.Rig
 {
