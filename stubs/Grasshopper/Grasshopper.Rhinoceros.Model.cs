@@ -60,4 +60,14 @@ namespace Grasshopper.Rhinoceros.Model.Params
         public Param_ModelObject() : base("Model Object", "Obj", "Model objects", "Rhino", "Model", Grasshopper.Kernel.GH_ParamAccess.item) { }
         public override Guid ComponentGuid => new Guid("1C8F6A35-9B5C-4C53-9A22-7B3A2E5D0F41");
     }
+
+    /// <summary>A document layer as a model object names it (its path is its name; layers are not nested here).</summary>
+    public class ModelLayer
+    {
+        readonly Layer _layer;
+        internal ModelLayer(Layer layer) { _layer = layer; }
+        public string Name => _layer.Name;
+        public string Path => _layer.Name;
+        public bool CastTo<T>(out T target) { target = _layer is T t ? t : default(T); return _layer is T; }
+    }
 }

@@ -1,5 +1,6 @@
-// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Curve, PolylineCurve and LineCurve. A PolylineCurve is
-// exact (vertex i at parameter i). Length, arc-length points and division, closest point, trim, offset (sharp corners:
+// Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Curve, PolylineCurve, LineCurve and NurbsCurve. A
+// PolylineCurve is exact (vertex i at parameter i); a NurbsCurve (clamped uniform knots, weights 1) is evaluated by
+// de Boor and is the one curve whose domain can be set; tangents are central differences of PointAt. Length, arc-length points and division, closest point, trim, offset (sharp corners:
 // each segment moved sideways in the plane, neighbours meeting at their mitre), planar containment and join work on
 // the curve's polyline: the vertices of a polyline, or a fine sample of PointAt for any other curve. Join chains curves
 // whose ends meet within the tolerance. An interpolated curve is the polyline through its points (no spline is
@@ -23,7 +24,8 @@ namespace Rhino.Geometry
 
     public abstract class Curve : GeometryBase
     {
-        public abstract Interval Domain { get; }
+        /// <summary>The parameter interval. Only a NurbsCurve takes a new one; setting another curve's leaves it as it is.</summary>
+        public virtual Interval Domain { get => default; set { } }
         public abstract Point3d PointAt(double t);
         public Point3d PointAtStart => PointAt(Domain.T0);
         public Point3d PointAtEnd => PointAt(Domain.T1);
@@ -131,6 +133,12 @@ namespace Rhino.Geometry
             points = t?.Select(PointAt).ToArray();
             return t;
         }
+
+        /// <summary>Length of the part of the curve within subdomain.</summary>
+        public double GetLength(Interval subdomain) => Trim(subdomain)?.GetLength() ?? 0.0;
+
+        /// <summary>A NurbsCurve copy; a curve that is not one becomes the degree-1 NURBS through its polyline.</summary>
+        public virtual NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, ToPoints());
 
         /// <summary>Parameters splitting the curve into segmentCount pieces of equal length.</summary>
         public double[] DivideByCount(int segmentCount, bool includeEnds)
@@ -259,7 +267,6 @@ namespace Rhino.Geometry
             return result.ToArray();
         }
 
-        public double GetLength(Interval subdomain) => Trim(subdomain)?.GetLength() ?? 0;
 
         /// <summary>The parameter at fraction s of the length of the part over subdomain.</summary>
         public bool NormalizedLengthParameter(double s, out double t, Interval subdomain)
@@ -270,8 +277,6 @@ namespace Rhino.Geometry
             return ClosestPoint(q, out t) && s >= 0 && s <= 1;
         }
 
-        /// <summary>Degree-1 NURBS through the curve's polyline (a NurbsCurve gives a copy of itself).</summary>
-        public NurbsCurve ToNurbsCurve() => this is NurbsCurve n ? (NurbsCurve)n.Duplicate() : NurbsCurve.Create(false, 1, ToPoints());
 
         public bool TryGetPlane(out Plane plane, double tolerance)
         {
@@ -408,52 +413,62 @@ namespace Rhino.Geometry
         }
     }
 
-    /// <summary>A clamped, uniform NURBS curve (unit weights) evaluated by de Boor's algorithm on [0, 1].</summary>
+    /// <summary>A non-rational NURBS curve with clamped uniform knots, evaluated by de Boor; its domain maps linearly
+    /// onto the knots.</summary>
     public class NurbsCurve : Curve
     {
-        readonly List<Point3d> _cv; readonly int _degree; readonly double[] _knots;
+        readonly List<Point3d> _cv;
+        Interval _domain = new Interval(0, 1);
+        NurbsCurve(int degree, IEnumerable<Point3d> points) { Degree = degree; _cv = points.ToList(); }
+        public int Degree { get; }
+        public NurbsCurvePointList Points => new NurbsCurvePointList(_cv);
 
-        NurbsCurve(List<Point3d> points, int degree)
-        {
-            _cv = points; _degree = Math.Max(1, Math.Min(degree, points.Count - 1));
-            int n = _cv.Count, spans = n - _degree;
-            _knots = Enumerable.Range(0, n + _degree + 1).Select(i => Math.Max(0, Math.Min(spans, i - _degree)) / (double)spans).ToArray();
-        }
-
+        /// <summary>Degree clamped to the point count less one; null for fewer than two points or a periodic curve.</summary>
         public static NurbsCurve Create(bool periodic, int degree, IEnumerable<Point3d> points)
         {
-            var p = points.ToList();
-            return p.Count < 2 ? null : new NurbsCurve(p, degree);
+            var p = points?.ToList();
+            if (periodic || p == null || p.Count < 2 || degree < 1) return null;
+            return new NurbsCurve(Math.Min(degree, p.Count - 1), p);
         }
 
-        public override Interval Domain => new Interval(0, 1);
+        public override Interval Domain { get => _domain; set => _domain = value; }
 
         public override Point3d PointAt(double t)
         {
-            int p = _degree, k = p;
-            t = Math.Max(0, Math.Min(1, t));
-            while (k < _cv.Count - 1 && t >= _knots[k + 1]) k++;
+            int n = _cv.Count, p = Degree, spans = n - p;
+            double u = Math.Max(0, Math.Min(1, (t - _domain.T0) / _domain.Length)) * spans;
+            int k = Math.Min((int)Math.Floor(u), spans - 1) + p;          // knot span, knots 0 (p+1 times) .. spans (p+1 times)
+            double Knot(int i) => Math.Max(0, Math.Min(spans, i - p));
             var d = Enumerable.Range(0, p + 1).Select(j => _cv[j + k - p]).ToArray();
             for (int r = 1; r <= p; r++)
                 for (int j = p; j >= r; j--)
                 {
-                    double den = _knots[j + 1 + k - r] - _knots[j + k - p], a = den > 0 ? (t - _knots[j + k - p]) / den : 0;
-                    d[j] = d[j - 1] * (1 - a) + d[j] * a;
+                    double a0 = Knot(j + k - p), a1 = Knot(j + 1 + k - r), a = a1 > a0 ? (u - a0) / (a1 - a0) : 0;
+                    d[j] = d[j - 1] + (d[j] - d[j - 1]) * a;
                 }
             return d[p];
         }
 
-        public override GeometryBase Duplicate() => new NurbsCurve(new List<Point3d>(_cv), _degree);
+        internal override List<double> Breaks() =>
+            Degree == 1 ? Enumerable.Range(0, _cv.Count).Select(i => _domain.ParameterAt(i / (_cv.Count - 1.0))).ToList() : base.Breaks();
         public override bool Reverse() { _cv.Reverse(); return true; }
+        public override GeometryBase Duplicate() => new NurbsCurve(Degree, _cv) { _domain = _domain };
+        public override NurbsCurve ToNurbsCurve() => (NurbsCurve)Duplicate();
+
         public override bool Transform(Transform xform)
         {
-            for (int i = 0; i < _cv.Count; i++) { var q = _cv[i]; q.Transform(xform); _cv[i] = q; }
+            for (int i = 0; i < _cv.Count; i++) { var p = _cv[i]; p.Transform(xform); _cv[i] = p; }
             return true;
         }
 
-        public int Degree => _degree;
-        public NurbsCurvePointList Points => new NurbsCurvePointList(_cv);
-        public NurbsCurveKnotList Knots => new NurbsCurveKnotList(_knots);
+        public NurbsCurveKnotList Knots
+        {
+            get
+            {
+                int n = _cv.Count, spans = n - Degree;
+                return new NurbsCurveKnotList(Enumerable.Range(0, n + Degree + 1).Select(i => _domain.ParameterAt(Math.Max(0, Math.Min(spans, i - Degree)) / (double)spans)).ToArray());
+            }
+        }
         public bool IsRational => false;
     }
 

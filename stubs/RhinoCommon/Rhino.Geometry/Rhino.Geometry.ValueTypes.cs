@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
-// 4x4 transforms incl. planar projection and mirror, intervals, bounding boxes, boxes, lines, arcs; plane fitting by
-// least squares). Plain, real math; ToString formats like Rhino ("x,y,z").
+// 4x4 transforms incl. planar projection and mirror, intervals, bounding boxes, boxes, lines, arcs, rectangles; plane
+// fitting by least squares). Plain, real math; ToString formats like Rhino ("x,y,z").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,6 +11,7 @@ namespace Rhino.Geometry
     public struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Point3d(Vector3d vector) : this(vector.X, vector.Y, vector.Z) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
@@ -100,6 +101,7 @@ namespace Rhino.Geometry
             return true;
         }
 
+
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
@@ -154,6 +156,9 @@ namespace Rhino.Geometry
             Vector3d y = yDirection - x * (yDirection * x); y.Unitize();
             Origin = origin; XAxis = x; YAxis = y; ZAxis = Vector3d.CrossProduct(x, y);
         }
+
+        /// <summary>Plane through origin, X axis towards xPoint, Y axis towards (the part perpendicular of) yPoint.</summary>
+        public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
 
         public Point3d Origin { get; set; }
         public Vector3d XAxis { get; set; }
@@ -457,6 +462,22 @@ namespace Rhino.Geometry
         public Line(Point3d start, Vector3d span) : this(start, start + span) { }
         public Vector3d Direction => To - From;
         public Point3d PointAt(double t) => From + (To - From) * t;
+        public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
+        public bool Transform(Transform xform) { Point3d a = From, b = To; a.Transform(xform); b.Transform(xform); From = a; To = b; return true; }
+        public override string ToString() => From + "," + To;
+    }
+
+    /// <summary>A rectangle in a plane, by its extents along the plane's X and Y axes.</summary>
+    public struct Rectangle3d
+    {
+        public Rectangle3d(Plane plane, Interval x, Interval y) { Plane = plane; X = x; Y = y; }
+        public Plane Plane { get; set; }
+        public Interval X { get; set; }
+        public Interval Y { get; set; }
+        public Point3d Corner(int index) =>
+            Plane.Origin + Plane.XAxis * (index == 1 || index == 2 ? X.T1 : X.T0) + Plane.YAxis * (index >= 2 ? Y.T1 : Y.T0);
+        /// <summary>The closed degree-1 curve through the four corners.</summary>
+        public NurbsCurve ToNurbsCurve() => NurbsCurve.Create(false, 1, new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
     }
 
     /// <summary>A circular arc: centre, radius, the plane it turns in (from its X axis towards its Y axis) and the
