@@ -1,4 +1,5 @@
-// Stand-in for Grasshopper's GH_Component: parameter registration and the per-iteration solve (see GH_Document).
+// Stand-in for Grasshopper's GH_Component: parameter registration (standard or ready-made parameters) and the
+// per-iteration solve (see GH_Document).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -109,6 +110,11 @@ namespace Grasshopper.Kernel
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Point(name, nickname, description), access, null);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Plane(name, nickname, description), access, null);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_GenericObject(name, nickname, description), access, null);
+            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(new Param_Curve(name, nickname, description), access, null);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Rhino.Geometry.Plane @default) => Add(new Param_Plane(name, nickname, description), access, new GH_Plane(@default));
+
+            public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access)
+                => AddReady(_owner, _owner.Params.Input, parameter, name, nickname, description, access);
         }
 
         public class GH_OutputParamManager
@@ -135,6 +141,19 @@ namespace Grasshopper.Kernel
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Curve(name, nickname, description), access);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Brep(name, nickname, description), access);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_GenericObject(name, nickname, description), access);
+            public int AddParameter(IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access)
+                => AddReady(_owner, _owner.Params.Output, parameter, name, nickname, description, access);
+        }
+
+        /// <summary>Registers a ready-made parameter (any GH_Param) under the given names.</summary>
+        static int AddReady(GH_Component owner, List<IGH_Param> list, IGH_Param parameter, string name, string nickname, string description, GH_ParamAccess access)
+        {
+            var p = (GH_DocumentObject)parameter;
+            p.Name = name; p.NickName = nickname; p.Description = description; parameter.Access = access;
+            parameter.GetType().GetField("OwnerComponent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.SetValue(parameter, owner);
+            p.CreateAttributes();
+            list.Add(parameter);
+            return list.Count - 1;
         }
     }
 

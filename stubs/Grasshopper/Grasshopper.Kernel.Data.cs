@@ -39,6 +39,7 @@ namespace Grasshopper.Kernel.Data
         public IList<GH_Path> Paths => _paths.AsReadOnly();
         public IList<List<T>> Branches => _paths.Select(p => _branches[p]).ToList();
         public int DataCount => _branches.Values.Sum(b => b.Count);
+        public int PathCount => _paths.Count;
         public bool IsEmpty => DataCount == 0;
 
         public List<T> EnsurePath(GH_Path path)

@@ -105,6 +105,15 @@ namespace Grasshopper.Kernel.Types
         public override string ToString() => m_value == null ? "Null Brep" : (m_value.IsSolid ? "Closed Brep" : "Open Brep");
     }
 
+    /// <summary>A surface as Grasshopper carries it: a one-face Brep.</summary>
+    public class GH_Surface : GH_Goo<Brep>
+    {
+        public GH_Surface() { }
+        public GH_Surface(Brep value) : base(value) { }
+        public override string TypeName => "Surface";
+        public override string ToString() => m_value == null ? "Null Surface" : "Trimmed Surface";
+    }
+
     public class GH_Curve : GH_Goo<Curve>
     {
         public GH_Curve() { }

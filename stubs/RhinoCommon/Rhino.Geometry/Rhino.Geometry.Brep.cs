@@ -11,7 +11,12 @@
 // triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); any other split gives no parts. A BrepFace is a Surface
-// whose shape is its own mesh; a PlaneSurface is a planar rectangle.
+// whose shape is its own mesh; a PlaneSurface is a planar rectangle. A face made as a grid (box, loft, ruled surface,
+// corner points) has the grid's (u, v) instead (see Surface), keeps it through copies and transforms, and splits by
+// curves along its iso-curves into sub-grids; a planar face splits by a closed planar curve inside it into the face with
+// that hole and the piece inside. Enumerating Edges gives the naked boundary, split at corners sharper than 30 degrees.
+// CreateFromCornerPoints is a 1x1 grid; CreateOffsetBrep moves each face along its mean normal and, for a solid, joins
+// the copy with ruled side walls; GetArea sums the triangles. CreatePipe answers nothing (null).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,12 +48,15 @@ namespace Rhino.Geometry
             return P.All(p => Math.Abs(pl.DistanceTo(p)) <= tolerance);
         }
 
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, 1e-9 * Math.Max(1, Mesh.GetBoundingBox(true).Diagonal.Length));
+
         public Brep DuplicateFace(bool duplicateMeshes) { var b = new Brep(); b.FaceMeshes.Add((Mesh)Mesh.Duplicate()); return b; }
         public BrepLoop OuterLoop => new BrepLoop(Mesh);
 
         public bool ClosestPoint(Point3d testPoint, out double u, out double v)
         {
             u = v = 0; double best = double.MaxValue;
+            if (Mesh.Grid != null) { GridUv.Closest(Mesh, testPoint, out u, out v); return true; }
             for (int i = 0; i < Mesh.Faces.Count; i++)
             {
                 var q = MeshOps.ClosestOnTriangle(testPoint, Corner(i, 0), Corner(i, 1), Corner(i, 2), out double wb, out double wc);
@@ -59,15 +67,49 @@ namespace Rhino.Geometry
 
         public Point3d PointAt(double u, double v)
         {
+            if (Mesh.Grid != null) return GridUv.Point(Mesh, u, v);
             int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
             return a + (Corner(i, 1) - a) * ((u - i) * 2) + (Corner(i, 2) - a) * v;
         }
 
         public Vector3d NormalAt(double u, double v)
         {
+            if (Mesh.Grid != null) return GridUv.Normal(Mesh, u, v);
             int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
             var n = Vector3d.CrossProduct(Corner(i, 1) - a, Corner(i, 2) - a); n.Unitize();
             return n;
+        }
+
+        /// <summary>Grid faces: the grid's columns (0) or rows (1); other faces: the triangle index range (0) or 0..1.</summary>
+        public new Interval Domain(int direction) =>
+            Mesh.Grid != null ? new Interval(0, Mesh.Grid[direction]) : direction == 0 ? new Interval(0, Mesh.Faces.Count) : new Interval(0, 1);
+
+        public Surface UnderlyingSurface() => this;
+        public IList<BrepLoop> Loops => new[] { OuterLoop };
+
+        /// <summary>The iso-curve (a grid face has no trims, so it is whole); null where there is none.</summary>
+        public Curve[] TrimAwareIsoCurve(int direction, double constantParameter)
+        {
+            var c = IsoCurve(direction, constantParameter);
+            return c == null ? null : new[] { c };
+        }
+
+        public PointFaceRelation IsPointOnFace(double u, double v)
+        {
+            if (Mesh.Grid != null) return u < 0 || v < 0 || u > Mesh.Grid[0] || v > Mesh.Grid[1] ? PointFaceRelation.Exterior
+                : u == 0 || v == 0 || u == Mesh.Grid[0] || v == Mesh.Grid[1] ? PointFaceRelation.Boundary : PointFaceRelation.Interior;
+            int i = (int)Math.Floor(u); double wb = (u - i) * 2;
+            return i < 0 || i >= Mesh.Faces.Count || v < 0 || wb + v > 1 ? PointFaceRelation.Exterior : PointFaceRelation.Interior;
+        }
+
+        /// <summary>A grid face cut along the iso-curves among the curves; a planar face cut by a closed planar curve
+        /// inside it (the face with the hole, and the inside). Null when nothing cuts.</summary>
+        public Brep Split(IEnumerable<Curve> curves, double tolerance)
+        {
+            var pieces = Brep.SplitMesh(Mesh, curves, tolerance);
+            if (pieces.Count < 2) return null;
+            var b = new Brep(); b.FaceMeshes.AddRange(pieces);
+            return b;
         }
 
         Point3d Corner(int tri, int k) { var f = Mesh.Faces[tri]; return Mesh.Vertices.P[k == 0 ? f.A : k == 1 ? f.B : f.C]; }
@@ -78,6 +120,21 @@ namespace Rhino.Geometry
         readonly Mesh _m;
         internal BrepLoop(Mesh m) { _m = m; }
 
+        /// <summary>A grid face's outer boundary in its (u, v): the trims along its four sides; none otherwise.</summary>
+        public IList<BrepTrim> Trims
+        {
+            get
+            {
+                var g = _m.Grid;
+                if (g == null) return new BrepTrim[0];
+                var c = new[] { new Point3d(0, 0, 0), new Point3d(g[0], 0, 0), new Point3d(g[0], g[1], 0), new Point3d(0, g[1], 0) };
+                return Enumerable.Range(0, 4).Select(i => new BrepTrim(c[i], c[(i + 1) % 4])).ToArray();
+            }
+        }
+
+        /// <summary>The outer boundary in (u, v) as a closed polyline; null without a grid.</summary>
+        public Curve To2dCurve() => _m.Grid == null ? null : Curve.JoinCurves(Trims, 1e-9)[0];
+
         /// <summary>The longest naked-edge loop of the face's mesh as a closed polyline.</summary>
         public Curve To3dCurve()
         {
@@ -85,6 +142,23 @@ namespace Rhino.Geometry
             var loop = MeshOps.NakedLoops(m).OrderByDescending(l => l.Count).FirstOrDefault();
             return loop == null ? null : new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => m.Vertices.P[i]));
         }
+    }
+
+    public enum PointFaceRelation { Exterior = 0, Interior = 1, Boundary = 2 }
+    public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
+    public enum PipeCapMode { None = 0, Flat = 1, Round = 2 }
+
+    /// <summary>A trim: a straight piece of a face's boundary in its (u, v).</summary>
+    public class BrepTrim : PolylineCurve
+    {
+        internal BrepTrim(Point3d a, Point3d b) : base(new[] { a, b }) { }
+    }
+
+    /// <summary>An edge of the Brep as a polyline, with how many faces use it.</summary>
+    public class BrepEdge : PolylineCurve
+    {
+        internal BrepEdge(IEnumerable<Point3d> points, EdgeAdjacency valence) : base(points) { Valence = valence; }
+        public EdgeAdjacency Valence { get; }
     }
 
     /// <summary>A planar rectangle: the plane and the extents along its X and Y axes.</summary>
@@ -141,11 +215,29 @@ namespace Rhino.Geometry
         }
     }
 
-    public class BrepEdgeList
+    public class BrepEdgeList : IEnumerable<BrepEdge>
     {
         readonly Brep _b;
         internal BrepEdgeList(Brep b) { _b = b; }
         public int Count => _b.CountEdges();
+
+        /// <summary>The naked boundary loops, each split where it turns by more than 30 degrees.</summary>
+        public IEnumerator<BrepEdge> GetEnumerator()
+        {
+            var m = _b.Welded();
+            foreach (var loop in MeshOps.NakedLoops(m))
+            {
+                var p = loop.Select(i => m.Vertices.P[i]).ToList(); int n = p.Count;
+                var corners = Enumerable.Range(0, n).Where(i => Vector3d.VectorAngle(p[i] - p[(i + n - 1) % n], p[(i + 1) % n] - p[i]) > Math.PI / 6).ToList();
+                if (corners.Count == 0) { yield return new BrepEdge(p.Concat(new[] { p[0] }), EdgeAdjacency.Naked); continue; }
+                for (int k = 0; k < corners.Count; k++)
+                {
+                    int a = corners[k], b = corners[(k + 1) % corners.Count]; if (b <= a) b += n;
+                    yield return new BrepEdge(Enumerable.Range(a, b - a + 1).Select(i => p[i % n]), EdgeAdjacency.Naked);
+                }
+            }
+        }
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Brep : GeometryBase
@@ -381,6 +473,79 @@ namespace Rhino.Geometry
             var b = new Brep();
             foreach (var x in brepsToJoin ?? Enumerable.Empty<Brep>()) b.Append(x);
             return b.FaceMeshes.Count > 0 ? new[] { b } : null;
+        }
+
+        /// <summary>Split by curves, face by face (see BrepFace.Split): the pieces, each its own Brep; none when nothing cuts.</summary>
+        public Brep[] Split(IEnumerable<Curve> cutters, double intersectionTolerance)
+        {
+            var cut = cutters.ToList(); bool any = false; var res = new List<Brep>();
+            foreach (var face in FaceMeshes)
+            {
+                var pieces = SplitMesh(face, cut, intersectionTolerance);
+                any |= pieces.Count > 1;
+                foreach (var p in pieces) { var b = new Brep(); b.FaceMeshes.Add(p); res.Add(b); }
+            }
+            return any ? res.ToArray() : new Brep[0];
+        }
+
+        internal static List<Mesh> SplitMesh(Mesh face, IEnumerable<Curve> curves, double tolerance)
+        {
+            if (face.Grid != null) return GridUv.Split(face, curves);
+            var f = new BrepFace(face);
+            var outer = f.OuterLoop.To3dCurve();
+            if (outer == null || !f.TryGetPlane(out Plane pl, Math.Max(tolerance, 1e-6))) return new List<Mesh> { face };
+            foreach (var loop in curves.Where(c => c != null && c.IsClosed))
+                if (loop.TryGetPlane(out Plane lp, Math.Max(tolerance, 1e-6)) && Math.Abs(lp.ZAxis * pl.ZAxis) > 1 - 1e-6
+                    && Curve.PlanarClosedCurveRelationship(loop, outer, pl, tolerance) == RegionContainment.AInsideB)
+                {
+                    var holed = CreatePlanarBreps(new[] { outer, loop }, tolerance); var inside = CreatePlanarBreps(loop, tolerance);
+                    if (holed != null && inside != null) return new List<Mesh> { holed[0].FaceMeshes[0], inside[0].FaceMeshes[0] };
+                }
+            return new List<Mesh> { face };
+        }
+
+        public double GetArea() => AreaMassProperties.Compute(this)?.Area ?? 0;
+
+        public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
+
+        /// <summary>The quad p0-p1-p2-p3 as a 1x1 grid face.</summary>
+        public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance)
+        {
+            var c = new[] { corner1, corner2, corner3, corner4 };
+            var b = new Brep();
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => c[j == 0 ? i : 3 - i], 1, 1, false, false));
+            return b;
+        }
+
+        /// <summary>Plain: no pipe.</summary>
+        public static Brep[] CreatePipe(Curve rail, double radius, bool localBlending, PipeCapMode cap, bool fitRail, double absoluteTolerance, double angleToleranceRadians) => null;
+
+        /// <summary>Each face moved by distance along its mean normal; for a solid, joined to the original by ruled
+        /// walls along its naked loops.</summary>
+        public static Brep[] CreateOffsetBrep(Brep brep, double distance, bool solid, bool extend, double tolerance, out Brep[] outBlends, out Brep[] outWalls)
+        {
+            outBlends = new Brep[0]; outWalls = new Brep[0];
+            if (brep == null) return null;
+            var res = new Brep();
+            foreach (var face in brep.FaceMeshes)
+            {
+                var f = new BrepFace(face); var n = Vector3d.Zero;
+                var t = (Mesh)face.Duplicate(); t.Faces.ConvertQuadsToTriangles();
+                foreach (var tri in t.Faces.F) n += Vector3d.CrossProduct(t.Vertices.P[tri.B] - t.Vertices.P[tri.A], t.Vertices.P[tri.C] - t.Vertices.P[tri.A]);
+                if (!n.Unitize()) continue;
+                var moved = (Mesh)face.Duplicate(); moved.Translate(n * distance);
+                res.FaceMeshes.Add(moved);
+                if (!solid) continue;
+                res.FaceMeshes.Add((Mesh)face.Duplicate());
+                var w = (Mesh)face.Duplicate(); w.Faces.ConvertQuadsToTriangles(); w.Weld(Math.PI);
+                foreach (var loop in MeshOps.NakedLoops(w))
+                {
+                    var a = new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => w.Vertices.P[i]));
+                    var b = (Curve)a.Duplicate(); b.Translate(n * distance);
+                    res.FaceMeshes.AddRange(CreateFromLoft(new Curve[] { a, b }, Point3d.Unset, Point3d.Unset, LoftType.Straight, false)[0].FaceMeshes);
+                }
+            }
+            return res.FaceMeshes.Count > 0 ? new[] { res } : null;
         }
 
         /// <summary>Six planar faces (corners taken in any order), normals outward, each a grid whose cells are at most a tenth of the diagonal.</summary>

@@ -3,7 +3,12 @@
 // each segment moved sideways in the plane, neighbours meeting at their mitre), planar containment and join work on
 // the curve's polyline: the vertices of a polyline, or a fine sample of PointAt for any other curve. Join chains curves
 // whose ends meet within the tolerance. An interpolated curve is the polyline through its points (no spline is
-// fitted) and Rebuild answers the curve unchanged.
+// fitted) and Rebuild answers the curve unchanged. Tangents, length parameters, splits at parameters, straight
+// extension, kinks (GetNextDiscontinuity: a polyline vertex where the direction turns), planarity, containment, a pull
+// to a face (the parts lying on it, moved onto it) and a projection onto a Brep along a direction (its mesh hit) work on
+// the polyline. Kernel operations answer plainly: Simplify and CreateFilletCornersCurve give null (nothing done),
+// OffsetOnSurface gives no curves, CreateBooleanDifference gives the first curve unchanged when no cutter reaches
+// into it and nothing otherwise.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,8 +18,13 @@ namespace Rhino.Geometry
     public enum CurveOffsetCornerStyle { None, Sharp, Round, Smooth, Chamfer }
     public enum CurveKnotStyle { Uniform, Chord, ChordSquareRoot }
     public enum RegionContainment { Disjoint, MutualIntersecting, AInsideB, BInsideA }
+    public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
+    public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
+    public enum PointContainment { Unset, Inside, Outside, Coincident }
+    [Flags] public enum CurveSimplifyOptions { None = 0, SplitAtFullyMultipleKnots = 1, RebuildLines = 2, RebuildArcs = 4, RebuildRationals = 8, AdjustG1 = 16, Merge = 32, All = 63 }
+    public enum Continuity { None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5, C0_locus_continuous = 6, C1_locus_continuous = 7, C2_locus_continuous = 8, G1_locus_continuous = 9, G2_locus_continuous = 10 }
 
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         public abstract Interval Domain { get; }
         public abstract Point3d PointAt(double t);
@@ -195,6 +205,130 @@ namespace Rhino.Geometry
                 result.Add(new PolylineCurve(chain));
             }
             return result.ToArray();
+        }
+    }
+
+    public abstract partial class Curve
+    {
+        public Vector3d TangentAt(double t)
+        {
+            var d = Domain; double h = Math.Max(d.Length * 1e-6, 1e-12);
+            double a = t >= d.T1 - h ? t - h : t, b = a + h; // the direction just after t (just before, at the end)
+            var v = PointAt(b) - PointAt(a); v.Unitize();
+            return v;
+        }
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
+
+        /// <summary>The parameter at this arc length from the start; false beyond the curve.</summary>
+        public bool LengthParameter(double segmentLength, out double t)
+        {
+            t = ParameterAtLength(segmentLength);
+            return segmentLength >= -1e-9 && segmentLength <= GetLength() + 1e-9;
+        }
+
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, 1e-9 * Math.Max(1, GetBoundingBox(true).Diagonal.Length));
+
+        /// <summary>The plane of the polyline (Newell normal through the vertex mean); false when it is straight or
+        /// a vertex lies farther than tolerance from it.</summary>
+        public bool TryGetPlane(out Plane plane, double tolerance)
+        {
+            var p = ToPoints(); var n = MeshOps.Newell(p);
+            plane = Plane.Unset;
+            if (!n.Unitize()) return false;
+            var pl = new Plane(new Point3d(p.Average(q => q.X), p.Average(q => q.Y), p.Average(q => q.Z)), n);
+            plane = pl;
+            return p.All(q => Math.Abs(pl.DistanceTo(q)) <= tolerance);
+        }
+
+        /// <summary>Inside, outside or on a closed curve, seen along the plane's normal.</summary>
+        public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
+        {
+            if (!IsClosed) return PointContainment.Unset;
+            ClosestPoint(testPoint, out double t);
+            var q = PointAt(t); var d = q - testPoint; d -= plane.ZAxis * (d * plane.ZAxis);
+            if (d.Length <= tolerance) return PointContainment.Coincident;
+            return MeshOps.InPolygon(ToPoints(), plane, testPoint) ? PointContainment.Inside : PointContainment.Outside;
+        }
+
+        /// <summary>The pieces between the given parameters (sorted; those outside the domain ignored).</summary>
+        public Curve[] Split(IEnumerable<double> t)
+        {
+            var d = Domain;
+            var ts = new[] { d.T0 }.Concat(t.Where(x => x > d.T0 && x < d.T1).OrderBy(x => x)).Concat(new[] { d.T1 }).ToList();
+            return ts.Zip(ts.Skip(1), (a, b) => Trim(a, b)).Where(c => c != null).ToArray();
+        }
+
+        /// <summary>Straight extension of the end segment(s) by length.</summary>
+        public Curve Extend(CurveEnd side, double length, CurveExtensionStyle style)
+        {
+            var p = ToPoints();
+            if (p.Count < 2) return null;
+            if (side == CurveEnd.Start || side == CurveEnd.Both) p.Insert(0, p[0] - TangentAtStart * length);
+            if (side == CurveEnd.End || side == CurveEnd.Both) p.Add(p[p.Count - 1] + TangentAtEnd * length);
+            return new PolylineCurve(p);
+        }
+
+        /// <summary>The next polyline vertex strictly between t0 and t1 where the direction turns (by more than 1e-6 rad).</summary>
+        public bool GetNextDiscontinuity(Continuity continuityType, double t0, double t1, out double t)
+        {
+            var ts = Breaks(); t = t1;
+            for (int i = 1; i + 1 < ts.Count; i++)
+            {
+                if (ts[i] <= t0 || ts[i] >= t1) continue;
+                var a = PointAt(ts[i]) - PointAt(ts[i - 1]); var b = PointAt(ts[i + 1]) - PointAt(ts[i]);
+                if (a.Length > 0 && b.Length > 0 && Vector3d.VectorAngle(a, b) > 1e-6) { t = ts[i]; return true; }
+            }
+            return false;
+        }
+
+        /// <summary>Plain: nothing is simplified (null).</summary>
+        public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians) => null;
+
+        /// <summary>Plain: no fillets (null).</summary>
+        public static Curve CreateFilletCornersCurve(Curve curve, double radius, double tolerance, double angleTolerance) => null;
+
+        /// <summary>Plain: no offset on the surface.</summary>
+        public Curve[] OffsetOnSurface(Surface surface, double distance, double fittingTolerance) => new Curve[0];
+
+        /// <summary>Plain: the first curve unchanged when no cutter touches it, else no result.</summary>
+        public static Curve[] CreateBooleanDifference(Curve curveA, IEnumerable<Curve> subtractors, double tolerance)
+        {
+            if (curveA == null || !curveA.TryGetPlane(out Plane pl, Math.Max(tolerance, 1e-6))) return new Curve[0];
+            bool touched = (subtractors ?? Enumerable.Empty<Curve>()).Any(c => c != null &&
+                PlanarClosedCurveRelationship(curveA, c, pl, tolerance) != RegionContainment.Disjoint);
+            return touched ? new Curve[0] : new[] { curveA.DuplicateCurve() };
+        }
+
+        public Curve[] PullToBrepFace(BrepFace face, double tolerance) => PullToBrepFace(this, face, tolerance);
+
+        /// <summary>The runs of the curve's points that lie on the face (within tolerance), each moved onto it.</summary>
+        public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance)
+        {
+            var b = face.DuplicateFace(false);
+            double tol = Math.Max(tolerance, 1e-6 * Math.Max(1, b.GetBoundingBox(true).Diagonal.Length));
+            return Runs(curve, p => { var q = b.ClosestPoint(p); return q.DistanceTo(p) <= tol ? q : Point3d.Unset; });
+        }
+
+        /// <summary>Each point of the curve moved along the direction (either way) to the nearest hit on the Brep's
+        /// mesh; the runs of points that hit.</summary>
+        public static Curve[] ProjectToBrep(Curve curve, Brep brep, Vector3d direction, double tolerance)
+        {
+            var m = brep.Welded();
+            return Runs(curve, p =>
+            {
+                var hits = MeshOps.RayHits(m, p, direction).OrderBy(Math.Abs).ToList();
+                return hits.Count > 0 ? p + direction * hits[0] : Point3d.Unset;
+            });
+        }
+
+        static Curve[] Runs(Curve curve, Func<Point3d, Point3d> map)
+        {
+            var res = new List<Curve>(); var run = new List<Point3d>();
+            void Flush() { if (run.Count > 1) { var c = new PolylineCurve(run); if (c.IsValid) res.Add(c); } run = new List<Point3d>(); }
+            foreach (var p in curve.ToPoints()) { var q = map(p); if (q.IsValid) run.Add(q); else Flush(); }
+            Flush();
+            return res.ToArray();
         }
     }
 

@@ -1,5 +1,8 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: GeometryBase, the root of every document geometry
-// (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box and in-place transform; plus the Point and TextDot objects.
+// (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box and in-place transform; plus the Point and TextDot objects
+// and TextEntity (text on a plane with a dimension style; its box is the plane's origin).
+using System;
+
 namespace Rhino.Geometry
 {
     public abstract class GeometryBase
@@ -34,5 +37,22 @@ namespace Rhino.Geometry
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Point, Point);
         public override bool Transform(Transform xform) { var p = Point; p.Transform(xform); Point = p; return true; }
         public override string ToString() => Text;
+    }
+
+    /// <summary>Annotation text on a plane, sized by its dimension style.</summary>
+    public class TextEntity : GeometryBase
+    {
+        public string PlainText { get; set; }
+        public Plane Plane { get; set; }
+        public Guid DimensionStyleId { get; set; }
+        public double TextHeight { get; set; }
+
+        public static TextEntity Create(string text, Plane plane, Rhino.DocObjects.DimensionStyle style, bool wrapped, double rectWidth, double rotationRadians) =>
+            new TextEntity { PlainText = text, Plane = plane, DimensionStyleId = style.Id, TextHeight = style.TextHeight * style.DimensionScale };
+
+        public void ClearPropertyOverrides() { }
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Plane.Origin, Plane.Origin);
+        public override bool Transform(Transform xform) { var p = Plane; var o = p.Origin; o.Transform(xform); p.Origin = o; Plane = p; return true; }
+        public override string ToString() => PlainText;
     }
 }

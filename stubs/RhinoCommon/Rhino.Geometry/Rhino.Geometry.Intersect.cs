@@ -92,6 +92,13 @@ namespace Rhino.Geometry.Intersect
             return true;
         }
 
+        /// <summary>Plain: a Brep/Brep intersection is a kernel operation; no result (false).</summary>
+        public static bool BrepBrep(Brep brepA, Brep brepB, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
+        {
+            intersectionCurves = new Curve[0]; intersectionPoints = new Point3d[0];
+            return false;
+        }
+
         /// <summary>Points where the curve's segments pass through the Brep's triangles.</summary>
         public static bool CurveBrep(Curve curve, Brep brep, double tolerance, out Curve[] overlapCurves, out Point3d[] intersectionPoints)
         {

@@ -73,6 +73,8 @@ namespace Rhino.Geometry
     {
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
+        /// <summary>Set when the mesh is a grid made by MeshOps.Grid: nu, nv, 1 when wrapped in u, 1 when flipped.</summary>
+        internal int[] Grid;
         public override bool IsValid => Faces.Count > 0;
 
         /// <summary>True when every edge is shared by exactly two faces (after welding coincident vertices).</summary>
@@ -172,7 +174,7 @@ namespace Rhino.Geometry
             }
         }
 
-        public override GeometryBase Duplicate() { var m = new Mesh(); m.Append(this); return m; }
+        public override GeometryBase Duplicate() { var m = new Mesh(); m.Append(this); m.Grid = Grid; return m; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.P);
         public override bool Transform(Transform xform)
         {
@@ -351,6 +353,7 @@ namespace Rhino.Geometry
                     if (flip) { m.Faces.AddFace(V(i, j), V(i + 1, j + 1), V(i + 1, j)); m.Faces.AddFace(V(i, j), V(i, j + 1), V(i + 1, j + 1)); }
                     else { m.Faces.AddFace(V(i, j), V(i + 1, j), V(i + 1, j + 1)); m.Faces.AddFace(V(i, j), V(i + 1, j + 1), V(i, j + 1)); }
                 }
+            m.Grid = new[] { nu, nv, wrapU ? 1 : 0, flip ? 1 : 0 };
             return m;
         }
 

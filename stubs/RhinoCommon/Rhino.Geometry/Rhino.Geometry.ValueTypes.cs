@@ -1,14 +1,17 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: the value types (points, vectors, planes,
-// 4x4 transforms incl. planar projection, intervals, bounding boxes, boxes). Plain, real math; ToString formats like Rhino ("x,y,z").
+// 4x4 transforms incl. planar projection and mirror, intervals, bounding boxes, circles (as 64-sided polylines), boxes).
+// Plain, real math; ToString formats like Rhino ("x,y,z").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 
 namespace Rhino.Geometry
 {
     public struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public Point3d(Vector3d vector) { X = vector.X; Y = vector.Y; Z = vector.Z; }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
@@ -72,6 +75,7 @@ namespace Rhino.Geometry
         public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d Unset => new Vector3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public bool IsValid => new Point3d(X, Y, Z).IsValid;
 
         /// <summary>Scales to length 1; false (unchanged) for a zero vector.</summary>
         public bool Unitize()
@@ -139,6 +143,19 @@ namespace Rhino.Geometry
         public bool IsValid => Origin.IsValid && Math.Abs(ZAxis.Length - 1.0) < 1e-9;
         public static Plane Unset => new Plane { Origin = Point3d.Unset };
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
+        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
+        public Plane(Plane other) { Origin = other.Origin; XAxis = other.XAxis; YAxis = other.YAxis; ZAxis = other.ZAxis; }
+        public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
+
+        /// <summary>The point in the plane's frame (x, y along its axes, z the distance from it).</summary>
+        public bool RemapToPlaneSpace(Point3d ptSample, out Point3d ptPlane)
+        {
+            var d = ptSample - Origin;
+            ptPlane = new Point3d(d * XAxis, d * YAxis, d * ZAxis);
+            return true;
+        }
+
+        public bool Translate(Vector3d delta) { Origin = Origin + delta; return true; }
 
         /// <summary>Signed distance from the plane (positive on the normal's side).</summary>
         public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
@@ -213,6 +230,18 @@ namespace Rhino.Geometry
             };
         }
 
+        /// <summary>Reflection in the plane (p - 2 ((p - origin) . n) n).</summary>
+        public static Transform Mirror(Plane mirrorPlane)
+        {
+            Vector3d n = mirrorPlane.ZAxis; n.Unitize(); double d = new Vector3d(mirrorPlane.Origin) * n;
+            return new Transform
+            {
+                M00 = 1 - 2 * n.X * n.X, M01 = -2 * n.X * n.Y, M02 = -2 * n.X * n.Z, M03 = 2 * d * n.X,
+                M10 = -2 * n.Y * n.X, M11 = 1 - 2 * n.Y * n.Y, M12 = -2 * n.Y * n.Z, M13 = 2 * d * n.Y,
+                M20 = -2 * n.Z * n.X, M21 = -2 * n.Z * n.Y, M22 = 1 - 2 * n.Z * n.Z, M23 = 2 * d * n.Z, M33 = 1,
+            };
+        }
+
         /// <summary>Uniform scale about anchor.</summary>
         public static Transform Scale(Point3d anchor, double scaleFactor)
         {
@@ -273,6 +302,9 @@ namespace Rhino.Geometry
         public double T1 { get; set; }
         public double Mid => 0.5 * (T0 + T1);
         public double Length => T1 - T0;
+        public double Min => Math.Min(T0, T1);
+        public double Max => Math.Max(T0, T1);
+        public bool IsValid => !double.IsNaN(T0) && !double.IsNaN(T1) && !double.IsInfinity(T0) && !double.IsInfinity(T1);
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
         public override string ToString() => Fmt.N(T0) + "," + Fmt.N(T1);
     }
@@ -304,6 +336,14 @@ namespace Rhino.Geometry
             Union(other.Min); Union(other.Max);
         }
         public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
+        public bool Contains(Point3d point) => IsValid && point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
+        public void Inflate(double amount) { if (IsValid) { var d = new Vector3d(amount, amount, amount); Min = Min - d; Max = Max + d; } }
+        public Point3d[] GetCorners() { Point3d lo = Min, hi = Max; return new[] { 0, 1, 2, 3, 4, 5, 6, 7 }.Select(i => new Point3d(
+            (i & 1) == 0 ? lo.X : hi.X, (i & 2) == 0 ? lo.Y : hi.Y, (i & 4) == 0 ? lo.Z : hi.Z)).ToArray(); }
+        /// <summary>The common part of two boxes; invalid when they do not overlap.</summary>
+        public static BoundingBox Intersection(BoundingBox a, BoundingBox b) => !a.IsValid || !b.IsValid ? Empty : new BoundingBox(
+            new Point3d(Math.Max(a.Min.X, b.Min.X), Math.Max(a.Min.Y, b.Min.Y), Math.Max(a.Min.Z, b.Min.Z)),
+            new Point3d(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
         public override string ToString() => Min + " - " + Max;
     }
 
@@ -311,6 +351,22 @@ namespace Rhino.Geometry
     {
         internal static string N(double v) => v.ToString(CultureInfo.InvariantCulture);
         internal static string Xyz(double x, double y, double z) => N(x) + "," + N(y) + "," + N(z);
+    }
+
+    /// <summary>A circle: its plane (centre at the origin) and radius.</summary>
+    public struct Circle
+    {
+        public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
+        public Plane Plane { get; set; }
+        public double Radius { get; set; }
+        public Point3d Center => Plane.Origin;
+
+        /// <summary>The circle as a closed 64-sided polyline through points on it.</summary>
+        public Curve ToNurbsCurve()
+        {
+            var c = this;
+            return new PolylineCurve(Enumerable.Range(0, 65).Select(i => c.Plane.PointAt(c.Radius * Math.Cos(i % 64 * Math.PI / 32), c.Radius * Math.Sin(i % 64 * Math.PI / 32))));
+        }
     }
 
     /// <summary>A box: a plane and the extents along its axes.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon's application and document: in-memory object and layer tables (one "Default" layer),
 // model units (millimetres) and tolerance, unit scales, the console for RhinoApp.WriteLine and an Idle event that the
-// host raises.
+// host raises; a dimension-style table (one "Default" style) and the annotation-scaling flags.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,6 +20,9 @@ namespace Rhino
 
         public static void WriteLine(string message) => Console.WriteLine(message);
         public static void WriteLine(string format, params object[] args) => Console.WriteLine(format, args);
+
+        /// <summary>Lets the host catch up: here, flushes the console.</summary>
+        public static void Wait() => Console.Out.Flush();
 
         /// <summary>Runs a registered command by its English name.</summary>
         public static bool RunScript(string script, bool echo)
@@ -63,6 +66,10 @@ namespace Rhino
         public LayerTable Layers { get; } = new LayerTable();
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
+        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
+        public DimStyleTable DimStyles { get; } = new DimStyleTable();
+        public bool ModelSpaceAnnotationScalingEnabled { get; set; }
+        public bool LayoutSpaceAnnotationScalingEnabled { get; set; }
 
         private RhinoDoc() { Objects = new ObjectTable(this); }
     }
@@ -84,6 +91,23 @@ namespace Rhino.DocObjects
     {
         public string Name { get; set; }
         public int Index { get; internal set; }
+    }
+
+    public enum TextHorizontalAlignment { Left = 0, Center = 1, Right = 2, Auto = 3 }
+    public enum TextVerticalAlignment { Top = 0, MiddleOfTop = 1, BottomOfTop = 2, Middle = 3, MiddleOfBottom = 4, Bottom = 5, BottomOfBoundingBox = 6 }
+
+    /// <summary>A dimension style: its name, id and the text settings the plug-in sets.</summary>
+    public class DimensionStyle
+    {
+        public string Name { get; set; }
+        public Guid Id { get; internal set; } = Guid.NewGuid();
+        public int Index { get; internal set; } = -1;
+        public bool IsReference { get; set; }
+        public double TextHeight { get; set; } = 1.0;
+        public double DimensionScale { get; set; } = 1.0;
+        public TextHorizontalAlignment TextHorizontalAlignment { get; set; }
+        public TextVerticalAlignment TextVerticalAlignment { get; set; }
+        public DimensionStyle Duplicate() { var d = (DimensionStyle)MemberwiseClone(); d.Id = Guid.NewGuid(); d.Index = -1; return d; }
     }
 
     public class RhinoObject
@@ -125,11 +149,53 @@ namespace Rhino.DocObjects.Tables
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    public class DimStyleTable
+    {
+        private readonly List<DimensionStyle> _styles = new List<DimensionStyle> { new DimensionStyle { Name = "Default", Index = 0 } };
+
+        public DimensionStyle Current => _styles[0];
+        public int Count => _styles.Count;
+        public DimensionStyle this[int index] => _styles[index];
+
+        /// <summary>The style with this name (any case); null when there is none.</summary>
+        public DimensionStyle Find(string name, bool ignoreDeleted) => _styles.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        public int Add(DimensionStyle dimstyle, bool reference)
+        {
+            if (dimstyle == null || Find(dimstyle.Name, true) != null) return -1;
+            dimstyle.Index = _styles.Count; dimstyle.IsReference = reference; _styles.Add(dimstyle);
+            return dimstyle.Index;
+        }
+
+        /// <summary>Replaces the style with this id by the new settings; false when there is none.</summary>
+        public bool Modify(DimensionStyle newSettings, Guid dimstyleId, bool quiet)
+        {
+            int i = _styles.FindIndex(d => d.Id == dimstyleId);
+            if (i < 0) return false;
+            newSettings.Index = i; _styles[i] = newSettings;
+            return true;
+        }
+    }
+
     public class LayerTable
     {
         private readonly List<Layer> _layers = new List<Layer> { new Layer { Name = "Default" } };
 
         public int CurrentLayerIndex { get; set; }
+
+        /// <summary>The index of the layer with this full path (any case; the stand-in's layers have no parents), else notFoundReturnValue.</summary>
+        public Layer FindIndex(int index)
+        {
+            if (index < 0 || index >= _layers.Count) return null;
+            _layers[index].Index = index;
+            return _layers[index];
+        }
+
+        public int FindByFullPath(string layerPath, int notFoundReturnValue)
+        {
+            int i = _layers.FindIndex(l => string.Equals(l.Name, layerPath, StringComparison.OrdinalIgnoreCase));
+            return i < 0 ? notFoundReturnValue : i;
+        }
 
         /// <summary>The layer with this name (any case); null when there is none.</summary>
         public Layer FindName(string layerName) => _layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));

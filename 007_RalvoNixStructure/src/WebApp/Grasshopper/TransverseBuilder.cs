@@ -1518,7 +1518,7 @@ namespace RalvoNix.Structure
         {
             if (member == null || config == null || !config.HasFlanges(member.Type))
                 return;
-            if (config.Flange == FlangeConfig.None)
+            if (!Enum.IsDefined(typeof(FlangeConfig), config.Flange))
                 return;
 
             var bars = new List<Brep>();

@@ -218,7 +218,7 @@ namespace RalvoNix.Structure
                 var serviceMsgs = new List<string>();
                 PanelDivision dt = dts.Count > 0
                     ? SurfacePanelDivider.ParseDivision(Unwrap(Pick(dts, p)), serviceMsgs)
-                    : PanelDivision.EquidistantIsocurves;
+                    : PanelDivision.Equidistant;
 
                 for (int i = 0; i < items.Count; i++) {
                     GH_Path pp = path.AppendElement(i);
