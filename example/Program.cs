@@ -171,7 +171,9 @@ namespace RalvoNix.Example
                 }).ToList();
                 return Brep.CreateFromLoft(sections, Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0].CapPlanarHoles(0.001);
             }
-            throw new ArgumentException($"object {o["name"]}: needs point, curve, box or loft");
+            if (o["surface"] != null) // open sections lofted, left open: one face
+                return Brep.CreateFromLoft(o["surface"].Select(sec => (Curve)new PolylineCurve(sec.Select(ToPoint))), Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0];
+            throw new ArgumentException($"object {o["name"]}: needs point, curve, box, loft or surface");
         }
 
         private static void SetInput(IGH_Param param, JToken value, Dictionary<string, GH_DocumentObject> byId, Dictionary<string, RhinoObject> named)
@@ -206,7 +208,7 @@ namespace RalvoNix.Example
             if (v.Type == JTokenType.String && ((string)v).StartsWith("@"))
             {
                 var obj = named[((string)v).Substring(1)];
-                return param is Param_GenericObject
+                return param is Param_GenericObject || param is Grasshopper.Rhinoceros.Model.Params.Param_ModelObject
                     ? new ModelObject(obj.Document, obj.Attributes, obj.Geometry)
                     : GH_Convert.ToGoo(obj.Geometry);
             }

@@ -55,5 +55,13 @@ namespace Grasshopper.Rhinoceros.Model.Params
         public Param_ModelObject() : base("Model Object", "MO", "Rhino model objects", "Params", "Rhino", Grasshopper.Kernel.GH_ParamAccess.item) { }
         public override Guid ComponentGuid => new Guid("A2EA3CF5-C7E1-4C35-A4A3-D0E4D4AF77E2");
         public override string TypeName => "Model Object";
+
+        /// <summary>A model object as it is; plain geometry (or goo holding it) as an unnamed object of the active document.</summary>
+        protected override ModelObject Convert(object value)
+        {
+            if (value is ModelObject mo) return mo;
+            var g = (value is Grasshopper.Kernel.Types.IGH_Goo goo ? goo.ScriptVariable() : value) as GeometryBase;
+            return g == null ? null : new ModelObject(RhinoDoc.ActiveDoc, null, g);
+        }
     }
 }

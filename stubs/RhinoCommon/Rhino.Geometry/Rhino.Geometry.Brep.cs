@@ -14,7 +14,7 @@
 // whose shape is its own mesh; a PlaneSurface is a planar rectangle. A face made as a grid (box, loft, ruled surface,
 // corner points) has the grid's (u, v) instead (see Surface), keeps it through copies and transforms, and splits by
 // curves along its iso-curves into sub-grids; a planar face splits by a closed planar curve inside it into the face with
-// that hole and the piece inside. Enumerating Edges gives the naked boundary, split at corners sharper than 30 degrees.
+// that hole and the piece inside, and by a straight curve along the plane through it perpendicular to the face. Enumerating Edges gives the naked boundary, split at corners sharper than 30 degrees.
 // CreateFromCornerPoints is a 1x1 grid; CreateOffsetBrep moves each face along its mean normal and, for a solid, joins
 // the copy with ruled side walls; GetArea sums the triangles. CreatePipe answers nothing (null).
 using System;
@@ -82,7 +82,7 @@ namespace Rhino.Geometry
 
         /// <summary>Grid faces: the grid's columns (0) or rows (1); other faces: the triangle index range (0) or 0..1.</summary>
         public new Interval Domain(int direction) =>
-            Mesh.Grid != null ? new Interval(0, Mesh.Grid[direction]) : direction == 0 ? new Interval(0, Mesh.Faces.Count) : new Interval(0, 1);
+            Mesh.Grid != null ? new Interval(0, Mesh.Grid[direction]) : direction == 0 ? new Interval(0, Mesh.Faces.Count - 0.5) : new Interval(0, 1);
 
         public Surface UnderlyingSurface() => this;
         public IList<BrepLoop> Loops => new[] { OuterLoop };
@@ -490,18 +490,34 @@ namespace Rhino.Geometry
 
         internal static List<Mesh> SplitMesh(Mesh face, IEnumerable<Curve> curves, double tolerance)
         {
-            if (face.Grid != null) return GridUv.Split(face, curves);
-            var f = new BrepFace(face);
+            var list = curves.Where(c => c != null).ToList();
+            if (face.Grid != null && list.All(c => !c.IsClosed)) return GridUv.Split(face, list);
+            var pieces = new List<Mesh> { face };
+            foreach (var c in list) pieces = pieces.SelectMany(p => CutPlanar(p, c, tolerance)).ToList();
+            return pieces;
+        }
+
+        /// <summary>A planar face cut by a closed planar curve inside it (the face with the hole, and the inside) or by
+        /// a straight curve (along the plane through it perpendicular to the face); else the face unchanged.</summary>
+        static List<Mesh> CutPlanar(Mesh face, Curve c, double tolerance)
+        {
+            var f = new BrepFace(face); double tol = Math.Max(tolerance, 1e-6);
+            var same = new List<Mesh> { face };
             var outer = f.OuterLoop.To3dCurve();
-            if (outer == null || !f.TryGetPlane(out Plane pl, Math.Max(tolerance, 1e-6))) return new List<Mesh> { face };
-            foreach (var loop in curves.Where(c => c != null && c.IsClosed))
-                if (loop.TryGetPlane(out Plane lp, Math.Max(tolerance, 1e-6)) && Math.Abs(lp.ZAxis * pl.ZAxis) > 1 - 1e-6
-                    && Curve.PlanarClosedCurveRelationship(loop, outer, pl, tolerance) == RegionContainment.AInsideB)
-                {
-                    var holed = CreatePlanarBreps(new[] { outer, loop }, tolerance); var inside = CreatePlanarBreps(loop, tolerance);
-                    if (holed != null && inside != null) return new List<Mesh> { holed[0].FaceMeshes[0], inside[0].FaceMeshes[0] };
-                }
-            return new List<Mesh> { face };
+            if (outer == null || !f.TryGetPlane(out Plane pl, tol)) return same;
+            if (c.IsClosed)
+            {
+                if (!c.TryGetPlane(out Plane lp, tol) || Math.Abs(lp.ZAxis * pl.ZAxis) < 1 - 1e-6
+                    || Curve.PlanarClosedCurveRelationship(c, outer, pl, tolerance) != RegionContainment.AInsideB) return same;
+                var holed = CreatePlanarBreps(new[] { outer, c }, tolerance); var inside = CreatePlanarBreps(c, tolerance);
+                return holed != null && inside != null ? new List<Mesh> { holed[0].FaceMeshes[0], inside[0].FaceMeshes[0] } : same;
+            }
+            Point3d s = c.PointAtStart; var dir = c.PointAtEnd - s; double len = dir.Length;
+            var n = Vector3d.CrossProduct(dir, pl.ZAxis);
+            if (!n.Unitize() || c.ToPoints().Any(q => Vector3d.CrossProduct(q - s, dir).Length / len > tol)) return same;
+            var b = new Brep(); b.FaceMeshes.Add(face);
+            var one = b.Trim(new Plane(s, n), tol); var two = b.Trim(new Plane(s, -n), tol);
+            return one.Length > 0 && two.Length > 0 ? new List<Mesh> { one[0].FaceMeshes[0], two[0].FaceMeshes[0] } : same;
         }
 
         public double GetArea() => AreaMassProperties.Compute(this)?.Area ?? 0;
