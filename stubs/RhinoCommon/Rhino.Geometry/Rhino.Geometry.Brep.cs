@@ -10,7 +10,8 @@
 // MergeCoplanarFaces merges nothing (false); CreateBooleanIntersection cuts the first Brep by the plane of each
 // triangle of the second and caps the cut (Trim, CapPlanarHoles), which is exact when the second is convex.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
-// part's volume taken about a point of the cut is the same); any other split gives no parts. A BrepFace is a Surface
+// part's volume taken about a point of the cut is the same); a one-face planar Brep split by a closed Brep gives the
+// regions of the solid's plane section and the face with them as holes; any other split by a Brep gives no parts. A BrepFace is a Surface
 // whose shape is its own mesh; a PlaneSurface is a planar rectangle. A face made as a grid (box, loft, ruled surface,
 // corner points) has the grid's (u, v) instead (see Surface), keeps it through copies and transforms, and splits by
 // curves along its iso-curves into sub-grids; a planar face splits by a closed planar curve inside it into the face with
@@ -412,6 +413,7 @@ namespace Rhino.Geometry
         /// cut; no parts when the cutter is not planar or the plane misses the Brep.</summary>
         public Brep[] Split(Brep cutter, double intersectionTolerance)
         {
+            if (cutter != null && cutter.IsSolid && FaceMeshes.Count == 1) return SplitBySolid(cutter, intersectionTolerance);
             if (cutter == null || cutter.FaceMeshes.Count != 1 || !cutter.Faces[0].TryGetPlane(out Plane pl, intersectionTolerance))
                 return new Brep[0];
             var flipped = new Plane(pl.Origin, -pl.ZAxis);
@@ -486,6 +488,20 @@ namespace Rhino.Geometry
                 foreach (var p in pieces) { var b = new Brep(); b.FaceMeshes.Add(p); res.Add(b); }
             }
             return any ? res.ToArray() : new Brep[0];
+        }
+
+        /// <summary>A planar face split by a closed Brep: the regions inside the solid's section by the face's plane
+        /// (those within the face) and the face with them as holes; none when the plane misses the solid.</summary>
+        Brep[] SplitBySolid(Brep solid, double tolerance)
+        {
+            var outer = Faces[0].OuterLoop.To3dCurve();
+            if (outer == null || !Faces[0].TryGetPlane(out Plane pl, Math.Max(tolerance, 1e-6))) return new Brep[0];
+            Intersect.Intersection.BrepPlane(solid, pl, tolerance, out Curve[] sections, out _);
+            var loops = sections.Where(c => c.IsClosed && Curve.PlanarClosedCurveRelationship(c, outer, pl, tolerance) == RegionContainment.AInsideB).ToList();
+            if (loops.Count == 0) return new Brep[0];
+            var res = loops.SelectMany(l => CreatePlanarBreps(l, tolerance) ?? new Brep[0]).ToList();
+            res.AddRange(CreatePlanarBreps(new[] { outer }.Concat(loops), tolerance) ?? new Brep[0]);
+            return res.ToArray();
         }
 
         internal static List<Mesh> SplitMesh(Mesh face, IEnumerable<Curve> curves, double tolerance)
