@@ -213,7 +213,7 @@ namespace RalvoNix.Example
             if (v.Type == JTokenType.String && ((string)v).StartsWith("@"))
             {
                 var obj = named[((string)v).Substring(1)];
-                return param is Param_GenericObject
+                return param is Param_GenericObject || param is Grasshopper.Rhinoceros.Model.Params.Param_ModelObject
                     ? new ModelObject(obj.Document, obj.Attributes, obj.Geometry)
                     : GH_Convert.ToGoo(obj.Geometry);
             }

@@ -54,20 +54,18 @@ namespace Grasshopper.Rhinoceros.Model
 
 namespace Grasshopper.Rhinoceros.Model.Params
 {
-    /// <summary>A parameter carrying model objects.</summary>
     public class Param_ModelObject : Grasshopper.Kernel.GH_Param<ModelObject>
     {
-        public Param_ModelObject() : base("Model Object", "Obj", "Model objects", "Rhino", "Model", Grasshopper.Kernel.GH_ParamAccess.item) { }
-        public override Guid ComponentGuid => new Guid("1C8F6A35-9B5C-4C53-9A22-7B3A2E5D0F41");
-    }
+        public Param_ModelObject() : base("Model Object", "MO", "Rhino model objects", "Params", "Rhino", Grasshopper.Kernel.GH_ParamAccess.item) { }
+        public override Guid ComponentGuid => new Guid("A2EA3CF5-C7E1-4C35-A4A3-D0E4D4AF77E2");
+        public override string TypeName => "Model Object";
 
-    /// <summary>A document layer as a model object names it (its path is its name; layers are not nested here).</summary>
-    public class ModelLayer
-    {
-        readonly Layer _layer;
-        internal ModelLayer(Layer layer) { _layer = layer; }
-        public string Name => _layer.Name;
-        public string Path => _layer.Name;
-        public bool CastTo<T>(out T target) { target = _layer is T t ? t : default(T); return _layer is T; }
+        /// <summary>A model object as it is; plain geometry (or goo holding it) as an unnamed object of the active document.</summary>
+        protected override ModelObject Convert(object value)
+        {
+            if (value is ModelObject mo) return mo;
+            var g = (value is Grasshopper.Kernel.Types.IGH_Goo goo ? goo.ScriptVariable() : value) as GeometryBase;
+            return g == null ? null : new ModelObject(RhinoDoc.ActiveDoc, null, g);
+        }
     }
 }

@@ -11,17 +11,21 @@
 // (Sutherland-Hodgman, exact where that section is convex), resampled evenly by length, capped and split at kinks.
 // With sets of Breps, a second set of planar faces (a box, convex) trims the first by every face plane and caps.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
-// part's volume taken about a point of the cut is the same); any other split gives no parts. A BrepFace is a Surface
-// whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference answers plainly (the first
-// Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges are the chains of mesh
-// edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30 degrees; naked-edge
-// curves are the welded mesh's naked edges chained (whatever the faces' winding).
-// Vertices are the edges' distinct ends; a face has one (outer) loop without parameter-space trims. A sweep is the
-// loft through its shapes; a trimmed plane is the planar face of the curves projected to the plane. BrepFace.Split,
-// CreateBooleanSplit and CreateBlendSurface give no result and a split by curves gives no parts, as the real calls can fail.
-// A face made on a grid (loft, box side, plane
-// surface) takes the grid's column and row as its (u, v) instead, with grid lines as iso-curves. A sweep is the loft
-// through copies of the shape carried along the rail by parallel transport; a pipe sweeps a 16-sided circle.
+// part's volume taken about a point of the cut is the same); a one-face planar Brep split by a closed Brep gives the
+// regions of the solid's plane section and the face with them as holes; any other split by a Brep gives no parts. A
+// BrepFace is a Surface whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference
+// answers plainly (the first Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges
+// are the chains of mesh edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30
+// degrees; naked-edge curves are the welded mesh's naked edges chained (whatever the faces' winding). Vertices are the
+// edges' distinct ends; a face has one (outer) loop without parameter-space trims. A face made as a grid (box, loft,
+// ruled surface, corner points) has the grid's column and row as its (u, v) (see Surface), keeps it through copies and
+// transforms, and splits by curves along its iso-curves into sub-grids; a planar face splits by a closed planar curve
+// inside it into the face with that hole and the piece inside, and by a straight curve along the plane through it
+// perpendicular to the face. A sweep is the loft through copies of the shape carried along the rail by parallel
+// transport; a pipe sweeps a 16-sided circle. A trimmed plane is the planar face of the curves projected to the plane.
+// CreateFromCornerPoints is a 1x1 grid; CreateOffsetBrep moves each face along its mean normal and, for a solid, joins
+// the copy with ruled side walls; GetArea sums the triangles. BrepFace.Split by curves on a face with neither grid nor
+// plane, CreateBooleanSplit and CreateBlendSurface give no result, as the real calls can fail.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -60,97 +64,93 @@ namespace Rhino.Geometry
             return P.All(p => Math.Abs(pl.DistanceTo(p)) <= tolerance);
         }
 
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, 1e-9 * Math.Max(1, Mesh.GetBoundingBox(true).Diagonal.Length));
+
         public Brep DuplicateFace(bool duplicateMeshes) { var b = new Brep(); b.FaceMeshes.Add((Mesh)Mesh.Duplicate()); return b; }
         public BrepLoop OuterLoop => new BrepLoop(Mesh);
 
         public bool ClosestPoint(Point3d testPoint, out double u, out double v)
         {
             u = v = 0; double best = double.MaxValue;
+            if (Mesh.Grid != null) { GridUv.Closest(Mesh, testPoint, out u, out v); return true; }
             for (int i = 0; i < Mesh.Faces.Count; i++)
             {
                 var q = MeshOps.ClosestOnTriangle(testPoint, Corner(i, 0), Corner(i, 1), Corner(i, 2), out double wb, out double wc);
-                if (q.DistanceTo(testPoint) < best) { best = q.DistanceTo(testPoint); u = i + wb / 2; v = wc; if (IsGrid) ToGrid(i, wb, wc, out u, out v); }
+                if (q.DistanceTo(testPoint) < best) { best = q.DistanceTo(testPoint); u = i + wb / 2; v = wc; }
             }
             return Mesh.Faces.Count > 0;
         }
 
         public Point3d PointAt(double u, double v)
         {
-            if (IsGrid) { GridPlace(u, v, out int tri, out double gb, out double gc); u = tri + gb / 2; v = gc; }
+            if (Mesh.Grid != null) return GridUv.Point(Mesh, u, v);
             int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
             return a + (Corner(i, 1) - a) * ((u - i) * 2) + (Corner(i, 2) - a) * v;
         }
 
         public Vector3d NormalAt(double u, double v)
         {
-            if (IsGrid) { GridPlace(u, v, out int tri, out _, out _); u = tri; }
+            if (Mesh.Grid != null) return GridUv.Normal(Mesh, u, v);
             int i = (int)Math.Floor(u); Point3d a = Corner(i, 0);
             var n = Vector3d.CrossProduct(Corner(i, 1) - a, Corner(i, 2) - a); n.Unitize();
             return n;
         }
 
+        /// <summary>Grid faces: the grid's columns (0) or rows (1); other faces: the triangle index range (0) or 0..1.</summary>
+        public new Interval Domain(int direction) =>
+            Mesh.Grid != null ? new Interval(0, Mesh.Grid[direction]) : direction == 0 ? new Interval(0, Mesh.Faces.Count - 0.5) : new Interval(0, 1);
+
+        public IList<BrepLoop> Loops => new[] { OuterLoop };
+
+        /// <summary>The iso-curve (a grid face has no trims, so it is whole); null where there is none.</summary>
+        public Curve[] TrimAwareIsoCurve(int direction, double constantParameter)
+        {
+            var c = IsoCurve(direction, constantParameter);
+            return c == null ? null : new[] { c };
+        }
+
+        public PointFaceRelation IsPointOnFace(double u, double v)
+        {
+            if (Mesh.Grid != null) return u < 0 || v < 0 || u > Mesh.Grid[0] || v > Mesh.Grid[1] ? PointFaceRelation.Exterior
+                : u == 0 || v == 0 || u == Mesh.Grid[0] || v == Mesh.Grid[1] ? PointFaceRelation.Boundary : PointFaceRelation.Interior;
+            int i = (int)Math.Floor(u); double wb = (u - i) * 2;
+            return i < 0 || i >= Mesh.Faces.Count || v < 0 || wb + v > 1 ? PointFaceRelation.Exterior : PointFaceRelation.Interior;
+        }
+
+        /// <summary>A grid face cut along the iso-curves among the curves; a planar face cut by a closed planar curve
+        /// inside it (the face with the hole, and the inside). Null when nothing cuts.</summary>
+        public Brep Split(IEnumerable<Curve> curves, double tolerance)
+        {
+            var pieces = Brep.SplitMesh(Mesh, curves, tolerance);
+            if (pieces.Count < 2) return null;
+            var b = new Brep(); b.FaceMeshes.AddRange(pieces);
+            return b;
+        }
+
         Point3d Corner(int tri, int k) { var f = Mesh.Faces[tri]; return Mesh.Vertices.P[k == 0 ? f.A : k == 1 ? f.B : f.C]; }
 
         public int FaceIndex { get; internal set; } = -1;
-
-        /// <summary>Plain: no split (null, as when the curves miss the face).</summary>
-        public Brep Split(IEnumerable<Curve> curves, double tolerance) => null;
-
-        /// <summary>Interior when (u, v) names a place on the face: inside its grid, or on one of its triangles.</summary>
-        public PointFaceRelation IsPointOnFace(double u, double v) =>
-            (IsGrid ? u >= 0 && v >= 0 && u <= Mesh.GridU && v <= Mesh.GridV
-                    : u >= 0 && v >= 0 && v <= 1 && (int)Math.Floor(u) < Mesh.Faces.Count && (u - Math.Floor(u)) * 2 + v <= 1) ? PointFaceRelation.Interior : PointFaceRelation.Exterior;
-
-        /// <summary>The face's one (outer) loop.</summary>
-        public IList<BrepLoop> Loops => new[] { OuterLoop };
-
-        // A face made on a grid (a loft, a box side, a plane surface) is parametrised by the grid instead: u the column
-        // 0..GridU, v the row 0..GridV, linear on each of the two triangles of a cell.
-        bool IsGrid => Mesh.GridU > 0 && Mesh.GridV > 0 && Mesh.Faces.Count == 2 * Mesh.GridU * Mesh.GridV
-            && Mesh.Vertices.Count == (Mesh.GridV + 1) * (Mesh.GridWrap ? Mesh.GridU : Mesh.GridU + 1);
-
-        /// <summary>The grid's column and row ranges; on another face the triangle places (index + weight, weight).</summary>
-        public Interval Domain(int direction) => IsGrid ? new Interval(0, direction == 0 ? Mesh.GridU : Mesh.GridV)
-            : direction == 0 ? new Interval(0, Mesh.Faces.Count) : new Interval(0, 1);
-
-        /// <summary>The grid line at constantParameter (direction 0: u runs, v fixed), as a polyline; null off a grid.</summary>
-        public Curve IsoCurve(int direction, double constantParameter)
-        {
-            if (!IsGrid) return null;
-            int n = direction == 0 ? Mesh.GridU : Mesh.GridV;
-            return new PolylineCurve(Enumerable.Range(0, n + 1).Select(k => direction == 0 ? PointAt(k, constantParameter) : PointAt(constantParameter, k)));
-        }
-
-        // The grid place (u, v) as triangle index and the weights of its second and third corners.
-        void GridPlace(double u, double v, out int tri, out double wb, out double wc)
-        {
-            int i = Math.Max(0, Math.Min(Mesh.GridU - 1, (int)Math.Floor(u))), j = Math.Max(0, Math.Min(Mesh.GridV - 1, (int)Math.Floor(v)));
-            double fu = Math.Max(0, Math.Min(1, u - i)), fv = Math.Max(0, Math.Min(1, v - j));
-            bool lower = fu >= fv; // (i,j), (i+1,j), (i+1,j+1) else (i,j), (i+1,j+1), (i,j+1)
-            tri = 2 * (j * Mesh.GridU + i) + (lower ? 0 : 1);
-            var f = Mesh.Faces[tri];
-            double w11 = lower ? fv : fu, wOther = lower ? fu - fv : fv - fu;
-            bool flipped = f.B == GridVertex(i + 1, j + 1);
-            wb = flipped ? w11 : wOther; wc = flipped ? wOther : w11;
-        }
-
-        int GridVertex(int i, int j) { int cols = Mesh.GridWrap ? Mesh.GridU : Mesh.GridU + 1; return j * cols + i % cols; }
-
-        // A triangle place back to the grid: the corners' grid places weighted.
-        void ToGrid(int tri, double wb, double wc, out double u, out double v)
-        {
-            int i = (tri / 2) % Mesh.GridU, j = (tri / 2) / Mesh.GridU;
-            var f = Mesh.Faces[tri];
-            (int, int) At(int id) => id == GridVertex(i, j) ? (i, j) : id == GridVertex(i + 1, j) ? (i + 1, j) : id == GridVertex(i + 1, j + 1) ? (i + 1, j + 1) : (i, j + 1);
-            var (ai, aj) = At(f.A); var (bi, bj) = At(f.B); var (ci, cj) = At(f.C);
-            u = ai + (bi - ai) * wb + (ci - ai) * wc; v = aj + (bj - aj) * wb + (cj - aj) * wc;
-        }
     }
 
     public class BrepLoop
     {
         readonly Mesh _m;
         internal BrepLoop(Mesh m) { _m = m; }
+
+        /// <summary>A grid face's outer boundary in its (u, v): the trims along its four sides; none otherwise.</summary>
+        public IList<BrepTrim> Trims
+        {
+            get
+            {
+                var g = _m.Grid;
+                if (g == null) return new BrepTrim[0];
+                var c = new[] { new Point3d(0, 0, 0), new Point3d(g[0], 0, 0), new Point3d(g[0], g[1], 0), new Point3d(0, g[1], 0) };
+                return Enumerable.Range(0, 4).Select(i => new BrepTrim(c[i], c[(i + 1) % 4])).ToArray();
+            }
+        }
+
+        /// <summary>The outer boundary in (u, v) as a closed polyline; null without a grid.</summary>
+        public Curve To2dCurve() => _m.Grid == null ? null : Curve.JoinCurves(Trims, 1e-9)[0];
 
         /// <summary>The longest naked-edge loop of the face's mesh as a closed polyline.</summary>
         public Curve To3dCurve()
@@ -160,20 +160,33 @@ namespace Rhino.Geometry
             return loop == null ? null : new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => m.Vertices.P[i]));
         }
         public BrepLoopType LoopType => BrepLoopType.Outer;
-        /// <summary>Plain: the stand-in's loops carry no parameter-space trims.</summary>
-        public IList<BrepTrim> Trims => new BrepTrim[0];
-    }
-
-    public class BrepTrim
-    {
-        public IsoStatus IsoStatus { get; internal set; }
-        public BrepEdge Edge { get; internal set; }
     }
 
     /// <summary>A corner of a Brep: an end of one of its edges.</summary>
     public class BrepVertex : Point
     {
         internal BrepVertex(Point3d location) : base(location) { }
+    }
+
+    /// <summary>A trim: a straight piece of a face's boundary in its (u, v).</summary>
+    public class BrepTrim : PolylineCurve
+    {
+        internal BrepTrim(Point3d a, Point3d b) : base(new[] { a, b }) { }
+        public IsoStatus IsoStatus { get; internal set; }
+        public BrepEdge Edge { get; internal set; }
+    }
+
+    /// <summary>An edge: a chain of the face meshes' boundary segments, as a polyline.</summary>
+    public class BrepEdge : PolylineCurve
+    {
+        internal BrepEdge(IEnumerable<Point3d> points, int index, EdgeAdjacency valence) : base(points) { EdgeIndex = index; Valence = valence; }
+        public int EdgeIndex { get; }
+        public EdgeAdjacency Valence { get; }
+        internal int[] Faces = new int[0];
+        /// <summary>Indices of the faces meeting at the edge (one for a naked edge).</summary>
+        public int[] AdjacentFaces() => (int[])Faces.Clone();
+        /// <summary>An edge lies on its faces' meshes exactly.</summary>
+        public double Tolerance => 0;
     }
 
     /// <summary>A planar rectangle: the plane and the extents along its X and Y axes.</summary>
@@ -231,19 +244,6 @@ namespace Rhino.Geometry
 
         /// <summary>Nothing to shrink: a face is its own mesh.</summary>
         public bool ShrinkFaces() => true;
-    }
-
-    /// <summary>An edge: a chain of the face meshes' boundary segments, as a polyline.</summary>
-    public class BrepEdge : PolylineCurve
-    {
-        internal BrepEdge(IEnumerable<Point3d> points, int index, EdgeAdjacency valence) : base(points) { EdgeIndex = index; Valence = valence; }
-        public int EdgeIndex { get; }
-        public EdgeAdjacency Valence { get; }
-        internal int[] Faces = new int[0];
-        /// <summary>Indices of the faces meeting at the edge (one for a naked edge).</summary>
-        public int[] AdjacentFaces() => (int[])Faces.Clone();
-        /// <summary>An edge lies on its faces' meshes exactly.</summary>
-        public double Tolerance => 0;
     }
 
     public class BrepEdgeList : IEnumerable<BrepEdge>
@@ -525,6 +525,7 @@ namespace Rhino.Geometry
         /// cut; no parts when the cutter is not planar or the plane misses the Brep.</summary>
         public Brep[] Split(Brep cutter, double intersectionTolerance)
         {
+            if (cutter != null && cutter.IsSolid && FaceMeshes.Count == 1) return SplitBySolid(cutter, intersectionTolerance);
             if (cutter == null || cutter.FaceMeshes.Count != 1 || !cutter.Faces[0].TryGetPlane(out Plane pl, intersectionTolerance))
                 return new Brep[0];
             var flipped = new Plane(pl.Origin, -pl.ZAxis);
@@ -634,6 +635,107 @@ namespace Rhino.Geometry
             return cap == PipeCapMode.None ? tube : tube.Select(b => b.CapPlanarHoles(absoluteTolerance) ?? b).ToArray();
         }
 
+        /// <summary>Split by curves, face by face (see BrepFace.Split): the pieces, each its own Brep; none when nothing cuts.</summary>
+        public Brep[] Split(IEnumerable<Curve> cutters, double intersectionTolerance)
+        {
+            var cut = cutters.ToList(); bool any = false; var res = new List<Brep>();
+            foreach (var face in FaceMeshes)
+            {
+                var pieces = SplitMesh(face, cut, intersectionTolerance);
+                any |= pieces.Count > 1;
+                foreach (var p in pieces) { var b = new Brep(); b.FaceMeshes.Add(p); res.Add(b); }
+            }
+            return any ? res.ToArray() : new Brep[0];
+        }
+
+        /// <summary>A planar face split by a closed Brep: the regions inside the solid's section by the face's plane
+        /// (those within the face) and the face with them as holes; none when the plane misses the solid.</summary>
+        Brep[] SplitBySolid(Brep solid, double tolerance)
+        {
+            var outer = Faces[0].OuterLoop.To3dCurve();
+            if (outer == null || !Faces[0].TryGetPlane(out Plane pl, Math.Max(tolerance, 1e-6))) return new Brep[0];
+            Intersect.Intersection.BrepPlane(solid, pl, tolerance, out Curve[] sections, out _);
+            var loops = sections.Where(c => c.IsClosed && Curve.PlanarClosedCurveRelationship(c, outer, pl, tolerance) == RegionContainment.AInsideB).ToList();
+            if (loops.Count == 0) return new Brep[0];
+            var res = loops.SelectMany(l => CreatePlanarBreps(l, tolerance) ?? new Brep[0]).ToList();
+            res.AddRange(CreatePlanarBreps(new[] { outer }.Concat(loops), tolerance) ?? new Brep[0]);
+            return res.ToArray();
+        }
+
+        internal static List<Mesh> SplitMesh(Mesh face, IEnumerable<Curve> curves, double tolerance)
+        {
+            var list = curves.Where(c => c != null).ToList();
+            if (face.Grid != null && list.All(c => !c.IsClosed)) return GridUv.Split(face, list);
+            var pieces = new List<Mesh> { face };
+            foreach (var c in list) pieces = pieces.SelectMany(p => CutPlanar(p, c, tolerance)).ToList();
+            return pieces;
+        }
+
+        /// <summary>A planar face cut by a closed planar curve inside it (the face with the hole, and the inside) or by
+        /// a straight curve (along the plane through it perpendicular to the face); else the face unchanged.</summary>
+        static List<Mesh> CutPlanar(Mesh face, Curve c, double tolerance)
+        {
+            var f = new BrepFace(face); double tol = Math.Max(tolerance, 1e-6);
+            var same = new List<Mesh> { face };
+            var outer = f.OuterLoop.To3dCurve();
+            if (outer == null || !f.TryGetPlane(out Plane pl, tol)) return same;
+            if (c.IsClosed)
+            {
+                if (!c.TryGetPlane(out Plane lp, tol) || Math.Abs(lp.ZAxis * pl.ZAxis) < 1 - 1e-6
+                    || Curve.PlanarClosedCurveRelationship(c, outer, pl, tolerance) != RegionContainment.AInsideB) return same;
+                var holed = CreatePlanarBreps(new[] { outer, c }, tolerance); var inside = CreatePlanarBreps(c, tolerance);
+                return holed != null && inside != null ? new List<Mesh> { holed[0].FaceMeshes[0], inside[0].FaceMeshes[0] } : same;
+            }
+            Point3d s = c.PointAtStart; var dir = c.PointAtEnd - s; double len = dir.Length;
+            var n = Vector3d.CrossProduct(dir, pl.ZAxis);
+            if (!n.Unitize() || c.ToPoints().Any(q => Vector3d.CrossProduct(q - s, dir).Length / len > tol)) return same;
+            var b = new Brep(); b.FaceMeshes.Add(face);
+            var one = b.Trim(new Plane(s, n), tol); var two = b.Trim(new Plane(s, -n), tol);
+            return one.Length > 0 && two.Length > 0 ? new List<Mesh> { one[0].FaceMeshes[0], two[0].FaceMeshes[0] } : same;
+        }
+
+        public double GetArea() => AreaMassProperties.Compute(this)?.Area ?? 0;
+
+        public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
+
+        /// <summary>The quad p0-p1-p2-p3 as a 1x1 grid face.</summary>
+        public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance)
+        {
+            var c = new[] { corner1, corner2, corner3, corner4 };
+            var b = new Brep();
+            b.FaceMeshes.Add(MeshOps.Grid((i, j) => c[j == 0 ? i : 3 - i], 1, 1, false, false));
+            return b;
+        }
+
+
+        /// <summary>Each face moved by distance along its mean normal; for a solid, joined to the original by ruled
+        /// walls along its naked loops.</summary>
+        public static Brep[] CreateOffsetBrep(Brep brep, double distance, bool solid, bool extend, double tolerance, out Brep[] outBlends, out Brep[] outWalls)
+        {
+            outBlends = new Brep[0]; outWalls = new Brep[0];
+            if (brep == null) return null;
+            var res = new Brep();
+            foreach (var face in brep.FaceMeshes)
+            {
+                var f = new BrepFace(face); var n = Vector3d.Zero;
+                var t = (Mesh)face.Duplicate(); t.Faces.ConvertQuadsToTriangles();
+                foreach (var tri in t.Faces.F) n += Vector3d.CrossProduct(t.Vertices.P[tri.B] - t.Vertices.P[tri.A], t.Vertices.P[tri.C] - t.Vertices.P[tri.A]);
+                if (!n.Unitize()) continue;
+                var moved = (Mesh)face.Duplicate(); moved.Translate(n * distance);
+                res.FaceMeshes.Add(moved);
+                if (!solid) continue;
+                res.FaceMeshes.Add((Mesh)face.Duplicate());
+                var w = (Mesh)face.Duplicate(); w.Faces.ConvertQuadsToTriangles(); w.Weld(Math.PI);
+                foreach (var loop in MeshOps.NakedLoops(w))
+                {
+                    var a = new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => w.Vertices.P[i]));
+                    var b = (Curve)a.Duplicate(); b.Translate(n * distance);
+                    res.FaceMeshes.AddRange(CreateFromLoft(new Curve[] { a, b }, Point3d.Unset, Point3d.Unset, LoftType.Straight, false)[0].FaceMeshes);
+                }
+            }
+            return res.FaceMeshes.Count > 0 ? new[] { res } : null;
+        }
+
         /// <summary>Six planar faces (corners taken in any order), normals outward, each a grid whose cells are at most a tenth of the diagonal.</summary>
         public static Brep CreateFromBox(BoundingBox box)
         {
@@ -701,7 +803,6 @@ namespace Rhino.Geometry
 
         /// <summary>Nothing to compact: the stand-in keeps no unused parts.</summary>
         public bool Compact() => true;
-        public double GetArea() => AreaMassProperties.Compute(this)?.Area ?? 0;
 
         /// <summary>The distinct ends of the edges.</summary>
         public IList<BrepVertex> Vertices
@@ -716,8 +817,6 @@ namespace Rhino.Geometry
                 return res;
             }
         }
-
-        public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
 
         /// <summary>The planar face bounded by the curves (projected to the plane); a curve inside another is a hole.</summary>
         public static Brep CreateTrimmedPlane(Plane plane, IEnumerable<Curve> curves) =>
@@ -735,8 +834,6 @@ namespace Rhino.Geometry
         public static Brep[] CreateBlendSurface(BrepFace face0, BrepEdge edge0, Interval domain0, bool rev0, BlendContinuity continuity0,
             BrepFace face1, BrepEdge edge1, Interval domain1, bool rev1, BlendContinuity continuity1) => null;
 
-        /// <summary>Plain: a split by curves gives no parts.</summary>
-        public Brep[] Split(IEnumerable<Curve> splitters, double intersectionTolerance) => new Brep[0];
     }
 
     /// <summary>Area and area centroid of a Brep's face meshes, or of a closed planar curve's polygon.</summary>

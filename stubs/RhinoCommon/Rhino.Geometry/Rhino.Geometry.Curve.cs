@@ -8,6 +8,12 @@
 // along the end tangents) are NurbsCurves; ToNurbsCurve of any other curve is the degree-1 NURBS on its polyline; a
 // curve pulled to a face is its polyline moved to the face's closest points. OffsetOnSurface and ProjectToBrep give no
 // result, as the real calls can fail. A Polyline is its list of vertices.
+// Tangents, length parameters, splits at parameters, straight
+// extension, kinks (GetNextDiscontinuity: a polyline vertex where the direction turns), planarity, containment, a pull
+// to a face (the parts lying on it, moved onto it) and a projection onto a Brep along a direction (its mesh hit) work on
+// the polyline. Kernel operations answer plainly: Simplify and CreateFilletCornersCurve give null (nothing done),
+// OffsetOnSurface gives no curves, CreateBooleanDifference gives the first curve unchanged when no cutter reaches
+// into it and nothing otherwise.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,10 +25,11 @@ namespace Rhino.Geometry
     public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
     public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
     public enum PointContainment { Unset = 0, Inside = 1, Outside = 2, Coincident = 3 }
-    public enum Continuity { None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5 }
     public enum RegionContainment { Disjoint, MutualIntersecting, AInsideB, BInsideA }
+    [Flags] public enum CurveSimplifyOptions { None = 0, SplitAtFullyMultipleKnots = 1, RebuildLines = 2, RebuildArcs = 4, RebuildRationals = 8, AdjustG1 = 16, Merge = 32, All = 63 }
+    public enum Continuity { None = 0, C0_continuous = 1, C1_continuous = 2, C2_continuous = 3, G1_continuous = 4, G2_continuous = 5, C0_locus_continuous = 6, C1_locus_continuous = 7, C2_locus_continuous = 8, G1_locus_continuous = 9, G2_locus_continuous = 10 }
 
-    public abstract class Curve : GeometryBase
+    public abstract partial class Curve : GeometryBase
     {
         /// <summary>The parameter interval. Only a NurbsCurve takes a new one; setting another curve's leaves it as it is.</summary>
         public virtual Interval Domain { get => default; set { } }
@@ -302,22 +309,6 @@ namespace Rhino.Geometry
             return false;
         }
 
-        /// <summary>Plain: no offset (the stand-in does not offset on surfaces).</summary>
-        public Curve[] OffsetOnSurface(Surface surface, double distance, double fittingTolerance) => null;
-
-        /// <summary>The curve's polyline pulled point by point to the face's closest points.</summary>
-        public Curve[] PullToBrepFace(BrepFace face, double tolerance) => PullToBrepFace(this, face, tolerance);
-
-        public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance)
-        {
-            if (curve == null || face == null) return new Curve[0];
-            var pts = curve.ToPoints().Select(p => face.ClosestPoint(p, out double u, out double v) ? face.PointAt(u, v) : p).ToList();
-            return new Curve[] { new PolylineCurve(pts) };
-        }
-
-        /// <summary>Plain: no projection (an empty answer, as when the curve misses the Brep).</summary>
-        public static Curve[] ProjectToBrep(Curve curve, Brep brep, Vector3d direction, double tolerance) => new Curve[0];
-
         public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.Create(false, degree, points);
 
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots, Vector3d startTangent, Vector3d endTangent) => new PolylineCurve(points);
@@ -346,6 +337,61 @@ namespace Rhino.Geometry
             ClosestPoint(testPoint, out double t);
             if (PointAt(t).DistanceTo(testPoint) <= tolerance) return PointContainment.Coincident;
             return MeshOps.InPolygon(ToPoints(), plane, testPoint) ? PointContainment.Inside : PointContainment.Outside;
+        }
+    }
+
+    public abstract partial class Curve
+    {
+
+        public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, 1e-9 * Math.Max(1, GetBoundingBox(true).Diagonal.Length));
+
+        /// <summary>Plain: nothing is simplified (null).</summary>
+        public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians) => null;
+
+        /// <summary>Plain: no fillets (null).</summary>
+        public static Curve CreateFilletCornersCurve(Curve curve, double radius, double tolerance, double angleTolerance) => null;
+
+        /// <summary>Plain: the first curve unchanged when no cutter touches it, else no result.</summary>
+        public static Curve[] CreateBooleanDifference(Curve curveA, IEnumerable<Curve> subtractors, double tolerance)
+        {
+            if (curveA == null || !curveA.TryGetPlane(out Plane pl, Math.Max(tolerance, 1e-6))) return new Curve[0];
+            bool touched = (subtractors ?? Enumerable.Empty<Curve>()).Any(c => c != null &&
+                PlanarClosedCurveRelationship(curveA, c, pl, tolerance) != RegionContainment.Disjoint);
+            return touched ? new Curve[0] : new[] { curveA.DuplicateCurve() };
+        }
+
+        /// <summary>No result (null), as the real call can fail.</summary>
+        public Curve[] OffsetOnSurface(Surface surface, double distance, double fittingTolerance) => null;
+
+        public Curve[] PullToBrepFace(BrepFace face, double tolerance) => PullToBrepFace(this, face, tolerance);
+
+        /// <summary>The runs of the curve's points that lie on the face (within tolerance), each moved onto it.</summary>
+        public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance)
+        {
+            var b = face.DuplicateFace(false);
+            double tol = Math.Max(tolerance, 1e-6 * Math.Max(1, b.GetBoundingBox(true).Diagonal.Length));
+            return Runs(curve, p => { var q = b.ClosestPoint(p); return q.DistanceTo(p) <= tol ? q : Point3d.Unset; });
+        }
+
+        /// <summary>Each point of the curve moved along the direction (either way) to the nearest hit on the Brep's
+        /// mesh; the runs of points that hit.</summary>
+        public static Curve[] ProjectToBrep(Curve curve, Brep brep, Vector3d direction, double tolerance)
+        {
+            var m = brep.Welded();
+            return Runs(curve, p =>
+            {
+                var hits = MeshOps.RayHits(m, p, direction).OrderBy(Math.Abs).ToList();
+                return hits.Count > 0 ? p + direction * hits[0] : Point3d.Unset;
+            });
+        }
+
+        static Curve[] Runs(Curve curve, Func<Point3d, Point3d> map)
+        {
+            var res = new List<Curve>(); var run = new List<Point3d>();
+            void Flush() { if (run.Count > 1) { var c = new PolylineCurve(run); if (c.IsValid) res.Add(c); } run = new List<Point3d>(); }
+            foreach (var p in curve.ToPoints()) { var q = map(p); if (q.IsValid) run.Add(q); else Flush(); }
+            Flush();
+            return res.ToArray();
         }
     }
 

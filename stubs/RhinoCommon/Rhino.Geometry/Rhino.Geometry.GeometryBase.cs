@@ -2,6 +2,7 @@
 // (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box, in-place transform and a user dictionary; plus the
 // Point, TextDot, PointCloud and TextEntity objects (a text's box is its plane's origin: no glyphs are laid out), and
 // the same calls under the parameter names some callers use besides RhinoCommon's own.
+using System;
 namespace Rhino.Geometry
 {
     public abstract class GeometryBase
@@ -63,6 +64,7 @@ namespace Rhino.Geometry
     {
         public string PlainText { get; set; }
         public Plane Plane { get; set; }
+        public Guid DimensionStyleId { get; set; }
         public double TextHeight { get; set; } = 1.0;
         public double DimensionScale { get; set; } = 1.0;
         public Rhino.DocObjects.Font Font { get; set; }
@@ -73,9 +75,10 @@ namespace Rhino.Geometry
         {
             if (text == null || !plane.IsValid) return null;
             if (rotationRadians != 0) { var p = plane; p.Transform(Rhino.Geometry.Transform.Rotation(rotationRadians, plane.ZAxis, plane.Origin)); plane = p; }
-            return new TextEntity { PlainText = text, Plane = plane, TextHeight = style?.TextHeight ?? 1.0, Font = style?.Font };
+            return new TextEntity { PlainText = text, Plane = plane, TextHeight = style?.TextHeight ?? 1.0, Font = style?.Font, DimensionStyleId = style?.Id ?? Guid.Empty };
         }
 
+        public void ClearPropertyOverrides() { }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Plane.Origin, Plane.Origin);
         public override bool Transform(Transform xform) { var p = Plane; bool ok = p.Transform(xform); Plane = p; return ok; }
         public override string ToString() => PlainText;

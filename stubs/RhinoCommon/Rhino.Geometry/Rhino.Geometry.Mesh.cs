@@ -73,10 +73,9 @@ namespace Rhino.Geometry
     {
         public MeshVertexList Vertices { get; } = new MeshVertexList();
         public MeshFaceList Faces { get; } = new MeshFaceList();
+        /// <summary>Set when the mesh is a grid made by MeshOps.Grid: nu, nv, 1 when wrapped in u, 1 when flipped.</summary>
+        internal int[] Grid;
         public override bool IsValid => Faces.Count > 0;
-        // Columns and rows of a MeshOps.Grid mesh (0 for any other mesh), which parametrise a Brep face made on it.
-        internal int GridU, GridV;
-        internal bool GridWrap;
 
         /// <summary>True when every edge is shared by exactly two faces (after welding coincident vertices).</summary>
         public bool IsClosed
@@ -178,7 +177,7 @@ namespace Rhino.Geometry
         /// <summary>For a mesh made as a grid: its vertices by (i, j), which a face's surface evaluates bilinearly.</summary>
         internal Point3d[,] Net;
 
-        public override GeometryBase Duplicate() { var m = new Mesh { GridU = GridU, GridV = GridV, GridWrap = GridWrap }; m.Append(this); m.Net = (Point3d[,])Net?.Clone(); return m; }
+        public override GeometryBase Duplicate() { var m = new Mesh(); m.Append(this); m.Net = (Point3d[,])Net?.Clone(); m.Grid = Grid; return m; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Vertices.P);
         public override bool Transform(Transform xform)
         {
@@ -347,7 +346,7 @@ namespace Rhino.Geometry
         /// <summary>A triangle grid through pt(i, j), i = 0..nu, j = 0..nv; wrapU reuses column 0 for column nu.</summary>
         internal static Mesh Grid(Func<int, int, Point3d> pt, int nu, int nv, bool wrapU, bool flip)
         {
-            var m = new Mesh { GridU = nu, GridV = nv, GridWrap = wrapU };
+            var m = new Mesh();
             int cols = wrapU ? nu : nu + 1;
             for (int j = 0; j <= nv; j++)
                 for (int i = 0; i < cols; i++) m.Vertices.Add(pt(i, j));
@@ -360,6 +359,7 @@ namespace Rhino.Geometry
                     if (flip) { m.Faces.AddFace(V(i, j), V(i + 1, j + 1), V(i + 1, j)); m.Faces.AddFace(V(i, j), V(i, j + 1), V(i + 1, j + 1)); }
                     else { m.Faces.AddFace(V(i, j), V(i + 1, j), V(i + 1, j + 1)); m.Faces.AddFace(V(i, j), V(i + 1, j + 1), V(i, j + 1)); }
                 }
+            m.Grid = new[] { nu, nv, wrapU ? 1 : 0, flip ? 1 : 0 };
             return m;
         }
 

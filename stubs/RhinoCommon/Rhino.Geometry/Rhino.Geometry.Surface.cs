@@ -3,10 +3,12 @@
 // extrusion is its polyline and the moved copy; Extrusion.Create runs along the planar curve's normal and caps with
 // CapPlanarHoles. A surface's (u, v) runs over the grid its face mesh was made on (i, j; bilinear between), or over
 // the bounding rectangle of a planar face in its plane; iso-curves, trims, transposes, reversals and straight
-// extensions work on that grid. An edge surface is the Coons patch of its four edges. Closest point is the nearest of
-// the surface sampled at an eighth of a grid step, the normal is by differences of PointAt, and SetDomain leaves the
-// grid's domain (false).
+// extensions work on that grid (on a grid face: point, normal and closest point through the face's grid, bilinear in
+// each cell; iso-curves are its grid lines). An edge surface is the Coons patch of its four edges. On a face without a
+// grid, closest point is the nearest of the surface sampled at an eighth of a step and the normal is by differences of
+// PointAt. SetDomain leaves the grid's domain (false).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace Rhino.Geometry
@@ -42,6 +44,7 @@ namespace Rhino.Geometry
 
         public Point3d PointAt(double u, double v)
         {
+            if (FaceMesh.Grid != null) return GridUv.Point(FaceMesh, u, v);
             var n = Net(); int nu = n.GetLength(0) - 1, nv = n.GetLength(1) - 1;
             u = Math.Max(0, Math.Min(nu, u)); v = Math.Max(0, Math.Min(nv, v));
             int i = Math.Min(Math.Max(nu - 1, 0), (int)Math.Floor(u)), j = Math.Min(Math.Max(nv - 1, 0), (int)Math.Floor(v));
@@ -53,6 +56,13 @@ namespace Rhino.Geometry
         /// <summary>direction 0: u varies at v = constantParameter; 1: v varies at u = constantParameter.</summary>
         public Curve IsoCurve(int direction, double constantParameter)
         {
+            var g = FaceMesh.Grid; // a grid face: the grid line through its vertices, none outside the domain
+            if (g != null)
+            {
+                if (constantParameter < -1e-9 || constantParameter > g[1 - direction] + 1e-9) return null;
+                var c = new PolylineCurve(Enumerable.Range(0, g[direction] + 1).Select(i => direction == 0 ? PointAt(i, constantParameter) : PointAt(constantParameter, i)));
+                return c.IsValid ? c : null;
+            }
             var d = Domain(direction);
             var ts = Enumerable.Range(0, (int)d.Max * 4 + 1).Select(k => k / 4.0);
             return new PolylineCurve(ts.Select(t => direction == 0 ? PointAt(t, constantParameter) : PointAt(constantParameter, t)));
@@ -107,6 +117,18 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform) => Shape.Transform(xform);
         public override bool IsValid => Shape != null && Shape.IsValid;
 
+        Mesh FaceMesh => Shape.FaceMeshes[0];
+
+        /// <summary>Side 0 south (v min), 1 east (u max), 2 north (v max), 3 west (u min): singular when that grid
+        /// edge has no length.</summary>
+        public bool IsSingular(int side)
+        {
+            var g = FaceMesh.Grid;
+            if (g == null || g[2] == 1) return false;
+            var edge = IsoCurve(side % 2 == 0 ? 0 : 1, side == 0 || side == 3 ? 0 : g[side % 2 == 0 ? 1 : 0]);
+            return edge == null || edge.GetLength() <= 1e-9 * Math.Max(1, Shape.GetBoundingBox(true).Diagonal.Length);
+        }
+
         internal static Brep Ruled(Curve a, Curve b) =>
             a == null || b == null ? null : Brep.CreateFromLoft(new[] { a, b }, Point3d.Unset, Point3d.Unset, LoftType.Straight, false).FirstOrDefault();
 
@@ -122,6 +144,7 @@ namespace Rhino.Geometry
         /// <summary>The nearest of the surface's points sampled at an eighth of each grid step.</summary>
         public bool ClosestPoint(Point3d testPoint, out double u, out double v)
         {
+            if (FaceMesh.Grid != null) { GridUv.Closest(FaceMesh, testPoint, out u, out v); return true; }
             Interval du = Domain(0), dv = Domain(1); u = du.T0; v = dv.T0; double best = double.MaxValue;
             int nu = Math.Max(1, (int)Math.Round(du.Length * 8)), nv = Math.Max(1, (int)Math.Round(dv.Length * 8));
             for (int i = 0; i <= nu; i++)
@@ -136,6 +159,7 @@ namespace Rhino.Geometry
         /// <summary>Unit normal: the cross product of the u and v differences of PointAt.</summary>
         public Vector3d NormalAt(double u, double v)
         {
+            if (FaceMesh.Grid != null) return GridUv.Normal(FaceMesh, u, v);
             Interval du = Domain(0), dv = Domain(1); double hu = 1e-3 * Math.Max(du.Length, 1e-9), hv = 1e-3 * Math.Max(dv.Length, 1e-9);
             double u0 = Math.Max(du.T0, u - hu), u1 = Math.Min(du.T1, u + hu), v0 = Math.Max(dv.T0, v - hv), v1 = Math.Min(dv.T1, v + hv);
             var n = Vector3d.CrossProduct(PointAt(u1, v) - PointAt(u0, v), PointAt(u, v1) - PointAt(u, v0)); n.Unitize();
@@ -171,5 +195,82 @@ namespace Rhino.Geometry
         }
 
         public Brep ToBrep(bool splitKinkyFaces) => ToBrep();
+    }
+
+    /// <summary>Real (u, v) on a grid mesh made by MeshOps.Grid: bilinear in each cell.</summary>
+    internal static class GridUv
+    {
+        static Point3d V(Mesh m, int i, int j)
+        {
+            int cols = m.Grid[2] == 1 ? m.Grid[0] : m.Grid[0] + 1;
+            return m.Vertices.P[j * cols + i % cols];
+        }
+
+        static (int, double) Cell(double t, int n) { int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(t))); return (i, t - i); }
+
+        internal static Point3d Point(Mesh m, double u, double v)
+        {
+            var (i, fu) = Cell(u, m.Grid[0]); var (j, fv) = Cell(v, m.Grid[1]);
+            Point3d a = V(m, i, j), b = V(m, i + 1, j), c = V(m, i + 1, j + 1), d = V(m, i, j + 1);
+            return a + (b - a) * fu + (d - a) * fv + (c - b - (d - a)) * (fu * fv);
+        }
+
+        /// <summary>Normal from the cell's partial derivatives, on the side the grid's triangles face.</summary>
+        internal static Vector3d Normal(Mesh m, double u, double v)
+        {
+            var (i, fu) = Cell(u, m.Grid[0]); var (j, fv) = Cell(v, m.Grid[1]);
+            Point3d a = V(m, i, j), b = V(m, i + 1, j), c = V(m, i + 1, j + 1), d = V(m, i, j + 1);
+            var du = (b - a) + (c - b - (d - a)) * fv; var dv = (d - a) + (c - b - (d - a)) * fu;
+            var n = Vector3d.CrossProduct(du, dv);
+            if (n.Length == 0) n = Vector3d.CrossProduct(c - a, d - b);
+            n.Unitize();
+            return m.Grid[3] == 1 ? -n : n;
+        }
+
+        /// <summary>The closest point on the grid's triangles, as grid (u, v).</summary>
+        internal static void Closest(Mesh m, Point3d p, out double u, out double v)
+        {
+            u = v = 0; double best = double.MaxValue; int nu = m.Grid[0]; bool flip = m.Grid[3] == 1;
+            for (int f = 0; f < m.Faces.Count; f++)
+            {
+                int i = f / 2 % nu, j = f / 2 / nu;
+                var uv = f % 2 == 0 ? (flip ? new[] { (i, j), (i + 1, j + 1), (i + 1, j) } : new[] { (i, j), (i + 1, j), (i + 1, j + 1) })
+                                    : (flip ? new[] { (i, j), (i, j + 1), (i + 1, j + 1) } : new[] { (i, j), (i + 1, j + 1), (i, j + 1) });
+                var q = MeshOps.ClosestOnTriangle(p, V(m, uv[0].Item1, uv[0].Item2), V(m, uv[1].Item1, uv[1].Item2), V(m, uv[2].Item1, uv[2].Item2), out double wb, out double wc);
+                double dist = q.DistanceTo(p);
+                if (dist >= best) continue;
+                best = dist;
+                u = uv[0].Item1 * (1 - wb - wc) + uv[1].Item1 * wb + uv[2].Item1 * wc;
+                v = uv[0].Item2 * (1 - wb - wc) + uv[1].Item2 * wb + uv[2].Item2 * wc;
+            }
+        }
+
+        /// <summary>The grid between u0..u1 and v0..v1 as its own grid: the cut values and the grid lines between.</summary>
+        internal static Mesh Sub(Mesh m, double u0, double u1, double v0, double v1)
+        {
+            List<double> Steps(double a, double b) => new[] { a }.Concat(Enumerable.Range((int)Math.Floor(a) + 1, Math.Max(0, (int)Math.Ceiling(b) - (int)Math.Floor(a) - 1))
+                .Select(k => (double)k).Where(k => k > a + 1e-9 && k < b - 1e-9)).Concat(new[] { b }).ToList();
+            var us = Steps(u0, u1); var vs = Steps(v0, v1);
+            return MeshOps.Grid((i, j) => Point(m, us[i], vs[j]), us.Count - 1, vs.Count - 1, false, m.Grid[3] == 1);
+        }
+
+        /// <summary>The grid cut along the iso-curves among the curves (a curve whose points keep one u, or one v).</summary>
+        internal static List<Mesh> Split(Mesh m, IEnumerable<Curve> curves)
+        {
+            var cu = new SortedSet<double>(); var cv = new SortedSet<double>();
+            foreach (var c in curves.Where(c => c != null))
+            {
+                var uv = c.ToPoints().Select(p => { Closest(m, p, out double u, out double v); return (u, v); }).ToList();
+                double su = uv.Max(x => x.u) - uv.Min(x => x.u), sv = uv.Max(x => x.v) - uv.Min(x => x.v);
+                if (su < 1e-4 && sv > 1e-4) cu.Add(Math.Round(uv.Average(x => x.u), 6));
+                else if (sv < 1e-4 && su > 1e-4) cv.Add(Math.Round(uv.Average(x => x.v), 6));
+            }
+            var us = new[] { 0.0 }.Concat(cu.Where(x => x > 1e-6 && x < m.Grid[0] - 1e-6)).Concat(new[] { (double)m.Grid[0] }).ToList();
+            var vs = new[] { 0.0 }.Concat(cv.Where(x => x > 1e-6 && x < m.Grid[1] - 1e-6)).Concat(new[] { (double)m.Grid[1] }).ToList();
+            var res = new List<Mesh>();
+            for (int i = 0; i + 1 < us.Count; i++)
+                for (int j = 0; j + 1 < vs.Count; j++) res.Add(Sub(m, us[i], us[i + 1], vs[j], vs[j + 1]));
+            return res;
+        }
     }
 }

@@ -3,6 +3,7 @@
 // host raises. Layers can be added (unique name under their parent), modified, found by "Parent::Child" path and
 // carry a user dictionary; the document keeps its text entries and one dimension style; HostUtils tells the OS.
 // GetObject and RhinoView are named only (their members come with their callers).
+// The dimension-style table can add, find and modify styles; the document carries the annotation-scaling flags.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,6 +23,9 @@ namespace Rhino
 
         public static void WriteLine(string message) => Console.WriteLine(message);
         public static void WriteLine(string format, params object[] args) => Console.WriteLine(format, args);
+
+        /// <summary>Lets the host catch up: here, flushes the console.</summary>
+        public static void Wait() => Console.Out.Flush();
 
         /// <summary>Runs a registered command by its English name.</summary>
         public static bool RunScript(string script, bool echo)
@@ -66,10 +70,13 @@ namespace Rhino
         public LayerTable Layers { get; } = new LayerTable();
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.01;
+        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
+        public DimStyleTable DimStyles { get; } = new DimStyleTable();
+        public bool ModelSpaceAnnotationScalingEnabled { get; set; }
+        public bool LayoutSpaceAnnotationScalingEnabled { get; set; }
 
         private RhinoDoc() { Objects = new ObjectTable(this); }
         public Rhino.DocObjects.Tables.StringTable Strings { get; } = new Rhino.DocObjects.Tables.StringTable();
-        public Rhino.DocObjects.Tables.DimStyleTable DimStyles { get; } = new Rhino.DocObjects.Tables.DimStyleTable();
     }
 }
 
@@ -109,12 +116,20 @@ namespace Rhino.DocObjects
         public string FamilyName { get; }
     }
 
-    /// <summary>Text and dimension settings; the stand-in keeps the text height.</summary>
+
+    /// <summary>A dimension style: its name, id and the text settings the plug-in sets.</summary>
     public class DimensionStyle
     {
-        public string Name { get; set; } = "Default";
+        public string Name { get; set; }
+        public Guid Id { get; internal set; } = Guid.NewGuid();
+        public int Index { get; internal set; } = -1;
+        public bool IsReference { get; set; }
         public double TextHeight { get; set; } = 1.0;
+        public double DimensionScale { get; set; } = 1.0;
+        public TextHorizontalAlignment TextHorizontalAlignment { get; set; }
+        public TextVerticalAlignment TextVerticalAlignment { get; set; }
         public Font Font { get; set; } = new Font("Arial");
+        public DimensionStyle Duplicate() { var d = (DimensionStyle)MemberwiseClone(); d.Id = Guid.NewGuid(); d.Index = -1; return d; }
     }
 
     public class RhinoObject
@@ -158,6 +173,34 @@ namespace Rhino.DocObjects.Tables
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => brep == null ? Guid.Empty : Add(brep, attributes);
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => curve == null ? Guid.Empty : Add(curve, attributes);
         public bool Delete(Guid objectId, bool quiet) => _objects.RemoveAll(o => o.Id == objectId) > 0;
+    }
+
+    public class DimStyleTable
+    {
+        private readonly List<DimensionStyle> _styles = new List<DimensionStyle> { new DimensionStyle { Name = "Default", Index = 0 } };
+
+        public DimensionStyle Current => _styles[0];
+        public int Count => _styles.Count;
+        public DimensionStyle this[int index] => _styles[index];
+
+        /// <summary>The style with this name (any case); null when there is none.</summary>
+        public DimensionStyle Find(string name, bool ignoreDeleted) => _styles.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        public int Add(DimensionStyle dimstyle, bool reference)
+        {
+            if (dimstyle == null || Find(dimstyle.Name, true) != null) return -1;
+            dimstyle.Index = _styles.Count; dimstyle.IsReference = reference; _styles.Add(dimstyle);
+            return dimstyle.Index;
+        }
+
+        /// <summary>Replaces the style with this id by the new settings; false when there is none.</summary>
+        public bool Modify(DimensionStyle newSettings, Guid dimstyleId, bool quiet)
+        {
+            int i = _styles.FindIndex(d => d.Id == dimstyleId);
+            if (i < 0) return false;
+            newSettings.Index = i; _styles[i] = newSettings;
+            return true;
+        }
     }
 
     public class LayerTable : IEnumerable<Layer>
@@ -223,10 +266,6 @@ namespace Rhino.DocObjects.Tables
         public string GetValue(string section, string entry) => _values.TryGetValue(section + "\\" + entry, out string v) ? v : null;
     }
 
-    public class DimStyleTable
-    {
-        public DimensionStyle Current { get; } = new DimensionStyle();
-    }
 }
 
 namespace Rhino.Collections
