@@ -78,14 +78,20 @@ namespace Grasshopper.Kernel
             AfterSolveInstance();
         }
 
-        public class GH_InputParamManager
+        /// <summary>The base of the input parameter manager (the code casts to it to reach Param).</summary>
+        public abstract class GH_ParamManager
+        {
+            public abstract IGH_Param Param(int index);
+        }
+
+        public class GH_InputParamManager : GH_ParamManager
         {
             private readonly GH_Component _owner;
             internal GH_InputParamManager(GH_Component owner) { _owner = owner; }
 
             public IGH_Param this[int index] => _owner.Params.Input[index];
             public int ParamCount => _owner.Params.Input.Count;
-            public IGH_Param Param(int index) => _owner.Params.Input[index];
+            public override IGH_Param Param(int index) => _owner.Params.Input[index];
 
             private int Add<T>(GH_Param<T> p, GH_ParamAccess access, object @default) where T : class, IGH_Goo
             {
