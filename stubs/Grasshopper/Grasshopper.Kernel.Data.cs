@@ -1,5 +1,6 @@
 // Stand-in for Grasshopper's data trees: paths and structures of goo, branch by branch in insertion order (AllData
 // walks every branch).
+// Append without a path adds to the last branch.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -62,6 +63,8 @@ namespace Grasshopper.Kernel.Data
         IEnumerable Kernel.IGH_DataTree.Branch(GH_Path path) => get_DataList(path);
 
         public void Append(T data, GH_Path path) => EnsurePath(path).Add(data);
+        /// <summary>Appends to the last branch, or to {0} when there is none.</summary>
+        public void Append(T data) => Append(data, _paths.Count > 0 ? _paths[_paths.Count - 1] : new GH_Path(0));
         public void AppendRange(IEnumerable<T> data, GH_Path path) => EnsurePath(path).AddRange(data);
 
         public void Clear()

@@ -1,5 +1,6 @@
 // Stand-in for Grasshopper's special input objects (value list, slider, panel, toggle, dial knob): each outputs its own
 // state; a slider's bar shows its value.
+// A value list gives its selected items; a group frame holds its nickname and the ids of the objects in it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -54,6 +55,7 @@ namespace Grasshopper.Kernel.Special
         public List<GH_ValueListItem> ListItems { get; } = new List<GH_ValueListItem>();
         public GH_ValueListMode ListMode { get; set; } = GH_ValueListMode.DropDown;
         public GH_ValueListItem FirstSelectedItem => ListItems.FirstOrDefault(i => i.Selected);
+        public List<GH_ValueListItem> SelectedItems => ListItems.Where(i => i.Selected).ToList();
 
         public void SelectItem(int index)
         {
@@ -121,5 +123,17 @@ namespace Grasshopper.GUI.Base
     public class GH_SliderBase
     {
         public decimal Value { get; set; }
+    }
+}
+
+namespace Grasshopper.Kernel.Special
+{
+    /// <summary>A group frame: a nickname and the ids of the objects inside it.</summary>
+    public class GH_Group : GH_DocumentObject
+    {
+        public GH_Group() : base("Group", "Group", "A group of objects", "Params", "Util") { }
+        public override Guid ComponentGuid => new Guid("C552A431-AF5B-46A9-A8A4-CF3F7C3E3E58");
+        public override void CreateAttributes() { }
+        public List<Guid> ObjectIDs { get; } = new List<Guid>();
     }
 }

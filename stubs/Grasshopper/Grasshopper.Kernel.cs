@@ -2,6 +2,8 @@
 // What Grasshopper does in its canvas and solver is done here plainly, without UI: inputs are collected from wires
 // or persistent data (flattened into one branch when the input's DataMapping says Flatten), components solve once per
 // iteration (item access: longest-list matching), outputs are stored. Instances.DocumentServer lists the documents made.
+// The document raises SolutionStart/SolutionEnd around each pass (SolutionDepth 1 inside it); active objects can be
+// locked and give their most severe runtime message level; GH_PersistentParam is the base the code casts to.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -59,7 +61,15 @@ namespace Grasshopper.Kernel
         void AddVolatileData(GH_Path path, object data);
     }
 
-    public interface IGH_Component : IGH_DocumentObject
+    /// <summary>An object that solves: its lock and the runtime messages of its last solution.</summary>
+    public interface IGH_ActiveObject : IGH_DocumentObject
+    {
+        bool Locked { get; set; }
+        GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
+        IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
+    }
+
+    public interface IGH_Component : IGH_ActiveObject
     {
         GH_ComponentParamServer Params { get; }
     }
@@ -109,6 +119,9 @@ namespace Grasshopper.Kernel
         /// <summary>Called by GH_Document.AddObject once the object is in the document.</summary>
         public virtual void AddedToDocument(GH_Document document) { }
 
+        /// <summary>Called when the object leaves its document.</summary>
+        public virtual void RemovedFromDocument(GH_Document document) { }
+
         /// <summary>Marks the object expired; with recompute, the document solves again (when not already solving).</summary>
         public virtual void ExpireSolution(bool recompute)
         {
@@ -137,7 +150,7 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public abstract class GH_ActiveObject : GH_DocumentObject
+    public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
     {
         private readonly List<(GH_RuntimeMessageLevel Level, string Text)> _messages = new List<(GH_RuntimeMessageLevel, string)>();
 
@@ -147,6 +160,9 @@ namespace Grasshopper.Kernel
         public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => _messages.Add((level, text));
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
         public virtual void ClearRuntimeMessages() => _messages.Clear();
+        public bool Locked { get; set; }
+        /// <summary>The most severe level among the messages; Blank when there are none.</summary>
+        public GH_RuntimeMessageLevel RuntimeMessageLevel => _messages.Select(m => m.Level).DefaultIfEmpty(GH_RuntimeMessageLevel.Blank).Max();
     }
 
     /// <summary>A parameter: its persistent data, the wires into it and the data it holds after a solution.</summary>
@@ -171,6 +187,7 @@ namespace Grasshopper.Kernel
         public override void CreateAttributes() => m_attributes = new GH_LinkedParamAttributes(this, OwnerComponent);
 
         public void AddSource(IGH_Param source) { if (!_sources.Contains(source)) _sources.Add(source); }
+        public void RemoveAllSources() => _sources.Clear();
 
         public void SetPersistentData(params object[] values)
         {
@@ -218,6 +235,19 @@ namespace Grasshopper.Kernel
         }
     }
 
+    /// <summary>A parameter that keeps data set on it (Grasshopper's base of the standard parameters).</summary>
+    public abstract class GH_PersistentParam<T> : GH_Param<T> where T : class, IGH_Goo
+    {
+        protected GH_PersistentParam(string name, string nickname, string description, string category, string subCategory, GH_ParamAccess access)
+            : base(name, nickname, description, category, subCategory, access) { }
+    }
+
+    public class GH_SolutionEventArgs : EventArgs
+    {
+        public GH_SolutionEventArgs(GH_Document document) { Document = document; }
+        public GH_Document Document { get; }
+    }
+
     public delegate void GH_ScheduleDelegate(GH_Document doc);
 
     /// <summary>Holds the objects and solves them in wire order.</summary>
@@ -232,6 +262,10 @@ namespace Grasshopper.Kernel
         public string FilePath { get; set; }
         public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
         public bool HasScheduledSolution => _scheduled.Count > 0;
+        /// <summary>1 while the objects are being solved, else 0.</summary>
+        public int SolutionDepth { get; private set; }
+        /// <summary>Raised before and after each pass over the objects (scheduled callbacks run after SolutionEnd).</summary>
+        public event EventHandler<GH_SolutionEventArgs> SolutionStart, SolutionEnd;
 
         public bool AddObject(IGH_DocumentObject obj, bool update)
         {
@@ -262,11 +296,15 @@ namespace Grasshopper.Kernel
             {
                 for (int round = 0; round < 10; round++)
                 {
+                    SolutionStart?.Invoke(this, new GH_SolutionEventArgs(this));
+                    SolutionDepth = 1;
                     foreach (var obj in WireOrder())
                     {
                         if (obj is GH_Component c) c.Solve();
                         else if (obj is IGH_Param p) p.CollectData();
                     }
+                    SolutionDepth = 0;
+                    SolutionEnd?.Invoke(this, new GH_SolutionEventArgs(this));
                     if (_scheduled.Count == 0) break;
                     var callbacks = _scheduled.ToList();
                     _scheduled.Clear();

@@ -4,6 +4,7 @@
 // carry a user dictionary; the document keeps its text entries and one dimension style; HostUtils tells the OS.
 // GetObject and RhinoView are named only (their members come with their callers).
 // The dimension-style table can add, find and modify styles; the document carries the annotation-scaling flags.
+// The document knows its .3dm path; plug-ins register themselves when made and are found by id (PlugIn.Find, PathFromId).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,6 +24,9 @@ namespace Rhino
 
         public static void WriteLine(string message) => Console.WriteLine(message);
         public static void WriteLine(string format, params object[] args) => Console.WriteLine(format, args);
+
+        /// <summary>The Rhino version this stand-in plays.</summary>
+        public static Version Version { get; } = new Version(8, 0);
 
         /// <summary>Lets the host catch up: here, flushes the console.</summary>
         public static void Wait() => Console.Out.Flush();
@@ -77,6 +81,8 @@ namespace Rhino
 
         private RhinoDoc() { Objects = new ObjectTable(this); }
         public Rhino.DocObjects.Tables.StringTable Strings { get; } = new Rhino.DocObjects.Tables.StringTable();
+        /// <summary>The .3dm file the document was opened from or saved to; null when never saved.</summary>
+        public string Path { get; set; }
     }
 }
 
@@ -302,6 +308,27 @@ namespace Rhino.Commands
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
         internal Result Run(RhinoDoc doc, RunMode mode) => RunCommand(doc, mode);
+    }
+}
+
+namespace Rhino.PlugIns
+{
+    /// <summary>A plug-in; constructing it registers it with its assembly, as Rhino does when it loads the .rhp.
+    /// Its Id is the assembly's Guid attribute, as in Rhino.</summary>
+    public abstract class PlugIn
+    {
+        private static readonly List<PlugIn> Loaded = new List<PlugIn>();
+
+        protected PlugIn() { Loaded.Add(this); }
+
+        public System.Reflection.Assembly Assembly => GetType().Assembly;
+        public Guid Id => Guid.TryParse(Assembly.GetCustomAttributes(typeof(System.Runtime.InteropServices.GuidAttribute), false)
+            .Cast<System.Runtime.InteropServices.GuidAttribute>().FirstOrDefault()?.Value, out Guid id) ? id : Guid.Empty;
+
+        public static PlugIn Find(Guid pluginId) => Loaded.FirstOrDefault(p => p.Id == pluginId);
+
+        /// <summary>The file the plug-in with this id was loaded from; null when it is not loaded.</summary>
+        public static string PathFromId(Guid pluginId) => Find(pluginId)?.Assembly.Location;
     }
 }
 
