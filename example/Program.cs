@@ -40,6 +40,8 @@ namespace RalvoNix.Example
                 ((GH_AssemblyPriority)Activator.CreateInstance(t)).PriorityLoad();
             var rhinoDoc = RhinoDoc.CreateHeadless(null);
             RhinoDoc.ActiveDoc = rhinoDoc;
+            foreach (var t in types.Where(t => typeof(Rhino.PlugIns.PlugIn).IsAssignableFrom(t)))
+                Activator.CreateInstance(t);
             foreach (var t in types.Where(t => typeof(Rhino.Commands.Command).IsAssignableFrom(t)))
                 Activator.CreateInstance(t);
             var componentTypes = types.Where(t => typeof(GH_Component).IsAssignableFrom(t)).ToList();

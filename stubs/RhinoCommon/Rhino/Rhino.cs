@@ -5,6 +5,7 @@
 // GetObject and RhinoView are named only (their members come with their callers).
 // The dimension-style table can add, find and modify styles; the document carries the annotation-scaling flags.
 // The document knows its .3dm path; plug-ins register themselves when made and are found by id (PlugIn.Find, PathFromId).
+// Commands carry their style attribute and an empty help page.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -308,6 +309,20 @@ namespace Rhino.Commands
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
         internal Result Run(RhinoDoc doc, RunMode mode) => RunCommand(doc, mode);
+
+        /// <summary>The command's help page; none here.</summary>
+        protected virtual string CommandContextHelpUrl => "";
+    }
+
+    [Flags]
+    public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, Transparent = 4, DoNotRepeat = 8, NotUndoable = 16 }
+
+    /// <summary>How Rhino treats a command (hidden from the command list, runs scripts, ...).</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class CommandStyleAttribute : Attribute
+    {
+        public CommandStyleAttribute(Style styles) { Styles = styles; }
+        public Style Styles { get; }
     }
 }
 
