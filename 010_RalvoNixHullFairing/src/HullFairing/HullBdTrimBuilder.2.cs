@@ -13,12 +13,6 @@ namespace RalvoNix.HullFairing
     {
         #region Forward trim — now a deck boundary, not a vertical plane
 
-        // Lower bound for the tolerance used when joining edge pieces.
-        private const double MaxWorkingTolMm = 0.1;
-
-        // Multiplier on the model tolerance for how close a naked edge must lie to the deck (at least 2 mm).
-        private const double BusChineMarginMm = 50.0;
-
         /// <summary>
         /// The longest joined run of the panel's naked edges that lies on the deck. If no naked edge lies on it,
         /// the longest joined panel∩deck intersection curve is used instead.

@@ -11,11 +11,6 @@ namespace RalvoNix.HullFairing
 {
     public static partial class HullBdTrimBuilder
     {
-        private const int DeckStations = 12;
-        private const double MinBrdgFaceHeightMm = 200.0;
-
-        private const double MaxWorkingTolMm = 0.1;
-
         private static Curve PickOutboardSheer(SheerRails rails, double mirrorY)
         {
             if (rails.SheerS == null && rails.SheerP == null) return null;
@@ -442,7 +437,7 @@ namespace RalvoNix.HullFairing
                 if (!HullJsonSimple.TryParseObjectMerged(json[i], out values, out err)) continue;
                 foreach (KeyValuePair<string, HullJsonValue> kv in values)
                 {
-                    if (JsonKey.Matches(kv.Key, key) && kv.Value.TryGetDouble(out value))
+                    if (JsonKey.Matches(kv.Key, key) && kv.Value.TryGetDouble(out value, null, kv.Key))
                         return true;
                 }
             }
@@ -483,7 +478,7 @@ namespace RalvoNix.HullFairing
                 if (!HullJsonSimple.TryParseObjectMerged(json[i], out values, out err)) continue;
                 foreach (KeyValuePair<string, HullJsonValue> kv in values)
                 {
-                    if (JsonKey.Matches(kv.Key, key) && kv.Value.TryGetString(out value))
+                    if (JsonKey.Matches(kv.Key, key) && kv.Value.TryGetString(out value, null, kv.Key))
                         return true;
                 }
             }

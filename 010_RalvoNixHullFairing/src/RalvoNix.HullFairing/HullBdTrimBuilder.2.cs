@@ -13,10 +13,6 @@ namespace RalvoNix.HullFairing
     /// </summary>
     public static partial class HullBdTrimBuilder
     {
-        const double BrdgFrontExtrudeMm = 3000.0;
-        const double MaxWorkingTolMm = 0.1;
-        const double BusChineMarginMm = 50.0;
-
         static Brep SplitBrepAtDeckSeam(
             Brep target,
             List<Curve> cutters,
@@ -460,7 +456,7 @@ namespace RalvoNix.HullFairing
             {
                 Curve c = TryCurve(crvs[i]);
                 if (c == null || !c.IsValid) continue;
-                string nm = ResolveCurveName(crvs[i], c) ?? "";
+                string nm = InferCurveName(crvs[i], c) ?? "";
                 string up = nm.ToUpperInvariant();
                 if (up.Contains("SHEER_S") || up == "SHEER_S") { r.SheerS = c; sheerCount++; }
                 else if (up.Contains("SHEER_P") || up == "SHEER_P") { r.SheerP = c; sheerCount++; }

@@ -12,7 +12,8 @@
 // With sets of Breps, a second set of planar faces (a box, convex) trims the first by every face plane and caps.
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); a one-face planar Brep split by a closed Brep gives the
-// regions of the solid's plane section and the face with them as holes; any other split by a Brep gives no parts. A
+// regions of the solid's plane section and the face with them as holes; any other split by a Brep gives no parts;
+// a split by several Breps splits by each in turn. A
 // BrepFace is a Surface whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference
 // answers plainly (the first Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges
 // are the chains of mesh edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30
@@ -532,6 +533,16 @@ namespace Rhino.Geometry
             var parts = Trim(pl, intersectionTolerance).Concat(Trim(flipped, intersectionTolerance))
                 .Select(b => b.CapPlanarHoles(intersectionTolerance) ?? b).ToArray();
             return parts.Length == 2 ? parts : new Brep[0];
+        }
+
+        /// <summary>Split by each cutter in turn (as Split(Brep)); a piece a cutter does not split stays whole. No parts
+        /// when nothing splits.</summary>
+        public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance)
+        {
+            var pieces = new List<Brep> { this };
+            foreach (var cutter in cutters.Where(c => c != null))
+                pieces = pieces.SelectMany(p => { var s = p.Split(cutter, intersectionTolerance); return s.Length > 1 ? s : new[] { p }; }).ToList();
+            return pieces.Count > 1 ? pieces.ToArray() : new Brep[0];
         }
 
         /// <summary>Each of the first set intersected with each of the second, as above.</summary>

@@ -13,20 +13,6 @@ namespace RalvoNix.HullFairing
 {
     public static partial class HullBdTrimBuilder
     {
-        public const string PartTransom = "Transom";
-
-        private const double MinSplitFaceAreaMm2 = 1000.0;
-        public const string PartStemTop = "Stem_Top";
-        public const string PartStemMid = "Stem_Mid";
-        public const string PartStemBot = "Stem_Bot";
-
-        private const double MinBrdgFaceHeightMm = 200.0;
-
-        private const double BrdgFrontExtrudeMm = 3000.0;
-        private const double MaxWorkingTolMm = 0.1;
-
-        private const double BusChineMarginMm = 50.0;
-
         private static Curve PickHorizontalTopEdge(Brep brep, double tol)
         {
             if (brep == null) return null;

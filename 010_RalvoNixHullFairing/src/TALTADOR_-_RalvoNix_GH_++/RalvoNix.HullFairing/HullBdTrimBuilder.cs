@@ -482,7 +482,7 @@ namespace RalvoNix.HullFairing
             // End BD Dist F: F=1 is the transom station, F<1 is a point on the post-transom
             // inside deck edge, between Start BD and the transom station.
             Brep topsCutUpper = topSHost.DuplicateBrep();
-            Brep topsideCutResult = TrimTopsideKeepBow(topsCutUpper, stationAftX, tol, messages, innerNm);
+            Brep topsideCutResult = TrimBrepKeepBow(topsCutUpper, stationAftX, tol, messages, innerNm);
             if (topsideCutResult != null)
                 topsCutUpper = topsideCutResult;
             Curve endBdEdge = DeckTrimEdge(topsCutUpper, deck, tol, messages,

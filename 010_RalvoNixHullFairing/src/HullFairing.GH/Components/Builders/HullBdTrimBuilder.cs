@@ -14,31 +14,6 @@ namespace RalvoNix.HullFairing;
 public static partial class HullBdTrimBuilder
 {
     /// <summary>
-    /// Minimum vertical height a raked BrdgFront face must have after the deck
-    /// split and side trims for it to count as a real bow cap (mm). Used to
-    /// reject a tiny leftover sliver left by a piece split.
-    /// </summary>
-    private const double MinBrdgFaceHeightMm = 200.0;
-
-    /// <summary>
-    /// Minimum length (mm) the raked BrdgFront face is extruded off the BUS's
-    /// forward naked edge before it is split by the deck.
-    /// </summary>
-    private const double BrdgFrontExtrudeMm = 3000.0;
-
-    /// <summary>
-    /// Lower bound (mm) for the tolerance used when joining the front-cutter
-    /// intersection curves.
-    /// </summary>
-    private const double MaxWorkingTolMm = 0.1;
-
-    /// <summary>
-    /// Margin (mm) added either side of the BD X range, the wall's lateral extent
-    /// and below the BUS seam when building the pocket and band cutters.
-    /// </summary>
-    private const double BusChineMarginMm = 50.0;
-
-    /// <summary>
     /// Fences the above-BUS pocket off the topside wall along the BUS∩topside seam
     /// and the Start/End BD cuts, returning the single-face below-BUS skin, or null
     /// to fall back to the split+rejoin path.

@@ -11,10 +11,6 @@ namespace RalvoNix.HullFairing
     /// </summary>
     public static partial class HullBdTrimBuilder
     {
-        private const double MaxWorkingTolMm = 0.1;
-
-        private const double BusChineMarginMm = 50.0;
-
         private static bool TryPointAlongFromBowEndBd(Curve bowToStern, double factor, double tolerance, out Point3d pt)
         {
             pt = Point3d.Unset;

@@ -18,6 +18,10 @@ namespace RalvoNix.HullFairing
             public List<string> Messages = new List<string>();
             public List<NamedPanel> Panels = new List<NamedPanel>();
             public List<string> Warnings = new List<string>();
+            public Brep Deck, TopsSL, StemT, StemM, BDundr, BDfrnt, BDtran, Vessel;
+            // TopsS: one Brep, or a list of Breps when the pocket removal leaves separate pieces.
+            public object TopsS;
+            public bool IsSolid, JoinOk;
         }
 
         public sealed class NamedPanel
