@@ -13,7 +13,7 @@
 // Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); a one-face planar Brep split by a closed Brep gives the
 // regions of the solid's plane section and the face with them as holes; any other split by a Brep gives no parts;
-// a split by several Breps splits by each in turn. A
+// a split by several Breps splits by each in turn, along their crossing curves where those split it. A
 // BrepFace is a Surface whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference
 // answers plainly (the first Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges
 // are the chains of mesh edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30
@@ -535,13 +535,19 @@ namespace Rhino.Geometry
             return parts.Length == 2 ? parts : new Brep[0];
         }
 
-        /// <summary>Split by each cutter in turn (as Split(Brep)); a piece a cutter does not split stays whole. No parts
-        /// when nothing splits.</summary>
+        /// <summary>Split by each cutter in turn: along the curves where the cutter crosses the piece (as Split by
+        /// curves), else as Split(Brep); a piece a cutter does not split stays whole. No parts when nothing splits.</summary>
         public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance)
         {
             var pieces = new List<Brep> { this };
+            Brep[] By(Brep p, Brep cutter)
+            {
+                Intersect.Intersection.BrepBrep(p, cutter, intersectionTolerance, out Curve[] cuts, out _);
+                var s = cuts.Length > 0 ? p.Split(cuts, intersectionTolerance) : new Brep[0];
+                return s.Length > 1 ? s : p.Split(cutter, intersectionTolerance);
+            }
             foreach (var cutter in cutters.Where(c => c != null))
-                pieces = pieces.SelectMany(p => { var s = p.Split(cutter, intersectionTolerance); return s.Length > 1 ? s : new[] { p }; }).ToList();
+                pieces = pieces.SelectMany(p => { var s = By(p, cutter); return s.Length > 1 ? s : new[] { p }; }).ToList();
             return pieces.Count > 1 ? pieces.ToArray() : new Brep[0];
         }
 

@@ -4,7 +4,8 @@
 // CapPlanarHoles. A surface's (u, v) runs over the grid its face mesh was made on (i, j; bilinear between), or over
 // the bounding rectangle of a planar face in its plane; iso-curves, trims, transposes, reversals and straight
 // extensions work on that grid (on a grid face: point, normal and closest point through the face's grid, bilinear in
-// each cell; iso-curves are its grid lines). An edge surface is the Coons patch of its four edges. On a face without a
+// each cell; iso-curves are its grid lines; a split cuts along iso-curves, or along one curve crossing the face from
+// side to side, into grids warped to it). An edge surface is the Coons patch of its four edges. On a face without a
 // grid, closest point is the nearest of the surface sampled at an eighth of a step and the normal is by differences of
 // PointAt. SetDomain leaves the grid's domain (false).
 using System;
@@ -265,12 +266,49 @@ namespace Rhino.Geometry
                 if (su < 1e-4 && sv > 1e-4) cu.Add(Math.Round(uv.Average(x => x.u), 6));
                 else if (sv < 1e-4 && su > 1e-4) cv.Add(Math.Round(uv.Average(x => x.v), 6));
             }
+            if (cu.Count == 0 && cv.Count == 0 && Across(m, curves) is List<Mesh> two) return two;
             var us = new[] { 0.0 }.Concat(cu.Where(x => x > 1e-6 && x < m.Grid[0] - 1e-6)).Concat(new[] { (double)m.Grid[0] }).ToList();
             var vs = new[] { 0.0 }.Concat(cv.Where(x => x > 1e-6 && x < m.Grid[1] - 1e-6)).Concat(new[] { (double)m.Grid[1] }).ToList();
             var res = new List<Mesh>();
             for (int i = 0; i + 1 < us.Count; i++)
                 for (int j = 0; j + 1 < vs.Count; j++) res.Add(Sub(m, us[i], us[i + 1], vs[j], vs[j + 1]));
             return res;
+        }
+
+        /// <summary>A curve lying on the face, running from side to side along u (or v) and ending on the boundary, cuts
+        /// it along the curve: the two parts as grids warped to the cut (its v, or u, taken linearly between its
+        /// samples at each grid line, held at its end value beyond its ends). Null when no curve does.</summary>
+        internal static List<Mesh> Across(Mesh m, IEnumerable<Curve> curves)
+        {
+            if (m.Grid[2] == 1) return null;
+            double tol = 1e-4 * Math.Max(1, m.GetBoundingBox(true).Diagonal.Length);
+            foreach (var c in curves.Where(c => c != null))
+            {
+                var on = new List<(double u, double v)>();
+                foreach (var p in c.ToPoints()) { Closest(m, p, out double u, out double v); if (Point(m, u, v).DistanceTo(p) <= tol) on.Add((u, v)); }
+                for (int d = 0; d < 2 && on.Count > 1; d++) // d 0: the curve runs along u and cuts in v; 1: the other way
+                {
+                    int n = m.Grid[d], o = m.Grid[1 - d];
+                    var s = on.Select(x => d == 0 ? (a: x.u, b: x.v) : (a: x.v, b: x.u)).OrderBy(x => x.a).ToList();
+                    bool Side((double a, double b) x, bool start) => (start ? x.a <= 1e-3 : x.a >= n - 1e-3) || x.b <= 1e-3 || x.b >= o - 1e-3;
+                    if (!Side(s[0], true) || !Side(s[s.Count - 1], false) || !s.Any(x => x.b > 1e-3 && x.b < o - 1e-3)) continue;
+                    double Cut(double a)
+                    {
+                        if (a <= s[0].a) return s[0].b;
+                        if (a >= s[s.Count - 1].a) return s[s.Count - 1].b;
+                        int k = Math.Max(1, s.FindIndex(x => x.a >= a));
+                        double da = s[k].a - s[k - 1].a;
+                        return da <= 1e-12 ? s[k].b : s[k - 1].b + (s[k].b - s[k - 1].b) * (a - s[k - 1].a) / da;
+                    }
+                    Mesh Part(bool low) => MeshOps.Grid((i, j) =>
+                    {
+                        double b = Cut(d == 0 ? i : j), f = (d == 0 ? j : i) / (double)o, w = low ? b * f : b + (o - b) * f;
+                        return d == 0 ? Point(m, i, w) : Point(m, w, j);
+                    }, m.Grid[0], m.Grid[1], false, m.Grid[3] == 1);
+                    return new List<Mesh> { Part(true), Part(false) };
+                }
+            }
+            return null;
         }
     }
 }
