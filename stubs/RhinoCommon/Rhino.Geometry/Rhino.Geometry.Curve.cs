@@ -365,12 +365,23 @@ namespace Rhino.Geometry
 
         public Curve[] PullToBrepFace(BrepFace face, double tolerance) => PullToBrepFace(this, face, tolerance);
 
-        /// <summary>The runs of the curve's points that lie on the face (within tolerance), each moved onto it.</summary>
+        /// <summary>The curve's points moved to their closest points on the face. Where the curve passes off the face
+        /// (a point off it whose closest point is on the face's boundary) a run ends on that boundary point.</summary>
         public static Curve[] PullToBrepFace(Curve curve, BrepFace face, double tolerance)
         {
             var b = face.DuplicateFace(false);
             double tol = Math.Max(tolerance, 1e-6 * Math.Max(1, b.GetBoundingBox(true).Diagonal.Length));
-            return Runs(curve, p => { var q = b.ClosestPoint(p); return q.DistanceTo(p) <= tol ? q : Point3d.Unset; });
+            var rims = b.DuplicateNakedEdgeCurves(true, false);
+            bool OnRim(Point3d q) => rims.Any(e => { e.ClosestPoint(q, out double t); return e.PointAt(t).DistanceTo(q) <= tol; });
+            var pts = curve.ToPoints().Select(p => { var q = b.ClosestPoint(p); return (Q: q, On: q.DistanceTo(p) <= tol || !OnRim(q)); }).ToList();
+            var res = new List<Curve>(); var run = new List<Point3d>();
+            for (int i = 0; i < pts.Count; i++)
+            {
+                if (pts[i].On) { if (run.Count == 0 && i > 0) run.Add(pts[i - 1].Q); run.Add(pts[i].Q); continue; }
+                if (run.Count > 0) { run.Add(pts[i].Q); if (run.Count > 1) res.Add(new PolylineCurve(run)); run = new List<Point3d>(); }
+            }
+            if (run.Count > 1) res.Add(new PolylineCurve(run));
+            return res.Where(c => c.IsValid).ToArray();
         }
 
         /// <summary>Each point of the curve moved along the direction (either way) to the nearest hit on the Brep's
