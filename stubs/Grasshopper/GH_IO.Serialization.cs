@@ -1,4 +1,5 @@
 // Stand-in for Grasshopper's GH_IO serialization: a writer/reader pair over an in-memory chunk of named values.
+// A reader tells whether an item exists and reads a boolean directly.
 using System.Collections.Generic;
 
 namespace GH_IO.Serialization
@@ -11,6 +12,8 @@ namespace GH_IO.Serialization
     public interface GH_IReader
     {
         bool TryGetBoolean(string itemName, ref bool value);
+        bool ItemExists(string itemName);
+        bool GetBoolean(string itemName);
     }
 
     /// <summary>A named chunk that can be written and read back (what a saved .gh file holds for one object).</summary>
@@ -30,5 +33,8 @@ namespace GH_IO.Serialization
             value = b;
             return true;
         }
+
+        public bool ItemExists(string itemName) => _items.ContainsKey(itemName);
+        public bool GetBoolean(string itemName) => (bool)_items[itemName];
     }
 }

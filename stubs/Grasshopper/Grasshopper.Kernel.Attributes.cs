@@ -1,5 +1,6 @@
 // Stand-in for Grasshopper's object attributes and canvas: layout of Bounds and drawing with System.Drawing
-// onto whatever Graphics the canvas carries (the host example renders onto a bitmap).
+// onto whatever Graphics the canvas carries (the host example renders onto a bitmap). An object's input grip is the
+// middle of its left edge; a canvas shows a document.
 using System;
 using System.Drawing;
 using System.Linq;
@@ -13,6 +14,7 @@ namespace Grasshopper.GUI.Canvas
     public class GH_Canvas
     {
         public Graphics Graphics { get; set; }
+        public Kernel.GH_Document Document { get; set; }
     }
 }
 
@@ -29,6 +31,8 @@ namespace Grasshopper.Kernel.Attributes
         public virtual IGH_Attributes GetTopLevel => this;
         public PointF Pivot { get; set; }
         public RectangleF Bounds { get; set; }
+        /// <summary>Where wires come in: the middle of the left edge.</summary>
+        public PointF InputGrip => new PointF(Bounds.Left, Bounds.Top + Bounds.Height / 2);
 
         public void ExpireLayout() => _layoutExpired = true;
 

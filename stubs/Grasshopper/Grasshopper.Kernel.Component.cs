@@ -142,6 +142,7 @@ namespace Grasshopper.Kernel
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Curve(name, nickname, description), access);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Brep(name, nickname, description), access);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_GenericObject(name, nickname, description), access);
+            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access = GH_ParamAccess.item) => Add(new Param_Geometry(name, nickname, description), access);
             public int AddParameter<T>(GH_Param<T> parameter, string name, string nickname, string description, GH_ParamAccess access) where T : class, IGH_Goo
             {
                 parameter.Name = name; parameter.NickName = nickname; parameter.Description = description;

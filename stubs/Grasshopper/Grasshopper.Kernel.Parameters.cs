@@ -63,4 +63,11 @@ namespace Grasshopper.Kernel.Parameters
         public override System.Guid ComponentGuid => new System.Guid("8EC86459-BF01-4409-BAEE-174D0D2B13D0");
         public override string TypeName => "Generic Data";
     }
+
+    /// <summary>Any geometry, as the goo of its kind.</summary>
+    public class Param_Geometry : GH_Param<IGH_GeometricGoo>
+    {
+        public Param_Geometry(string name, string nickname, string description) : base(name, nickname, description, "Params", "Geometry", GH_ParamAccess.item) { }
+        public override System.Guid ComponentGuid => new System.Guid("AC2BC2CB-70FB-4DD5-9C78-7E1EA97FE278");
+    }
 }

@@ -1,5 +1,7 @@
 // Stand-in for Grasshopper's special input objects (value list, slider, panel, toggle, dial knob): each outputs its own
 // state; a slider's bar shows its value.
+// The slider keeps one bar (value, minimum, maximum: nothing clamps here); a panel's text can be set; the
+// multidimensional slider, colour swatch and colour picker hold a point or a colour.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -68,18 +70,18 @@ namespace Grasshopper.Kernel.Special
         public GH_NumberSlider() : base("Number Slider", "Slider") { }
 
         public override Guid ComponentGuid => new Guid("57DA07BD-ECAB-415D-9D86-AF36D7073ABC");
-        public decimal CurrentValue { get; private set; }
+        public decimal CurrentValue => Slider.Value;
 
         public bool SetSliderValue(decimal value)
         {
-            CurrentValue = value;
+            Slider.Value = value;
             return true;
         }
 
         protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Number((double)CurrentValue); }
 
         /// <summary>The slider bar; its value is the slider's current value.</summary>
-        public Grasshopper.GUI.Base.GH_SliderBase Slider => new Grasshopper.GUI.Base.GH_SliderBase { Value = CurrentValue };
+        public Grasshopper.GUI.Base.GH_SliderBase Slider { get; } = new Grasshopper.GUI.Base.GH_SliderBase();
     }
 
     public class GH_Panel : GH_SpecialObject
@@ -87,7 +89,7 @@ namespace Grasshopper.Kernel.Special
         public GH_Panel() : base("Panel", "Panel") { }
 
         public override Guid ComponentGuid => new Guid("59E0B89A-E487-49F8-BAB8-B5BAB16BE14C");
-        public string UserText { get; private set; } = "";
+        public string UserText { get; set; } = "";
 
         public void SetUserText(string text) => UserText = text ?? "";
 
@@ -114,6 +116,32 @@ namespace Grasshopper.Kernel.Special
         public decimal Value { get; set; }
         protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Number((double)Value); }
     }
+
+    public class GH_MultiDimensionalSlider : GH_SpecialObject
+    {
+        public GH_MultiDimensionalSlider() : base("MD Slider", "MD") { }
+        public override Guid ComponentGuid => new Guid("7B9CEA14-2F3E-4A04-B1F8-1C8E6FE8E4C7");
+        public Rhino.Geometry.Point3d Value { get; set; }
+        protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Point(Value); }
+    }
+
+    public class GH_ColourSwatch : GH_SpecialObject
+    {
+        public GH_ColourSwatch() : base("Colour Swatch", "Swatch") { }
+        public override Guid ComponentGuid => new Guid("9C53BAC0-BA66-40BD-8154-CE9829B9DB1A");
+        public System.Drawing.Color SwatchColour { get; set; } = System.Drawing.Color.White;
+        protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Colour(SwatchColour); }
+    }
+
+    public class GH_ColourPickerObject : GH_SpecialObject
+    {
+        public GH_ColourPickerObject() : base("Colour Picker", "Colour") { }
+        public override Guid ComponentGuid => new Guid("339C0EE1-CF11-444F-8E10-65C9150EA755");
+        public System.Drawing.Color Colour { get; set; } = System.Drawing.Color.White;
+        /// <summary>Asks the canvas to record an autosave: there is no autosave file here.</summary>
+        public void TriggerAutoSave() { }
+        protected override IEnumerable<IGH_Goo> Values() { yield return new GH_Colour(Colour); }
+    }
 }
 
 namespace Grasshopper.GUI.Base
@@ -121,5 +149,7 @@ namespace Grasshopper.GUI.Base
     public class GH_SliderBase
     {
         public decimal Value { get; set; }
+        public decimal Minimum { get; set; }
+        public decimal Maximum { get; set; } = 1;
     }
 }

@@ -2,6 +2,9 @@
 // What Grasshopper does in its canvas and solver is done here plainly, without UI: inputs are collected from wires
 // or persistent data (flattened into one branch when the input's DataMapping says Flatten), components solve once per
 // iteration (item access: longest-list matching), outputs are stored. Instances.DocumentServer lists the documents made.
+// A wire added to a parameter raises its ObjectChanged (Sources) and makes it a recipient of the source; while
+// GH_Document.EnableSolutions is false no solution starts; SolutionDepth is 1 while solving. The host has no canvas
+// (Instances.ActiveCanvas is null); it tells objects of document context changes through DocumentContextChanged.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,6 +22,17 @@ namespace Grasshopper.Kernel
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
     public enum GH_LoadingInstruction { Proceed, Abort }
     public enum GH_DataMapping { None, Flatten, Graft }
+    public enum GH_DocumentContext { None, Loaded, Unloaded, Open, Close, Lock, Unlock }
+    public enum GH_ObjectEventType { NickName, Icon, Sources, Layout, Enabled, Preview, Custom }
+
+    public class GH_ObjectChangedEventArgs : EventArgs
+    {
+        public GH_ObjectChangedEventArgs(IGH_DocumentObject sender, GH_ObjectEventType type) { Sender = sender; Type = type; }
+        public IGH_DocumentObject Sender { get; }
+        public GH_ObjectEventType Type { get; }
+    }
+
+    public delegate void GH_ObjectChangedEventHandler(IGH_DocumentObject sender, GH_ObjectChangedEventArgs e);
 
     [Flags]
     public enum GH_Exposure { hidden = -1, primary = 2, secondary = 4, tertiary = 8 }
@@ -31,12 +45,14 @@ namespace Grasshopper.Kernel
         IGH_Attributes Attributes { get; }
         GH_Document OnPingDocument();
         void ExpireSolution(bool recompute);
+        event GH_ObjectChangedEventHandler ObjectChanged;
     }
 
     public interface IGH_Attributes
     {
         IGH_DocumentObject DocObject { get; }
         IGH_Attributes GetTopLevel { get; }
+        PointF InputGrip { get; }
         RectangleF Bounds { get; set; }
         PointF Pivot { get; set; }
         void ExpireLayout();
@@ -109,6 +125,15 @@ namespace Grasshopper.Kernel
         /// <summary>Called by GH_Document.AddObject once the object is in the document.</summary>
         public virtual void AddedToDocument(GH_Document document) { }
 
+        /// <summary>Called when the object leaves its document.</summary>
+        public virtual void RemovedFromDocument(GH_Document document) { }
+
+        /// <summary>Called when the document is loaded, unloaded, opened or closed.</summary>
+        public virtual void DocumentContextChanged(GH_Document document, GH_DocumentContext context) { }
+
+        public event GH_ObjectChangedEventHandler ObjectChanged;
+        protected void OnObjectChanged(GH_ObjectEventType type) => ObjectChanged?.Invoke(this, new GH_ObjectChangedEventArgs(this, type));
+
         /// <summary>Marks the object expired; with recompute, the document solves again (when not already solving).</summary>
         public virtual void ExpireSolution(bool recompute)
         {
@@ -170,7 +195,12 @@ namespace Grasshopper.Kernel
 
         public override void CreateAttributes() => m_attributes = new GH_LinkedParamAttributes(this, OwnerComponent);
 
-        public void AddSource(IGH_Param source) { if (!_sources.Contains(source)) _sources.Add(source); }
+        public void AddSource(IGH_Param source) { if (!_sources.Contains(source)) { _sources.Add(source); OnObjectChanged(GH_ObjectEventType.Sources); } }
+
+        /// <summary>The parameters in the document wired to this one.</summary>
+        public IList<IGH_Param> Recipients => (OnPingDocument()?.Objects ?? new List<IGH_DocumentObject>())
+            .SelectMany(o => o is IGH_Component c ? c.Params.Input : o is IGH_Param p ? new List<IGH_Param> { p } : new List<IGH_Param>())
+            .Where(p => p.Sources.Contains(this)).ToList();
 
         public void SetPersistentData(params object[] values)
         {
@@ -232,6 +262,10 @@ namespace Grasshopper.Kernel
         public string FilePath { get; set; }
         public IList<IGH_DocumentObject> Objects => _objects.AsReadOnly();
         public bool HasScheduledSolution => _scheduled.Count > 0;
+        /// <summary>While false, no solution starts.</summary>
+        public static bool EnableSolutions { get; set; } = true;
+        /// <summary>1 while the objects are being solved, else 0.</summary>
+        public int SolutionDepth => _solving ? 1 : 0;
 
         public bool AddObject(IGH_DocumentObject obj, bool update)
         {
@@ -256,7 +290,7 @@ namespace Grasshopper.Kernel
 
         public void NewSolution(bool expireAllObjects)
         {
-            if (_solving) return;
+            if (_solving || !EnableSolutions) return;
             _solving = true;
             try
             {
@@ -330,5 +364,7 @@ namespace Grasshopper
     {
         internal static readonly List<Kernel.GH_Document> Documents = new List<Kernel.GH_Document>();
         public static IEnumerable<Kernel.GH_Document> DocumentServer => Documents;
+        /// <summary>The canvas on screen: none in the stand-in host.</summary>
+        public static GUI.Canvas.GH_Canvas ActiveCanvas { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Grasshopper's ModelObject: a document object (its document, attributes, id and name, layer, geometry) as
-// goo, the layer it refers to, and the parameter that carries model objects.
+// goo, the layer it refers to, and the parameter that carries model objects; Cast finds an object of the active
+// document by id.
 using System;
 using System.Linq;
 using Grasshopper.Kernel.Types;
@@ -18,6 +19,13 @@ namespace Grasshopper.Rhinoceros.Model
         }
 
         public ModelObject() : this(null, null, null) { }
+
+        /// <summary>The active document's object with this id as a model object; null when there is none.</summary>
+        public static ModelObject Cast(Guid id)
+        {
+            var obj = RhinoDoc.ActiveDoc?.Objects.FindId(id);
+            return obj == null ? null : new ModelObject(obj.Document, obj.Attributes, obj.Geometry);
+        }
 
         public RhinoDoc Document { get; }
         public ObjectAttributes Attributes { get; }

@@ -103,7 +103,7 @@ namespace RalvoNix.Presets
                 // Entries are offered by Sel and resolved by SubIdx, and SubD
                 // + Names is the order both agree on.
                 var offered = r.SubD.Concat(r.Names).ToList();
-                selStatus = _selList.Update(offered);
+                selStatus = _selList.Update(offered, sel);
             }
             else
             {
@@ -154,7 +154,7 @@ namespace RalvoNix.Presets
             var exts = new List<string>();
             if (f.Length == 0) return exts;
 
-            foreach (var part in f.Replace(',', ' ').Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in f.Replace(',', ' ').Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (part == "*" || part == ".*" || part == "*.*")
                     return null;

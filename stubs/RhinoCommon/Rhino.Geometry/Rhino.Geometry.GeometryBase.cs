@@ -2,6 +2,7 @@
 // (Brep, Curve, Mesh, Point, TextDot), with copy, bounding box, in-place transform and a user dictionary; plus the
 // Point, TextDot, PointCloud and TextEntity objects (a text's box is its plane's origin: no glyphs are laid out), and
 // the same calls under the parameter names some callers use besides RhinoCommon's own.
+// Each geometry tells its document object type; SubD and ComponentIndex are named only.
 using System;
 namespace Rhino.Geometry
 {
@@ -19,6 +20,12 @@ namespace Rhino.Geometry
         Rhino.Collections.ArchivableDictionary _user;
         /// <summary>User data kept with the geometry (copied by Duplicate as the same dictionary).</summary>
         public Rhino.Collections.ArchivableDictionary UserDictionary => _user ?? (_user = new Rhino.Collections.ArchivableDictionary());
+        /// <summary>The document object type this geometry makes.</summary>
+        public Rhino.DocObjects.ObjectType ObjectType =>
+            this is Point ? Rhino.DocObjects.ObjectType.Point : this is Curve ? Rhino.DocObjects.ObjectType.Curve
+            : this is Extrusion ? Rhino.DocObjects.ObjectType.Extrusion : this is Surface ? Rhino.DocObjects.ObjectType.Surface
+            : this is Brep ? Rhino.DocObjects.ObjectType.Brep : this is Mesh ? Rhino.DocObjects.ObjectType.Mesh
+            : this is SubD ? Rhino.DocObjects.ObjectType.SubD : Rhino.DocObjects.ObjectType.None;
     }
 
     /// <summary>A point object.</summary>
@@ -93,4 +100,14 @@ namespace Rhino.Geometry
         public static Brep DuplicateFace(this BrepFace face, bool duplicateMesh) => face.DuplicateFace(duplicateMesh);
         public static Curve[] DuplicateNakedEdgeCurves(this Brep brep, bool nakedOuter, bool nakedInner) => brep.DuplicateNakedEdgeCurves(nakedOuter, nakedInner);
     }
+
+    /// <summary>A subdivision object (named only: nothing here makes one).</summary>
+    public class SubD : GeometryBase
+    {
+        public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.Empty;
+        public override bool Transform(Transform xform) => true;
+    }
+
+    /// <summary>Which part of an object a pick hit (nothing picks parts here).</summary>
+    public struct ComponentIndex { }
 }

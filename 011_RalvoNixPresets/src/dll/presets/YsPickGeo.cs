@@ -48,7 +48,7 @@ namespace RalvoNix.Presets
         static readonly GeoType[] GeoTypes =
         {
             new GeoType { Name = "Curve", Filter = ObjectType.Curve, Accepts = g => g is Curve },
-            new GeoType { Name = "Point", Filter = ObjectType.Point, Accepts = g => g is Point },
+            new GeoType { Name = "Point", Filter = ObjectType.Point, Accepts = g => g is Rhino.Geometry.Point },
             new GeoType { Name = "Surface", Filter = ObjectType.Surface | ObjectType.PolysrfFilter,
                 Accepts = g => g is Surface || (g is Brep b && b.Faces.Count == 1) || g is Extrusion },
             new GeoType { Name = "Brep", Filter = ObjectType.Brep | ObjectType.PolysrfFilter,
@@ -337,7 +337,7 @@ namespace RalvoNix.Presets
             switch (g)
             {
                 case Curve _: return DefaultType;
-                case Point _: return "Point";
+                case Rhino.Geometry.Point _: return "Point";
                 case Brep b: return b.Faces.Count == 1 ? "Surface" : "Brep";
                 case Extrusion _: return "Surface";
                 case Mesh _: return "Mesh";
