@@ -57,14 +57,9 @@ namespace RalvoNix.Example
             var def = JObject.Parse(File.ReadAllText(args[0]));
             string outDir = args.Length > 1 ? args[1] : "out";
 
-            // 2. The document's named objects.
+            // 2. The document's named objects (on their layer, pre-selected when asked).
             var named = new Dictionary<string, RhinoObject>();
-            foreach (JObject o in def["objects"] ?? new JArray())
-            {
-                string name = (string)o["name"];
-                var id = rhinoDoc.Objects.Add(MakeGeometry(o), new ObjectAttributes { Name = name });
-                named[name] = rhinoDoc.Objects.FindId(id);
-            }
+            AddObjects(rhinoDoc, def["objects"], named);
 
             // 3. Components and Grasshopper's own objects, then their inputs and wires.
             var ghDoc = new GH_Document();
@@ -103,6 +98,40 @@ namespace RalvoNix.Example
             }
 
             // 4. Solve, let Idle and scheduled work run, then report.
+            Solve(ghDoc);
+            foreach (var e in entries)
+                Report((string)e["id"], byId[(string)e["id"]], outDir);
+
+            // 4b. Steps: set Grasshopper objects' values, add or replace document objects, save the document as a
+            //     .3dm path; then solve and report again (only the listed ids when the step names "report").
+            int stepNo = 0;
+            foreach (JObject step in def["steps"] ?? new JArray())
+            {
+                Console.WriteLine($"-- step {++stepNo} --");
+                foreach (var set in (JObject)step["set"] ?? new JObject())
+                    SetValue(byId[set.Key], set.Value);
+                AddObjects(rhinoDoc, step["objects"], named);
+                foreach (JObject o in step["replace"] ?? new JArray())
+                    rhinoDoc.Objects.Replace(named[(string)o["name"]].Id, MakeGeometry(o), true);
+                if (step["saveAs"] != null) rhinoDoc.SaveAs(Path.GetFullPath((string)step["saveAs"]));
+                Solve(ghDoc);
+                var only = step["report"]?.Values<string>().ToList();
+                foreach (var e in entries.Where(e => only == null || only.Contains((string)e["id"])))
+                    Report((string)e["id"], byId[(string)e["id"]], outDir);
+            }
+
+            // 5. Commands by English name.
+            foreach (var name in (def["commands"] ?? new JArray()).Values<string>())
+                RhinoApp.RunScript(name, true);
+
+            // 6. The document's text entries.
+            for (int i = 0; i < rhinoDoc.Strings.Count; i++)
+                Console.WriteLine($"doc string {rhinoDoc.Strings.GetKey(i)}: {Show(System.Text.RegularExpressions.Regex.Replace(rhinoDoc.Strings.GetValue(i), @"\s+", " "))}");
+            return 0;
+        }
+
+        private static void Solve(GH_Document ghDoc)
+        {
             ghDoc.NewSolution(false);
             for (int i = 0; i < 10; i++)
             {
@@ -110,13 +139,38 @@ namespace RalvoNix.Example
                 if (!ghDoc.HasScheduledSolution) break;
                 ghDoc.NewSolution(false);
             }
-            foreach (var e in entries)
-                Report((string)e["id"], byId[(string)e["id"]], outDir);
+        }
 
-            // 5. Commands by English name.
-            foreach (var name in (def["commands"] ?? new JArray()).Values<string>())
-                RhinoApp.RunScript(name, true);
-            return 0;
+        private static void AddObjects(RhinoDoc doc, JToken objects, Dictionary<string, RhinoObject> named)
+        {
+            foreach (JObject o in objects ?? new JArray())
+            {
+                string name = (string)o["name"];
+                var attributes = new ObjectAttributes { Name = name };
+                if (o["layer"] != null)
+                {
+                    int layer = doc.Layers.FindByFullPath((string)o["layer"], -1);
+                    attributes.LayerIndex = layer >= 0 ? layer : doc.Layers.Add(new Layer { Name = (string)o["layer"] });
+                }
+                var id = doc.Objects.Add(MakeGeometry(o), attributes);
+                if ((bool?)o["selected"] == true) doc.Objects.Select(id);
+                named[name] = doc.Objects.FindId(id);
+            }
+        }
+
+        /// <summary>Sets a toggle, slider, panel or value list (by item index or name) as a user would.</summary>
+        private static void SetValue(GH_DocumentObject obj, JToken value)
+        {
+            switch (obj)
+            {
+                case GH_BooleanToggle toggle: toggle.Value = (bool)value; break;
+                case GH_NumberSlider slider: slider.SetSliderValue((decimal)(double)value); break;
+                case GH_Panel panel: panel.SetUserText((string)value); break;
+                case GH_ValueList list:
+                    list.SelectItem(value.Type == JTokenType.Integer ? (int)value : list.ListItems.FindIndex(i => i.Name == (string)value));
+                    break;
+                default: throw new ArgumentException($"{obj.NickName}: only toggles, sliders, panels and value lists are set");
+            }
         }
 
         private static GH_Component CreateComponent(List<Type> componentTypes, string nickName)
@@ -141,6 +195,7 @@ namespace RalvoNix.Example
             if (e["slider"] != null)
             {
                 var slider = new GH_NumberSlider();
+                if (e["range"] is JArray range) { slider.Slider.Minimum = (decimal)(double)range[0]; slider.Slider.Maximum = (decimal)(double)range[1]; }
                 slider.SetSliderValue((decimal)(double)e["slider"]);
                 return slider;
             }
@@ -239,6 +294,8 @@ namespace RalvoNix.Example
             if (obj is GH_ActiveObject active)
                 foreach (GH_RuntimeMessageLevel level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
                     foreach (var m in active.RuntimeMessages(level)) Console.WriteLine($"  {level}: {m}");
+            if (obj is IGH_Param own && !(obj is GH_ValueList))
+                foreach (var v in own.VolatileData.AllData(false)) Console.WriteLine($"  = {Show(v)}");
             if (obj is GH_ValueList list)
             {
                 Console.WriteLine($"  mode {list.ListMode}");
