@@ -53,7 +53,8 @@ namespace RalvoNix.Tests
             return c;
         }
 
-        static Brep Geo(GH_Component c, string nick) => (Brep)((ModelObject)c.Params.Output.First(p => p.NickName == nick).VolatileData.AllData(true).Single()).Geometry;
+        static List<Brep> Geos(GH_Component c, string nick) => c.Params.Output.First(p => p.NickName == nick).VolatileData.AllData(true).Select(g => (Brep)((ModelObject)g).Geometry).ToList();
+        static Brep Geo(GH_Component c, string nick) => Geos(c, nick).Single();
         static List<string> Msg(GH_Component c) => Out(c, "Msg").Cast<string>().ToList();
 
         [Fact]
@@ -68,13 +69,19 @@ namespace RalvoNix.Tests
             Assert.Equal(-600, deck.Min.Y, 0); Assert.Equal(6600, deck.Max.Y, 0);      // outboard sheer to its mirror
             Assert.Equal(10000, deck.Max.X, 0);                                           // trimmed on the transom seam
             Assert.InRange(deck.Max.Z - deck.Min.Z, 60, 80);                              // 1 % camber of the 7.2 m span
-            var tops = Geo(c, "TopsS").GetBoundingBox(true);
+            var tops = Geos(c, "TopsS").Select(b => b.GetBoundingBox(true)).Aggregate(BoundingBox.Union);
             Assert.InRange(tops.Max.Z, 1235, 1245);                                       // cut down to the deck at Y = 600
             Assert.Contains("Stem_Top top-trim: deck cut len=", msg.Single(m => m.StartsWith("Stem_Top top-trim")));
             var bus = Geo(c, "BDundr").GetBoundingBox(true);
             Assert.Equal(600, bus.Min.Y, 0); Assert.Equal(5400, bus.Max.Y, 0);          // between the inner topsides
             Assert.Equal(9050, bus.Max.X, 0);                                             // End BD 0.9 along the deck edge
             Assert.Contains(msg, m => m.StartsWith("Transom: hull transom and deck trimmed on shared seam"));
+            // The whole boat: deck and tunnel faces, the port demihull and its mirror, every panel named by side.
+            var all = c.Params.Output.First(p => p.NickName == "AllPnl").VolatileData.AllData(true).Cast<ModelObject>().Select(m => m.Name).ToList();
+            Assert.Equal(3, all.Count(n => !n.EndsWith("_P") && !n.EndsWith("_S")));
+            Assert.Equal(all.Count(n => n.EndsWith("_P")), all.Count(n => n.EndsWith("_S")));
+            Assert.Contains("BdTrim.Topside_Inn_S", all);
+            Assert.Single(Geos(c, "RalleTia_Multihull"));
         }
 
         [Fact]

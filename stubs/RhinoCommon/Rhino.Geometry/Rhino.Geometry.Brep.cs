@@ -10,7 +10,8 @@
 // closed planar sections: the loft of those sections each clipped by the second Brep's section in its plane
 // (Sutherland-Hodgman, exact where that section is convex), resampled evenly by length, capped and split at kinks.
 // With sets of Breps, a second set of planar faces (a box, convex) trims the first by every face plane and caps.
-// Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
+// Split by an open curved cutter gives the two sides of it (each vertex on the side of its nearest cutter triangle),
+// left open. Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
 // part's volume taken about a point of the cut is the same); a one-face planar Brep split by a closed Brep gives the
 // regions of the solid's plane section and the face with them as holes; any other split by a Brep gives no parts;
 // a split by several Breps splits by each in turn, along their crossing curves where those split it. A
@@ -486,7 +487,10 @@ namespace Rhino.Geometry
 
         /// <summary>Keeps the part on the side opposite the plane's normal (as Rhino does): each face's triangles are
         /// clipped by the plane. The result is open where the plane cut; empty when nothing is left.</summary>
-        public Brep[] Trim(Plane cutter, double intersectionTolerance)
+        public Brep[] Trim(Plane cutter, double intersectionTolerance) => TrimBy(cutter.DistanceTo);
+
+        /// <summary>Keeps where the signed distance is not positive: each face's triangles clipped where it changes sign.</summary>
+        Brep[] TrimBy(Func<Point3d, double> distance)
         {
             double eps = 1e-9 * Math.Max(1.0, GetBoundingBox(true).Diagonal.Length);
             var res = new Brep();
@@ -494,7 +498,7 @@ namespace Rhino.Geometry
             {
                 var src = (Mesh)face.Duplicate(); src.Faces.ConvertQuadsToTriangles();
                 var P = src.Vertices.P;
-                var d = P.Select(p => { double s = cutter.DistanceTo(p); return Math.Abs(s) <= eps ? 0.0 : s; }).ToArray();
+                var d = P.Select(p => { double s = distance(p); return Math.Abs(s) <= eps ? 0.0 : s; }).ToArray();
                 var m = new Mesh();
                 var vmap = new Dictionary<int, int>(); var cmap = new Dictionary<long, int>(MeshOps.KeyComparer.Instance);
                 int Keep(int v) { if (!vmap.TryGetValue(v, out int id)) vmap[v] = id = m.Vertices.Add(P[v]); return id; }
@@ -527,12 +531,39 @@ namespace Rhino.Geometry
         public Brep[] Split(Brep cutter, double intersectionTolerance)
         {
             if (cutter != null && cutter.IsSolid && FaceMeshes.Count == 1) return SplitBySolid(cutter, intersectionTolerance);
-            if (cutter == null || cutter.FaceMeshes.Count != 1 || !cutter.Faces[0].TryGetPlane(out Plane pl, intersectionTolerance))
-                return new Brep[0];
+            if (cutter == null) return new Brep[0];
+            if (cutter.FaceMeshes.Count != 1 || !cutter.Faces[0].TryGetPlane(out Plane pl, intersectionTolerance)) return SplitBySheet(cutter);
             var flipped = new Plane(pl.Origin, -pl.ZAxis);
             var parts = Trim(pl, intersectionTolerance).Concat(Trim(flipped, intersectionTolerance))
                 .Select(b => b.CapPlanarHoles(intersectionTolerance) ?? b).ToArray();
             return parts.Length == 2 ? parts : new Brep[0];
+        }
+
+        /// <summary>Split by an open, curved cutter: every vertex is on the side of the cutter's nearest triangle that its
+        /// signed distance to that triangle's plane gives; the triangles are clipped where it changes sign. The two
+        /// sides (left open), or no parts when the cutter does not cross this Brep.</summary>
+        Brep[] SplitBySheet(Brep cutter)
+        {
+            var m = cutter.Welded();
+            var tris = m.Faces.F.Select(f => new[] { m.Vertices.P[f.A], m.Vertices.P[f.B], m.Vertices.P[f.C] }).ToList();
+            double Side(Point3d p)
+            {
+                double best = double.MaxValue, side = 0;
+                foreach (var t in tris)
+                {
+                    var q = MeshOps.ClosestOnTriangle(p, t[0], t[1], t[2], out _, out _);
+                    double dist = q.DistanceTo(p);
+                    if (dist >= best) continue;
+                    var n = Vector3d.CrossProduct(t[1] - t[0], t[2] - t[0]);
+                    if (!n.Unitize()) continue;
+                    best = dist; side = (p - t[0]) * n;
+                }
+                return side;
+            }
+            var sides = new Dictionary<Point3d, double>();
+            double Cached(Point3d p) { if (!sides.TryGetValue(p, out double v)) sides[p] = v = Side(p); return v; }
+            var one = TrimBy(Cached); var two = TrimBy(p => -Cached(p));
+            return one.Length > 0 && two.Length > 0 ? new[] { one[0], two[0] } : new Brep[0];
         }
 
         /// <summary>Split by each cutter in turn: along the curves where the cutter crosses the piece (as Split by
