@@ -58,6 +58,7 @@ namespace RalvoNix.Tests
             Assert.Empty(Out(round, "ChnePn"));
             Assert.Single(Out(round, "TopsPn"));
             Assert.Single(Out(round, "BottPn"));
+            Assert.Equal(true, Out(round, "Valid").Single());
         }
 
         [Fact]

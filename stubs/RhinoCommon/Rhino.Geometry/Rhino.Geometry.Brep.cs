@@ -10,10 +10,10 @@
 // closed planar sections: the loft of those sections each clipped by the second Brep's section in its plane
 // (Sutherland-Hodgman, exact where that section is convex), resampled evenly by length, capped and split at kinks.
 // With sets of Breps, a second set of planar faces (a box, convex) trims the first by every face plane and caps.
-// Split by an open curved cutter gives the two sides of it (each vertex on the side of its nearest cutter triangle),
-// left open. Split by a one-face planar cutter gives the parts on either side of its plane, each capped on the cut (an open
-// part's volume taken about a point of the cut is the same); a one-face planar Brep split by a closed Brep gives the
-// regions of the solid's plane section and the face with them as holes; any other split by a Brep gives no parts;
+// Split by a one-face planar cutter gives the parts on either side of its plane; a solid's parts are capped on the
+// cut (an open part's volume taken about a point of the cut is the same), an open Brep's stay open. A one-face planar
+// Brep split by a closed Brep gives the regions of the solid's plane section and the face with them as holes. Split by
+// any other cutter gives its two sides (each vertex on the side of its nearest cutter triangle), left open;
 // a split by several Breps splits by each in turn, along their crossing curves where those split it. A
 // BrepFace is a Surface whose shape is its own mesh; a PlaneSurface is a planar rectangle. CreateBooleanDifference
 // answers plainly (the first Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges
@@ -526,16 +526,17 @@ namespace Rhino.Geometry
             return res.FaceMeshes.Count > 0 ? new[] { res } : new Brep[0];
         }
 
-        /// <summary>Split by a one-face planar cutter: the parts behind and in front of its plane, each capped on the
-        /// cut; no parts when the cutter is not planar or the plane misses the Brep.</summary>
+        /// <summary>Split by a one-face planar cutter: the parts behind and in front of its plane (capped on the cut
+        /// when this is a solid); by a solid or a curved cutter, as below. No parts when the cutter misses.</summary>
         public Brep[] Split(Brep cutter, double intersectionTolerance)
         {
             if (cutter != null && cutter.IsSolid && FaceMeshes.Count == 1) return SplitBySolid(cutter, intersectionTolerance);
             if (cutter == null) return new Brep[0];
             if (cutter.FaceMeshes.Count != 1 || !cutter.Faces[0].TryGetPlane(out Plane pl, intersectionTolerance)) return SplitBySheet(cutter);
             var flipped = new Plane(pl.Origin, -pl.ZAxis);
+            bool solid = IsSolid; // a solid's parts are capped on the cut; an open Brep's parts stay open
             var parts = Trim(pl, intersectionTolerance).Concat(Trim(flipped, intersectionTolerance))
-                .Select(b => b.CapPlanarHoles(intersectionTolerance) ?? b).ToArray();
+                .Select(b => solid ? b.CapPlanarHoles(intersectionTolerance) ?? b : b).ToArray();
             return parts.Length == 2 ? parts : new Brep[0];
         }
 
