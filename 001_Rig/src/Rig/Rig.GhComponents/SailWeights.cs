@@ -100,7 +100,7 @@ namespace RalvoNix.Rig
         }
 
         // One Jd/Js row. Model carries the material.
-        private static string RowJson(string item, double kg, Point3d cog, string model,
+        internal static string RowJson(string item, double kg, Point3d cog, string model,
                                       double lengthMm, double areaMm2)
         {
             StringBuilder sb = new StringBuilder();

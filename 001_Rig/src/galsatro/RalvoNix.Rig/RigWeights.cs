@@ -1,9 +1,5 @@
 using System.Collections.Generic;
-using System.Globalization;
-using System.Text;
 using Rhino.Geometry;
-using RalvoNix.Common.Weights;
-using RalvoNix.Engineering;
 
 namespace RalvoNix.Rig
 {
@@ -57,7 +53,7 @@ namespace RalvoNix.Rig
         /// <summary>One Jd row.</summary>
         public static string JdRow(RigWeightRow r)
         {
-            return RowJson(r.Item, r.WeightKg, r.CoG, r.Model, r.LengthMm, r.AreaMm2);
+            return SailWeights.RowJson(r.Item, r.WeightKg, r.CoG, r.Model, r.LengthMm, r.AreaMm2);
         }
 
         /// <summary>Js: one "Spars & Rigging" row totalling the rows; the combined CoG also goes back to the caller.</summary>
@@ -74,22 +70,7 @@ namespace RalvoNix.Rig
                 mz += r.CoG.Z * r.WeightKg;
             }
             cog = totalKg > 0.0 ? new Point3d(mx / totalKg, my / totalKg, mz / totalKg) : Point3d.Origin;
-            return RowJson("Spars & Rigging", totalKg, cog, "N/A", lenMm, 0.0);
-        }
-
-        // One Jd/Js row, as SailWeights writes them. Model carries the material.
-        private static string RowJson(string item, double kg, Point3d cog, string model, double lengthMm, double areaMm2)
-        {
-            StringBuilder sb = new StringBuilder();
-            sb.Append("{\n");
-            sb.Append("  \"Item\": ").Append(MiniJson.Quote(item)).Append(",\n");
-            sb.Append("  \"Weight\": ").Append(kg.ToString("0.00", CultureInfo.InvariantCulture)).Append(",\n");
-            sb.Append("  \"CoG\": ").Append(LedgerCog.FromMillimetres(cog)).Append(",\n");
-            sb.Append("  \"Model\": ").Append(MiniJson.Quote(model)).Append(",\n");
-            sb.Append("  \"Length\": ").Append((lengthMm / 1000.0).ToString("0.000", CultureInfo.InvariantCulture)).Append(",\n");
-            sb.Append("  \"Area\": ").Append((areaMm2 / 1.0e6).ToString("0.000000", CultureInfo.InvariantCulture)).Append("\n");
-            sb.Append("}");
-            return sb.ToString();
+            return SailWeights.RowJson("Spars & Rigging", totalKg, cog, "N/A", lenMm, 0.0);
         }
     }
 }
