@@ -66,6 +66,18 @@ namespace RalvoNix.Tests
         }
 
         [Fact]
+        public void SlenderHull_AtWaterlineZ_DraftIsFromTheWaterAndFnWarningsReachMsg()
+        {
+            var c = new SlenderHullPoweringComponent();
+            Set(c, "Ves", Demihull()); Set(c, "WLZ", -100.0); Set(c, "Vkn", 10.0, 25.0); Set(c, "Run", true); Set(c, "Chk", false);
+            Solve(c);
+            Assert.Contains("Draft = 0.500 m", Text(c, "Hy"));
+            var msg = Out(c, "Msg").Cast<string>().ToList();
+            Assert.Single(msg, m => m.Contains("< 0.5: form factor extrapolated (speed 10.0 kn)"));
+            Assert.Single(msg, m => m.Contains("> 1.0: outside paper validation range (speed 25.0 kn)"));
+        }
+
+        [Fact]
         public void SlenderHull_ReportsAMissingHullOrSpacing()
         {
             Assert.Equal("Connect a single port demihull BREP to Ves.", Text(Slender(null), "E"));

@@ -197,6 +197,7 @@ namespace RalvoNix.Gh.Hydrodynamics
                 messages.Add("Slender B/L soft gate failed — PE/PB still computed; treat as extrapolation.");
 
             var curve = PowerCalculator.ComputeSpeedCurve(hydro, speedsIn, new FluidProperties(), settings);
+            messages.AddRange(hydro.Warnings); // the Fn warnings ComputeSpeedCurve adds
 
             // Chart lists (0–3, 5, 7) must not contain nulls — LineChart expects flat number/series lists.
             var xKn = curve.Select(r => r.SpeedKn).ToList();

@@ -50,7 +50,7 @@ namespace RalvoNix.SlenderHullPowering.RhinoBridge
             else
             {
                 waterPlaneM = Plane.WorldXY;
-                waterPlaneM.OriginZ = waterlineZModel * modelScale;
+                brep.Transform(Transform.Translation(0, 0, -waterlineZModel * modelScale)); // DWL to Z=0, as with FloatPlane
                 BoundingBox afterB = brep.GetBoundingBox(true);
                 // #region agent log
                 AgentDebugLog.Write(
