@@ -85,6 +85,7 @@ namespace RalvoNix.Example
                     SetInput(param, input.Value, byId, named);
                 }
             }
+            ghDoc.Context = GH_DocumentContext.Loaded; // the definition is on the document, as when Grasshopper loads a file
             foreach (var e in entries.Where(e => e["menu"] != null))
             {
                 var obj = byId[(string)e["id"]];
@@ -126,7 +127,8 @@ namespace RalvoNix.Example
             foreach (var name in (def["commands"] ?? new JArray()).Values<string>())
                 RhinoApp.RunScript(name, true);
 
-            // 6. The document's text entries.
+            // 6. The run ends: the document closes (components hear Close), then the document's text entries.
+            ghDoc.Context = GH_DocumentContext.Close;
             for (int i = 0; i < rhinoDoc.Strings.Count; i++)
                 Console.WriteLine($"doc string {rhinoDoc.Strings.GetKey(i)}: {Show(System.Text.RegularExpressions.Regex.Replace(rhinoDoc.Strings.GetValue(i), @"\s+", " "))}");
             return 0;

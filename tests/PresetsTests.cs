@@ -116,13 +116,13 @@ namespace RalvoNix.Tests
             var doc = Solve(loa, c);
             double Saved() => PresetJson.Deserialize(File.ReadAllText(json)).Versions.Single().GHParams.Single().Value.Value;
 
-            c.DocumentContextChanged(doc, GH_DocumentContext.Close); // differs from no saved preset: asked, the stand-in answers Save
+            doc.Context = GH_DocumentContext.Close; // differs from no saved preset: asked, the stand-in answers Save
             Assert.Equal(3, Saved());
             loa.SetSliderValue(7);
-            c.DocumentContextChanged(doc, GH_DocumentContext.Close); // offered once per close
+            doc.Context = GH_DocumentContext.Close; // offered once per close
             Assert.Equal(3, Saved());
-            c.DocumentContextChanged(doc, GH_DocumentContext.Open);
-            c.DocumentContextChanged(doc, GH_DocumentContext.Close);
+            doc.Context = GH_DocumentContext.Open;
+            doc.Context = GH_DocumentContext.Close;
             Assert.Equal(7, Saved());                          // the named version is overwritten
         }
 
@@ -333,6 +333,15 @@ namespace RalvoNix.Tests
             var copy = _doc.Objects.Add(Crv(0, 9), tagged);
             doc.NewSolution(false);
             Assert.Equal(("Relinked BowCrv by tag: bow on Default", copy), (Text(c, "Msg"), (Guid)Out(c, "Id").Single()));
+
+            _doc.Objects.Select(_doc.Objects.Add(new Point(new Point3d(1, 2, 3)), new ObjectAttributes { Name = "mast" }));
+            var p = new YsPickGeoComponent();
+            Set(p, "Key", "Mast"); Set(p, "Type", "Point");
+            var pickPoint = Wire(p, "Pick");
+            var pointDoc = Solve(pickPoint, p);
+            pickPoint.Value = true; pointDoc.NewSolution(false);
+            RhinoApp.RaiseIdle();
+            Assert.Equal(new Point3d(1, 2, 3), (Point3d)Out(p, "Geo").Single()); // a picked point is output as a point
         }
 
         [Fact]

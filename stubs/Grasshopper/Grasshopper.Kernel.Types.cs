@@ -234,6 +234,7 @@ namespace Grasshopper.Kernel
                 case string s: return new GH_String(s);
                 case Color c: return new GH_Colour(c);
                 case Point3d p: return new GH_Point(p);
+                case Rhino.Geometry.Point pt: return new GH_Point(pt.Location);
                 case Plane pl: return new GH_Plane(pl);
                 case Brep br: return new GH_Brep(br);
                 case Curve cv: return new GH_Curve(cv);

@@ -6,7 +6,7 @@
 // locked and give their most severe runtime message level; GH_PersistentParam is the base the code casts to.
 // A wire added to a parameter raises its ObjectChanged (Sources) and makes it a recipient of the source; while
 // GH_Document.EnableSolutions is false no solution starts; SolutionDepth is 1 while solving. The host has no canvas
-// (Instances.ActiveCanvas is null); it tells objects of document context changes through DocumentContextChanged.
+// (Instances.ActiveCanvas is null); setting GH_Document.Context tells every object through DocumentContextChanged.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -295,6 +295,14 @@ namespace Grasshopper.Kernel
         public event EventHandler<GH_SolutionEventArgs> SolutionStart, SolutionEnd;
         /// <summary>While false, no solution starts.</summary>
         public static bool EnableSolutions { get; set; } = true;
+
+        private GH_DocumentContext _context;
+        /// <summary>Loaded, Close, …; setting it tells every object (DocumentContextChanged).</summary>
+        public GH_DocumentContext Context
+        {
+            get => _context;
+            set { _context = value; foreach (var o in _objects.OfType<GH_DocumentObject>().ToList()) o.DocumentContextChanged(this, value); }
+        }
 
         public bool AddObject(IGH_DocumentObject obj, bool update)
         {
