@@ -222,17 +222,16 @@ namespace RalvoNix.Example
             if (o["box"] != null) return Brep.CreateFromBox(new BoundingBox(ToPoint(o["box"][0]), ToPoint(o["box"][1])));
             if (o["surface"] != null) // open sections lofted into one face, uncapped
                 return Brep.CreateFromLoft(o["surface"].Select(s => (Curve)new PolylineCurve(s.Select(ToPoint))).ToList(), Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0];
-            if (o["loft"] != null)
+            var closed = (o["loft"] ?? o["planar"])?.Select(s =>
             {
-                var sections = o["loft"].Select(s =>
-                {
-                    var pts = s.Select(ToPoint).ToList();
-                    if (pts[0].DistanceTo(pts[pts.Count - 1]) > 1e-9) pts.Add(pts[0]);
-                    return (Curve)new PolylineCurve(pts);
-                }).ToList();
-                return Brep.CreateFromLoft(sections, Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0].CapPlanarHoles(0.001);
-            }
-            throw new ArgumentException($"object {o["name"]}: needs point, curve, box, loft or surface");
+                var pts = s.Select(ToPoint).ToList();
+                if (pts[0].DistanceTo(pts[pts.Count - 1]) > 1e-9) pts.Add(pts[0]);
+                return (Curve)new PolylineCurve(pts);
+            }).ToList();
+            if (o["planar"] != null) return Brep.CreatePlanarBreps(closed, 0.001)[0]; // the outline, then its holes (PlanarSrf)
+            if (o["loft"] != null)
+                return Brep.CreateFromLoft(closed, Point3d.Unset, Point3d.Unset, LoftType.Normal, false)[0].CapPlanarHoles(0.001);
+            throw new ArgumentException($"object {o["name"]}: needs point, curve, box, loft, surface or planar");
         }
 
         private static void SetInput(IGH_Param param, JToken value, Dictionary<string, GH_DocumentObject> byId, Dictionary<string, RhinoObject> named)

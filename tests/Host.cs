@@ -5,6 +5,9 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using P3 = Script_Instance.Vec3;
 
+// The tests share RhinoDoc.ActiveDoc and its tables, which are not thread-safe: test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RalvoNix.Tests
 {
     /// <summary>Puts components in a Grasshopper document the way the host does and reads their outputs.</summary>

@@ -132,6 +132,23 @@ namespace RalvoNix.Tests
         }
 
         [Fact]
+        public void RigBuild_SweepsAHollowMastSectionAsATube()
+        {
+            Curve Rect(double a, double b) => new PolylineCurve(new[] { new Point3d(-a / 2, -b / 2, 0), new Point3d(a / 2, -b / 2, 0),
+                new Point3d(a / 2, b / 2, 0), new Point3d(-a / 2, b / 2, 0), new Point3d(-a / 2, -b / 2, 0) });
+            var frame = Frame();
+            var c = new RigBuildComponent();
+            Wire(c, "Frame", frame, "Frame");
+            Set(c, "Sect", Named("mast tube", Brep.CreatePlanarBreps(new[] { Rect(180, 100), Rect(174, 94) }, 0.001)[0]));
+            Set(c, "MatMst", "{\"name\": \"alu\", \"density_kg_m3\": 2700}");
+            Solve(frame, c);
+            var mast = Obj(Texts(c, "Jd").First(r => MiniJson.Str(Obj(r), "Item") == "Mast"));
+            const double ring = 180 * 100 - 174 * 94; // mm2, the 3 mm wall
+            Assert.InRange(MiniJson.Num(mast, "Area", 0) * 1e6, ring * 0.97, ring * 1.03);
+            Assert.InRange(MiniJson.Num(mast, "Weight", 0) / (ring * 1e-6 * MiniJson.Num(mast, "Length", 0) * 2700), 0.97, 1.03);
+        }
+
+        [Fact]
         public void Sails_LoftsMainForeAndStaysailWithBattensAndAreas()
         {
             var frame = Frame();

@@ -19,7 +19,8 @@
 // answers plainly (the first Brep(s) unchanged) and CreateFilletEdges gives no result, as the real call can fail. Edges
 // are the chains of mesh edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30
 // degrees; naked-edge curves are the welded mesh's naked edges chained (whatever the faces' winding). Vertices are the
-// edges' distinct ends; a face has one (outer) loop without parameter-space trims. A face made as a grid (box, loft,
+// edges' distinct ends; a face's loops are its mesh's naked-edge loops, the one enclosing the largest area outer and
+// those inside it in its plane its holes (inner), without parameter-space trims but a grid face's outer sides. A face made as a grid (box, loft,
 // ruled surface, corner points) has the grid's column and row as its (u, v) (see Surface), keeps it through copies and
 // transforms, and splits by curves along its iso-curves into sub-grids; a planar face splits by a closed planar curve
 // inside it into the face with that hole and the piece inside, and by a straight curve along the plane through it
@@ -102,7 +103,8 @@ namespace Rhino.Geometry
         public new Interval Domain(int direction) =>
             Mesh.Grid != null ? new Interval(0, Mesh.Grid[direction]) : direction == 0 ? new Interval(0, Mesh.Faces.Count - 0.5) : new Interval(0, 1);
 
-        public IList<BrepLoop> Loops => new[] { OuterLoop };
+        /// <summary>The outer loop, then the holes in it.</summary>
+        public IList<BrepLoop> Loops => Enumerable.Range(0, BrepLoop.Of(Mesh).Count).Select(i => new BrepLoop(Mesh, i)).ToList();
 
         /// <summary>The iso-curve (a grid face has no trims, so it is whole); null where there is none.</summary>
         public Curve[] TrimAwareIsoCurve(int direction, double constantParameter)
@@ -137,7 +139,17 @@ namespace Rhino.Geometry
     public class BrepLoop
     {
         readonly Mesh _m;
-        internal BrepLoop(Mesh m) { _m = m; }
+        readonly int _index;
+        internal BrepLoop(Mesh m, int index = 0) { _m = m; _index = index; }
+
+        /// <summary>The mesh's naked-edge loops that bound the face: the one enclosing the largest area, then the holes in
+        /// it (loops inside it in its plane).</summary>
+        internal static List<List<Point3d>> Of(Mesh face)
+        {
+            var m = (Mesh)face.Duplicate(); m.Faces.ConvertQuadsToTriangles(); m.Weld(Math.PI);
+            var loops = MeshOps.NakedLoops(m).Select(l => l.Select(i => m.Vertices.P[i]).ToList());
+            return MeshOps.Nest(loops, 1e-6 * Math.Max(1, m.GetBoundingBox(true).Diagonal.Length)).FirstOrDefault().Loops ?? new List<List<Point3d>>();
+        }
 
         /// <summary>A grid face's outer boundary in its (u, v): the trims along its four sides; none otherwise.</summary>
         public IList<BrepTrim> Trims
@@ -145,7 +157,7 @@ namespace Rhino.Geometry
             get
             {
                 var g = _m.Grid;
-                if (g == null) return new BrepTrim[0];
+                if (g == null || _index > 0) return new BrepTrim[0];
                 var c = new[] { new Point3d(0, 0, 0), new Point3d(g[0], 0, 0), new Point3d(g[0], g[1], 0), new Point3d(0, g[1], 0) };
                 return Enumerable.Range(0, 4).Select(i => new BrepTrim(c[i], c[(i + 1) % 4])).ToArray();
             }
@@ -154,14 +166,13 @@ namespace Rhino.Geometry
         /// <summary>The outer boundary in (u, v) as a closed polyline; null without a grid.</summary>
         public Curve To2dCurve() => _m.Grid == null ? null : Curve.JoinCurves(Trims, 1e-9)[0];
 
-        /// <summary>The longest naked-edge loop of the face's mesh as a closed polyline.</summary>
+        /// <summary>The loop as a closed polyline.</summary>
         public Curve To3dCurve()
         {
-            var m = (Mesh)_m.Duplicate(); m.Faces.ConvertQuadsToTriangles(); m.Weld(Math.PI);
-            var loop = MeshOps.NakedLoops(m).OrderByDescending(l => l.Count).FirstOrDefault();
-            return loop == null ? null : new PolylineCurve(loop.Concat(new[] { loop[0] }).Select(i => m.Vertices.P[i]));
+            var loops = Of(_m);
+            return _index >= loops.Count ? null : new PolylineCurve(loops[_index].Concat(new[] { loops[_index][0] }));
         }
-        public BrepLoopType LoopType => BrepLoopType.Outer;
+        public BrepLoopType LoopType => _index == 0 ? BrepLoopType.Outer : BrepLoopType.Inner;
     }
 
     /// <summary>A corner of a Brep: an end of one of its edges.</summary>
@@ -604,16 +615,17 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Closes every planar loop of naked edges with a triangulated planar face (ear clipping on the loop's
-        /// own vertices, so the result welds watertight). Null when no hole could be capped.</summary>
+        /// own vertices, so the result welds watertight); a loop inside another in its plane is a hole in that face.
+        /// Null when no hole could be capped.</summary>
         public Brep CapPlanarHoles(double tolerance)
         {
             var m = Welded();
             double tol = Math.Max(tolerance, 1e-9 * m.GetBoundingBox(true).Diagonal.Length);
             var res = DuplicateBrep();
             int capped = 0;
-            foreach (var loop in MeshOps.NakedLoops(m))
+            foreach (var (_, outline) in MeshOps.Nest(MeshOps.NakedLoops(m).Select(l => l.Select(i => m.Vertices.P[i]).ToList()), tol))
             {
-                var cap = MeshOps.PlanarPatch(loop.Select(i => m.Vertices.P[i]).ToList(), tol);
+                var cap = MeshOps.PlanarPatch(outline, tol);
                 if (cap == null) continue;
                 cap.Flip(true, true, true); // the cap walks the loop against the neighbouring faces
                 res.FaceMeshes.Add(cap); capped++;
@@ -628,15 +640,10 @@ namespace Rhino.Geometry
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
             var res = new List<Brep>();
-            var outlines = new List<List<Point3d>>(); var planes = new List<Plane>();
-            foreach (var loop in (inputLoops ?? Enumerable.Empty<Curve>()).Where(c => c != null && c.IsClosed)
-                         .Select(c => { var p = c.ToPoints(); p.RemoveAt(p.Count - 1); return p; }).OrderByDescending(p => MeshOps.Newell(p).Length))
-            {
-                int k = Enumerable.Range(0, outlines.Count).Where(i => loop.All(q => MeshOps.InPolygon(outlines[i], planes[i], q))).DefaultIfEmpty(-1).First();
-                if (k >= 0) { outlines[k] = MeshOps.Bridge(outlines[k], loop); continue; }
-                outlines.Add(loop); planes.Add(new Plane(loop[0], MeshOps.Newell(loop)));
-            }
-            foreach (var pts in outlines)
+            var loops = (inputLoops ?? Enumerable.Empty<Curve>()).Where(c => c != null && c.IsClosed)
+                .Select(c => { var p = c.ToPoints(); p.RemoveAt(p.Count - 1); return p; }).ToList();
+            double tol = Math.Max(tolerance, 1e-9 * Math.Max(1, new BoundingBox(loops.SelectMany(p => p)).Diagonal.Length));
+            foreach (var (_, pts) in MeshOps.Nest(loops, tol))
             {
                 var bb = new BoundingBox(pts);
                 var m = MeshOps.PlanarPatch(pts, Math.Max(tolerance, 1e-9 * bb.Diagonal.Length));

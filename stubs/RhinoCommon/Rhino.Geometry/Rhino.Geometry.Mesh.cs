@@ -375,6 +375,22 @@ namespace Rhino.Geometry
             return inside;
         }
 
+        /// <summary>Closed loops as planar faces, the largest first: a later loop in an earlier face's plane (within tol)
+        /// and inside its outline is a hole of it. Each face: its loops (outer first) and the outline with the holes
+        /// bridged in.</summary>
+        internal static List<(List<List<Point3d>> Loops, List<Point3d> Outline)> Nest(IEnumerable<List<Point3d>> loops, double tol)
+        {
+            var res = new List<(List<List<Point3d>> Loops, List<Point3d> Outline)>(); var planes = new List<Plane>();
+            foreach (var loop in loops.OrderByDescending(p => Newell(p).Length))
+            {
+                int k = Enumerable.Range(0, res.Count).Where(i => loop.All(q => Math.Abs(planes[i].DistanceTo(q)) <= tol
+                    && InPolygon(res[i].Outline, planes[i], q))).DefaultIfEmpty(-1).First();
+                if (k >= 0) { res[k].Loops.Add(loop); res[k] = (res[k].Loops, Bridge(res[k].Outline, loop)); continue; }
+                res.Add((new List<List<Point3d>> { loop }, loop)); planes.Add(new Plane(loop[0], Newell(loop)));
+            }
+            return res;
+        }
+
         /// <summary>The outline and a hole inside it as one polygon: the hole, walked the other way, joined to the
         /// outline by a bridge between their nearest vertices.</summary>
         internal static List<Point3d> Bridge(List<Point3d> outer, List<Point3d> hole)

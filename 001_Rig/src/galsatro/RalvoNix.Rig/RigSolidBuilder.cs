@@ -63,18 +63,25 @@ namespace RalvoNix.Rig
             return solids;
         }
 
-        // The section's outline, on the plane through its centre, carried to the start of the rail (its length fore
-        // and aft, or up on a member that runs fore and aft), swept along the rail and capped.
+        // The section's outline and its holes (a tube's bore), on the plane through its centre, carried to the start
+        // of the rail (its length fore and aft, or up on a member that runs fore and aft), swept along the rail and
+        // capped, a hole staying a hole.
         private static Brep Sweep(Brep section, Curve rail, double tol)
         {
-            Curve outline = section.Faces.Count > 0 ? section.Faces[0].OuterLoop.To3dCurve() : null;
-            if (outline == null) return null;
+            if (section.Faces.Count == 0) return null;
             Plane centre = new Plane(section.GetBoundingBox(true).Center, Vector3d.XAxis, Vector3d.YAxis);
-            outline = Curve.ProjectToPlane(outline, centre);
-            outline.Transform(Transform.PlaneToPlane(centre, Frame(rail.PointAtStart, rail.TangentAtStart)));
-            Brep[] swept = Brep.CreateFromSweep(rail, outline, false, tol);
-            if (swept == null || swept.Length == 0) return null;
-            return swept[0].CapPlanarHoles(tol) ?? swept[0];
+            Brep walls = new Brep();
+            foreach (BrepLoop loop in section.Faces[0].Loops)
+            {
+                Curve outline = loop.To3dCurve();
+                if (outline == null) return null;
+                outline = Curve.ProjectToPlane(outline, centre);
+                outline.Transform(Transform.PlaneToPlane(centre, Frame(rail.PointAtStart, rail.TangentAtStart)));
+                Brep[] swept = Brep.CreateFromSweep(rail, outline, false, tol);
+                if (swept == null || swept.Length == 0) return null;
+                walls.Append(swept[0]);
+            }
+            return walls.CapPlanarHoles(tol) ?? walls;
         }
 
         // The plane across a member: normal along it, X axis fore and aft (up when the member runs fore and aft).
