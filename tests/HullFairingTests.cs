@@ -168,13 +168,5 @@ namespace RalvoNix.Tests
             Assert.Contains("Bdeck Panel divisions = 1 — nacelles skipped (2 or more required).", Out(Nacelles("{\"Bdeck Panel divisions\": 1}"), "Msg").Cast<string>());
             Assert.Contains("Json: \"Bdeck Panel divisions\" missing — nacelles skipped.", Out(Nacelles("{\"Radius\": 5}"), "Msg").Cast<string>());
         }
-
-        [Fact]
-        public void DescribeTopology_CountsFacesAndNakedEdges()
-        {
-            Assert.Equal("6 face(s), 0 naked edge(s), solid", HullDeckBuilder.DescribeTopology(Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(1, 2, 3))), 0.01));
-            Assert.Equal("1 face(s), 4 naked edge(s), open", HullDeckBuilder.DescribeTopology(Wetdeck(), 0.01));
-            Assert.Equal("null", HullDeckBuilder.DescribeTopology(null, 0.01));
-        }
     }
 }

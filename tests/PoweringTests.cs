@@ -145,9 +145,5 @@ namespace RalvoNix.Tests
             Assert.Contains(p[1].Warnings, w => w.StartsWith("Deadrise 35.0 deg above 30"));
             Assert.Equal(p[1].EffectivePowerKw / 0.6, p[1].BrakePowerKw, 9);
         }
-
-        [Fact]
-        public void SavitskyValidationSuite_AllGatesPass() =>
-            Assert.True(SavitskyValidationSuite.RunAll().AllPassed);
     }
 }

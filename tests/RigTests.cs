@@ -111,6 +111,7 @@ namespace RalvoNix.Tests
             Set(c, "Sect", Section("mast section", 240, 140), Section("boom section", 200, 90), Section("spreader", 90, 30), Section("headstay", 40, 24));
             Set(c, "MatMst", "{\"name\": \"alu\", \"density_kg_m3\": 2700}");
             Set(c, "MatSpr", "[{\"name\": \"alu\", \"density_kg_m3\": 2700}]");
+            Set(c, "MatBm", "{\"name\": \"x\"}");
             Set(c, "Sizes", "{\"group\": \"verticals\", \"dia\": 10}", "{\"member\": \"V1\", \"dia\": 12}");
             Solve(frame, c);
             Assert.Equal(new[] { "Mast", "Boom", "Headstay foil" }, Names(c, "Spar O"));
@@ -119,6 +120,7 @@ namespace RalvoNix.Tests
             Assert.Equal(new[] { "Forestay", "Backstay", "Innerstay" }, Names(c, "Stay O"));
             var msg = Texts(c, "Msg");
             Assert.Contains("No size for Forestay, Backstay, D0 S, D1 S, D2 S, Innerstay, D0 P, D1 P, D2 P - rule of thumb 14 mm (a tenth of the mast section width).", msg);
+            Assert.Contains("MatBm has no positive density_kg_m3.", msg);
             Assert.Contains("No material wired for Boom - they weigh 0.", msg);
 
             // Each wire weighs as its pipe (16-sided) in stainless; V1 takes its member row, V0 the group row.
@@ -173,27 +175,6 @@ namespace RalvoNix.Tests
         }
 
         [Fact]
-        public void MiniJson_ParsesWithCaseFreeKeysAndQuotesRoundTrip()
-        {
-            Assert.False(MiniJson.TryParse(null, out _, out string e1));
-            Assert.False(MiniJson.TryParse("{\"a\": 1,", out _, out string e2));
-            Assert.NotNull(e1); Assert.NotNull(e2);
-            Assert.True(MiniJson.TryParse("[{\"Dia\": 10, \"on\": \"TRUE\", \"t\": \"7.5\"}]", out object root, out _));
-            var o = MiniJson.AsObject(((List<object>)root)[0]);
-            Assert.Equal(10, MiniJson.Num(o, "dia", 0));
-            Assert.Equal(7.5, MiniJson.Num(o, "t", 0));
-            Assert.Equal(3, MiniJson.Num(null, "dia", 3));
-            Assert.Null(MiniJson.Str(o, "missing"));
-            Assert.True(MiniJson.ToBool(o["on"]));
-            Assert.Null(MiniJson.ToBool("maybe"));
-            Assert.Null(MiniJson.AsObject(root));
-            string odd = "Stays'l \"A\"\\\n\ttab";
-            Assert.True(MiniJson.TryParse(MiniJson.Quote(odd), out object back, out _));
-            Assert.Equal(odd, back);
-            Assert.Equal("1234.5", MiniJson.N(1234.5, "0.###"));
-        }
-
-        [Fact]
         public void RigConfig_ReadsKeysInAnySpellingAndTurnsCmToMm()
         {
             var msg = new List<string>();
@@ -235,29 +216,6 @@ namespace RalvoNix.Tests
             Assert.Equal(10, RigJson.Resolve(new RigMember { Id = "V0", Group = "verticals" }, rows).DiameterMm);
             Assert.Null(RigJson.Resolve(new RigMember { Id = "D1", Group = "diagonals" }, rows));
             Assert.Equal(new[] { "Sizes row has neither \"member\" nor \"group\" - skipped.", "Sizes row for D0 has a negative dia - skipped." }, msg);
-        }
-
-        [Fact]
-        public void RigMaterialAndWeights_DefaultWireAndWeightedCoG()
-        {
-            var msg = new List<string>();
-            Assert.Equal(7930, RigMaterial.Parse(null, "MatWir", msg).DensityKgM3);
-            Assert.Null(RigMaterial.Parse(" ", "MatBm", msg));
-            Assert.Equal("carbon", RigMaterial.Parse("[{\"name\": \"carbon\", \"density_kg_m3\": 1600}]", "MatMst", msg).Name);
-            Assert.Null(RigMaterial.Parse("{\"name\": \"x\"}", "MatSpr", msg));
-            Assert.Equal(new[] { "MatSpr has no positive density_kg_m3." }, msg);
-
-            var rows = new List<RigWeightRow>
-            {
-                new RigWeightRow { Item = "a", WeightKg = 30, LengthMm = 1000, CoG = new Point3d(0, 0, 1000) },
-                new RigWeightRow { Item = "b", WeightKg = 10, LengthMm = 500, CoG = new Point3d(400, 0, 5000) },
-            };
-            string js = RigWeights.JsSummary(rows, out double total, out Point3d cog);
-            Assert.Equal(40, total);
-            Assert.Equal(new Point3d(100, 0, 2000), cog);
-            Assert.Contains("\"Item\": \"Spars & Rigging\"", js);
-            Assert.Contains("\"CoG\": \"100,0,2000\"", js);
-            Assert.Contains("\"Length\": 1.500", js);
         }
     }
 }

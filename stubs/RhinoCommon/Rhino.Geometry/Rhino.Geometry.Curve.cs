@@ -5,15 +5,15 @@
 // the curve's polyline: the vertices of a polyline, or a fine sample of PointAt for any other curve. Join chains curves
 // whose ends meet within the tolerance. An interpolated curve is the polyline through its points (no spline is
 // fitted) and Rebuild answers the curve unchanged. A control-point curve, a Bezier and a blend curve (a cubic Bezier
-// along the end tangents) are NurbsCurves; ToNurbsCurve of any other curve is the degree-1 NURBS on its polyline; a
-// curve pulled to a face is its polyline moved to the face's closest points. OffsetOnSurface and ProjectToBrep give no
-// result, as the real calls can fail. A Polyline is its list of vertices.
+// along the end tangents) are NurbsCurves; ToNurbsCurve of any other curve is the degree-1 NURBS on its polyline. A
+// Polyline is its list of vertices.
 // Tangents, length parameters, splits at parameters, straight
 // extension, kinks (GetNextDiscontinuity: a polyline vertex where the direction turns), planarity, containment, a pull
-// to a face (the parts lying on it, moved onto it) and a projection onto a Brep along a direction (its mesh hit) work on
-// the polyline. Kernel operations answer plainly: Simplify and CreateFilletCornersCurve give null (nothing done),
-// OffsetOnSurface gives no curves, CreateBooleanDifference gives the first curve unchanged when no cutter reaches
-// into it and nothing otherwise.
+// to a face (every point moved to its closest point on the face, a run ending on the face's boundary where the curve
+// passes off it) and a projection onto a Brep along a direction (each point moved to its nearest mesh hit, the runs of
+// points that hit) work on the polyline. Kernel operations answer plainly: Simplify and CreateFilletCornersCurve give
+// null (nothing done), OffsetOnSurface gives no result (null), as the real call can fail, CreateBooleanDifference gives
+// the first curve unchanged when no cutter reaches into it and nothing otherwise.
 using System;
 using System.Collections.Generic;
 using System.Linq;
