@@ -20,8 +20,8 @@
 // are the chains of mesh edges shared by one pair of faces (or naked on one face), cut where they turn by more than 30
 // degrees; naked-edge curves are the welded mesh's naked edges chained (whatever the faces' winding). Vertices are the
 // edges' distinct ends; a face's loops are its mesh's naked-edge loops, the one enclosing the largest area outer and
-// those inside it in its plane its holes (inner), without parameter-space trims but a grid face's outer sides. A face made as a grid (box, loft,
-// ruled surface, corner points) has the grid's column and row as its (u, v) (see Surface), keeps it through copies and
+// those inside it in its plane its holes (inner), without parameter-space trims but a grid face's outer sides. A face
+// made as a grid (box, loft, ruled surface, corner points) has the grid's column and row as its (u, v) (see Surface), keeps it through copies and
 // transforms, and splits by curves along its iso-curves into sub-grids; a planar face splits by a closed planar curve
 // inside it into the face with that hole and the piece inside, and by a straight curve along the plane through it
 // perpendicular to the face. A sweep is the loft through copies of the shape carried along the rail by parallel
