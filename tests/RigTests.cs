@@ -161,7 +161,7 @@ namespace RalvoNix.Tests
             Set(c, "MatMain", "{\"name\": \"Dacron\", \"DA_kg_m2\": 0.35}");
             Solve(frame, c);
             Assert.Equal(new[] { "Main S'l", "Fore s'l", "Stay s'l" }, Names(c, "Sail O"));
-            Assert.Equal(7, Names(c, "Batt O").Count);
+            Assert.Equal(4, Names(c, "Batt O").Count);
             Assert.Equal(3, Out(c, "Sheets").Count);
             var text = Texts(c, "SailTxt");
             Assert.StartsWith("Mains'l A : ", text[0]);

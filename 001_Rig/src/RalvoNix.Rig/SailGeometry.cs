@@ -241,7 +241,7 @@ namespace RalvoNix.Rig
             // the clew height above the mast collar.
             Point3d fTack = pts.ForeTack;
             double xClew = (pts.MastCollar.X - fTack.X - sc.InnerStayTackMm) * sc.StaysailOverlapF + tack.X;
-            var clew = new Point3d(xClew, fTack.Y + xClew * Math.Tan(sc.SheetingAngleDeg * Math.PI / 180.0), pts.MastCollar.Z + sc.ClewHtMm);
+            var clew = new Point3d(xClew, fTack.Y + (xClew - tack.X) * Math.Tan(sc.SheetingAngleDeg * Math.PI / 180.0), pts.MastCollar.Z + sc.ClewHtMm);
 
             return Headsail("Stay s'l", "R-stay", head_line, head, tack, clew, sc, camberF, twistF, tol, msgs, inner != null);
         }
@@ -312,8 +312,8 @@ namespace RalvoNix.Rig
             if (luffIso != null && (foot == null || Mismatch(luffIso, chords) < Mismatch(foot, chords))) chordDim = 1;
             int spanDim = 1 - chordDim;
 
-            int noBattens1 = noBattens + 2;
-            for (int i = 0; i <= noBattens1; i++)
+            int noBattens1 = noBattens + 1;
+            for (int i = 1; i < noBattens1; i++)
             {
                 double spanP = face.Domain(spanDim).ParameterAt((double)i / noBattens1);
                 var rail = new Point3d[ChordCount + 1];
