@@ -52,7 +52,7 @@ namespace RalvoNix.Rig
                 double length, width;
                 RigSections.Size(first, out length, out width);
                 solids.Add(new RigSolid { Member = m, Name = m.Group == MemberGroup.Headstay ? "Headstay foil" : name, Layer = m.Layer,
-                    Geometry = Brep.JoinBreps(shapes, tol)[0], DiameterMm = length, SizeSource = "section" });
+                    Geometry = Joined(shapes, tol), DiameterMm = length, SizeSource = "section" });
                 if (m.Group == MemberGroup.Spreaders)
                     solids.Add(new RigSolid { Member = m, Name = name + " hardware", Layer = RigLayers.Spreaders, IsHardware = true,
                         Geometry = Panel(m.Centreline, length, width), SizeSource = "hardware" });
@@ -61,6 +61,15 @@ namespace RalvoNix.Rig
                 messages.Add("No size for " + string.Join(", ", ruled) + " - rule of thumb " + ruleDia.ToString(CultureInfo.InvariantCulture)
                     + " mm (a tenth of the mast section width).");
             return solids;
+        }
+
+        // The swept sections joined where they touch, every piece kept in one brep.
+        private static Brep Joined(List<Brep> shapes, double tol)
+        {
+            Brep[] joined = Brep.JoinBreps(shapes, tol) ?? shapes.ToArray();
+            Brep all = new Brep();
+            foreach (Brep piece in joined) all.Append(piece);
+            return all;
         }
 
         // The section's outline and its holes (a tube's bore), on the plane through its centre, carried to the start
