@@ -169,6 +169,10 @@ namespace RalvoNix.Tests
             Assert.Equal((2500.0, 4600.0, "Diesel"), (s[2].StxMm, s[2].EnxMm, s[2].Fluid));
             Assert.Equal(1, report.Problems);                              // no Fluid on the third row
             Assert.Contains(report.Emit(), l => l.Contains("'Colour' is not a tank setting"));
+
+            // A row with no start or end makes no tank and takes no tank's settings.
+            var loose = TankSettings.ReadJson(new List<object> { "[{\"Liquid\": \"Diesel\"}, {\"Start\": 0, \"End\": 2, \"Liquid\": \"Fresh Water\"}]" }, report);
+            Assert.Equal("Fresh Water", TankSettings.Resolve(pins, loose, report).Single().Fluid);
         }
     }
 }

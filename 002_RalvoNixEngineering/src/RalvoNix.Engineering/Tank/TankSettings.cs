@@ -157,7 +157,11 @@ namespace RalvoNix.Engineering
                 }
             }
             int n = Math.Max(Count(pins["stx"]), Count(pins["enx"]));
-            if (n == 0) n = jsonRows.Count(r => r.ContainsKey("stx") || r.ContainsKey("enx") || r.ContainsKey("stxmm") || r.ContainsKey("enxmm") || r.ContainsKey("stxid") || r.ContainsKey("enxid"));
+            if (n == 0)
+            {
+                jsonRows = jsonRows.Where(r => r.ContainsKey("stx") || r.ContainsKey("enx") || r.ContainsKey("stxmm") || r.ContainsKey("enxmm") || r.ContainsKey("stxid") || r.ContainsKey("enxid")).ToList();
+                n = jsonRows.Count;
+            }
 
             var list = new List<TankSettings>();
             for (int i = 0; i < n; i++)
