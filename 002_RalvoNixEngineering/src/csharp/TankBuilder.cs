@@ -770,8 +770,11 @@ namespace RalvoNix.Engineering
                 foreach (var s in solids)
                 {
                     var parts = s.Trim(plane, tol);          // keeps the below-plane side (plane normal +Z)
-                    if (parts == null)
+                    if (parts == null || parts.Length == 0)
+                    {
+                        if (s.GetBoundingBox(true).Center.Z < zm) lower.Add(s);  // the plane misses it: wholly below or above
                         continue;
+                    }
                     foreach (var p in parts)
                     {
                         var capped = p.CapPlanarHoles(tol);  // the cut is open - seal it
