@@ -34,7 +34,7 @@ namespace RalvoNix.Floatation
 
             if (HasMultihullPin)
             {
-                p.AddBooleanParameter("multihull", "MH", "Multihull solver (split waterplane). Unwired = right-click menu.", GH_ParamAccess.item, false);
+                p.AddBooleanParameter("multihull", "MH", "Multihull solver (split waterplane). Unwired = right-click menu.", GH_ParamAccess.item);
                 p[8].Optional = true;
             }
         }
