@@ -33,10 +33,12 @@ public static class BulbBuilder
         double maxWidth = config.AspectRatio * height[widest];
 
         var sections = new List<Curve>();
+        Point3d nose = Point3d.Unset;
         for (int i = 0; i < stations; i++)
         {
             centreline.NormalizedLengthParameter(xi[i], out double ct);
             Point3d o = centreline.PointAt(ct);
+            if (i == 0) { nose = o; continue; }
             Vector3d along = centreline.TangentAt(ct);
             Vector3d side = Vector3d.CrossProduct(Vector3d.ZAxis, along);
             if (!side.Unitize()) side = Vector3d.YAxis;
@@ -52,7 +54,7 @@ public static class BulbBuilder
             sections.Add(new PolylineCurve(pts));
         }
 
-        var loft = Brep.CreateFromLoft(sections, Point3d.Unset, Point3d.Unset, LoftType.Normal, false);
+        var loft = Brep.CreateFromLoft(sections, nose, Point3d.Unset, LoftType.Normal, false);
         if (loft == null || loft.Length == 0)
         {
             r.Say("The bulb sections would not loft.");

@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (Rhino 8), namespace Rhino.Geometry: Brep, a list of faces each carrying a fixed triangle
 // mesh made when the face is made (a box face: a grid of its rectangle; a loft: the ruled surface between the sections
-// sampled on a grid, straight between sections whatever the LoftType, start/end points ignored; a planar face: its
+// sampled on a grid, straight between sections whatever the LoftType, start/end points lofted to; a planar face: its
 // boundary triangulated; a loop inside another is its hole). IsSolid, orientation, Trim(Plane), CapPlanarHoles,
 // closest point, IsPointInside (ray parity), SplitKinkyFaces (a face split where its triangles meet at more than the
 // angle), areas and volumes (divergence theorem) work on those meshes. A face's (u, v) is a place on its mesh:
@@ -825,6 +825,8 @@ namespace Rhino.Geometry
         public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
         {
             var secs = (curves ?? Enumerable.Empty<Curve>()).Where(c => c != null).ToList();
+            if (start.IsValid) secs.Insert(0, new PolylineCurve(new[] { start, start }));
+            if (end.IsValid) secs.Add(new PolylineCurve(new[] { end, end }));
             if (secs.Count < 2) return new Brep[0];
             if (closed) secs.Add(secs[0]);
             bool tube = secs.All(c => c.IsClosed);
