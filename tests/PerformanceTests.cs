@@ -61,6 +61,12 @@ namespace RalvoNix.Tests
                 v += 0.6851 * t * chord * chord * span / 1000;
             }
             Assert.InRange((double)Out(c, "Vol").Single(), v * 0.95e-9, v * 1.05e-9);
+
+            // The Json's section family holds while the Family pin is unwired; a typed Family holds when the Json names none.
+            double Vol(GH_Component f) => (double)Out(f, "Vol").Single();
+            double series65 = Vol(Foil(("Json", "{\"Family\": 6}")));
+            Assert.Equal(Vol(Foil(("Family", 6))), series65, 9);
+            Assert.NotEqual(Vol(Foil()), series65, 9);
         }
 
         [Fact]

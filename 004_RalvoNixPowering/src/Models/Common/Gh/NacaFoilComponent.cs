@@ -198,7 +198,8 @@ namespace RalvoNix.Powering
                 msg.Add("Config (Json): " + fail);
 
             int family = (int)config.Family;
-            da.GetData(6, ref family);
+            if (Params.Input[PinFamily].SourceCount > 0 || !keysSupplied.Contains("Family"))
+                da.GetData(6, ref family);
             if (Enum.IsDefined(typeof(NacaFamily), family))
                 config.Family = (NacaFamily)family;
             else
