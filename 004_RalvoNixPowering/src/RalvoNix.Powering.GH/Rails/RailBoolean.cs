@@ -11,7 +11,7 @@ namespace RalvoNix.Powering.Rails
     /// </summary>
     public static class RailBoolean
     {
-        /// <summary>The aft-most (or fore-most) bay edge that runs mostly along X, projected to XY and prolonged 500 mm both ways as a line.</summary>
+        /// <summary>The aft-most (or fore-most) bay edge that runs mostly along Y, projected to XY and prolonged 500 mm both ways as a line.</summary>
         public static Curve EdgeLine(Brep bay, bool aft)
         {
             if (bay == null) return null;
@@ -23,7 +23,7 @@ namespace RalvoNix.Powering.Rails
                 var c = prospect.DuplicateCurve();
                 if (c == null || c.GetLength() < 10) continue;
                 var v = c.PointAtEnd - c.PointAtStart;
-                if (Math.Abs(v.Y) >= Math.Abs(v.X)) continue;
+                if (Math.Abs(v.X) >= Math.Abs(v.Y)) continue;
                 var y = sign * c.PointAtNormalizedLength(0.5).X;
                 if (y > bestY) { bestY = y; best = c; }
             }
