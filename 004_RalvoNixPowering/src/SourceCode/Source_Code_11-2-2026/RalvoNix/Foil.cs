@@ -355,7 +355,7 @@ namespace RalvoNix.Powering.Foil
 
         /// <summary>
         /// Per-station span direction: tangent of the cubic curve through
-        /// the LE/TE midpoints, sampled at equal parameters; with fewer than
+        /// the LE/TE midpoints, sampled at each station's midpoint; with fewer than
         /// 3 stations, or if that curve fails, the difference of the
         /// neighbouring midpoints.
         /// </summary>
@@ -377,8 +377,11 @@ namespace RalvoNix.Powering.Foil
                 Curve spine = Curve.CreateInterpolatedCurve(mids, 3);
                 if (spine != null && spine.IsValid)
                 {
-                    double[] at = spine.DivideByCount(n - 1, true);
-                    if (at != null && at.Length == n)
+                    double[] at = new double[n];
+                    bool found = true;
+                    for (int i = 0; i < n; i++)
+                        if (!spine.ClosestPoint(mids[i], out at[i])) found = false;
+                    if (found)
                     {
                         for (int i = 0; i < n; i++) fwd[i] = spine.TangentAt(at[i]);
                         return fwd;
