@@ -345,7 +345,8 @@ public static class BrepHydrostaticsExtractor
             if (!fn.Unitize()) continue;
             if (Math.Abs(Vector3d.Multiply(fn, n)) < 0.98) continue;
 
-            var am = Rhino.Geometry.AreaMassProperties.Compute((Surface)face);
+            var capFace = face.DuplicateFace(false);
+            var am = capFace != null ? Rhino.Geometry.AreaMassProperties.Compute(capFace) : null;
             if (am == null || am.Area <= Tol) continue;
             if (Math.Abs(waterPlane.DistanceTo(am.Centroid)) > 0.02) continue;
             sum += am.Area;
