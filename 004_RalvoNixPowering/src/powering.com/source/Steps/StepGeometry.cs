@@ -205,11 +205,11 @@ namespace RalvoNix.Powering.Steps
                 var sternArc = p.TopArc.DuplicateCurve(); sternArc.Transform(mirror);
                 int ie = EdgeIndexNear(vol, p.TopArc), im = EdgeIndexNear(vol, sternArc), ik = EdgeIndexNear(vol, 0.5 * (p.TopArc.PointAtStart + sternArc.PointAtStart));
                 var radii = new[] { g.RadiusMm, g.RadiusMm, g.RadiusMm };
-                var parts = Brep.CreateFilletEdges(vol, new[] { ie, ik, im }, radii, radii, BlendType.Chamfer, RailType.RollingBall, tol);
+                var parts = Brep.CreateFilletEdges(vol, new[] { ie, ik, im }, radii, radii, BlendType.Fillet, RailType.RollingBall, tol);
                 if (parts != null && parts.Length > 0 && parts[0].IsSolid) { vol = Outward(parts[0]); filletLog = "ok, continuous across keel"; }
                 else
                 {
-                    parts = Brep.CreateFilletEdges(vol, new[] { ie, im }, new[] { g.RadiusMm, g.RadiusMm }, new[] { g.RadiusMm, g.RadiusMm }, BlendType.Chamfer, RailType.RollingBall, tol);
+                    parts = Brep.CreateFilletEdges(vol, new[] { ie, im }, new[] { g.RadiusMm, g.RadiusMm }, new[] { g.RadiusMm, g.RadiusMm }, BlendType.Fillet, RailType.RollingBall, tol);
                     if (parts != null && parts.Length > 0 && parts[0].IsSolid) { vol = Outward(parts[0]); filletLog = "ok, arcs only (keel notch)"; } else filletLog = "FAILED, left sharp";
                 }
             }
