@@ -982,7 +982,7 @@ namespace RalvoNix.Structure
         }
 
         /// <summary>
-        /// Flange surface Hf on the station rows: centred on the tip row for a flat bar, otherwise running
+        /// Flange surface Hf on the station rows: centred on the tip row for a T section, otherwise running
         /// WWW along each station's lateral.
         /// </summary>
         private static Brep BuildFlange(WebStation[] st, Point3d[] tipRow, StringerSpec spec, double stol, IList<string> messages)
@@ -990,7 +990,7 @@ namespace RalvoNix.Structure
             if (st == null || tipRow == null || st.Length != tipRow.Length || st.Length < 2) return null;
             int n = st.Length;
 
-            if (spec.Type == StringerSection.F)
+            if (spec.Type == StringerSection.T)
             {
                 Point3d[] left = new Point3d[n];
                 Point3d[] right = new Point3d[n];
