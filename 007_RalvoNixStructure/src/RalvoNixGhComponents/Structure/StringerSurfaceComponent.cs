@@ -311,6 +311,16 @@ namespace RalvoNix.Structure
 
             if (row == null && cfg == null)
             {
+                if (!string.IsNullOrWhiteSpace(settings.Spec))
+                {
+                    StringerResolvedInputs typed;
+                    if (!cache.TryGetValue("?", out typed))
+                    {
+                        typed = StringerInputResolver.Resolve(settings, messages, warnings);
+                        cache["?"] = typed;
+                    }
+                    return typed;
+                }
                 string key = "?" + (branchName != null ? branchName : path.ToString());
                 if (reported.Add(key))
                     messages.Add((branchName != null ? branchName : path.ToString())
