@@ -134,6 +134,9 @@ namespace Rhino.Geometry
         Point3d Corner(int tri, int k) { var f = Mesh.Faces[tri]; return Mesh.Vertices.P[k == 0 ? f.A : k == 1 ? f.B : f.C]; }
 
         public int FaceIndex { get; internal set; } = -1;
+
+        /// <summary>A face's surface is its own mesh, so the face is never reversed against it.</summary>
+        public bool OrientationIsReversed => false;
     }
 
     public class BrepLoop

@@ -84,7 +84,8 @@ namespace RalvoNix.Structure
             double u, v;
             if (face == null || !face.ClosestPoint(point, out u, out v))
                 return Vector3d.Unset;
-            return face.NormalAt(u, v);
+            Vector3d normal = face.NormalAt(u, v);
+            return face.OrientationIsReversed ? -normal : normal;
         }
 
         private static void Warn(IList<string> messages, string text)
