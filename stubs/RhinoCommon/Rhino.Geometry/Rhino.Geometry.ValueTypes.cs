@@ -100,6 +100,8 @@ namespace Rhino.Geometry
             return true;
         }
 
+        public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
+
 
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);

@@ -721,9 +721,9 @@ namespace RalvoNix.Structure
                 return result;
             }
 
-            // The cut is measured from the curve's own midpoint in the member's plane.
+            // The cut is measured from the centre of the curve's bounding box in the member's plane.
             Point3d localMid;
-            plane.RemapToPlaneSpace(opening.PointAtNormalizedLength(0.5), out localMid);
+            plane.RemapToPlaneSpace(opening.GetBoundingBox(true).Center, out localMid);
             double cutX = localMid.X;
             double half = hullOffsetMm * 0.5;
 
@@ -1491,6 +1491,13 @@ namespace RalvoNix.Structure
                 return null;
 
             var normal = plane.ZAxis;
+            if (shifted.Faces.Count > 0)
+            {
+                var face = shifted.Faces[0];
+                var faceNormal = face.NormalAt(face.Domain(0).Mid, face.Domain(1).Mid);
+                if (face.OrientationIsReversed) faceNormal.Reverse();
+                if (faceNormal * normal < 0.0) normal.Reverse();
+            }
             if (normal.Unitize())
                 shifted.Translate(normal * (-thicknessMm * 0.5));
 
@@ -1964,7 +1971,7 @@ namespace RalvoNix.Structure
             if (member == null || member.Plate == null || config == null)
                 return 0.0;
 
-            double areaM2 = AreaOf(member.Plate) / 1000000.0;
+            double areaM2 = AreaOf(member.Plate.IsSolid ? LargestFace(member.Plate) : member.Plate) / 1000000.0;
             if (areaM2 <= 0.0)
                 return 0.0;
 
