@@ -170,6 +170,10 @@ class BarChartAttributes : GH_ComponentAttributes
         base.Layout();
         var r = Bounds;
         r.Height += Owner._chartHeight + 6;
+        float dx = Owner._chartWidth - r.Width;
+        r.Width = Math.Max(r.Width, Owner._chartWidth);
+        if (dx > 0)
+            foreach (var p in Owner.Params.Output) { var pb = p.Attributes.Bounds; pb.X += dx; p.Attributes.Bounds = pb; }
         Bounds = r;
     }
 
