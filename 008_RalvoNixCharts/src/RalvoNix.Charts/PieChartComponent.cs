@@ -123,7 +123,7 @@ internal class PieChartAttributes : GH_ComponentAttributes
     protected override void Render(GH_Canvas canvas, Graphics g, GH_CanvasChannel channel)
     {
         base.Render(canvas, g, channel);
-        if (channel != GH_CanvasChannel.Wires) return;
+        if (channel != GH_CanvasChannel.Objects) return;
 
         float chartY = Bounds.Bottom - Owner._chartHeight - 6f;
         var bounds = new RectangleF(
