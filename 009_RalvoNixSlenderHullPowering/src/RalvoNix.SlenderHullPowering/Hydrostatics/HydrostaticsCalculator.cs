@@ -81,21 +81,12 @@ public static class HydrostaticsCalculator
         for (int i = 0; i < nx - 1; i++)
         {
             double dx = grid.Stations[i + 1] - grid.Stations[i];
-            for (int k = 0; k < nz; k++)
+            for (int k = 0; k < nz - 1; k++)
             {
-                double hb1 = grid.HalfBreadths[i, k];
-                double hb2 = grid.HalfBreadths[i + 1, k];
-                total += 2.0 * dx * Math.Sqrt(1 + Math.Pow((hb2 - hb1) / dx, 2));
-            }
-        }
-        for (int k = 0; k < nz - 1; k++)
-        {
-            double dz = grid.Waterlines[k + 1] - grid.Waterlines[k];
-            for (int i = 0; i < nx; i++)
-            {
-                double hb1 = grid.HalfBreadths[i, k];
-                double hb2 = grid.HalfBreadths[i, k + 1];
-                total += 2.0 * dz * Math.Sqrt(1 + Math.Pow((hb2 - hb1) / dz, 2));
+                double dz = grid.Waterlines[k + 1] - grid.Waterlines[k];
+                double dydx = 0.5 * ((grid.HalfBreadths[i + 1, k] - grid.HalfBreadths[i, k]) + (grid.HalfBreadths[i + 1, k + 1] - grid.HalfBreadths[i, k + 1])) / dx;
+                double dydz = 0.5 * ((grid.HalfBreadths[i, k + 1] - grid.HalfBreadths[i, k]) + (grid.HalfBreadths[i + 1, k + 1] - grid.HalfBreadths[i + 1, k])) / dz;
+                total += 2.0 * dx * dz * Math.Sqrt(1 + dydx * dydx + dydz * dydz);
             }
         }
         return total;
