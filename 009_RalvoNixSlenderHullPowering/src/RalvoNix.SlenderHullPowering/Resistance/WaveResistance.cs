@@ -7,7 +7,7 @@ public static class WaveResistance
 {
     public static double MichellDemihull(OffsetGrid grid, double speed, FluidProperties fluid, PoweringSettings settings)
     {
-        if (speed <= 0 || grid?.SectionalAreas == null) return 0;
+        if (speed <= 0 || grid == null || (grid.SectionalAreas == null && grid.HalfBreadths == null)) return 0;
 
         double L = grid.Stations.Last() - grid.Stations.First();
         double omega = speed / Math.Sqrt(fluid.G * L);
