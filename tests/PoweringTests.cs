@@ -12,6 +12,9 @@ namespace RalvoNix.Tests
 {
     public class PoweringTests
     {
+        // The hulls here are drawn in millimetres, the units of a new document.
+        public PoweringTests() { Rhino.RhinoDoc.ActiveDoc = Rhino.RhinoDoc.CreateHeadless(null); }
+
         // A closed lofted hull: each section is keel, chine (half-breadth y at z), sheer (half-breadth at z = top).
         private static Brep Loft(double top, params (double X, double Keel, double Y, double Z, double Sheer)[] s) =>
             Brep.CreateFromLoft(s.Select(p => (Curve)new PolylineCurve(new[]
@@ -54,6 +57,14 @@ namespace RalvoNix.Tests
             var val = Text(c, "Val").Split('\n');
             Assert.Equal(14, val.Count(l => l.StartsWith("[PASS]")));
             Assert.Empty(Out(c, "E"));
+
+            // A 60 m hull drawn in metres is read in the document's units, not taken for millimetres.
+            Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem = Rhino.UnitSystem.Meters;
+            var metres = Demihull();
+            metres.Transform(Transform.Scale(Point3d.Origin, 0.005));
+            string hy = Text(Slender(metres), "Hy");
+            Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem = Rhino.UnitSystem.Millimeters;
+            Assert.Contains("LWL = 60.000 m", hy);
         }
 
         [Fact]

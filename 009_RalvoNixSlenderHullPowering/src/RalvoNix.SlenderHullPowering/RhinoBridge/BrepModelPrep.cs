@@ -22,13 +22,16 @@ namespace RalvoNix.SlenderHullPowering.RhinoBridge
                 return null;
 
             BoundingBox bb = source.GetBoundingBox(true);
-            double modelScale = bb.Diagonal.Length > 50.0 ? 0.001 : 1.0;
+            RhinoDoc doc = RhinoDoc.ActiveDoc;
+            double modelScale = doc != null
+                ? RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters)
+                : (bb.Diagonal.Length > 50.0 ? 0.001 : 1.0);
 
             var brep = source.DuplicateBrep();
             if (Math.Abs(modelScale - 1.0) > 1e-12)
             {
                 brep.Transform(Transform.Scale(Point3d.Origin, modelScale));
-                notes.Add("Assumed model units are mm; scaled geometry to metres for powering.");
+                notes.Add("Converted model units to metres; scaled geometry for powering.");
             }
 
             if (hasFolPlane && folPlaneModel.IsValid)
