@@ -313,7 +313,7 @@ namespace RalvoNix.HullFairing
                     return false;
                 Vector3d newH = take - cur;
                 if (newH.Unitize())
-                    heading = newH;
+                    heading = Vector3d.CrossProduct(newH, n);
                 remaining -= moved;
                 cur = take;
             }
@@ -507,8 +507,8 @@ namespace RalvoNix.HullFairing
                 if (ext is not null && ext.IsValid)
                     baseCrv = ext;
             }
-            baseCrv.Translate(normalSum * -reach);
-            Surface? ext2 = Surface.CreateExtrusion(baseCrv, normalSum * (2.0 * reach));
+            baseCrv.Translate(normalSum * -margin);
+            Surface? ext2 = Surface.CreateExtrusion(baseCrv, normalSum * (2.0 * margin));
             if (ext2 is null)
                 return null;
             Brep? brep = ext2.ToBrep();
