@@ -241,8 +241,12 @@ namespace RalvoNix.HullFairing
                 for (int i = 0; i < stations; i++)
                 {
                     double u = i / (double)(stations - 1);
-                    double yO = Math.Abs(outer.PointAt(outer.Domain.ParameterAt(u)).Y);
-                    double yI = Math.Abs(inner.PointAt(inner.Domain.ParameterAt(u)).Y);
+                    Point3d pO = outer.PointAt(outer.Domain.ParameterAt(u));
+                    double yO = Math.Abs(pO.Y);
+                    var station = new Plane(new Point3d(pO.X, 0, 0), Vector3d.XAxis);
+                    CurveIntersections? hits = Intersection.CurvePlane(inner, station, 1e-6);
+                    if (hits == null || hits.Count == 0) continue;
+                    double yI = Math.Abs(hits[0].PointA.Y);
                     if (yI > yO + 1e-6) crossings++;
                 }
 
