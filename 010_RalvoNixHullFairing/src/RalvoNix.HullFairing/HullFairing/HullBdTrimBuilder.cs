@@ -544,7 +544,7 @@ namespace RalvoNix.HullFairing
                 if (e == null || !e.IsValid) continue;
                 BoundingBox eb = e.GetBoundingBox(true);
                 if (!eb.IsValid) continue;
-                if (eb.Max.Z < zMin - tol * 10.0) continue;
+                if (eb.Min.Z < zMin - tol * 10.0) continue;
                 double L = e.GetLength();
                 if (L > bestLen)
                 {
