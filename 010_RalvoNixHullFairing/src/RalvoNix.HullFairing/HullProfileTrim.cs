@@ -725,6 +725,20 @@ namespace RalvoNix.HullFairing
                 return joined[0];
             }
 
+            Brep combined = new Brep();
+            foreach (Brep piece in (joined != null && joined.Length > 0 ? joined : keptFaces.ToArray()))
+            {
+                if (piece != null && piece.IsValid)
+                {
+                    combined.Append(piece);
+                }
+            }
+
+            if (combined.Faces.Count > 0 && combined.IsValid)
+            {
+                return combined;
+            }
+
             return PickBowPiece(keptFaces, hullBox, cutterBox);
         }
 
