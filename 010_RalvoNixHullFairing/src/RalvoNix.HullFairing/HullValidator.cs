@@ -282,7 +282,7 @@ namespace RalvoNix.HullFairing
                     var batch = JoinWithEscalation(valid, tolerance, label + " (batch)", messages);
                     if (batch != null && batch.Length == 1)
                         return batch;
-                    return new[] { acc, valid[i] };
+                    return new[] { acc }.Concat(valid.Skip(i)).ToArray();
                 }
                 acc = step[0];
             }
@@ -431,6 +431,7 @@ namespace RalvoNix.HullFairing
             }
 
             var combined = joinedList[0];
+            bool remainsSeparate = joinedList.Count > 1;
             if (joinedList.Count > 1)
             {
                 result.Messages.Add(
@@ -438,7 +439,10 @@ namespace RalvoNix.HullFairing
                 var reunited = JoinWithEscalation(joinedList, tolerance, "final reunite",
                     result.Messages);
                 if (reunited != null && reunited.Length == 1)
+                {
                     combined = reunited[0];
+                    remainsSeparate = false;
+                }
                 else if (reunited != null && reunited.Length > 0 && reunited.Length < joinedList.Count)
                 {
                     combined = reunited[0];
@@ -500,7 +504,7 @@ namespace RalvoNix.HullFairing
             }
 
             result.Hull = final;
-            result.IsValid = final != null && final.IsValid && final.IsSolid;
+            result.IsValid = final != null && final.IsValid && final.IsSolid && !remainsSeparate;
             if (result.IsValid && final != null)
             {
                 // Non-manifold edges can remain while IsSolid reports true —
