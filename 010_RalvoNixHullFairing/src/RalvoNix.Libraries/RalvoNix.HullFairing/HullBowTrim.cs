@@ -478,8 +478,8 @@ namespace RalvoNix.HullFairing
         {
             BoundingBox bb = profile.GetBoundingBox(true);
             if (!bb.IsValid) return double.NaN;
-            var probe = new LineCurve(new Line(new Point3d(bb.Min.X - 1000, 0, z),
-                                               new Point3d(bb.Max.X + 1000, 0, z)));
+            var probe = new LineCurve(new Line(new Point3d(bb.Min.X - 1000, bb.Center.Y, z),
+                                               new Point3d(bb.Max.X + 1000, bb.Center.Y, z)));
             CurveIntersections cx = Intersection.CurveCurve(profile, probe, 1e-2, 1e-2);
             if (cx == null || cx.Count == 0) return double.NaN;
             double fwd = double.PositiveInfinity;
