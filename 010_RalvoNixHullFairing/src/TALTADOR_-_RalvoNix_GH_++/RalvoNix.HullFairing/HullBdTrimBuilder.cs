@@ -78,9 +78,10 @@ namespace RalvoNix.HullFairing
 
             double symY = bcl * 0.5;
             double cof = 0.96, cofTmp;
-            if (TryJsonNumber(jsonNums, "Curvature of Front F", out cofTmp))
+            bool cofFound = TryJsonNumber(jsonNums, "Curvature of Front F", out cofTmp);
+            if (cofFound)
                 cof = cofTmp;
-            if (cof <= 0 && TryJsonNumber(jsonNums, "CoF", out cofTmp))
+            if ((!cofFound || cof <= 0) && TryJsonNumber(jsonNums, "CoF", out cofTmp))
                 cof = cofTmp;
             messages.Add(string.Format(CultureInfo.InvariantCulture,
                 "Stage 1: Json BCL={0:F1} mm, Ym={1:F1}, DkC%={2:G}.",
