@@ -67,22 +67,30 @@ namespace RalvoNix.HullFairing
             using (JsonTextReader reader = new JsonTextReader(new System.IO.StringReader(trimmed)))
             {
                 reader.SupportMultipleContent = true;
-                while (reader.Read())
+                try
                 {
-                    if (reader.TokenType != JsonToken.StartObject)
-                        continue;
-                    JObject obj;
-                    try
+                    while (reader.Read())
                     {
-                        obj = JObject.Load(reader);
+                        if (reader.TokenType != JsonToken.StartObject)
+                            continue;
+                        JObject obj;
+                        try
+                        {
+                            obj = JObject.Load(reader);
+                        }
+                        catch (JsonReaderException ex)
+                        {
+                            error = "JSON parse error: " + ex.Message;
+                            return result;
+                        }
+                        objectCount++;
+                        MergeObjectProperties(result, obj);
                     }
-                    catch (JsonReaderException ex)
-                    {
-                        error = "JSON parse error: " + ex.Message;
-                        return result;
-                    }
-                    objectCount++;
-                    MergeObjectProperties(result, obj);
+                }
+                catch (JsonReaderException ex)
+                {
+                    error = "JSON parse error: " + ex.Message;
+                    return result;
                 }
             }
 
