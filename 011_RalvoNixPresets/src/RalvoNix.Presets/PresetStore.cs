@@ -345,7 +345,10 @@ namespace RalvoNix.Presets
                         {
                             if (!Directory.Exists(screenshotsFolder))
                                 Directory.CreateDirectory(screenshotsFolder);
-                            string shotName = fileBase + "_v" + matchIdx + ".png";
+                            int shotIdx = matchIdx;
+                            while (data.Versions.Any(x => x != v && string.Equals(x.ScreenshotPath, "screenshots/" + fileBase + "_v" + shotIdx + ".png", StringComparison.OrdinalIgnoreCase)))
+                                shotIdx++;
+                            string shotName = fileBase + "_v" + shotIdx + ".png";
                             string shotPath = Path.Combine(screenshotsFolder, shotName);
                             if (PresetCapture.CaptureScreenshot(shotPath, rhDoc))
                                 v.ScreenshotPath = "screenshots/" + shotName;
@@ -382,7 +385,10 @@ namespace RalvoNix.Presets
                 {
                     if (!Directory.Exists(screenshotsFolder))
                         Directory.CreateDirectory(screenshotsFolder);
-                    string shotName = fileBase + "_v" + vIndex + ".png";
+                    int shotIdx = vIndex;
+                    while (data.Versions.Any(x => string.Equals(x.ScreenshotPath, "screenshots/" + fileBase + "_v" + shotIdx + ".png", StringComparison.OrdinalIgnoreCase)))
+                        shotIdx++;
+                    string shotName = fileBase + "_v" + shotIdx + ".png";
                     string shotPath = Path.Combine(screenshotsFolder, shotName);
                     if (PresetCapture.CaptureScreenshot(shotPath, rhDoc))
                         version.ScreenshotPath = "screenshots/" + shotName;
