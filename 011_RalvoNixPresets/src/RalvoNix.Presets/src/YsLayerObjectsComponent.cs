@@ -279,10 +279,13 @@ namespace RalvoNix.Presets
                 var newA = e?.NewAttributes;
                 if (oldA == null || newA == null) return;
 
-                //Neither the layer nor the name changed: nothing to do.
+                //Neither the layer nor the name changed: only that layer is touched.
                 if (oldA.LayerIndex == newA.LayerIndex &&
                     string.Equals(oldA.Name, newA.Name, StringComparison.Ordinal))
+                {
+                    ByLayer(oldA.LayerIndex);
                     return;
+                }
 
                 ByLayer(oldA.LayerIndex);
                 if (newA.LayerIndex != oldA.LayerIndex) ByLayer(newA.LayerIndex);
@@ -295,6 +298,8 @@ namespace RalvoNix.Presets
                 //named the layer by either name.
                 string oldName = e.OldState?.Name;
                 string newName = e.NewState?.Name;
+                string oldPath = e.OldState?.FullPath;
+                string newPath = e.NewState?.FullPath;
 
                 //Added, deleted and undeleted layers always count; a modified layer
                 //only when its name changed. Everything else is ignored.
@@ -313,7 +318,8 @@ namespace RalvoNix.Presets
 
                 foreach (var c in Snapshot())
                 {
-                    if (c.Watches(e.LayerIndex) || c.WatchesName(oldName) || c.WatchesName(newName))
+                    if (c.Watches(e.LayerIndex) || c.WatchesName(oldName) || c.WatchesName(newName) ||
+                        c.WatchesName(oldPath) || c.WatchesName(newPath))
                         c.RequestExpire();
                 }
             }
