@@ -29,10 +29,11 @@ namespace RalvoNix.Components
                 if (configuredRoot != "" && Directory.Exists(configuredRoot))
                 {
                     // A .ralvonix\settings.json inside the root that holds a
-                    // RootDirectory of its own redirects to that root.
+                    // RootDirectory of its own redirects to that root (the marker
+                    // found from the open .3dm has been read already).
                     string fileSettings = Path.Combine(configuredRoot, SplitDir, SettingsFile);
                     string filesRoot = ReadRoot(fileSettings);
-                    if (filesRoot != "") { configuredRoot = filesRoot; source = fileSettings; }
+                    if (filesRoot != "" && !source.StartsWith(fileSettings, StringComparison.Ordinal)) { configuredRoot = filesRoot; source = fileSettings; }
                 }
 
                 configured = configuredRoot;
