@@ -312,6 +312,8 @@ public class DynamicValueListComponent : GH_Component
                     // Something has to be selected.
                     if (!anySelected && valueList.ListItems.Count > 0)
                         valueList.SelectItem(0);
+
+                    valueList.ExpireSolution(false);
                 }
                 finally
                 {
