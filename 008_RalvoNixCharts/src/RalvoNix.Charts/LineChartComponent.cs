@@ -134,6 +134,10 @@ internal class LineChartAttributes : GH_ComponentAttributes
         base.Layout();
         var bounds = Bounds;
         bounds.Height += Owner._chartHeight + 6;
+        float dx = Owner._chartWidth - bounds.Width;
+        bounds.Width = Math.Max(bounds.Width, Owner._chartWidth);
+        if (dx > 0)
+            foreach (var p in Owner.Params.Output) { var pb = p.Attributes.Bounds; pb.X += dx; p.Attributes.Bounds = pb; }
         Bounds = bounds;
     }
 
