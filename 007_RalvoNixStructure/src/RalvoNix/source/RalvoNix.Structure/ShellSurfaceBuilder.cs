@@ -281,7 +281,7 @@ namespace RalvoNix.Structure
             if (!outward.IsValid || !outward.Unitize())
                 return Vector3d.Unset;
 
-            return -outward;
+            return bestFace.OrientationIsReversed ? outward : -outward;
         }
 
         public static bool SplitOut(Brep shell, Curve loop, double tolerance,
