@@ -117,13 +117,17 @@ internal class PieChartAttributes : GH_ComponentAttributes
         base.Layout();
         var bounds = Bounds;
         bounds.Height += Owner._chartHeight + 6;
+        float dx = Owner._chartWidth - bounds.Width;
+        bounds.Width = Math.Max(bounds.Width, Owner._chartWidth);
+        if (dx > 0)
+            foreach (var p in Owner.Params.Output) { var pb = p.Attributes.Bounds; pb.X += dx; p.Attributes.Bounds = pb; }
         Bounds = bounds;
     }
 
     protected override void Render(GH_Canvas canvas, Graphics g, GH_CanvasChannel channel)
     {
         base.Render(canvas, g, channel);
-        if (channel != GH_CanvasChannel.Wires) return;
+        if (channel != GH_CanvasChannel.Objects) return;
 
         float chartY = Bounds.Bottom - Owner._chartHeight - 6f;
         var bounds = new RectangleF(
