@@ -91,7 +91,7 @@ namespace RalvoNix.Gh.Hydrodynamics
             da.GetData(8, ref doRun);
             da.GetData(9, ref runValidation);
             // #region agent log
-            AgentDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "solve entry",
+            HullDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "solve entry",
                 "{\"run\":" + (doRun ? "true" : "false") + ",\"chk\":" + (runValidation ? "true" : "false") +
                 ",\"hasBrep\":" + ((singleHullBrep != null) ? "true" : "false") + ",\"hasFloatPlane\":" + (hasFloatPlane ? "true" : "false") +
                 ",\"bcl\":" + bcl.ToString() + ",\"N\":" + hullCount.ToString() + ",\"speedCount\":" + speedsIn.Count.ToString() + "}",
@@ -119,7 +119,7 @@ namespace RalvoNix.Gh.Hydrodynamics
             if (!doRun)
             {
                 // #region agent log
-                AgentDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "powering skipped",
+                HullDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "powering skipped",
                     "{\"reason\":\"Run=false\"}", "post-fix");
                 // #endregion agent log
                 messages.Add("Powering skipped (Run = false).");
@@ -164,7 +164,7 @@ namespace RalvoNix.Gh.Hydrodynamics
                 messages.Add("No FloatPlane wired — using horizontal DWL at Z=0. Connect fol_plane or an XY plane at your DWL.");
 
             // #region agent log
-            AgentDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "powering started",
+            HullDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "powering started",
                 "{\"volPrep\":\"begin\"}", "post-fix");
             // #endregion agent log
 
@@ -235,7 +235,7 @@ namespace RalvoNix.Gh.Hydrodynamics
 
             var last = curve.Count > 0 ? curve[curve.Count - 1] : null;
             // #region agent log
-            AgentDebugLog.Write("H8", "SlenderHullPoweringComponent.SolveInstance", "chart lists",
+            HullDebugLog.Write("H8", "SlenderHullPoweringComponent.SolveInstance", "chart lists",
                 "{\"n\":" + xKn.Count + ",\"pe0\":" + (kwPe.Count > 0 ? kwPe[0] : -1) +
                 ",\"pb0\":" + (kwPb.Count > 0 ? kwPb[0] : -1) +
                 ",\"peLastKw\":" + (kwPe.Count > 0 ? kwPe[kwPe.Count - 1] : -1) +

@@ -5,7 +5,7 @@ using Rhino.Geometry;
 namespace RalvoNix.HullFairing
 {
     /// <summary>Set <c>RALVONIX_HULL_DEBUG=1</c> for verbose debug logging.</summary>
-    internal static class AgentDebugLog
+    internal static class HullDebugLog
     {
         private const string LogPath = @"C:\Users\user\Projects\RalvoNix 1.2\debug-71b1d8.log";
 
@@ -16,7 +16,7 @@ namespace RalvoNix.HullFairing
                 "1",
                 StringComparison.Ordinal);
 
-        public static void Log(string location, string message, string dataJson, string hypothesisId)
+        public static void Log(string location, string message, string dataJson, string tag)
         {
             if (!Enabled)
             {
@@ -28,7 +28,7 @@ namespace RalvoNix.HullFairing
                 var id = "log_" + ts + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
                 var line = "{\"sessionId\":\"71b1d8\",\"id\":\"" + id + "\",\"timestamp\":" + ts
                            + ",\"location\":\"" + location + "\",\"message\":\"" + message
-                           + "\",\"hypothesisId\":\"" + hypothesisId + "\",\"data\":"
+                           + "\",\"hypothesisId\":\"" + tag + "\",\"data\":"
                            + (string.IsNullOrEmpty(dataJson) ? "{}" : dataJson) + "}\n";
                 System.IO.File.AppendAllText(LogPath, line);
             }
@@ -39,8 +39,8 @@ namespace RalvoNix.HullFairing
         }
 
         /// <summary>Same line as <see cref="Log"/>, for the powering callers' argument order (runId is not logged).</summary>
-        public static void Write(string hypothesisId, string location, string message, string dataJson, string runId) =>
-            Log(location, message, dataJson, hypothesisId);
+        public static void Write(string tag, string location, string message, string dataJson, string runId) =>
+            Log(location, message, dataJson, tag);
 
         public static string Pt(Point3d p) =>
             string.Format(CultureInfo.InvariantCulture, "[{0:R},{1:R},{2:R}]", p.X, p.Y, p.Z);

@@ -352,10 +352,10 @@ namespace RalvoNix.HullFairing
                         .Append('}');
                 }
                 sb.Append(']');
-                AgentDebugLog.Log(
+                HullDebugLog.Log(
                     "HullValidator.cs:ReunitePieces",
                     "unjoined piece bboxes",
-                    "{\"label\":" + AgentDebugLog.Str(label) + ",\"pieces\":" + sb + "}",
+                    "{\"label\":" + HullDebugLog.Str(label) + ",\"pieces\":" + sb + "}",
                     "H2");
             }
             catch { }

@@ -106,14 +106,14 @@ namespace RalvoNix.Hydrostatics
         private const string DbgLogPath =
             @"c:\Users\jdoe\Dropbox\Projects\RalvoNix 1.2\debug-77bca4.log";
 
-        private static void DbgLog(string hypothesisId, string location, string message, string dataJson)
+        private static void DbgLog(string tag, string location, string message, string dataJson)
         {
             try
             {
                 long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 string line = string.Format(CultureInfo.InvariantCulture,
                     "{{\"sessionId\":\"77bca4\",\"hypothesisId\":\"{0}\",\"location\":\"{1}\",\"message\":\"{2}\",\"data\":{3},\"timestamp\":{4}}}{5}",
-                    hypothesisId, location, message, dataJson, ts, "\n");
+                    tag, location, message, dataJson, ts, "\n");
                 File.AppendAllText(DbgLogPath, line);
             }
             catch { /* non-invasive: debug logging must never break GH */ }

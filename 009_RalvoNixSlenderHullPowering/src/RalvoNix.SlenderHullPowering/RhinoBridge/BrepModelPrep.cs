@@ -42,7 +42,7 @@ namespace RalvoNix.SlenderHullPowering.RhinoBridge
                 waterPlaneM = Plane.WorldXY;
                 notes.Add("Leveled FloatPlane to horizontal DWL at Z=0.");
                 // #region agent log
-                AgentDebugLog.Write(
+                HullDebugLog.Write(
                     "H1",
                     "BrepModelPrep.Prepare",
                     "fol_plane leveled",
@@ -56,7 +56,7 @@ namespace RalvoNix.SlenderHullPowering.RhinoBridge
                 brep.Transform(Transform.Translation(0, 0, -waterlineZModel * modelScale)); // DWL to Z=0, as with FloatPlane
                 BoundingBox afterB = brep.GetBoundingBox(true);
                 // #region agent log
-                AgentDebugLog.Write(
+                HullDebugLog.Write(
                     "H1",
                     "BrepModelPrep.Prepare",
                     "waterlineZ fallback",

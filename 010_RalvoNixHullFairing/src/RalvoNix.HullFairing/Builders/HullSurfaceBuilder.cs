@@ -1059,12 +1059,12 @@ public static class HullSurfaceBuilder
             double stemMax = bbStem.Max.X;
             double forwardMax = bbForward.Max.X;
             double cut = Math.Min(stemMax, forwardMax);
-            AgentDebugLog.Log(
+            HullDebugLog.Log(
                 "HullSurfaceBuilder.cs:BlendPanelCutX",
                 "cut from blend bow",
-                "{\"cutX\":" + AgentDebugLog.Num(cut) +
-                ",\"cutFromCap\":" + AgentDebugLog.Num(stemMax) +
-                ",\"cutFromFwd\":" + AgentDebugLog.Num(forwardMax) + "}",
+                "{\"cutX\":" + HullDebugLog.Num(cut) +
+                ",\"cutFromCap\":" + HullDebugLog.Num(stemMax) +
+                ",\"cutFromFwd\":" + HullDebugLog.Num(forwardMax) + "}",
                 "H1");
             return cut;
         }

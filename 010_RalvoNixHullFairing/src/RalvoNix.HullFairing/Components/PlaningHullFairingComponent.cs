@@ -309,19 +309,19 @@ namespace RalvoNix.HullFairing
             }
 
             // #region agent log
-            AgentDebugLog.Log("PlaningHullFairingComponent.cs:172", "inputs as received on pins",
+            HullDebugLog.Log("PlaningHullFairingComponent.cs:172", "inputs as received on pins",
                 "{\"pointItems\":" + pointItems.Count
-                + ",\"firstItemType\":" + AgentDebugLog.Str(pointItems[0]?.GetType().Name)
+                + ",\"firstItemType\":" + HullDebugLog.Str(pointItems[0]?.GetType().Name)
                 + ",\"hullType\":" + hullType
-                + ",\"loa\":" + AgentDebugLog.Num(loa)
-                + ",\"boa\":" + AgentDebugLog.Num(boa)
-                + ",\"depth\":" + AgentDebugLog.Num(depth)
-                + ",\"projectName\":" + AgentDebugLog.Str(projectName)
-                + ",\"chineHeightF\":" + AgentDebugLog.Num(chineHeightF)
-                + ",\"deckCamberPct\":" + AgentDebugLog.Num(deckCamber)
-                + ",\"chineWidth\":" + AgentDebugLog.Num(chineWidth)
-                + ",\"chineAngleDeg\":" + AgentDebugLog.Num(chineAngleDeg)
-                + ",\"stemBlendF\":" + AgentDebugLog.Num(stemBlendF)
+                + ",\"loa\":" + HullDebugLog.Num(loa)
+                + ",\"boa\":" + HullDebugLog.Num(boa)
+                + ",\"depth\":" + HullDebugLog.Num(depth)
+                + ",\"projectName\":" + HullDebugLog.Str(projectName)
+                + ",\"chineHeightF\":" + HullDebugLog.Num(chineHeightF)
+                + ",\"deckCamberPct\":" + HullDebugLog.Num(deckCamber)
+                + ",\"chineWidth\":" + HullDebugLog.Num(chineWidth)
+                + ",\"chineAngleDeg\":" + HullDebugLog.Num(chineAngleDeg)
+                + ",\"stemBlendF\":" + HullDebugLog.Num(stemBlendF)
                 + "}", "C");
             // #endregion
 
@@ -372,21 +372,21 @@ namespace RalvoNix.HullFairing
                 double maxX = Math.Max(
                     Math.Max(hullPoints.SheerAftB.X, hullPoints.ChineSternB.X),
                     hullPoints.BilgeSternB.X);
-                AgentDebugLog.Log("PlaningHullFairingComponent.cs:206", "resolved control points",
-                    "{\"StemSheerB\":" + AgentDebugLog.Pt(hullPoints.StemSheerB)
-                    + ",\"StemSheerE\":" + AgentDebugLog.Pt(hullPoints.StemSheerE)
-                    + ",\"SheerAftE\":" + AgentDebugLog.Pt(hullPoints.SheerAftE)
-                    + ",\"SheerAftB\":" + AgentDebugLog.Pt(hullPoints.SheerAftB)
-                    + ",\"ChineE\":" + AgentDebugLog.Pt(hullPoints.ChineE)
-                    + ",\"ChineSternB\":" + AgentDebugLog.Pt(hullPoints.ChineSternB)
-                    + ",\"BilgeSternB\":" + AgentDebugLog.Pt(hullPoints.BilgeSternB)
-                    + ",\"BilgeSternE\":" + AgentDebugLog.Pt(hullPoints.BilgeSternE)
-                    + ",\"BowAngleA\":" + AgentDebugLog.Pt(hullPoints.BowAngleA)
-                    + ",\"hullSpanX\":" + AgentDebugLog.Num(maxX - minX)
-                    + ",\"loaInput\":" + AgentDebugLog.Num(loa)
-                    + ",\"jsonTolerance\":" + (jsonTolerance.HasValue ? AgentDebugLog.Num(jsonTolerance.Value) : "null")
-                    + ",\"tolerance\":" + AgentDebugLog.Num(tolerance)
-                    + ",\"warnings\":" + AgentDebugLog.Str(string.Join(" | ", messages))
+                HullDebugLog.Log("PlaningHullFairingComponent.cs:206", "resolved control points",
+                    "{\"StemSheerB\":" + HullDebugLog.Pt(hullPoints.StemSheerB)
+                    + ",\"StemSheerE\":" + HullDebugLog.Pt(hullPoints.StemSheerE)
+                    + ",\"SheerAftE\":" + HullDebugLog.Pt(hullPoints.SheerAftE)
+                    + ",\"SheerAftB\":" + HullDebugLog.Pt(hullPoints.SheerAftB)
+                    + ",\"ChineE\":" + HullDebugLog.Pt(hullPoints.ChineE)
+                    + ",\"ChineSternB\":" + HullDebugLog.Pt(hullPoints.ChineSternB)
+                    + ",\"BilgeSternB\":" + HullDebugLog.Pt(hullPoints.BilgeSternB)
+                    + ",\"BilgeSternE\":" + HullDebugLog.Pt(hullPoints.BilgeSternE)
+                    + ",\"BowAngleA\":" + HullDebugLog.Pt(hullPoints.BowAngleA)
+                    + ",\"hullSpanX\":" + HullDebugLog.Num(maxX - minX)
+                    + ",\"loaInput\":" + HullDebugLog.Num(loa)
+                    + ",\"jsonTolerance\":" + (jsonTolerance.HasValue ? HullDebugLog.Num(jsonTolerance.Value) : "null")
+                    + ",\"tolerance\":" + HullDebugLog.Num(tolerance)
+                    + ",\"warnings\":" + HullDebugLog.Str(string.Join(" | ", messages))
                     + "}", "A,D,E");
             }
             // #endregion

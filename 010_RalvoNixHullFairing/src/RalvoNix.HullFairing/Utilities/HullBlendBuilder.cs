@@ -1861,11 +1861,11 @@ public static class HullBlendBuilder
                         if (blend == null)
                             continue;
 
-                        AgentDebugLog.Log("HullBlendBuilder.cs:TryBlendBothDirections", "blend combination accepted",
+                        HullDebugLog.Log("HullBlendBuilder.cs:TryBlendBothDirections", "blend combination accepted",
                             "{\"context\":\"" + contextNameForErrors + "\",\"rev0\":" + (rev0 ? "true" : "false")
                             + ",\"rev1\":" + (rev1 ? "true" : "false") + ",\"continuity0\":\"" + c0
                             + "\",\"continuity1\":\"" + c1 + "\",\"bbox\":\"" + Extents(blend)
-                            + "\",\"area\":" + AgentDebugLog.Num(SurfaceArea(blend))
+                            + "\",\"area\":" + HullDebugLog.Num(SurfaceArea(blend))
                             + ",\"flippedNormals\":" + TwistCount(blend) + "}", "S1");
                         return blend;
                     }
@@ -2612,12 +2612,12 @@ public static class HullBlendBuilder
         if (result != null)
             freeEdge = stations[0];
 
-        AgentDebugLog.Log("HullBlendBuilder.cs:BuildBlendCurveSurface", "blend-curve surface from StmBF",
-            "{\"context\":\"" + context + "\",\"bulge\":" + AgentDebugLog.Num(bulge)
+        HullDebugLog.Log("HullBlendBuilder.cs:BuildBlendCurveSurface", "blend-curve surface from StmBF",
+            "{\"context\":\"" + context + "\",\"bulge\":" + HullDebugLog.Num(bulge)
             + ",\"divisions\":" + divisions + ",\"reversed\":" + (crossed ? "true" : "false")
             + ",\"straightStations\":" + straightStations + ",\"built\":" + (result != null ? "true" : "false")
             + ",\"bbox\":\"" + (result != null ? Extents(result) : "n/a")
-            + "\",\"area\":" + AgentDebugLog.Num(result != null ? SurfaceArea(result) : -1.0) + "}", "S1,K1");
+            + "\",\"area\":" + HullDebugLog.Num(result != null ? SurfaceArea(result) : -1.0) + "}", "S1,K1");
         return result;
     }
 
@@ -2789,31 +2789,31 @@ public static class HullBlendBuilder
         if (crossed < aligned)
             rail1.Reverse();
 
-        AgentDebugLog.Log("HullBlendBuilder.cs:RuledFallback", "ruled fallback rail pairing",
-            "{\"context\":\"" + name + "\",\"aligned\":" + AgentDebugLog.Num(aligned)
-            + ",\"crossed\":" + AgentDebugLog.Num(crossed)
+        HullDebugLog.Log("HullBlendBuilder.cs:RuledFallback", "ruled fallback rail pairing",
+            "{\"context\":\"" + name + "\",\"aligned\":" + HullDebugLog.Num(aligned)
+            + ",\"crossed\":" + HullDebugLog.Num(crossed)
             + ",\"reversed\":" + (crossed < aligned ? "true" : "false") + "}", "S2");
         return HullSurfaceBuilder.StraightLoft(rail0, rail1, name);
     }
 
-    private static void LogEdgePair(string context, BrepEdge edge0, BrepEdge edge1, string hypothesisId)
+    private static void LogEdgePair(string context, BrepEdge edge0, BrepEdge edge1, string tag)
     {
         Curve rail0 = edge0.DuplicateCurve();
         Curve rail1 = edge1.DuplicateCurve();
         double aligned = rail0.PointAtStart.DistanceTo(rail1.PointAtStart) + rail0.PointAtEnd.DistanceTo(rail1.PointAtEnd);
         double crossed = rail0.PointAtStart.DistanceTo(rail1.PointAtEnd) + rail0.PointAtEnd.DistanceTo(rail1.PointAtStart);
 
-        AgentDebugLog.Log("HullBlendBuilder.cs:LogEdgePair", "blend input edge pair",
+        HullDebugLog.Log("HullBlendBuilder.cs:LogEdgePair", "blend input edge pair",
             "{\"context\":\"" + context
-            + "\",\"e0Start\":" + AgentDebugLog.Pt(rail0.PointAtStart)
-            + ",\"e0End\":" + AgentDebugLog.Pt(rail0.PointAtEnd)
-            + ",\"e0Len\":" + AgentDebugLog.Num(rail0.GetLength())
-            + ",\"e1Start\":" + AgentDebugLog.Pt(rail1.PointAtStart)
-            + ",\"e1End\":" + AgentDebugLog.Pt(rail1.PointAtEnd)
-            + ",\"e1Len\":" + AgentDebugLog.Num(rail1.GetLength())
-            + ",\"aligned\":" + AgentDebugLog.Num(aligned)
-            + ",\"crossed\":" + AgentDebugLog.Num(crossed)
-            + ",\"pairingIsCrossed\":" + (crossed < aligned ? "true" : "false") + "}", hypothesisId);
+            + "\",\"e0Start\":" + HullDebugLog.Pt(rail0.PointAtStart)
+            + ",\"e0End\":" + HullDebugLog.Pt(rail0.PointAtEnd)
+            + ",\"e0Len\":" + HullDebugLog.Num(rail0.GetLength())
+            + ",\"e1Start\":" + HullDebugLog.Pt(rail1.PointAtStart)
+            + ",\"e1End\":" + HullDebugLog.Pt(rail1.PointAtEnd)
+            + ",\"e1Len\":" + HullDebugLog.Num(rail1.GetLength())
+            + ",\"aligned\":" + HullDebugLog.Num(aligned)
+            + ",\"crossed\":" + HullDebugLog.Num(crossed)
+            + ",\"pairingIsCrossed\":" + (crossed < aligned ? "true" : "false") + "}", tag);
     }
 
     private static string Extents(Brep b)

@@ -39,7 +39,7 @@ public static class BrepHydrostaticsExtractor
 
         var bb0 = brep.GetBoundingBox(true);
         var mass0 = Rhino.Geometry.VolumeMassProperties.Compute(brep);
-        AgentDebugLog.Write("H1", "RhinoGeometryBridge.Extract:entry", "input brep bbox and volume",
+        HullDebugLog.Write("H1", "RhinoGeometryBridge.Extract:entry", "input brep bbox and volume",
             "{\"minX\":" + bb0.Min.X.ToString() + ",\"maxX\":" + bb0.Max.X.ToString() +
             ",\"minY\":" + bb0.Min.Y.ToString() + ",\"maxY\":" + bb0.Max.Y.ToString() +
             ",\"minZ\":" + bb0.Min.Z.ToString() + ",\"maxZ\":" + bb0.Max.Z.ToString() +
@@ -109,7 +109,7 @@ public static class BrepHydrostaticsExtractor
             if (secFromOffsets[i] > maxOffsetA) maxOffsetA = secFromOffsets[i];
             if (secFromOffsets[i] < minOffsetA) minOffsetA = secFromOffsets[i];
         }
-        AgentDebugLog.Write("H-Rw", "RhinoGeometryBridge.Extract:sections", "sectional areas for Michell",
+        HullDebugLog.Write("H-Rw", "RhinoGeometryBridge.Extract:sections", "sectional areas for Michell",
             "{\"closedSections\":" + closedSections.ToString() +
             ",\"nStat\":" + numStations.ToString() +
             ",\"sumBrepA\":" + sumBrepA.ToString() +
@@ -153,7 +153,7 @@ public static class BrepHydrostaticsExtractor
                     double scaleA = mass.Volume / volFromA;
                     for (int i = 0; i < result.Grid.SectionalAreas.Length; i++)
                         result.Grid.SectionalAreas[i] *= scaleA;
-                    AgentDebugLog.Write("H-Rw", "RhinoGeometryBridge.Extract:scaleA", "scaled sectional areas to BREP volume",
+                    HullDebugLog.Write("H-Rw", "RhinoGeometryBridge.Extract:scaleA", "scaled sectional areas to BREP volume",
                         "{\"volFromA\":" + volFromA.ToString() +
                         ",\"brepVol\":" + mass.Volume.ToString() +
                         ",\"scaleA\":" + scaleA.ToString() + "}",
@@ -177,7 +177,7 @@ public static class BrepHydrostaticsExtractor
                 result.WettedSurfaceMinusTransom = result.Transom != null && result.Transom.HasTransom
                     ? Math.Max(0.0, result.WettedSurface - result.Transom.Area)
                     : result.WettedSurface;
-                AgentDebugLog.Write("H-S", "RhinoGeometryBridge.Extract:wetted", "wetted surface sources",
+                HullDebugLog.Write("H-S", "RhinoGeometryBridge.Extract:wetted", "wetted surface sources",
                     "{\"areaTotal\":" + wettedType.ToString() +
                     ",\"wlCap\":" + submergedCapArea.ToString() +
                     ",\"offsetAwp\":" + awpOld.ToString() +
@@ -191,7 +191,7 @@ public static class BrepHydrostaticsExtractor
             result.Slenderness = result.Lwl / Math.Pow(result.Volume, 1.0 / 3.0);
 
             double volDiff = volOld > 0 ? Math.Abs(volOld - result.Volume) / result.Volume : 0;
-            AgentDebugLog.Write("H7", "RhinoGeometryBridge.Extract:brepProps", "BREP volume preferred over offset",
+            HullDebugLog.Write("H7", "RhinoGeometryBridge.Extract:brepProps", "BREP volume preferred over offset",
                 "{\"brepVol\":" + result.Volume.ToString() +
                 ",\"offsetVol\":" + volOld.ToString() +
                 ",\"volErr\":" + volDiff.ToString() +
@@ -203,7 +203,7 @@ public static class BrepHydrostaticsExtractor
                 result.Warnings.Add($"Offset-strip volume was {volOld:F2} m³ vs BREP {result.Volume:F2} m³; using BREP volume.");
         }
 
-        AgentDebugLog.Write("H5", "RhinoGeometryBridge.Extract:exit", "hydrostatics summary",
+        HullDebugLog.Write("H5", "RhinoGeometryBridge.Extract:exit", "hydrostatics summary",
             "{\"Lwl\":" + result.Lwl.ToString() +
             ",\"Bwl\":" + result.Bwl.ToString() +
             ",\"Beq\":" + result.Beq.ToString() +
@@ -231,7 +231,7 @@ public static class BrepHydrostaticsExtractor
             new Interval(-extY, extY));
 
         var cutter = cutPlane.ToBrep();
-        AgentDebugLog.Write("H3", "RhinoGeometryBridge.ExtractSubmergedHalf", "cutter created",
+        HullDebugLog.Write("H3", "RhinoGeometryBridge.ExtractSubmergedHalf", "cutter created",
             "{\"cutterNull\":" + (cutter == null ? "true" : "false") +
             ",\"wlZ\":" + waterline.OriginZ.ToString() + "}",
             "post-fix");
@@ -243,7 +243,7 @@ public static class BrepHydrostaticsExtractor
         }
 
         var pieces = brep.Split(cutter, Tol);
-        AgentDebugLog.Write("H3", "RhinoGeometryBridge.ExtractSubmergedHalf", "split result",
+        HullDebugLog.Write("H3", "RhinoGeometryBridge.ExtractSubmergedHalf", "split result",
             "{\"pieceCount\":" + (pieces != null ? pieces.Length : -1).ToString() + "}",
             "post-fix");
 
@@ -261,7 +261,7 @@ public static class BrepHydrostaticsExtractor
             var mp = Rhino.Geometry.VolumeMassProperties.Compute(piece);
             bool subSide = IsSubmergedPiece(piece, mp, waterline);
             double vol = mp?.Volume ?? -1;
-            AgentDebugLog.Write("H2", "RhinoGeometryBridge.ExtractSubmergedHalf", "split piece",
+            HullDebugLog.Write("H2", "RhinoGeometryBridge.ExtractSubmergedHalf", "split piece",
                 "{\"idx\":" + k.ToString() +
                 ",\"minZ\":" + bb2.Min.Z.ToString() +
                 ",\"maxZ\":" + bb2.Max.Z.ToString() +
@@ -285,7 +285,7 @@ public static class BrepHydrostaticsExtractor
         {
             double secondVol = submerged[1].Item2;
             bool twinHulls = secondVol > 0.05 * bestVol && secondVol > 0.5 * bestVol;
-            AgentDebugLog.Write("H6", "RhinoGeometryBridge.ExtractSubmergedHalf", twinHulls ? "rejected multihull twins" : "keeping largest demihull",
+            HullDebugLog.Write("H6", "RhinoGeometryBridge.ExtractSubmergedHalf", twinHulls ? "rejected multihull twins" : "keeping largest demihull",
                 "{\"count\":" + submerged.Count.ToString() +
                 ",\"v0\":" + bestVol.ToString() +
                 ",\"v1\":" + secondVol.ToString() +
@@ -299,7 +299,7 @@ public static class BrepHydrostaticsExtractor
             }
         }
 
-        AgentDebugLog.Write("H4", "RhinoGeometryBridge.ExtractSubmergedHalf", "selected submerged",
+        HullDebugLog.Write("H4", "RhinoGeometryBridge.ExtractSubmergedHalf", "selected submerged",
             "{\"found\":true,\"maxVol\":" + bestVol.ToString() + "}",
             "post-fix");
         return submerged[0].Item1;
