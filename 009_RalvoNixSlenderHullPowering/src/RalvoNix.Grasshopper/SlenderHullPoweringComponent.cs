@@ -90,13 +90,12 @@ namespace RalvoNix.Gh.Hydrodynamics
             da.GetData(7, ref fallbackWaterlineZ);
             da.GetData(8, ref doRun);
             da.GetData(9, ref runValidation);
-            // #region agent log
+            // #region debug log
             HullDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "solve entry",
                 "{\"run\":" + (doRun ? "true" : "false") + ",\"chk\":" + (runValidation ? "true" : "false") +
                 ",\"hasBrep\":" + ((singleHullBrep != null) ? "true" : "false") + ",\"hasFloatPlane\":" + (hasFloatPlane ? "true" : "false") +
-                ",\"bcl\":" + bcl.ToString() + ",\"N\":" + hullCount.ToString() + ",\"speedCount\":" + speedsIn.Count.ToString() + "}",
-                "post-fix");
-            // #endregion agent log
+                ",\"bcl\":" + bcl.ToString() + ",\"N\":" + hullCount.ToString() + ",\"speedCount\":" + speedsIn.Count.ToString() + "}");
+            // #endregion debug log
 
             var messages = new List<string>();
             var errors = new List<string>();
@@ -118,10 +117,10 @@ namespace RalvoNix.Gh.Hydrodynamics
 
             if (!doRun)
             {
-                // #region agent log
+                // #region debug log
                 HullDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "powering skipped",
-                    "{\"reason\":\"Run=false\"}", "post-fix");
-                // #endregion agent log
+                    "{\"reason\":\"Run=false\"}");
+                // #endregion debug log
                 messages.Add("Powering skipped (Run = false).");
                 SetEmptyChart(da, emptyTree);
                 da.SetData(8, "");
@@ -163,10 +162,10 @@ namespace RalvoNix.Gh.Hydrodynamics
             if (!hasFloatPlane && Math.Abs(fallbackWaterlineZ) < 1e-9)
                 messages.Add("No FloatPlane wired — using horizontal DWL at Z=0. Connect fol_plane or an XY plane at your DWL.");
 
-            // #region agent log
+            // #region debug log
             HullDebugLog.Write("H-run", "SlenderHullPoweringComponent.SolveInstance", "powering started",
-                "{\"volPrep\":\"begin\"}", "post-fix");
-            // #endregion agent log
+                "{\"volPrep\":\"begin\"}");
+            // #endregion debug log
 
             var preparedHull = BrepModelPrep.Prepare(
                 singleHullBrep,
@@ -234,7 +233,7 @@ namespace RalvoNix.Gh.Hydrodynamics
                 $"V={r.SpeedKn:F1}kn Fn={r.Fn:F3} RT={r.Rt:F0}N PE={r.Pe / 1000:F1}kW PB={r.Pb / 1000:F1}kW").ToList());
 
             var last = curve.Count > 0 ? curve[curve.Count - 1] : null;
-            // #region agent log
+            // #region debug log
             HullDebugLog.Write("H8", "SlenderHullPoweringComponent.SolveInstance", "chart lists",
                 "{\"n\":" + xKn.Count + ",\"pe0\":" + (kwPe.Count > 0 ? kwPe[0] : -1) +
                 ",\"pb0\":" + (kwPb.Count > 0 ? kwPb[0] : -1) +
@@ -246,9 +245,8 @@ namespace RalvoNix.Gh.Hydrodynamics
                 ",\"RfN\":" + (last != null ? last.Rf : -1) +
                 ",\"RwN\":" + (last != null ? last.Rw : -1) +
                 ",\"RtN\":" + (last != null ? last.Rt : -1) +
-                ",\"vol\":" + hydro.Volume + ",\"S\":" + hydro.WettedSurface + "}",
-                "post-fix");
-            // #endregion agent log
+                ",\"vol\":" + hydro.Volume + ",\"S\":" + hydro.WettedSurface + "}");
+            // #endregion debug log
         }
 
         private static void SetEmptyChart(IGH_DataAccess da, GH_Structure<GH_Number> emptyTree)

@@ -38,8 +38,8 @@ namespace RalvoNix.HullFairing
                 }
         }
 
-        /// <summary>Same line as <see cref="Log"/>, for the powering callers' argument order (runId is not logged).</summary>
-        public static void Write(string tag, string location, string message, string dataJson, string runId) =>
+        /// <summary>Same line as <see cref="Log"/>, for the powering callers' argument order.</summary>
+        public static void Write(string tag, string location, string message, string dataJson) =>
             Log(location, message, dataJson, tag);
 
         public static string Pt(Point3d p) =>

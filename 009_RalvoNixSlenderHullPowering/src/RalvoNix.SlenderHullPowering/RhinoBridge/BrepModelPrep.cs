@@ -41,13 +41,12 @@ namespace RalvoNix.SlenderHullPowering.RhinoBridge
                 brep.Transform(xf);
                 waterPlaneM = Plane.WorldXY;
                 notes.Add("Leveled FloatPlane to horizontal DWL at Z=0.");
-                // #region agent log
+                // #region debug log
                 HullDebugLog.Write(
                     "H1",
                     "BrepModelPrep.Prepare",
                     "fol_plane leveled",
-                    $"{{\"modelScale\":{modelScale},\"folOriginZ\":{folScaled.OriginZ},\"folNormalZ\":{folScaled.Normal.Z}}}",
-                    "post-fix");
+                    $"{{\"modelScale\":{modelScale},\"folOriginZ\":{folScaled.OriginZ},\"folNormalZ\":{folScaled.Normal.Z}}}");
                 // #endregion
             }
             else
@@ -55,13 +54,12 @@ namespace RalvoNix.SlenderHullPowering.RhinoBridge
                 waterPlaneM = Plane.WorldXY;
                 brep.Transform(Transform.Translation(0, 0, -waterlineZModel * modelScale)); // DWL to Z=0, as with FloatPlane
                 BoundingBox afterB = brep.GetBoundingBox(true);
-                // #region agent log
+                // #region debug log
                 HullDebugLog.Write(
                     "H1",
                     "BrepModelPrep.Prepare",
                     "waterlineZ fallback",
-                    $"{{\"modelScale\":{modelScale},\"waterlineZModel\":{waterlineZModel},\"waterlineZm\":{waterPlaneM.OriginZ},\"minZ\":{afterB.Min.Z},\"maxZ\":{afterB.Max.Z}}}",
-                    "post-fix");
+                    $"{{\"modelScale\":{modelScale},\"waterlineZModel\":{waterlineZModel},\"waterlineZm\":{waterPlaneM.OriginZ},\"minZ\":{afterB.Min.Z},\"maxZ\":{afterB.Max.Z}}}");
                 // #endregion
             }
 

@@ -308,7 +308,7 @@ namespace RalvoNix.HullFairing
                 return;
             }
 
-            // #region agent log
+            // #region debug log
             HullDebugLog.Log("PlaningHullFairingComponent.cs:172", "inputs as received on pins",
                 "{\"pointItems\":" + pointItems.Count
                 + ",\"firstItemType\":" + HullDebugLog.Str(pointItems[0]?.GetType().Name)
@@ -364,7 +364,7 @@ namespace RalvoNix.HullFairing
             if (RhinoDoc.ActiveDoc == null && !jsonTolerance.HasValue)
                 messages.Add("No Rhino document: tolerance defaulted to 0.01 mm. Add a numeric \"Tolerance\" pair to the points JSON to set it explicitly.");
 
-            // #region agent log
+            // #region debug log
             {
                 double minX = Math.Min(
                     Math.Min(hullPoints.StemSheerB.X, hullPoints.BowAngleA.X),

@@ -47,8 +47,7 @@ public static class BrepHydrostaticsExtractor
             ",\"isValid\":" + (brep.IsValid ? "true" : "false") +
             ",\"volume\":" + (mass0?.Volume ?? -1.0).ToString() +
             ",\"wlOriginZ\":" + waterPlane.OriginZ.ToString() +
-            ",\"wlNormalZ\":" + waterPlane.Normal.Z.ToString() + "}",
-            "post-fix");
+            ",\"wlNormalZ\":" + waterPlane.Normal.Z.ToString() + "}");
 
         // Extract the hull part below the waterline
         Brep half = ExtractSingleDemihullSubmerged(brep, waterPlane, result);
@@ -118,8 +117,7 @@ public static class BrepHydrostaticsExtractor
             ",\"maxOffsetA\":" + maxOffsetA.ToString() +
             ",\"midA\":" + secFromOffsets[midStation].ToString() +
             ",\"bowA\":" + secFromOffsets[0].ToString() +
-            ",\"sternA\":" + secFromOffsets[numStations - 1].ToString() + "}",
-            "post-fix");
+            ",\"sternA\":" + secFromOffsets[numStations - 1].ToString() + "}");
 
         bool breadsFromSections = sumBrepA < Tol;
         var grid = new OffsetGrid
@@ -156,8 +154,7 @@ public static class BrepHydrostaticsExtractor
                     HullDebugLog.Write("H-Rw", "RhinoGeometryBridge.Extract:scaleA", "scaled sectional areas to BREP volume",
                         "{\"volFromA\":" + volFromA.ToString() +
                         ",\"brepVol\":" + mass.Volume.ToString() +
-                        ",\"scaleA\":" + scaleA.ToString() + "}",
-                        "post-fix");
+                        ",\"scaleA\":" + scaleA.ToString() + "}");
                 }
             }
 
@@ -183,8 +180,7 @@ public static class BrepHydrostaticsExtractor
                     ",\"offsetAwp\":" + awpOld.ToString() +
                     ",\"offsetS\":" + wetOld.ToString() +
                     ",\"sBrep\":" + dszUnits.ToString() +
-                    ",\"S\":" + result.WettedSurface.ToString() + "}",
-                    "post-fix");
+                    ",\"S\":" + result.WettedSurface.ToString() + "}");
             }
 
             result.Cb = result.Volume / (result.Lwl * Math.Max(result.Beq > 0 ? result.Beq : result.Bwl, 1e-9) * Math.Max(result.Draft, 1e-9));
@@ -196,8 +192,7 @@ public static class BrepHydrostaticsExtractor
                 ",\"offsetVol\":" + volOld.ToString() +
                 ",\"volErr\":" + volDiff.ToString() +
                 ",\"S\":" + result.WettedSurface.ToString() +
-                ",\"Awp\":" + result.WaterplaneArea.ToString() + "}",
-                "post-fix");
+                ",\"Awp\":" + result.WaterplaneArea.ToString() + "}");
 
             if (volDiff > 0.25)
                 result.Warnings.Add($"Offset-strip volume was {volOld:F2} m³ vs BREP {result.Volume:F2} m³; using BREP volume.");
@@ -211,8 +206,7 @@ public static class BrepHydrostaticsExtractor
             ",\"BL\":" + result.BreadthLengthRatio.ToString() +
             ",\"Vol\":" + result.Volume.ToString() +
             ",\"S\":" + result.WettedSurface.ToString() +
-            ",\"PassedGate\":" + (result.PassedGate ? "true" : "false") + "}",
-            "post-fix");
+            ",\"PassedGate\":" + (result.PassedGate ? "true" : "false") + "}");
         return result;
     }
 
@@ -233,8 +227,7 @@ public static class BrepHydrostaticsExtractor
         var cutter = cutPlane.ToBrep();
         HullDebugLog.Write("H3", "RhinoGeometryBridge.ExtractSubmergedHalf", "cutter created",
             "{\"cutterNull\":" + (cutter == null ? "true" : "false") +
-            ",\"wlZ\":" + waterline.OriginZ.ToString() + "}",
-            "post-fix");
+            ",\"wlZ\":" + waterline.OriginZ.ToString() + "}");
 
         if (cutter == null)
         {
@@ -244,8 +237,7 @@ public static class BrepHydrostaticsExtractor
 
         var pieces = brep.Split(cutter, Tol);
         HullDebugLog.Write("H3", "RhinoGeometryBridge.ExtractSubmergedHalf", "split result",
-            "{\"pieceCount\":" + (pieces != null ? pieces.Length : -1).ToString() + "}",
-            "post-fix");
+            "{\"pieceCount\":" + (pieces != null ? pieces.Length : -1).ToString() + "}");
 
         if (pieces == null || pieces.Length == 0)
         {
@@ -266,8 +258,7 @@ public static class BrepHydrostaticsExtractor
                 ",\"minZ\":" + bb2.Min.Z.ToString() +
                 ",\"maxZ\":" + bb2.Max.Z.ToString() +
                 ",\"submergedSide\":" + (subSide ? "true" : "false") +
-                ",\"volume\":" + vol.ToString() + "}",
-                "post-fix");
+                ",\"volume\":" + vol.ToString() + "}");
 
             if (subSide && mp != null && mp.Volume > Tol)
                 submerged.Add(System.Tuple.Create(piece, mp.Volume));
@@ -289,8 +280,7 @@ public static class BrepHydrostaticsExtractor
                 "{\"count\":" + submerged.Count.ToString() +
                 ",\"v0\":" + bestVol.ToString() +
                 ",\"v1\":" + secondVol.ToString() +
-                ",\"twinHulls\":" + (twinHulls ? "true" : "false") + "}",
-                "post-fix");
+                ",\"twinHulls\":" + (twinHulls ? "true" : "false") + "}");
             if (twinHulls)
             {
                 result.Errors.Add(
@@ -300,8 +290,7 @@ public static class BrepHydrostaticsExtractor
         }
 
         HullDebugLog.Write("H4", "RhinoGeometryBridge.ExtractSubmergedHalf", "selected submerged",
-            "{\"found\":true,\"maxVol\":" + bestVol.ToString() + "}",
-            "post-fix");
+            "{\"found\":true,\"maxVol\":" + bestVol.ToString() + "}");
         return submerged[0].Item1;
     }
 
