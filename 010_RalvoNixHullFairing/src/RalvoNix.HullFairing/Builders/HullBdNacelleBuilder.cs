@@ -88,8 +88,7 @@ namespace RalvoNix.HullFairing
             double halfW = 0.5 * TryJsonCm(json, "Rail max Width");
             double hMax = TryJsonCm(json, "Rail max Height");
             double hAft = TryJsonCm(json, "Rail aft Height");
-            double dStrn;
-            double radius = TryJsonNumber(json, "Radius", out dStrn) ? Math.Abs(dStrn) : 0.0;
+            double radius = TryJsonNumber(json, "Radius", out double radiusJson) ? Math.Abs(radiusJson) : 0.0;
 
             if (halfW <= tol || hMax <= tol)
             {
