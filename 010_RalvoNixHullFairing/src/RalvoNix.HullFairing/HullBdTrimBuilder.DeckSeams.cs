@@ -9,7 +9,7 @@ using Rhino.Geometry.Intersect;
 namespace RalvoNix.HullFairing
 {
     /// <summary>
-    /// Layer B trim helpers for BUS floor, transom, slab split, and deck-cut script modes.
+    /// Trim helpers for BUS floor, transom, slab split, and deck-cut script modes.
     /// </summary>
     public static partial class HullBdTrimBuilder
     {
