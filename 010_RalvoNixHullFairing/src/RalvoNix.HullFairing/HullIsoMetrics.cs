@@ -224,12 +224,12 @@ public static class HullIsoMetrics
             return null;
         }
 
-        if (!sheer.GetBoundingBox(useCache: true).IsValid)
+        if (!sheer.GetBoundingBox(accurate: true).IsValid)
         {
             return null;
         }
 
-        double maxZ = sheer.GetBoundingBox(useCache: true).Max.Z;
+        double maxZ = sheer.GetBoundingBox(accurate: true).Max.Z;
         if (maxZ <= 0)
         {
             return null;
@@ -246,7 +246,7 @@ public static class HullIsoMetrics
             return null;
         }
 
-        BoundingBox box = sheer.GetBoundingBox(useCache: true);
+        BoundingBox box = sheer.GetBoundingBox(accurate: true);
         if (!box.IsValid)
         {
             return null;
@@ -282,7 +282,7 @@ public static class HullIsoMetrics
             return null;
         }
 
-        BoundingBox box = curve.GetBoundingBox(useCache: true);
+        BoundingBox box = curve.GetBoundingBox(accurate: true);
         if (!box.IsValid)
         {
             return null;
@@ -325,7 +325,7 @@ public static class HullIsoMetrics
                 continue;
             }
 
-            BoundingBox box = c.GetBoundingBox(useCache: true);
+            BoundingBox box = c.GetBoundingBox(accurate: true);
             if (!box.IsValid)
             {
                 continue;
@@ -375,7 +375,7 @@ public static class HullIsoMetrics
                 continue;
             }
 
-            BoundingBox box = c.GetBoundingBox(useCache: true);
+            BoundingBox box = c.GetBoundingBox(accurate: true);
             if (!box.IsValid)
             {
                 continue;

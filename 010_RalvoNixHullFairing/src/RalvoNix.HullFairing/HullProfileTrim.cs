@@ -569,7 +569,7 @@ namespace RalvoNix.HullFairing
                 List<Brep> pieces = new List<Brep>(parts.Faces.Count);
                 foreach (BrepFace part in parts.Faces)
                 {
-                    Brep dup = part.DuplicateFace(duplicateMesh: false);
+                    Brep dup = part.DuplicateFace(duplicateMeshes: false);
                     if (dup != null && dup.IsValid)
                     {
                         pieces.Add(dup);
@@ -595,7 +595,7 @@ namespace RalvoNix.HullFairing
         static Brep RebuildPlanarBowPiece(Brep panel, Curve[] cuts, Brep cutter, double tolerance)
         {
             double tol = Math.Max(tolerance, 0.01);
-            Curve[] edges = panel.DuplicateNakedEdgeCurves(outerOnly: true, interiorOnly: false);
+            Curve[] edges = panel.DuplicateNakedEdgeCurves(nakedOuter: true, nakedInner: false);
             Curve[] joined = Curve.JoinCurves(edges, tol * 10.0);
             if (joined == null || joined.Length != 1 || !joined[0].IsClosed)
             {
@@ -690,7 +690,7 @@ namespace RalvoNix.HullFairing
                     continue;
                 }
 
-                Brep faceBrep = face.DuplicateFace(duplicateMesh: false);
+                Brep faceBrep = face.DuplicateFace(duplicateMeshes: false);
                 if (faceBrep == null || !faceBrep.IsValid)
                 {
                     continue;
@@ -789,7 +789,7 @@ namespace RalvoNix.HullFairing
                     List<Brep> pieces = new List<Brep>(parts.Faces.Count);
                     foreach (BrepFace part in parts.Faces)
                     {
-                        Brep dup = part.DuplicateFace(duplicateMesh: false);
+                        Brep dup = part.DuplicateFace(duplicateMeshes: false);
                         if (dup != null && dup.IsValid)
                         {
                             pieces.Add(dup);
@@ -875,7 +875,7 @@ namespace RalvoNix.HullFairing
                     continue;
                 }
 
-                Brep fromHull = hullFace.DuplicateFace(duplicateMesh: false);
+                Brep fromHull = hullFace.DuplicateFace(duplicateMeshes: false);
                 if (fromHull == null || !fromHull.IsValid)
                 {
                     continue;
@@ -1696,7 +1696,7 @@ namespace RalvoNix.HullFairing
                     List<Brep> pieces = new List<Brep>(split.Faces.Count);
                     foreach (BrepFace face in split.Faces)
                     {
-                        Brep dup = face.DuplicateFace(duplicateMesh: false);
+                        Brep dup = face.DuplicateFace(duplicateMeshes: false);
                         if (dup != null && dup.IsValid)
                         {
                             pieces.Add(dup);
@@ -2160,7 +2160,7 @@ namespace RalvoNix.HullFairing
                 return null;
             }
 
-            Brep duplicate = best.DuplicateFace(duplicateMesh: false);
+            Brep duplicate = best.DuplicateFace(duplicateMeshes: false);
             return duplicate == null || !duplicate.IsValid ? null : duplicate;
         }
     }

@@ -423,7 +423,7 @@ namespace Rhino.Geometry
             return MeshOps.VolumeOf(m.Vertices.P, m.Faces.F, out _);
         }
 
-        public Curve[] DuplicateNakedEdgeCurves(bool outerOnly, bool interiorOnly)
+        public Curve[] DuplicateNakedEdgeCurves(bool nakedOuter, bool nakedInner)
         {
             var m = Welded();
             return Intersect.Intersection.Chain(m.Vertices.P, MeshOps.EdgeUses(m).Where(kv => kv.Value.Count == 1).Select(kv => kv.Key)).ToArray();

@@ -91,16 +91,6 @@ namespace Rhino.Geometry
         public override string ToString() => PlainText;
     }
 
-    /// <summary>RhinoCommon calls that the plug-in writes with other parameter names than RhinoCommon's own
-    /// (GetBoundingBox(useCache:), DuplicateFace(duplicateMesh:), DuplicateNakedEdgeCurves(nakedOuter:, nakedInner:)):
-    /// the same calls under those names.</summary>
-    public static class ParameterNameForms
-    {
-        public static BoundingBox GetBoundingBox(this Curve curve, bool useCache) => curve.GetBoundingBox(true);
-        public static Brep DuplicateFace(this BrepFace face, bool duplicateMesh) => face.DuplicateFace(duplicateMesh);
-        public static Curve[] DuplicateNakedEdgeCurves(this Brep brep, bool nakedOuter, bool nakedInner) => brep.DuplicateNakedEdgeCurves(nakedOuter, nakedInner);
-    }
-
     /// <summary>A subdivision object (named only: nothing here makes one).</summary>
     public class SubD : GeometryBase
     {
