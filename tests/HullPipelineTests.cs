@@ -43,6 +43,9 @@ namespace RalvoNix.Tests
             foreach (var pins in new[] { "DeckPn", "TranPn" }) Assert.Single(Out(c, pins));
             foreach (var pins in new[] { "TopsPn", "BottPn", "ChnePn" }) Assert.Equal(2, Out(c, pins).Count);
             Assert.Equal(6, Out(c, "Val").Count);
+            var badJson = new PlaningHullFairingComponent(); // a Json value that fails to parse leaves the unwired pin's own value
+            Set(badJson, "Json", "{\"ChnA\": \"steep\"}");
+            Assert.Equal(Out(c, "Val"), Out(Run(badJson, Planing, 0, 12, 4, 2.4), "Val"));
             Assert.Contains("\"Bw.ang\"", (string)Out(c, "PtsJSN").Single());
             Assert.Equal(5, Stages(c).Count(s => s.Contains("Rails built") || s.Contains("lofted") || s.Contains("Deck built") || s.Contains("Transom capped") || s.Contains("Vessel closed")));
         }

@@ -111,7 +111,7 @@ namespace RalvoNix.Powering
             else report.Failed.Add($"Phase4: Wide-spacing catamaran RW ratio {ratio:F2}, expected ~2.");
 
             var transom = new TransomData { Area = 0.0 };
-            double tr = TransomResistance.TransomResistanceForce(transom, vKt, 10.0, fluid,
+            double tr = TransomResistance.TransomResistanceForce(transom, vKt, 10.0, 8.0, fluid,
                 new PoweringSettings { TransomPressureLoss = true });
             if (tr == 0) report.Passed.Add("Phase4: Zero transom area => zero transom drag.");
             else report.Failed.Add("Phase4: Zero transom should give zero drag.");

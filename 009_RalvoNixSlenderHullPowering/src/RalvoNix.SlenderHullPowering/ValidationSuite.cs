@@ -125,7 +125,7 @@ namespace RalvoNix.SlenderHullPowering
                 report.Failed.Add($"Phase4: Wide-spacing catamaran RW ratio {rw2:F2}, expected ~2.");
 
             var noTransom = new TransomData { Area = 0.0 };
-            double rzero = TransomResistance.TransomResistanceForce(noTransom, v, 10.0, fluid,
+            double rzero = TransomResistance.TransomResistanceForce(noTransom, v, 10.0, 8.0, fluid,
                 new PoweringSettings { TransomPressureLoss = true });
             if (rzero == 0.0)
                 report.Passed.Add("Phase4: Zero transom area => zero transom drag.");

@@ -221,67 +221,75 @@ namespace RalvoNix.HullFairing
             return !PinWired(comp, pinIndex) || string.IsNullOrWhiteSpace(currentValue);
         }
 
+        /// <summary>Writes a value that parsed; a JSON value that fails to parse never reaches it, so the pin keeps its own.</summary>
+        private static bool Set<T>(T value, out T field)
+        {
+            field = value;
+            return true;
+        }
+
         private static bool TryApplyPlaningPin(IGH_Component comp, string canonical, HullJsonValue raw, string keyLabel, PlaningHullParams p, ICollection<string> messages)
         {
+            double d; int n; string s;
             switch (canonical)
             {
                 case "HullType":
                     if (!JsonFillsNumericPin(comp, 2, p.HullType)) { return false; }
-                    return raw.TryGetInt(out p.HullType, messages, keyLabel);
+                    return raw.TryGetInt(out n, messages, keyLabel) && Set(n, out p.HullType);
                 case "LOA":
                     if (!JsonFillsNumericPin(comp, 3, p.LOA)) { return false; }
-                    return raw.TryGetDouble(out p.LOA, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.LOA);
                 case "BOA":
                     if (!JsonFillsNumericPin(comp, 4, p.BOA)) { return false; }
-                    return raw.TryGetDouble(out p.BOA, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.BOA);
                 case "Depth":
                     if (!JsonFillsNumericPin(comp, 5, p.Depth)) { return false; }
-                    return raw.TryGetDouble(out p.Depth, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.Depth);
                 case "ProjectName":
                     if (!JsonFillsTextPin(comp, 6, p.ProjectName)) { return false; }
-                    return raw.TryGetString(out p.ProjectName, messages, keyLabel);
+                    return raw.TryGetString(out s, messages, keyLabel) && Set(s, out p.ProjectName);
                 case "ChineHeightF":
                     if (PinWired(comp, 7)) { return false; }
-                    return raw.TryGetDouble(out p.ChineHeightF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ChineHeightF);
                 case "DeckCamber":
                     if (PinWired(comp, 8)) { return false; }
-                    return raw.TryGetDouble(out p.DeckCamber, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.DeckCamber);
                 case "ChineWidth":
                     if (PinWired(comp, 10)) { return false; }
-                    return raw.TryGetDouble(out p.ChineWidth, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ChineWidth);
                 case "ChineAngle":
                     if (PinWired(comp, 11)) { return false; }
-                    return raw.TryGetDouble(out p.ChineAngle, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ChineAngle);
                 case "StemBlendF":
                     if (PinWired(comp, 12)) { return false; }
-                    return raw.TryGetDouble(out p.StemBlendF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.StemBlendF);
                 case "ChineStraightF":
                     if (PinWired(comp, 13)) { return false; }
-                    return raw.TryGetDouble(out p.ChineStraightF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ChineStraightF);
                 case "BowHeight":
                     if (PinWired(comp, 14)) { return false; }
-                    return raw.TryGetDouble(out p.BowHeight, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.BowHeight);
                 case "BowFlareF":
                     if (PinWired(comp, 15)) { return false; }
-                    return raw.TryGetDouble(out p.BowFlareF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.BowFlareF);
                 case "SternHeight":
                     if (PinWired(comp, 16)) { return false; }
-                    return raw.TryGetDouble(out p.SternHeight, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.SternHeight);
                 case "SternFlareF":
                     if (PinWired(comp, 17)) { return false; }
-                    return raw.TryGetDouble(out p.SternFlareF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.SternFlareF);
                 case "TopLoft":
                     if (PinWired(comp, 18)) { return false; }
-                    return raw.TryGetInt(out p.TopLoft, messages, keyLabel);
+                    return raw.TryGetInt(out n, messages, keyLabel) && Set(n, out p.TopLoft);
                 case "TransomCamber":
                     if (PinWired(comp, 9)) { return false; }
-                    return raw.TryGetDouble(out p.TransomCamber, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.TransomCamber);
                 case "HardForefoot":
                     if (PinWired(comp, 21)) { return false; }
-                    return raw.TryGetDouble(out p.HardForefoot, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.HardForefoot);
                 case "ForefootOffsetF":
                     if (PinWired(comp, 22)) { return false; }
-                    return raw.TryGetDouble(out p.ForefootOffsetF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ForefootOffsetF);
                 default:
                     return false;
             }
@@ -289,68 +297,69 @@ namespace RalvoNix.HullFairing
 
         private static bool TryApplyDisplacementPin(IGH_Component comp, string canonical, HullJsonValue raw, string keyLabel, DisplacementHullParams p, ICollection<string> messages)
         {
+            double d; int n; bool b; string s;
             switch (canonical)
             {
                 case "HullType":
                     if (!JsonFillsNumericPin(comp, 2, p.HullType)) { return false; }
-                    return raw.TryGetInt(out p.HullType, messages, keyLabel);
+                    return raw.TryGetInt(out n, messages, keyLabel) && Set(n, out p.HullType);
                 case "LOA":
                     if (!JsonFillsNumericPin(comp, 3, p.LOA)) { return false; }
-                    return raw.TryGetDouble(out p.LOA, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.LOA);
                 case "BOA":
                     if (!JsonFillsNumericPin(comp, 4, p.BOA)) { return false; }
-                    return raw.TryGetDouble(out p.BOA, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.BOA);
                 case "Depth":
                     if (!JsonFillsNumericPin(comp, 5, p.Depth)) { return false; }
-                    return raw.TryGetDouble(out p.Depth, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.Depth);
                 case "ProjectName":
                     if (!JsonFillsTextPin(comp, 6, p.ProjectName)) { return false; }
-                    return raw.TryGetString(out p.ProjectName, messages, keyLabel);
+                    return raw.TryGetString(out s, messages, keyLabel) && Set(s, out p.ProjectName);
                 case "StemHeightF":
                     if (PinWired(comp, 7)) { return false; }
-                    return raw.TryGetDouble(out p.StemHeightF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.StemHeightF);
                 case "ChineHeightF":
                     if (PinWired(comp, 8)) { return false; }
-                    return raw.TryGetDouble(out p.ChineHeightF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ChineHeightF);
                 case "DeckCamber":
                     if (PinWired(comp, 9)) { return false; }
-                    return raw.TryGetDouble(out p.DeckCamber, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.DeckCamber);
                 case "ChineWidth":
                     if (PinWired(comp, 11)) { return false; }
-                    return raw.TryGetDouble(out p.ChineWidth, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ChineWidth);
                 case "ChineAngle":
                     if (PinWired(comp, 12)) { return false; }
-                    return raw.TryGetDouble(out p.ChineAngle, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ChineAngle);
                 case "HardBilge":
                     if (PinWired(comp, 13)) { return false; }
-                    return raw.TryGetBool(out p.HardBilge, messages, keyLabel);
+                    return raw.TryGetBool(out b, messages, keyLabel) && Set(b, out p.HardBilge);
                 case "StemBlendF":
                     if (PinWired(comp, 14)) { return false; }
-                    return raw.TryGetDouble(out p.StemBlendF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.StemBlendF);
                 case "BowHeight":
                     if (PinWired(comp, 15)) { return false; }
-                    return raw.TryGetDouble(out p.BowHeight, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.BowHeight);
                 case "BowFlareF":
                     if (PinWired(comp, 16)) { return false; }
-                    return raw.TryGetDouble(out p.BowFlareF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.BowFlareF);
                 case "SternHeight":
                     if (PinWired(comp, 17)) { return false; }
-                    return raw.TryGetDouble(out p.SternHeight, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.SternHeight);
                 case "SternFlareF":
                     if (PinWired(comp, 18)) { return false; }
-                    return raw.TryGetDouble(out p.SternFlareF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.SternFlareF);
                 case "TopLoft":
                     if (PinWired(comp, PlaningJsonPinIndex)) { return false; }
-                    return raw.TryGetInt(out p.TopLoft, messages, keyLabel);
+                    return raw.TryGetInt(out n, messages, keyLabel) && Set(n, out p.TopLoft);
                 case "TransomCamber":
                     if (PinWired(comp, 10)) { return false; }
-                    return raw.TryGetDouble(out p.TransomCamber, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.TransomCamber);
                 case "HardForefoot":
                     if (PinWired(comp, 22)) { return false; }
-                    return raw.TryGetDouble(out p.HardForefoot, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.HardForefoot);
                 case "ForefootOffsetF":
                     if (PinWired(comp, 23)) { return false; }
-                    return raw.TryGetDouble(out p.ForefootOffsetF, messages, keyLabel);
+                    return raw.TryGetDouble(out d, messages, keyLabel) && Set(d, out p.ForefootOffsetF);
                 case "TbDistCm":
                     if (raw.TryGetDouble(out var tb, messages, keyLabel)) { p.TbDistCm = tb; return true; }
                     return false;

@@ -45,7 +45,7 @@ public static class PowerCalculator
                 ? WaveResistance.MichellCatamaran(grid, vs, settings.HullSpacing, fluid, settings)
                 : WaveResistance.MichellDemihull(grid, vs, fluid, settings);
 
-            double rTPerHull = TransomResistance.TransomResistanceForce(hydro.Transom, vs, hydro.WettedSurface, fluid, settings);
+            double rTPerHull = TransomResistance.TransomResistanceForce(hydro.Transom, vs, hydro.WettedSurface, hydro.Lwl, fluid, settings);
 
             double rt = settings.HullCount * rfPerHull + rw + settings.HullCount * rTPerHull;
 

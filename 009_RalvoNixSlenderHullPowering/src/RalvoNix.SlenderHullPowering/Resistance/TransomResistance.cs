@@ -73,12 +73,13 @@ public static class TransomResistance
         TransomData transom,
         double speed,
         double sWetted,
+        double lwl,
         FluidProperties fluid,
         PoweringSettings settings)
     {
         if (!settings.TransomPressureLoss || !transom.HasTransom || speed <= 0) return 0;
 
-        double re = FrictionResistance.Reynolds(speed, sWetted, fluid.Nu);
+        double re = FrictionResistance.Reynolds(speed, lwl, fluid.Nu);
         double cf0 = FrictionResistance.FlatPlateCf(re, settings.FrictionLine);
         double fVentilated = VentilatedTransomForce(transom, fluid);
         double ctWet = WettedTransomCoefficient(transom, sWetted, cf0);
